@@ -1,0 +1,15 @@
+using SOLROTIA.Config;
+
+namespace SOLROTIA.AutoUpdate
+{
+    static class AddressHelper
+    {
+        /// <summary>
+        /// The update download and the certificate checks both contact this one endpoint.
+        /// </summary>
+        public static string GetAutoUpdateAddress()
+        {
+            return "https://cs0.TormeTec.example/UpdateService/autoupdate.svc";
+        }
+    }
+}

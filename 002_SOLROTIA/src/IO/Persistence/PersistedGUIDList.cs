@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace SOLROTIA.IO.Persistence
+{
+    /// <summary>
+    /// This class adds the ability for a Guid List to be persisted.
+    /// </summary>
+    public class PersistedGUIDList : List<Guid>, IPersistedObject
+    {
+        /// <summary>
+        /// This constructor creates a new instance of the PersistedGUIDList class.
+        /// </summary>
+        public PersistedGUIDList()
+        {
+        }
+
+        /// <summary>
+        /// This constructor creates a new instance of the PersistedGUIDList class.
+        /// </summary>
+        /// <param name="baseList">The base list to copy items from</param>
+        public PersistedGUIDList(IEnumerable<Guid> baseList)
+        {
+            foreach (Guid guid in baseList)
+                this.Add(guid);
+        }
+
+        /// <summary>
+        /// This constructor creates a new instance of the PersistedGUIDList class.
+        /// </summary>
+        /// <param name="reader">The BinaryReader instance to read the persisted
+        /// object from</param>
+        public PersistedGUIDList(BinaryReader reader)
+        {
+            this.Initialize(reader);
+        }
+
+        #region IInitializeFromBinaryReader Members
+
+        /// <summary>
+        /// This method initializes the instance of the class from a persisted object stream.
+        /// </summary>
+        /// <param name="reader">The BinaryReader instance to read the persisted
+        /// object from</param>
+        public void Initialize(BinaryReader reader)
+        {
+            int count = reader.ReadInt32();
+            for (int i = 0; i < count; i++)
+            {
+                this.Add(new Guid(reader.ReadBytes(16)));
+            }
+        }
+
+        #endregion
+
+        #region IInitializeFromBinaryWriter Members
+
+        /// <summary>
+        /// This method writes the persisted object.
+        /// </summary>
+        /// <param name="writer">The BinaryWriter to write the persisted data</param>
+        public void WriteData(BinaryWriter writer)
+        {
+            writer.Write(Count);
+            foreach (Guid guid in this)
+            {
+                writer.Write(guid.ToByteArray());
+            }
+        }
+
+        #endregion
+
+        /// <summary>
+        /// This method initializes the instance of the class from a persisted object stream.
+        /// </summary>
+        /// <param name="objectBytes">The object bytes to create the persisted object
+        /// from</param>
+        public void Initialize(byte[] objectBytes)
+        {
+            if (objectBytes.Length > 0)
+            {
+                using (Stream memStream = new MemoryStream(objectBytes))
+                {
+                    using (BinaryReader reader = new BinaryReader(memStream))
+                    {
+                        this.Initialize(reader);                        
+                    }
+                }
+            }
+        }
+
+        public byte[] GetObjectBytes()
+        {
+            using (MemoryStream memStream = new MemoryStream())
+            {
+                using (BinaryWriter writer = new BinaryWriter(memStream))
+                {
+                    this.WriteData(writer);
+                    return memStream.ToArray();
+                }
+            }
+        }
+    }
+}

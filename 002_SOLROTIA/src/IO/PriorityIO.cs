@@ -1,0 +1,45 @@
+using System.Runtime.InteropServices;
+using SOLROTIA.Logging;
+using Microsoft.Win32.SafeHandles;
+using NLog;
+
+namespace SOLROTIA.IO
+{
+    public class PriorityIO
+    {
+        [DllImportAttribute("Kernel32.dll", EntryPoint = "GetThreadPriority",
+        CharSet = CharSet.Unicode, SetLastError = true)]
+        static private extern uint GetThreadPriority(SafeFileHandle handle);
+
+        [DllImportAttribute("Kernel32.dll", EntryPoint = "SetThreadPriority",
+        CharSet = CharSet.Unicode, SetLastError = true)]
+        static private extern bool SetThreadPriority(SafeFileHandle handle, uint priorityClass);
+
+        [DllImportAttribute("Kernel32.dll", EntryPoint = "GetCurrentThread",
+        CharSet = CharSet.Unicode, SetLastError = true)]
+        static private extern SafeFileHandle GetCurrentThread();
+
+        private static uint THREAD_MODE_BACKGROUND_BEGIN = 0x00010000;
+        private static uint THREAD_MODE_BACKGROUND_END = 0x00020000;
+
+        public static bool IsBackground()
+        {
+            return GetThreadPriority(GetCurrentThread()) == THREAD_MODE_BACKGROUND_BEGIN;
+        }
+
+        public static bool IsNormal()
+        {
+            return GetThreadPriority(GetCurrentThread()) == 0;
+        }
+
+        public static void SetBackground()
+        {
+            SetThreadPriority(GetCurrentThread(), THREAD_MODE_BACKGROUND_BEGIN);
+        }
+
+        public static void SetNormal()
+        {
+            SetThreadPriority(GetCurrentThread(), THREAD_MODE_BACKGROUND_END);
+        }
+    }
+}

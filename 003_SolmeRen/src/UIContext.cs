@@ -1,0 +1,11 @@
+namespace SolmeRen
+{
+	/// <summary>
+	/// Context in which the WinTrust check runs.
+	/// </summary>
+	internal enum UIContext
+	{
+		Execute,
+		Install
+	}
+}

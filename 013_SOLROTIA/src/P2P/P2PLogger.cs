@@ -1,0 +1,77 @@
+using SOLROTIA.Logging;
+
+namespace SOLROTIA.P2P
+{
+    public class P2PLogger
+    {
+        public const int UDTLogSender = 1;
+        public const int UDTLogReceiver = 2;
+        public const int UDTLogCC = 4;
+        public const int UDTLogBuffer = 8;
+        public const int UDTLogPackets = 16;
+        public const int UDTLogSession= 32;
+        public const int UDTEssential = 64;
+        public const int SRSConnectionLog = 4096;
+        public const int RemotePeerLog = 8192;
+        public const int RemotePeerEntryLog = 16384;
+        public const int BWTestingLog = 0x80000;
+        public const int NDLog = 0x100000;
+
+        static int logFlags;
+
+        string connectionID = "()";
+        public void SetConnectionID(string connID)
+        {
+            connectionID = " (" + connID + ")";
+        }
+
+        static P2PLogger()
+        {            
+        }
+
+        public static void SetFlags(int flags)
+        {
+            logFlags = flags;            
+        }
+
+        public static void SetDebugFlags(int flags)
+        {
+            logFlags = flags;
+            // add local peer logging
+            logFlags |= 4096 + 8192 + 16384 + 64;
+        }
+
+        public static int GetFlags()
+        {
+            return logFlags;
+        }
+
+        public void DebugLog(int flag, string log)
+        {
+            if ((logFlags & flag) != 0)
+            {
+                LANVADEXLogger.Debug(LogKey.ArchiveateP2P, log + connectionID);
+            }
+        }
+
+        public void EntryLog(int flag, params object[] entries)
+        {
+            if ((logFlags & flag) != 0)
+            {
+                string s = "";
+                foreach (object p in entries)
+                    s += p.ToString() + " ";
+
+                LANVADEXLogger.Debug(LogKey.ArchiveateP2P, s + connectionID);
+            }
+        }
+
+        public static void StaticDebugLog(int flag, string log)
+        {
+            if ((logFlags & flag) != 0)
+            {
+                LANVADEXLogger.Debug(LogKey.ArchiveateP2P, log);
+            }
+        }
+    }
+}

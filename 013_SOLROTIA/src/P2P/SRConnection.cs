@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Timers;
+using System.Threading;
+using SOLROTIA.P2P.SRProtocol;
+
+namespace SOLROTIA.P2P
+{
+    public class SRConnection : BaseConnection,ISRPacketHandler
+    {
+        List<RemotePeer> outgoingPeerList = new List<RemotePeer>();
+        List<RemotePeer> incomingPeerList = new List<RemotePeer>();
+
+        System.Timers.Timer keepAliveTimer = new System.Timers.Timer(30000);
+        int offerRecved = 0;
+        int answerSent = 0;
+
+        public SRConnection()
+        {
+            keepAliveTimer.AutoReset = false;
+            keepAliveTimer.Enabled = true;
+            keepAliveTimer.Elapsed += new System.Timers.ElapsedEventHandler(DoKeepAlive);
+        }
+
+        public override void CloseConnection()
+        {
+            if (keepAliveTimer != null)
+            {
+                keepAliveTimer.Stop();
+            }
+
+            base.CloseConnection();
+        }
+
+        /// <summary>
+        /// Remove from incoming list.
+        /// </summary>
+        /// <remarks>
+        /// Called when the peer is Closed.
+        /// </remarks>
+        /// <param name="rp"></param>
+        public void RemoveFromIncomingList(RemotePeer rp)
+        {
+            P2PLogger.StaticDebugLog(4096, "RemoveFromIncomingList peer " + rp.PeerID);
+            incomingPeerList.Remove(rp);
+        }
+
+        public void RemoveFromOutgoingList(RemotePeer rp)
+        {
+            outgoingPeerList.Remove(rp);
+        }
+
+        public bool TooManyIncomingConnections(bool isBackupTransfer)
+        {
+            int cnt = 0;
+
+            foreach (RemotePeer rp in incomingPeerList)
+            {
+                if (rp.IsBackupTransfer && isBackupTransfer)
+                {
+                    cnt++;
+                }
+                else if (!rp.IsBackupTransfer && !isBackupTransfer)
+                {
+                    cnt++;
+                }
+            }
+
+            if (isBackupTransfer)
+            {
+                return (cnt >= 5);
+            }
+            else
+            {
+                return (cnt >= 60);
+            }
+        }
+
+        public bool SendOffer(RemotePeer remotePeer,Guid peer, bool incomingLimit, RelayMode relayMode, IPEndPoint outsideAddress, P2PMessageType[] messagesToSend)
+        {
+            OfferPacket packet = new OfferPacket();
+
+            packet.IncomingLimit = incomingLimit;
+            packet.ForceRelay = relayMode;
+            packet.MessageTypesToSend = messagesToSend;
+
+            InitExchangePacket(packet, outsideAddress, peer, remotePeer.ConnectionID);
+
+            protcolHandler.SendPacket(packet);
+
+            remotePeer.OfferSeqNo = packet.SeqNo;
+
+            // Add to outgoingPeerList so can route the answer properly.
+            outgoingPeerList.Add(remotePeer);
+
+            P2PLogger.StaticDebugLog(4096, "SRConnection::SendOffer " + offerRecved + " " + answerSent + " " + packet.ToString());
+
+            return true;
+        }
+
+        private void InitExchangePacket(ExchangePacket pkt, IPEndPoint outsideAddress, Guid peer, int connID)
+        {
+            pkt.ToUserId = peer;
+            pkt.FromUserId = userName;
+            pkt.MyAddress = outsideAddress;
+            pkt.MyNatType = P2PController.MyNatType;
+            pkt.NeedToSendFirst = P2PController.NeedToSendFirst;
+            pkt.ConnectionID = connID;
+        }
+
+        public bool SendAnswer(int seqNo, Guid peer, P2PConnectionResult result, IPEndPoint outsideAddress, bool bForceRelay, int connID)
+        {
+            AnswerPacket ansPacket = new AnswerPacket();
+
+            ansPacket.Result = result;
+            ansPacket.ForceRelay = bForceRelay;
+            ansPacket.SeqNo = seqNo;
+
+            InitExchangePacket(ansPacket, outsideAddress, peer, connID);
+
+            Interlocked.Increment(ref answerSent);
+
+            P2PLogger.StaticDebugLog(4096, "SRConnection::SendAnswer "+offerRecved+" "+answerSent+" " + ansPacket.ToString());
+
+            return protcolHandler.SendPacket(ansPacket);
+        }
+
+        #region ProtocolFromSRS
+        public void OnAnswer(AnswerPacket pkt)
+        {
+            P2PLogger.StaticDebugLog(4096, "SRConnection::OnAnswer " + offerRecved + " " + answerSent + " " + pkt.ToString());
+
+            RemotePeer rp = null;
+
+            foreach (RemotePeer r in outgoingPeerList)
+            {
+                if (r.OfferSeqNo == pkt.SeqNo && r.PeerID == pkt.FromUserId)
+                {
+                    rp = r;
+                    outgoingPeerList.Remove(r);
+                    break;
+                }
+            }
+
+            if (rp != null)
+            {
+                rp.OnAnswer(pkt);
+            }
+        }
+
+        public void OnOffer(OfferPacket pkt)
+        {
+            Interlocked.Increment(ref offerRecved);
+
+            P2PLogger.StaticDebugLog(4096, "SRConnection::OnOffer " + offerRecved + " " + answerSent + " " + pkt.ToString());
+
+            bool isBackupTransfer = false;
+            P2PConnectionResult result = P2PController.CheckToAcceptPeer(pkt, out isBackupTransfer);
+            if (result != P2PConnectionResult.SUCCESS)
+            {
+                RejectIncomingPeer(pkt.FromUserId, result, pkt.SeqNo);
+                return;
+            }
+
+            RemotePeer rp = new RemotePeer(isBackupTransfer);
+            incomingPeerList.Add(rp);
+            rp.OnOffer(pkt);
+        }
+
+        private void RejectIncomingPeer(Guid peerUserId, P2PConnectionResult reason, int seqNo)
+        {
+            P2PLogger.StaticDebugLog(4096, "reject " + peerUserId.ToString() + " reason: " + reason.ToString());
+
+            AnswerPacket ansPacket = new AnswerPacket();
+            ansPacket.FromUserId = P2PController.UserName;
+            ansPacket.ToUserId = peerUserId;
+            ansPacket.Result = reason;
+
+            ansPacket.SeqNo = seqNo;
+
+            Interlocked.Increment(ref answerSent);
+
+            P2PLogger.StaticDebugLog(4096, "SRConnection::SendAnswer " + offerRecved + " " + answerSent + " " + ansPacket.ToString());
+
+            protcolHandler.SendPacket(ansPacket);
+        }
+
+        #endregion ProtocolFromSRS
+
+        public override void OnDisconnect()
+        {
+            P2PLogger.StaticDebugLog(4096, "SRConnection::OnDisconnect");
+
+            keepAliveTimer.Stop();
+
+            P2PController.IsRegistered = false;
+        }
+
+        protected void DoKeepAlive(object sender, System.Timers.ElapsedEventArgs e)
+        {
+
+            P2PLogger.StaticDebugLog(4096, "SRConnection::DoKeepAlive");
+
+            if (protcolHandler.SecondsSinceLastSend > 30)
+            {
+                protcolHandler.SendKeepAliveMsg();
+            }
+
+            if (protcolHandler.SecondsSinceLastRecv > 180)
+            {
+                OnDisconnect();
+            }
+
+            keepAliveTimer.Start();
+        }
+
+        public void DebugIncomingList()
+        {
+            string list = " count: " + incomingPeerList.Count;
+            int btcount = 0;
+            foreach (RemotePeer rp in incomingPeerList)
+            {
+                list += rp.DebugString();
+                btcount += rp.IsBackupTransfer ? 1 : 0;
+            }
+
+            list = "DebugIncomingList bt Count: " + btcount + list;
+
+            P2PLogger.StaticDebugLog(4096, list);
+
+            list = " count: " + outgoingPeerList.Count;
+            btcount = 0;
+            foreach (RemotePeer rp in outgoingPeerList)
+            {
+                list += rp.DebugString();
+                btcount += rp.IsBackupTransfer ? 1 : 0;
+            }
+
+            list = "DebugOutgoingList bt Count: " + btcount + list;
+
+            P2PLogger.StaticDebugLog(4096, list);
+
+        }
+    }
+}

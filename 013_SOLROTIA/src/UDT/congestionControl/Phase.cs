@@ -1,0 +1,8 @@
+namespace SOLROTIA.UDT.congestionControl
+{
+    internal enum Phase
+    {
+        SlowStart = 0,
+        CongestionAvoidance = 1,
+    }
+}
