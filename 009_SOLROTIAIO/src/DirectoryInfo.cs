@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices.ComTypes;
-using SOLROTIA.IO.Abstractions;
 
 namespace SOLROTIA.IO
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using SOLROTIA.IO.Abstractions;
 using SOLROTIA.Logging;
 
 namespace SOLROTIA.IO

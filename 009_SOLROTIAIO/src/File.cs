@@ -236,12 +236,12 @@ namespace SOLROTIA.IO
 			string filepath = string.Empty;
 			int iRc =
 				Win32.NtCreateFile (out FileHandle,
-				System.IO.FileAccess.Read,
+				FileAccess.Read,
 				ref objectAttribs,
 				ref ioblock,
 				ref create_size,
 				System.Convert.ToUInt32 (0),
-				System.IO.FileShare.ReadWrite,
+				FileShare.ReadWrite,
 				FILE_OPEN,
 				FILE_OPEN_BY_FILE_ID | FILE_OPEN_FOR_BACKUP_INTENT,
 				(IntPtr)0,

@@ -1,6 +1,5 @@
 using System;
 using SOLROTIA.Logging;
-using SOLROTIA.IO.Abstractions;
 
 namespace SOLROTIA.IO
 {

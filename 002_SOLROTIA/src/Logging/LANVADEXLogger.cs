@@ -14,7 +14,6 @@ namespace SOLROTIA.Logging
     using global::NLog.Config;
     using global::NLog.Layouts;
     using global::NLog.Targets;
-    using global::NLog.Win32.Targets;
 
     /// <summary>
     /// Static wrapper around one NLog logger. Initialize must run once before any logging call.
@@ -23,6 +22,16 @@ namespace SOLROTIA.Logging
     /// </summary>
     public static class LANVADEXLogger
     {
+        /// <summary>
+        /// The key of the client application's entries.
+        /// </summary>
+        public const LogKey APP_LOG_KEY = LogKey.GenericClientApp;
+
+        /// <summary>
+        /// The key of entries that have no category of their own.
+        /// </summary>
+        public const LogKey DefaultCategoryID = LogKey.COMMON;
+
         /// <summary>
         /// 3 is Info in the list on the logging methods. It is also the fallback when the server
         /// cannot be reached.
@@ -536,7 +545,7 @@ namespace SOLROTIA.Logging
             // ${EventKey} and ${ExtraData} in the layouts below are not built into NLog. This
             // registers renderers from the assembly that defines LogKey, and it runs before any
             // layout string is assigned.
-            LayoutRendererFactory.AddLayoutRenderersFromAssembly(Assembly.GetAssembly(LogKey.Installation.GetType()), string.Empty);
+            ConfigurationItemFactory.Default.RegisterItemsFromAssembly(Assembly.GetAssembly(LogKey.Installation.GetType()));
             LoggingConfiguration config = new LoggingConfiguration();
 
             ColoredConsoleTarget consoleTarget = new ColoredConsoleTarget();
@@ -562,7 +571,7 @@ namespace SOLROTIA.Logging
             // needs exactly six parts. It reads the date at 0, the event key at 2, extra data at
             // 3, the exception at 4 and the stack trace at 5, so this order must not change.
             CsvLayout fileLayout = new CsvLayout();
-            fileLayout.Delimiter = CsvLayout.ColumnDelimiterMode.Tab;
+            fileLayout.Delimiter = CsvColumnDelimiterMode.Tab;
             fileLayout.WithHeader = false;
             fileLayout.Columns.Add(new CsvColumn("Long Date", "${LongDate}"));
             fileLayout.Columns.Add(new CsvColumn("Log Level", "${level}"));
@@ -570,7 +579,7 @@ namespace SOLROTIA.Logging
             fileLayout.Columns.Add(new CsvColumn("Extra Data", "${ExtraData}"));
             fileLayout.Columns.Add(new CsvColumn("Exception", "${Exception}"));
             fileLayout.Columns.Add(new CsvColumn("Stack Trace", "${StackTrace}"));
-            file.CompiledLayout = fileLayout;
+            file.Layout = fileLayout;
 
             target.Layout = "${longdate} ${ExtraData} ${Exception} ${StackTrace} ${newline}";
 

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 
 using NLog;
+using NLog.LayoutRenderers;
 
 namespace SOLROTIA.Logging.Renderer
 {
@@ -10,7 +11,7 @@ namespace SOLROTIA.Logging.Renderer
   /// </summary>
   /// <remarks> Usage: ${Exception}</remarks>
   [LayoutRenderer("Exception")]
-  public class ExceptionLayoutRenderer : NLog.LayoutRenderer
+  public class ExceptionLayoutRenderer : LayoutRenderer
   {
     /// <summary>
     /// Returns an estimate of the number of characters
@@ -22,7 +23,7 @@ namespace SOLROTIA.Logging.Renderer
     /// <returns>
     /// The estimated number of characters.
     /// </returns>
-    protected override int GetEstimatedBufferSize(LogEventInfo logEvent)
+    protected int GetEstimatedBufferSize(LogEventInfo logEvent)
     {
       // Sizing hint only. Long exception chains may exceed it.
       return 1024;

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 
 using NLog;
+using NLog.LayoutRenderers;
 
 namespace SOLROTIA.Logging.Renderer
 {
@@ -9,7 +10,7 @@ namespace SOLROTIA.Logging.Renderer
   /// Extra Data Layout Renderer
   /// </summary>
   [LayoutRenderer("ExtraData")]
-  public class ExtraDataLayoutRenderer : NLog.LayoutRenderer
+  public class ExtraDataLayoutRenderer : LayoutRenderer
   {
     /// <summary>
     /// Returns an estimate of the numbers of characters
@@ -21,7 +22,7 @@ namespace SOLROTIA.Logging.Renderer
     /// <returns>
     /// The estimated number of characters.
     /// </returns>
-    protected override int GetEstimatedBufferSize(LogEventInfo logEvent)
+    protected int GetEstimatedBufferSize(LogEventInfo logEvent)
     {
       return 1024;
     }

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 
 using NLog;
+using NLog.LayoutRenderers;
 
 namespace SOLROTIA.Logging.Renderer
 {
@@ -13,7 +14,7 @@ namespace SOLROTIA.Logging.Renderer
   ///
   /// </remarks>
   [LayoutRenderer("VirtualPath")]
-  public sealed class PathRenderer : NLog.LayoutRenderer
+  public sealed class PathRenderer : LayoutRenderer
   {
     /// <summary>
     /// Returns an estimate of the numbers of characters
@@ -25,7 +26,7 @@ namespace SOLROTIA.Logging.Renderer
     /// <returns>
     /// The estimated number of characters.
     /// </returns>
-    protected override int GetEstimatedBufferSize(LogEventInfo ev)
+    protected int GetEstimatedBufferSize(LogEventInfo ev)
     {
       // Sizing hint only. Nothing is ever appended.
       return 32768;

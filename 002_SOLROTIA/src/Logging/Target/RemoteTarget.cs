@@ -8,15 +8,15 @@ namespace SOLROTIA.Logging.Target
   /// <summary>
   /// NLog target that forwards each formatted message to a console service on the local named pipe.
   /// </summary>
-  [NLog.Target("RemoteTarget")]
-  internal sealed class RemoteTarget : NLog.TargetWithLayout
+  [NLog.Targets.Target("RemoteTarget")]
+  internal sealed class RemoteTarget : NLog.Targets.TargetWithLayout
   {
     private static int _skipCount = 0;
 
     protected override void Write(NLog.LogEventInfo ev)
     {
-      SendMessage(this.CompiledLayout.
-        GetFormattedMessage(ev));
+      SendMessage(this.Layout.
+        Render(ev));
     }
 
     private static void SendMessage(string message)
