@@ -162,7 +162,7 @@ namespace SOLROTIA.Listener.MessageHandlers
 
             switch (hasher.Result)
             {
-                case OpResults.SUCCESS:
+                case OpResults.Success:
                     if (hasher.Hash == hashedFrag.Hash)
                     {
                         toReturn = true;
@@ -176,10 +176,10 @@ namespace SOLROTIA.Listener.MessageHandlers
 
                         switch (hasher.Result)
                         {
-                            case OpResults.CANCELED:
+                            case OpResults.Cancel:
                                 //continue cancellation
                                 break;
-                            case OpResults.SUCCESS:
+                            case OpResults.Success:
                                 if (hasher.Hash == hashedFrag.Hash)
                                     toReturn = true;
                                 else
@@ -187,7 +187,7 @@ namespace SOLROTIA.Listener.MessageHandlers
                                         String.Format("Invalid hash. Skipping frag unpack"),
                                         new InvalidFragHashException(hashedFrag.Fragment.Description.ToString()));
                                 break;
-                            case OpResults.FAIL:
+                            case OpResults.Error:
                                 LANVADEXLogger.Error(LogKey.BackupRestoreReceive_InvalidPackage,
                                      String.Format("Invalid hash. Skipping frag unpack."),
                                      new InvalidFragHashException(hashedFrag.Fragment.Description.ToString()));
@@ -197,7 +197,7 @@ namespace SOLROTIA.Listener.MessageHandlers
                         }
                     }
                     break;
-                case OpResults.FAIL:
+                case OpResults.Error:
                     LANVADEXLogger.Error(LogKey.BackupRestoreReceive_InvalidPackage,
                       String.Format("Invalid hash. Skipping frag unpack"),
                       new InvalidFragHashException(hashedFrag.Fragment.Description.ToString()));
@@ -206,7 +206,7 @@ namespace SOLROTIA.Listener.MessageHandlers
                 // as a valid hash.
                 default:
                     throw new UnknownOpResultException();
-                case OpResults.CANCELED:
+                case OpResults.Cancel:
                     //continue cancellation
                     break;
             }

@@ -189,10 +189,10 @@ namespace SOLROTIA.Restore.Workers
 
                     switch (decoder.Result)
                     {
-                        case OpResults.success:
+                        case OpResults.Success:
                             foundGood = true;
                             break;
-                        case OpResults.fail:
+                        case OpResults.Error:
                             // Only a hash mismatch suggests a bad fragment in this set and moves
                             // on to the next combination. Any other failure marks the chunk
                             // FailedRebuilding at once, which HandleFail then copies to the parent
@@ -209,7 +209,7 @@ namespace SOLROTIA.Restore.Workers
                 			currComb = currComb.Successor();
                 			numOfTrys++;
                             continue;					
-                        case OpResults.cancel:
+                        case OpResults.Cancel:
                             LANVADEXLogger.Info(LogKey.Restore, "Exiting the decoder due to Cancel");
                             return false;
                         default:
@@ -247,9 +247,9 @@ namespace SOLROTIA.Restore.Workers
 
                 switch (decoder.Result)
                 {
-                    case OpResults.success:
+                    case OpResults.Success:
                         return true;
-                    case OpResults.fail:
+                    case OpResults.Error:
                         if(decoder.ErrorType == OpErrorTypes.SHA512_PT_HASH_INVALID)
                         {
                             chunkRecord.FailedDecodeCount++;
@@ -257,7 +257,7 @@ namespace SOLROTIA.Restore.Workers
                         }
                         LogError(decoder, chunkInfo.StorageName, chunkRecord.ParentFile.SourcePath);
                         return false; 
-                    case OpResults.cancel:
+                    case OpResults.Cancel:
                         LANVADEXLogger.Info(LogKey.Restore, "Exiting the Decoder due to cancel");
                         return false;
                     default:

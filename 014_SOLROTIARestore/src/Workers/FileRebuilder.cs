@@ -251,17 +251,17 @@ namespace SOLROTIA.Restore.Workers
 
 			switch (hasher.Result)
 			{
-				case OpResults.success:
+				case OpResults.Success:
 					if (hasher.Hash != sourceHash)
 					{
 						LANVADEXLogger.Error(LogKey.Restore, string.Format("Invalid hash.  MachineStorageName: {0}", myRestoreFileInfo.StorageName), new Exception("Invalid hash in file.  File is corrupt."));
 						return false;
 					}
 					break;
-				case OpResults.fail:
+				case OpResults.Error:
 					LogError(hasher);
 					return false;
-				case OpResults.cancel:
+				case OpResults.Cancel:
 					return false;
 				default:
 					throw new UnknownOpResultException();
@@ -277,12 +277,12 @@ namespace SOLROTIA.Restore.Workers
 
 			switch (decompressor.Result)
 			{
-				case OpResults.success:
+				case OpResults.Success:
 					break;
-				case OpResults.fail:
+				case OpResults.Error:
 					LogError(decompressor);
 					return false;
-				case OpResults.cancel:
+				case OpResults.Cancel:
 					return false;
 				default:
 					throw new UnknownOpResultException();
@@ -300,12 +300,12 @@ namespace SOLROTIA.Restore.Workers
 
             switch (decryptor.Result)
             {
-                case OpResults.success:
+                case OpResults.Success:
                     return true;
-                case OpResults.fail:
+                case OpResults.Error:
                     LogError(decryptor);
                     return false;
-                case OpResults.cancel:
+                case OpResults.Cancel:
                     return false;
                 default:
                     throw new UnknownOpResultException();
@@ -319,16 +319,16 @@ namespace SOLROTIA.Restore.Workers
 
 			switch (dejacketizer.Result)
 			{
-				case OpResults.success:
+				case OpResults.Success:
 					// The header values set here are what DecryptContents and the decompress check
 					// rely on.
 					this.myRestoreFileInfo.CompressionType = dejacketizer.HeaderData.CompressionType;
 					this.myRestoreFileInfo.EncryptionType = dejacketizer.HeaderData.EncryptionType;
 					break;
-				case OpResults.fail:
+				case OpResults.Error:
 					LogError(dejacketizer);
 					return false;
-				case OpResults.cancel:
+				case OpResults.Cancel:
 					return false;
 				default:
 					throw new UnknownOpResultException();
@@ -349,12 +349,12 @@ namespace SOLROTIA.Restore.Workers
 
                 switch (stitcher.Result)
                 {
-                    case OpResults.success:
+                    case OpResults.Success:
                         break;
-                    case OpResults.fail:
+                    case OpResults.Error:
                         LogError(stitcher);
                         return false;
-                    case OpResults.cancel:
+                    case OpResults.Cancel:
                         return false;
                     default:
                         throw new UnknownOpResultException();
