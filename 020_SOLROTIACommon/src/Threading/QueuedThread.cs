@@ -77,17 +77,8 @@ namespace SOLROTIA.Common.Threading
 
         public void InterruptJoinAbort(int timeoutMS)
         {
-            Thread thread = _thread;
-            if (thread != null)
-            {
-                thread.Interrupt();
-                if (!thread.Join(timeoutMS))
-                {
-                    LANVADEXLogger.Warn(LogKey.UnexpectedException, "Aborting thread " + _name);
-                    thread.Abort();
-                }
-                _thread = null;
-            }
+            WorkerThread.InterruptJoinAbort(_thread, timeoutMS, _name);
+            _thread = null;
         }
 
         private bool TryDequeue(out T item)

@@ -73,18 +73,25 @@ namespace SOLROTIA.Common.Threading
         public void Stop()
         {
             CancelAsync();
-            Thread thread = _thread;
+            InterruptJoinAbort(_thread, StopTimeoutMilliseconds, Name);
+            _thread = null;
+        }
+
+        /// <summary>
+        /// Wakes the thread from any wait, then aborts it if it has not ended within timeoutMS.
+        /// </summary>
+        internal static void InterruptJoinAbort(Thread thread, int timeoutMS, string name)
+        {
             if (thread == null)
             {
                 return;
             }
             thread.Interrupt();
-            if (!thread.Join(StopTimeoutMilliseconds))
+            if (!thread.Join(timeoutMS))
             {
-                LANVADEXLogger.Warn(LogKey.MasterEngine, "Aborting worker thread " + Name);
+                LANVADEXLogger.Warn(LogKey.UnexpectedException, "Aborting thread " + name);
                 thread.Abort();
             }
-            _thread = null;
         }
 
         private void Run()
