@@ -90,7 +90,7 @@ namespace SOLROTIA.Tests
         }
 
         [Fact]
-        public void UnbufferedFramesWriteThroughAndBackgroundModeSwitches()
+        public void UnbufferedFragsAreWrittenThroughAndBackgroundModeSwitches()
         {
             string unixRoot;
             NewRoot(out unixRoot);
