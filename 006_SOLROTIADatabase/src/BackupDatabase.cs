@@ -107,7 +107,7 @@ namespace SOLROTIA.Database
             }
             catch (SQLiteException se)
             {
-                if (SQLiteErrorCodeInterpreter.IsBadDatabase(se.ErrorCode))
+                if (SQLiteErrorCodeInterpreter.IsBadDatabase(se.ResultCode))
                 {
                     LANVADEXLogger.Error(SOLROTIA.Logging.LogKey.BackupDll, "Error opening backup database.", se);
                     //give users a second with the thrown exception to cancel

@@ -163,13 +163,13 @@ namespace SOLROTIA.Database
                 }
                 catch (SQLiteException exception)
                 {
-                    if (exception.ErrorCode == SQLiteErrorCode.ReadOnly)
+                    if (exception.ResultCode == SQLiteErrorCode.ReadOnly)
                     {
                         // On the fifth ReadOnly failure a new exception replaces the original,
                         // with the attempt count in its message.
                         if (iCount >= retries)
                         {
-                            throw new SQLiteException((int)SQLiteErrorCode.ReadOnly, String.Format("Unable to execute command after {0} attempts", iCount));
+                            throw new SQLiteException(SQLiteErrorCode.ReadOnly, String.Format("Unable to execute command after {0} attempts", iCount));
                         }
 
                         Thread.Sleep(delayMS);

@@ -213,7 +213,7 @@ namespace SOLROTIA.Database
             }
             catch (SQLiteException e)
             {
-                if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ErrorCode))
+                if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ResultCode))
                 {
                     Monitor.Exit(SyncRoot);
                     throw new CorruptClientDatabaseException(GetType());
@@ -252,7 +252,7 @@ namespace SOLROTIA.Database
             }
             catch (SQLiteException e)
             {
-                if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ErrorCode))
+                if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ResultCode))
                 {
                     return false;
                 }
@@ -324,7 +324,7 @@ namespace SOLROTIA.Database
             }
             catch (SQLiteException e)
             {
-                if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ErrorCode))
+                if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ResultCode))
                 {
                     return new IntegrityCheckResult(false, e.ToString());
                 }
@@ -943,7 +943,7 @@ namespace SOLROTIA.Database
                 }
                 catch (SQLiteException e)
                 {
-                    if (e.ErrorCode == SQLiteErrorCode.ReadOnly || e.ErrorCode == SQLiteErrorCode.Locked)
+                    if (e.ResultCode == SQLiteErrorCode.ReadOnly || e.ResultCode == SQLiteErrorCode.Locked)
                     {
                         if (++numTries < 5)
                         {
@@ -1096,7 +1096,7 @@ namespace SOLROTIA.Database
             }
             catch (SQLiteException e)
             {
-                if (e.ErrorCode == SQLiteErrorCode.CantOpen)
+                if (e.ResultCode == SQLiteErrorCode.CantOpen)
                 {
                     if (isRetry)
                     {
@@ -1107,7 +1107,7 @@ namespace SOLROTIA.Database
                     return false;
                 }
 
-                if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ErrorCode))
+                if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ResultCode))
                 {
                     if (IsDatabaseRecoverable)
                     {

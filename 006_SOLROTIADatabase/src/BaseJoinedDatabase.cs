@@ -319,8 +319,8 @@ namespace SOLROTIA.Database
                 catch (SQLiteException se)
                 {
                     //it is accepted to receive a 6/8 if the database is busy
-                    if (se.ErrorCode == SQLiteErrorCode.ReadOnly ||
-                        se.ErrorCode == SQLiteErrorCode.Locked)
+                    if (se.ResultCode == SQLiteErrorCode.ReadOnly ||
+                        se.ResultCode == SQLiteErrorCode.Locked)
                     {
                         //wait for 2 more seconds.  this will be the max wait, retry after that
                         //is to mitigate one-time anomalies

@@ -45,17 +45,17 @@ namespace SOLROTIA.Database
         private static object fragsSyncRoot = new object();
 
         protected FragsDatabase(bool useTransaction, OperationCanceller canceller)
-            : base(useTransaction, FileInfoPool.Get(GetFragsDBPath()), LANVADEXLogKey.DBConnection, fragsSyncRoot, canceller)
+            : base(useTransaction, FileInfoPool.Get(GetFragsDBPath()), LogKey.DBConnection, fragsSyncRoot, canceller)
         {
         }
 
         protected FragsDatabase(bool useTransaction)
-            : base(useTransaction, FileInfoPool.Get(GetFragsDBPath()), fragsSyncRoot, LANVADEXLogKey.DBConnection)
+            : base(useTransaction, FileInfoPool.Get(GetFragsDBPath()), fragsSyncRoot, LogKey.DBConnection)
         {
         }
 
         protected FragsDatabase(bool useTransaction, string path)
-            : base(useTransaction, FileInfoPool.Get(path), fragsSyncRoot, LANVADEXLogKey.DBConnection)
+            : base(useTransaction, FileInfoPool.Get(path), fragsSyncRoot, LogKey.DBConnection)
         {
         }
 
@@ -105,9 +105,9 @@ namespace SOLROTIA.Database
                 }
                 catch (System.Data.SQLite.SQLiteException ex)
                 {
-                    if (SQLiteErrorCodeInterpreter.IsBadDatabase(ex.ErrorCode))
+                    if (SQLiteErrorCodeInterpreter.IsBadDatabase(ex.ResultCode))
                     {
-                        LANVADEXLogger.Error(LANVADEXLogKey.DBConnection, "Error opening frags database.", ex);
+                        LANVADEXLogger.Error(LogKey.DBConnection, "Error opening frags database.", ex);
                         //we don't want to be locking the database up by focusing on the recovery too much.
                         EngineState.Sleep(1000);
                     }
@@ -123,7 +123,7 @@ namespace SOLROTIA.Database
 
         public static void CreateDatabase()
         {
-            LANVADEXLogger.Debug(LANVADEXLogKey.DBConnection, string.Format("Creating database {0}", GetFragsDBPath()));
+            LANVADEXLogger.Debug(LogKey.DBConnection, string.Format("Creating database {0}", GetFragsDBPath()));
 
             try
             {
@@ -135,13 +135,13 @@ namespace SOLROTIA.Database
             }
             catch (Exception ex)
             {
-                LANVADEXLogger.Error(LANVADEXLogKey.ProgramFailure, "Failure in CreateDatabase()", ex);
+                LANVADEXLogger.Error(LogKey.ProgramFailure, "Failure in CreateDatabase()", ex);
             }
         }
 
         public static bool DeleteDatabase()
         {
-            var isAlreadyDeleted = BaseDatabase.Delete(FragsDatabase.GetFragsDBPath()) == true;
+            var isAlreadyDeleted = BaseDatabase.Delete(FragsDatabase.GetFragsDBPath(), fragsSyncRoot) == true;
 
             return isAlreadyDeleted;
         }

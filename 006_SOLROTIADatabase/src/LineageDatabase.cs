@@ -41,7 +41,7 @@ namespace SOLROTIA.Database
         private static object lineageSyncRoot = new object();
 
         protected LineageDatabase(bool useTransaction)
-            : base(useTransaction, FileInfoPool.Get(GetLineageDBPath()), lineageSyncRoot, LANVADEXLogKey.DBConnection)
+            : base(useTransaction, FileInfoPool.Get(GetLineageDBPath()), lineageSyncRoot, LogKey.DBConnection)
         {
         }
 
@@ -62,7 +62,7 @@ namespace SOLROTIA.Database
 
         public static void CreateDatabase()
         {
-            LANVADEXLogger.Debug(LANVADEXLogKey.DBConnection, string.Format("Creating database {0}", GetLineageDBPath()));
+            LANVADEXLogger.Debug(LogKey.DBConnection, string.Format("Creating database {0}", GetLineageDBPath()));
 
             try
             {
@@ -74,13 +74,13 @@ namespace SOLROTIA.Database
             }
             catch (Exception ex)
             {
-                LANVADEXLogger.Error(LANVADEXLogKey.ProgramFailure, "Failure in CreateDatabase()", ex);
+                LANVADEXLogger.Error(LogKey.ProgramFailure, "Failure in CreateDatabase()", ex);
             }
         }
 
         public static bool DeleteDatabase()
         {
-            var isAlreadyDeleted = BaseDatabase.Delete(LineageDatabase.GetLineageDBPath()) == true;
+            var isAlreadyDeleted = BaseDatabase.Delete(LineageDatabase.GetLineageDBPath(), lineageSyncRoot) == true;
 
             return isAlreadyDeleted;
         }

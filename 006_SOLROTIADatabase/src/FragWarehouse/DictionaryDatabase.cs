@@ -50,7 +50,7 @@ namespace SOLROTIA.Database.FragWarehouse
 
         public static bool DeleteDatabase(DictionaryID dictionaryID)
         {
-            return Delete(DictionaryDatabase.GetDBFilePath(dictionaryID));
+            return Delete(DictionaryDatabase.GetDBFilePath(dictionaryID), DictionarySyncFactory.GetSyncRoot(dictionaryID.SourceMachine));
         }
         #endregion
 

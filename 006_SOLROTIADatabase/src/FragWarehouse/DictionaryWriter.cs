@@ -36,7 +36,7 @@ namespace SOLROTIA.Database.FragWarehouse
             }
             catch (SQLiteException e)
             {
-                if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ErrorCode))
+                if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ResultCode))
                     this.IsDBCorrupt = true;
             }
         }
@@ -302,7 +302,7 @@ namespace SOLROTIA.Database.FragWarehouse
             catch (SQLiteException sqlE)
             {
                 result.IsStorageDatabaseCorrupt =
-                  SQLiteErrorCodeInterpreter.IsBadDatabase(sqlE.ErrorCode);
+                  SQLiteErrorCodeInterpreter.IsBadDatabase(sqlE.ResultCode);
             }
             finally
             {
@@ -348,7 +348,7 @@ namespace SOLROTIA.Database.FragWarehouse
             }
             catch (SQLiteException e)
             {
-                if (e.ErrorCode == SQLiteErrorCode.Constraint)
+                if (e.ResultCode == SQLiteErrorCode.Constraint)
                 {
                     LANVADEXLogger.Debug(
                         LogKey.FWH, 

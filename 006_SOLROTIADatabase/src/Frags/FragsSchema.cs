@@ -147,7 +147,7 @@ namespace SOLROTIA.Database.Frags
                             }
                             catch (SQLiteException ex)
                             {
-                                if (ex.ErrorCode == SQLiteErrorCode.Constraint)
+                                if (ex.ResultCode == SQLiteErrorCode.Constraint)
                                 {
                                     LANVADEXLogger.Debug(LogKey.DataLayer, "Attempted to add a duplicate frag to the sourced frags table. " + fragDescriptions[idx].ToString());
                                     fragsAlreadyExist.Add(fragDescriptions[idx]);
@@ -280,8 +280,8 @@ namespace SOLROTIA.Database.Frags
                 const string sqlHead = "DELETE FROM Frags WHERE Name = $Name AND ChunkID = $ChunkID AND FragID = $FragID AND MachineID = $MachineID";
                 var cmd = SOLROTIA.Database.SQLiteCommandPool.Get(sqlHead);
                 var nameP = SOLROTIA.Database.SQLiteParameterPool.Get("$Name", System.Data.DbType.String);
-                var chunkP = SOLROTIA.Database.SQLiteParameterPool.Get("$ChunkId", System.Data.DbType.Int32);
-                var fragP = SOLROTIA.Database.SQLiteParameterPool.Get("$FragId", System.Data.DbType.Int32);
+                var chunkP = SOLROTIA.Database.SQLiteParameterPool.Get("$ChunkID", System.Data.DbType.Int32);
+                var fragP = SOLROTIA.Database.SQLiteParameterPool.Get("$FragID", System.Data.DbType.Int32);
                 var machineIdP = SOLROTIA.Database.SQLiteParameterPool.Get("$MachineID", System.Data.DbType.Int32);
                 try
                 {

@@ -62,7 +62,7 @@ namespace SOLROTIA.Database.Frags
                 }
                 catch (System.Data.SQLite.SQLiteException ex)
                 {
-                    LANVADEXLogger.Error(LANVADEXLogKey.DBConnection, "Unable to delete sourced frags and machines ids", ex);
+                    LANVADEXLogger.Error(LogKey.DBConnection, "Unable to delete sourced frags and machines ids", ex);
                 }
                 finally
                 {

@@ -41,7 +41,7 @@ namespace SOLROTIA.Database.Messaging
         /// Logs under the Messaging key, unlike the frags and lineage databases.
         /// </summary>
         protected MessagingDatabase(bool useTransaction)
-            : base(useTransaction, FileInfoPool.Get(GetMessagingDBPath()), messageSyncRoot, LANVADEXLogKey.Messaging)
+            : base(useTransaction, FileInfoPool.Get(GetMessagingDBPath()), messageSyncRoot, LogKey.Messaging)
         {
         }
 
@@ -57,7 +57,7 @@ namespace SOLROTIA.Database.Messaging
 
         public static void CreateDatabase()
         {
-            LANVADEXLogger.Debug(LANVADEXLogKey.DBCreation, string.Format("Creating database {0}", GetMessagingDBPath()));
+            LANVADEXLogger.Debug(LogKey.DBCreation, string.Format("Creating database {0}", GetMessagingDBPath()));
 
             try
             {
@@ -68,13 +68,13 @@ namespace SOLROTIA.Database.Messaging
             }
             catch (Exception ex)
             {
-                LANVADEXLogger.Error(LANVADEXLogKey.DBConnection, "Failure in CreateDatabase()", ex);
+                LANVADEXLogger.Error(LogKey.DBConnection, "Failure in CreateDatabase()", ex);
             }
         }
 
         public static void DeleteDatabase()
         {
-            BaseDatabase.Delete(GetMessagingDBPath());
+            BaseDatabase.Delete(GetMessagingDBPath(), messageSyncRoot);
         }
 
         public static bool Exists()

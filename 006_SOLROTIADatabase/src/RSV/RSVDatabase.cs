@@ -230,12 +230,9 @@ VALUES
                 {
                     foreach (FragDescription fd in fragDescriptionList)
                     {
-                        // The names are looked up as "$ChunkId" and "$FragId" although they were
-                        // added as "$ChunkID" and "$FragID". These lookups depend on parameter
-                        // names matching without regard to case.
                         cmd.Parameters["$Name"].Value = fd.SourceFileGUID.ToString();
-                        cmd.Parameters["$ChunkId"].Value = fd.ChunkID;
-                        cmd.Parameters["$FragId"].Value = fd.FragID;
+                        cmd.Parameters["$ChunkID"].Value = fd.ChunkID;
+                        cmd.Parameters["$FragID"].Value = fd.FragID;
                         db.ExecuteNonQuery(cmd);
                     }
                 }

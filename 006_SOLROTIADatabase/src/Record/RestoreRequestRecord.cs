@@ -142,7 +142,7 @@ namespace SOLROTIA.Database.Record
 			}
 			catch (SQLiteException e)
 			{
-				if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ErrorCode))
+				if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ResultCode))
 				{
 					LANVADEXLogger.Error(SOLROTIA.Logging.LogKey.RestoreError, "RestoreDatabase corrupt. Try to repair", e);
 					RestoreDatabase.ResetDB();
@@ -282,7 +282,7 @@ namespace SOLROTIA.Database.Record
             }
             catch (SQLiteException e)
             {
-                if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ErrorCode))
+                if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ResultCode))
                 {
                     LANVADEXLogger.Error(SOLROTIA.Logging.LogKey.RestoreError, "RestoreDatabase corrupt. Try to repair", e);
                     RestoreDatabase.ResetDB();

@@ -81,7 +81,7 @@ namespace SOLROTIA.Database.Restore
                 {
                     // Only corruption errors trigger a rebuild; any other SQLite error propagates
                     // at once.
-                    if (SQLiteErrorCodeInterpreter.IsBadDatabase(ex.ErrorCode))
+                    if (SQLiteErrorCodeInterpreter.IsBadDatabase(ex.ResultCode))
                     {
                         // The one second pause comes before the reset, giving other holders time
                         // to let go of the file before deletion is tried.
@@ -112,7 +112,7 @@ namespace SOLROTIA.Database.Restore
                 }
                 catch (SQLiteException ex)
                 {
-                    if (SQLiteErrorCodeInterpreter.IsBadDatabase(ex.ErrorCode))
+                    if (SQLiteErrorCodeInterpreter.IsBadDatabase(ex.ResultCode))
                     {
                         EngineState.Sleep(1000);
                         ResetDB();

@@ -592,7 +592,7 @@ namespace SOLROTIA.Engine
         {
             try
             {
-                LocalMachine.LifeboatDriveLoop(new DriveTableUpdater(isBackup: false));
+                LocalMachine.LifeboatDriveLoop(new DriveTableUpdater(forRebuild: false));
 
                 int MaxFragsPossible = ErasureCodeCounts.MaxFragsPossible;
 

@@ -35,7 +35,7 @@ namespace SOLROTIA.Listener
         /// </summary>
         void eventWatcher_EventArrived(object sender, EventArrivedEventArgs e)
         {
-            LocalMachine.LifeboatDriveLoop(new DriveTableUpdater(isBackup: false));
+            LocalMachine.LifeboatDriveLoop(new DriveTableUpdater(forRebuild: false));
 
             int MaxFragsPossible = SOLROTIA.Common.ErasureCodeCounts.MaxFragsPossible;
 

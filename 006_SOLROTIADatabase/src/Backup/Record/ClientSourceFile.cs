@@ -549,7 +549,7 @@ WHERE StorageName = $StorageName", (int)ProcessState.Complete);
 									// A constraint violation on one row is logged and skipped, so
 									// the rest of the batch goes on. Any other SQLite error ends
 									// the whole insert, and lineage is not built.
-									if (sqlScEx.ErrorCode == SQLiteErrorCode.Constraint)
+									if (sqlScEx.ResultCode == SQLiteErrorCode.Constraint)
 										LANVADEXLogger.Warn(LogKey.ProtectedFilesTrace, "Constraint voilation during bulk insert.", sqlScEx);
 									else
 										throw;
@@ -621,7 +621,7 @@ WHERE StorageName = $StorageName", (int)ProcessState.Complete);
 								}
 								catch (SQLiteException sqlScEx)
 								{
-									if (sqlScEx.ErrorCode == SQLiteErrorCode.Constraint)
+									if (sqlScEx.ResultCode == SQLiteErrorCode.Constraint)
 										LANVADEXLogger.Warn(LogKey.ProtectedFilesTrace, "Constraint voilation during bulk insert.", sqlScEx);
 									else
 										throw;

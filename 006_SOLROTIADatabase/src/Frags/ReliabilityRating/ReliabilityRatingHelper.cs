@@ -128,8 +128,8 @@ FROM
 
                             // A busy or read-only database fails every later update as well, so
                             // the loop stops. Other SQLite errors skip only that row.
-                            if (ex.ErrorCode == SQLiteErrorCode.Busy ||
-                                ex.ErrorCode == SQLiteErrorCode.ReadOnly)
+                            if (ex.ResultCode == SQLiteErrorCode.Busy ||
+                                ex.ResultCode == SQLiteErrorCode.ReadOnly)
                                 break;
                         }
 
