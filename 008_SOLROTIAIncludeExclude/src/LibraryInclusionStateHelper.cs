@@ -39,7 +39,7 @@ namespace SOLROTIA.IncludeExclude
             }
         }
 
-        public virtual bool HasExplicitlyExcludedDescendent(string itemPath)
+        public override bool HasExplicitlyExcludedDescendent(string itemPath)
         {
             Dictionary<string, InclusionStateHelper> stateHelpers = new Dictionary<string, InclusionStateHelper>();
 

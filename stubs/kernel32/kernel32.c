@@ -1,8 +1,8 @@
 /*
  * A stand-in for the Windows kernel32 file API on Linux under Mono.
  *
- * 009's long-path layer (SOLROTIA.IO, 009_SOLROTIAIO/src/Win32.cs) and 002's NoOSBufferingFileStream
- * and PriorityIO call kernel32, which this machine lacks. SOLROTIA.Engine.dll.config maps kernel32.dll
+ * 009's long-path layer (SOLROTIA.IO, 009_SOLROTIAIO/src/Win32.cs), 002's NoOSBufferingFileStream
+ * and PriorityIO, and 020's LifeboatDrive call kernel32, which this machine lacks. SOLROTIA.Engine.dll.config maps kernel32.dll
  * to this library, which exports only the entry points the code declares, does the work on this
  * machine's file system and answers as kernel32 does:
  *
@@ -25,6 +25,7 @@
 #include <errno.h>
 #include <fcntl.h>
 #include <limits.h>
+#include <mntent.h>
 #include <linux/ioprio.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -684,6 +685,52 @@ BOOL GetDiskFreeSpaceA(const char *root, DWORD *sectors_per_cluster, DWORD *byte
         *free_clusters = vfs.f_bavail > UINT32_MAX ? UINT32_MAX : (DWORD)vfs.f_bavail;
         *total_clusters = vfs.f_blocks > UINT32_MAX ? UINT32_MAX : (DWORD)vfs.f_blocks;
     }
+    return result(error);
+}
+
+/* The type of the file system that holds path: that of the longest mount point above it. */
+static void mount_type(const char *path, char *type, size_t cap)
+{
+    char full[PATH_MAX];
+    size_t best = 0;
+    snprintf(type, cap, "%s", "");
+    if (realpath(path, full) == NULL)
+        return;
+    FILE *mounts = setmntent("/proc/self/mounts", "r");
+    if (mounts == NULL)
+        return;
+    struct mntent *m;
+    while ((m = getmntent(mounts)) != NULL) {
+        size_t n = strlen(m->mnt_dir);
+        BOOL above = strncmp(full, m->mnt_dir, n) == 0 && (full[n] == '/' || full[n] == '\0' || n == 1);
+        if (above && n >= best) {
+            best = n;
+            snprintf(type, cap, "%s", m->mnt_type);
+        }
+    }
+    endmntent(mounts);
+}
+
+/* The volume's serial number is the low half of its file system id; its file system name is the
+ * type of the mount that holds it. Volumes have no label here. */
+BOOL GetVolumeInformationW(const WCHAR *root, WCHAR *label, DWORD label_size, DWORD *serial, DWORD *max_component,
+                           DWORD *flags, WCHAR *file_system, DWORD file_system_size)
+{
+    struct statvfs vfs;
+    char *path = path_w(root);
+    DWORD error = check(statvfs(path, &vfs), path);
+    if (error == 0) {
+        char type[64];
+        mount_type(path, type, sizeof type);
+        if (label != NULL && label_size > 0)
+            label[0] = 0;
+        *serial = (DWORD)vfs.f_fsid;
+        *max_component = (DWORD)vfs.f_namemax;
+        *flags = 0;
+        if (file_system != NULL && file_system_size > 0)
+            utf16(type, file_system, file_system_size);
+    }
+    free(path);
     return result(error);
 }
 

@@ -45,11 +45,12 @@ namespace SOLROTIA.Common.Threading
         public bool RestoreCancel { get; set; }
 
         /// <summary>
-        /// The pause a job takes between steps so it does not hog the machine.
+        /// The pause a job takes between steps so it does not hog the machine; longer on a weaker
+        /// machine.
         /// </summary>
         public static void PerfWait(int milliseconds, string debugName, OperationCanceller canceller)
         {
-            WorkWait(milliseconds, canceller);
+            WorkWait((int)(milliseconds * Computer.LocalMachine.PerfMultiplier), canceller);
         }
 
         public static void PerfWait(int milliseconds, IPerfController controller, OperationCanceller canceller)
