@@ -1,6 +1,5 @@
 using SOLROTIA.Common.Threading;
 using SOLROTIA.Database.Backup;
-using SOLROTIA.Database.Fragments;
 
 
 namespace SOLROTIA.Database.Backup

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Data.SQLite;
 using SOLROTIA.Common.Threading;
-using SOLROTIA.Database.Access;
 using SOLROTIA.Database.Schema;
 using SOLROTIA.IO;
 using SOLROTIA.Logging;

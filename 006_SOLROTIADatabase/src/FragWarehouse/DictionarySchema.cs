@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using SOLROTIA.Common.Utilities;
 using SOLROTIA.Database.Schema;
 
 namespace SOLROTIA.Database.FragWarehouse

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SOLROTIA.Common.Utilities;
 
 namespace SOLROTIA.Database.FragWarehouse
 {

@@ -1,5 +1,4 @@
 using System;
-using SOLROTIA.Common.Utilities;
 
 namespace SOLROTIA.Database.FragWarehouse
 {

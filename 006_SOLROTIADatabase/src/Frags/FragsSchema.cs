@@ -10,7 +10,6 @@ using SOLROTIA.Database.Record;
 using SOLROTIA.Logging;
 using System;
 using System.Data.SQLite;
-using SOLROTIA.Database.Frags.Record;
 using SOLROTIA.Database.Frags.List;
 using System.Linq;
 using SOLROTIA.Shared.FragData;

@@ -103,6 +103,18 @@ namespace SOLROTIA.Database.RSV
 
         #endregion
 
+        #region ResetDatabase()
+
+        /// <summary>
+        /// Deletes the damaged file; the next open creates the database again.
+        /// </summary>
+        protected override void ResetDatabase()
+        {
+            DeleteDatabase();
+        }
+
+        #endregion
+
         #region AllStoragePeersResponded()
 
         public static bool AllStoragePeersResponded()

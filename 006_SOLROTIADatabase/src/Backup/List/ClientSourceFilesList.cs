@@ -1,3 +1,4 @@
+using FileExplorerDataModel = SOLROTIA.Common.DataTypes.FileExplorerDataModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,9 +7,7 @@ using System.Data;
 using System.Data.SQLite;
 using SOLROTIA.Common;
 using SOLROTIA.Common.Threading;
-using SOLROTIA.Database.Backup.DalHelpers;
 using SOLROTIA.Database.Backup.Record;
-using SOLROTIA.Database.Common;
 using SOLROTIA.Database.Schema;
 using SOLROTIA.Logging;
 using SOLROTIA.Shared;

@@ -7,7 +7,6 @@ using SOLROTIA.Database.Frags;
 using SOLROTIA.Database.Frags.List;
 using SOLROTIA.Database.Schema;
 using SOLROTIA.Logging;
-using SOLROTIA.Shared.Data;
 
 namespace SOLROTIA.Database.Frags.List
 {
