@@ -3,6 +3,9 @@ using System.IO;
 using SOLROTIA.Logging;
 using Xunit;
 
+// The tests share the engine's databases and folders on this machine, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SOLROTIA.Tests
 {
     /// <summary>

@@ -20,6 +20,7 @@ namespace SOLROTIA.Database
     using System.Threading;
 
     using IONet = System.IO;
+    using Convert = System.Convert;
 
     /// <summary>
     /// Base class to manage database interactions.

@@ -37,9 +37,9 @@ namespace SOLROTIA.Database
             // Every record built from a file gets a fresh StorageName, so calling this twice for
             // one path gives two different names.
             csf.StorageName = Guid.NewGuid();
-            csf.FileState = Shared.FileState.Protected;
+            csf.FileState = Shared.FileState.Principle;
             csf.FileStateModifiedDate = DateTime.Now;
-            csf.ProcessState = Shared.ProcessState.NotBusy;
+            csf.ProcessState = Shared.ProcessState.PendingBackup;
             csf.ProcessStateModifiedDate = DateTime.Now;
             csf.FRN = fileInfo.FRN;
             return csf;

@@ -1,7 +1,9 @@
 using SOLROTIA.Common;
 using SOLROTIA.Common.Threading;
 using SOLROTIA.Database.Backup.List;
+using SOLROTIA.Database.Record;
 using SOLROTIA.Logging;
+using SOLROTIA.Shared;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -89,7 +91,7 @@ namespace SOLROTIA.Database.Backup
         /// </summary>
         public static int CleanUnneededDeletedFiles(OperationCanceller canceller)
         {
-            string deleteFilesCmd = string.Format("DELETE FROM ProtectedFiles WHERE FileStateID = {0} AND DecayRating is null", (int)FileState.DeletedLocallyAndByRetention);
+            string deleteFilesCmd = string.Format("DELETE FROM ProtectedFiles WHERE FileStateID = {0} AND DecayRating is null", (int)FileState.Deleted);
 
             return BackupHelper.ExecuteNonQuery(deleteFilesCmd, canceller);
         }
@@ -189,7 +191,7 @@ HAVING COUNT(SourceNameHash) > 1";
             int retVal = ClientSourceFilesList.NewUnavailableFiles(canceller);
             if (retVal > 0)
             {
-                string sql = string.Format("Update ProtectedFiles SET FileStateID = {0}, FileStateModifiedDate = $FileStateModifiedDate WHERE FileStateID = {1} AND DriveID in (SELECT ID FROM Drives WHERE DriveStateID = {2})", (int)FileState.Unavailable, (int)FileState.Available, (int)DriveState.Remove);
+                string sql = string.Format("Update ProtectedFiles SET FileStateID = {0}, FileStateModifiedDate = $FileStateModifiedDate WHERE FileStateID = {1} AND DriveID in (SELECT ID FROM Drives WHERE DriveStateID = {2})", (int)FileState.Unavailable, (int)FileState.Principle, (int)Drives.DriveState.NotConnected);
                 SQLiteCommand command = new SQLiteCommand(sql);
                 SQLiteParameter param = new SQLiteParameter("$FileStateModifiedDate", System.Data.DbType.DateTime);
                 param.Value = DateTime.Now;
@@ -207,7 +209,7 @@ HAVING COUNT(SourceNameHash) > 1";
             int retVal = ClientSourceFilesList.NewAvailableFiles(canceller);
             if (retVal > 0)
             {
-                string sql = string.Format("Update ProtectedFiles SET FileStateID = {0}, FileStateModifiedDate = $FileStateModifiedDate WHERE FileStateID = {1} AND DriveID in (SELECT ID FROM Drives WHERE DriveStateID = {2})", (int)FileState.Available, (int)FileState.Unavailable, (int)DriveState.Available);
+                string sql = string.Format("Update ProtectedFiles SET FileStateID = {0}, FileStateModifiedDate = $FileStateModifiedDate WHERE FileStateID = {1} AND DriveID in (SELECT ID FROM Drives WHERE DriveStateID = {2})", (int)FileState.Principle, (int)FileState.Unavailable, (int)Drives.DriveState.Connected);
                 SQLiteCommand command = new SQLiteCommand(sql);
                 SQLiteParameter param = new SQLiteParameter("$FileStateModifiedDate",System.Data.DbType.DateTime);
                 param.Value = DateTime.Now;

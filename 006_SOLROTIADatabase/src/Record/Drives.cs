@@ -49,7 +49,7 @@ namespace SOLROTIA.Database.Record
             string sql = String.Format("SELECT {0} FROM Drives WHERE ID = '{1}'", backupLog.Columns, driveID);
             try
             {
-                MapData(BackupHelper.ExecuteRowQuery(sql));
+                MapData(BackupHelper.ExecuteRowQuery(sql, null));
             }
             catch (SQLiteException ex)
             {
@@ -95,7 +95,7 @@ namespace SOLROTIA.Database.Record
             string sql = string.Format("SELECT {0} FROM Drives WHERE letter = '{1}'", backupLog.Columns, EscapeSql(letter));
             try
             {
-                DataRow dr = BackupHelper.ExecuteRowQuery(sql);
+                DataRow dr = BackupHelper.ExecuteRowQuery(sql, null);
                 if (dr != null)
                     ret = new Drives(dr);
             }

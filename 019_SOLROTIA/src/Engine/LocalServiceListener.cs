@@ -151,7 +151,7 @@ namespace SOLROTIA.Engine
         {
             try
             {
-                return ClientSourceFilesList.GetUnprotectedFileCount(vsn, folderPath);
+                return ClientSourceFilesList.GetUnprotectedFileCount(vsn, folderPath, null);
             }
             catch (Exception ex)
             {
@@ -164,7 +164,7 @@ namespace SOLROTIA.Engine
         {
             try
             {
-                return ClientSourceFilesList.GetProtectedFileCount(vsn, folderPath);
+                return ClientSourceFilesList.GetProtectedFileCount(vsn, folderPath, null);
             }
             catch (Exception ex)
             {
@@ -177,7 +177,7 @@ namespace SOLROTIA.Engine
         {
             try
             {
-                return ClientSourceFilesList.GetUnprotectableFileCount(vsn, folderPath);
+                return ClientSourceFilesList.GetUnprotectableFileCount(vsn, folderPath, null);
             }
             catch (Exception ex)
             {
@@ -190,7 +190,7 @@ namespace SOLROTIA.Engine
         {
             try
             {
-                return ClientSourceFilesList.GetTotalFileCount(vsn, folderPath);
+                return ClientSourceFilesList.GetTotalFileCount(vsn, folderPath, null);
             }
             catch (Exception ex)
             {
@@ -206,7 +206,7 @@ namespace SOLROTIA.Engine
         {
             try
             {
-                return ClientSourceFilesList.GetProtectedState(fullPaths);
+                return ClientSourceFilesList.GetProtectedState(fullPaths, null);
             }
             catch (Exception ex)
             {
@@ -219,7 +219,7 @@ namespace SOLROTIA.Engine
         {
             try
             {
-                return ClientSourceFilesList.GetSimpleBackupStatus();
+                return ClientSourceFilesList.GetSimpleBackupStatus(null);
             }
             catch (Exception ex)
             {

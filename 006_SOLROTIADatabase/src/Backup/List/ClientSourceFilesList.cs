@@ -15,6 +15,7 @@ using SOLROTIA.Database.Backup.List;
 using SOLROTIA.Common.DataTypes;
 using SOLROTIA.Database.Lineage;
 using SOLROTIA.Database.Backup;
+using SOLROTIA.Database.Record;
 
 namespace SOLROTIA.Database.Backup.List
 {
@@ -30,7 +31,7 @@ namespace SOLROTIA.Database.Backup.List
             string sqlSelectStatement = String.Format("{0} {1} WHERE ProcessStateID = {2} AND (DateAcquired <> '{3}' OR DateCompressed <> '{3}' OR DateEncrypted <> '{3}' OR DateMerged <> '{3}' OR DateSplit <> '{3}' OR DateErasured <> '{3}' OR DatePackaged <> '{3}')",
                 BasePFRSelectStatement,
                 BasePFRFromStatement,
-                (int)ProcessState.Acquisition,
+                (int)ProcessState.PendingBackup,
                 Globals.DEFAULT_DATE.ToSqliteDateString()
                 );
             DataRow row = BackupHelper.ExecuteRowQuery(sqlSelectStatement, new OperationCanceller());
@@ -315,7 +316,7 @@ WHERE FileStateID in (1,11)
             // come back.
             string statement = String.Format("SELECT COUNT(*) FROM ProtectedFiles WHERE FileStateID = {0} AND DriveID in (SELECT ID FROM Drives WHERE DriveStateID = {1})",
                                             (int) FileState.Unavailable,
-                                            (int)DriveState.Active);
+                                            (int)Drives.DriveState.Connected);
 
             using (BackupDatabase newBackupDB = BackupDatabase.OpenForRead(canceller))
             {
@@ -352,14 +353,53 @@ WHERE FileStateID in (1,11)
             // Counts wanted files whose drive became inactive, meaning they are about to turn
             // unavailable.
             string statement = String.Format("SELECT COUNT(*) FROM ProtectedFiles WHERE FileStateID = {0} AND DriveID in (SELECT ID FROM Drives WHERE DriveStateID = {1})",
-                                            (int)FileState.Wanted,
-                                            (int)DriveState.Inactive);
+                                            (int)FileState.Principle,
+                                            (int)Drives.DriveState.NotConnected);
 
             using (BackupDatabase newBackupDB = BackupDatabase.OpenForRead(canceller))
             {
                 count = (int)newBackupDB.ExecuteScalar(statement);
             }
             return count;
+        }
+
+        public static int GetProtectedFileCount(string vsn, string folderPath, OperationCanceller canceller)
+        {
+            return CountFiles(vsn, folderPath, new[] { ProcessState.ProcessComplete, ProcessState.PendingRepair, ProcessState.PendingRepairTransfer }, canceller);
+        }
+
+        public static int GetUnprotectedFileCount(string vsn, string folderPath, OperationCanceller canceller)
+        {
+            return CountFiles(vsn, folderPath, new[] { ProcessState.PendingBackup, ProcessState.PendingTransfer }, canceller);
+        }
+
+        public static int GetUnprotectableFileCount(string vsn, string folderPath, OperationCanceller canceller)
+        {
+            return CountFiles(vsn, folderPath, new[] { ProcessState.InsufficientSpace }, canceller);
+        }
+
+        public static int GetTotalFileCount(string vsn, string folderPath, OperationCanceller canceller)
+        {
+            return CountFiles(vsn, folderPath, new[] { ProcessState.PendingBackup, ProcessState.PendingTransfer, ProcessState.ProcessComplete, ProcessState.PendingRepair, ProcessState.PendingRepairTransfer }, canceller);
+        }
+
+        /// <summary>
+        /// Counts the files of the drive with the volume serial number that lie in the folder
+        /// (given with or without its drive) or below it, and are in one of the states.
+        /// </summary>
+        private static int CountFiles(string vsn, string folderPath, IEnumerable<ProcessState> states, OperationCanceller canceller)
+        {
+            string folder = folderPath.Length >= 2 && folderPath[1] == ':' ? folderPath.Substring(2) : folderPath;
+            SQLiteCommand cmd = new SQLiteCommand(string.Format(
+                "SELECT COUNT(*) FROM ProtectedFiles pfr INNER JOIN Drives d ON d.ID = pfr.DriveID WHERE d.VSN = $VSN AND FileStateID = {0} " +
+                "AND lower(substr(SourceName, 1, length($Folder))) = lower($Folder) AND ProcessStateID IN ({1})",
+                (int)FileState.Principle, string.Join(",", states.Select(state => (int)state))));
+            cmd.Parameters.AddWithValue("$VSN", vsn);
+            cmd.Parameters.AddWithValue("$Folder", folder.TrimEnd('\\') + "\\");
+            using (BackupDatabase db = BackupDatabase.OpenForRead(canceller))
+            {
+                return Convert.ToInt32(db.ExecuteScalar(cmd));
+            }
         }
 
         public static List<FileExplorerDataModel.FileData> GetProtectedState(IEnumerable<string> fullPaths, OperationCanceller canceller)
@@ -384,8 +424,8 @@ CASE WHEN ProcessStateID IN ({0}) THEN 1 ELSE 0 END AS IsProtected,
 CASE WHEN ProcessStateID = {1} THEN 1 ELSE 0 END AS IsUnprotectable
 {2} 
 WHERE FileStateID = 1 AND SourceNameHash IN ({3}) AND Letter = '{4}'", 
-                                            string.Format("{0}, {1},{2}", (int)ProcessState.Generation, (int)ProcessState.SendComplete, (int)ProcessState.Complete),
-                                            (int)ProcessState.FileNonExistent,
+                                            string.Format("{0}, {1},{2}", (int)ProcessState.PendingRepair, (int)ProcessState.PendingRepairTransfer, (int)ProcessState.ProcessComplete),
+                                            (int)ProcessState.InsufficientSpace,
                                             BasePFRFromStatement,
                                             pathHashList,
                                             driveLetter.Replace("'", "''"));

@@ -1,4 +1,5 @@
 using System;
+using Convert = System.Convert;
 using System.Data;
 using System.Linq;
 using System.Text;
@@ -271,7 +272,7 @@ namespace SOLROTIA.Database.Backup.Record
 		#region Static Methods
 		public static ClientSourceFile SelectByStorageName(string storageName, OperationCanceller canceller)
 		{
-			DatabaseSchema thisSchema = new ClientSourceFilesSchema();
+			SchemaDefinition thisSchema = new ClientSourceFilesSchema();
 			string sql = string.Format
 			   ("SELECT pfr.{0}, Letter, VSN as DriveVSN FROM ProtectedFiles pfr INNER JOIN Drives d ON d.Id = pfr.DriveId WHERE StorageName = '{1}'"
 				, thisSchema.Columns, DBHelper.SqlEncode(storageName)
@@ -297,7 +298,7 @@ namespace SOLROTIA.Database.Backup.Record
 			// range and throws here, before the try block.
 			string[] drivePathSplit = fullPath.Split(':');		// split driveletter prefix from file path portion
 
-			DatabaseSchema thisSchema = new ClientSourceFilesSchema();
+			SchemaDefinition thisSchema = new ClientSourceFilesSchema();
 
 			string sql = string.Format
 			   ("SELECT pfr.{0}, Letter, VSN as DriveVSN FROM ProtectedFiles pfr INDEXED BY IDX_ProtectedFiles_SourceNameHash INNER JOIN Drives d ON d.Id = pfr.DriveId WHERE VSN = '{1}' AND SourceNameHash = '{2}' AND FileStateID in ({3}) "
@@ -323,7 +324,7 @@ namespace SOLROTIA.Database.Backup.Record
 			IEnumerable<string> fullPaths, string vsn, OperationCanceller canceller, params FileState[] states
 		)
 		{
-			DatabaseSchema thisSchema = new ClientSourceFilesSchema();
+			SchemaDefinition thisSchema = new ClientSourceFilesSchema();
 
 			String list = QueryBuilder.GetCommaSeparatedList
 			  (fullPaths.Select(fp => CalcSourceNameHash(fp.Split(':')[1])));
@@ -476,7 +477,7 @@ namespace SOLROTIA.Database.Backup.Record
 SET  
 DecayRating = $DecayRating, 
 DecayRatingModifiedDate = DATETIME('now', 'localtime')  
-WHERE StorageName = $StorageName", (int)ProcessState.Complete);
+WHERE StorageName = $StorageName", (int)ProcessState.ProcessComplete);
 
 				SQLiteParameter daParam = SQLiteParameterPool.Get("$DecayRating", DbType.Int32);
 				SQLiteParameter snParam = SQLiteParameterPool.Get("$StorageName", DbType.String);
@@ -687,7 +688,7 @@ WHERE StorageName = $StorageName", (int)ProcessState.Complete);
 			long protectedFilesMax = BackupHelper.ExecuteScalar("SELECT COALESCE(MAX(ID), 0) from ProtectedFiles", oc);
 			long lineageMax = LineageHelper.ExecuteScalar("SELECT COALESCE(MAX(FileID), 0) from ProtectedFileLineage");
 
-			DatabaseSchema thisSchema = new ClientSourceFilesSchema();
+			SchemaDefinition thisSchema = new ClientSourceFilesSchema();
 
 			string l = string.Format(
 				"SELECT pfr.{0},Letter, VSN as DriveVSN FROM ProtectedFiles pfr LEFT OUTER JOIN Drives d ON d.Id = pfr.DriveId",
@@ -1031,14 +1032,14 @@ DecayRating = $DecayRating,
 ProcessStateModifiedDate = DATETIME('now', 'localTime'), 
 DecayRatingModifiedDate = DATETIME('now', 'localtime'), 
 FirstTimeProtectedDate = DATETIME('now', 'localtime')  
-WHERE StorageName = $StorageName", (int)ProcessState.Complete);
+WHERE StorageName = $StorageName", (int)ProcessState.ProcessComplete);
 
 			string sqlReconstructedFiles = string.Format(@"UPDATE ProtectedFiles
 SET ProcessStateID = {0}, 
 DecayRating = $DecayRating, 
 ProcessStateModifiedDate = DATETIME('now', 'localTime'), 
 DecayRatingModifiedDate = DATETIME('now', 'localtime') 
-WHERE StorageName = $StorageName", (int)ProcessState.Complete);
+WHERE StorageName = $StorageName", (int)ProcessState.ProcessComplete);
 
 			SQLiteCommand cmdComplete =
 				SQLiteCommandPool.Get(sqlCompleteFiles);
@@ -1077,7 +1078,7 @@ WHERE StorageName = $StorageName", (int)ProcessState.Complete);
 						// Only rows coming from Transferred get FirstTimeProtectedDate stamped.
 						// Every other row keeps its first-protected date and only has its state
 						// and rating refreshed.
-						if (item.ProcessStateID == (int)ProcessState.Transferred)
+						if (item.ProcessStateID == (int)ProcessState.PendingTransfer)
 							b.ExecuteNonQuery(cmdComplete);
 						else
 							b.ExecuteNonQuery(cmdReconstructed);
@@ -1205,7 +1206,7 @@ WHERE StorageName = $StorageName", (int)ProcessState.Complete);
 			DateSplit = SqlTypes.SqlDateTime.MinValue.Value;
 			DateErasured = SqlTypes.SqlDateTime.MinValue.Value;
 			DatePackaged = SqlTypes.SqlDateTime.MinValue.Value;
-			FileState = FileState.NotSet;
+			FileState = default(FileState);
 			FileStateModifiedDate = SqlTypes.SqlDateTime.MinValue.Value;
 			SizeBytes = -1;
 			LastWriteDate = SqlTypes.SqlDateTime.MinValue.Value;
