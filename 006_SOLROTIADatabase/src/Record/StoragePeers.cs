@@ -125,9 +125,7 @@ namespace SOLROTIA.Database.Record
 		public override bool Delete()
 		{
 			string sql = String.Format("DELETE FROM StoragePeers WHERE ID = {0}", Id);
-			// Unlike the rest of this class, this delete goes through BackupHelper instead of
-			// RestoreDBHelper.
-			return BackupHelper.ExecuteNonQuery(sql) > 0;
+			return RestoreDBHelper.ExecuteNonQuery(sql) > 0;
 		}
 		#endregion
 		#region SelectByStorageName

@@ -1,10 +1,12 @@
 using SOLROTIA.Database.Record;
+using SOLROTIA.Database.Restore.Record;
 using SOLROTIA.Database.Restore.Schema;
 using SOLROTIA.Database.Schema;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using RestoreFilesRestoreStatus = SOLROTIA.Database.Record.RestoreFiles.RestoreStatusTypes;
 
 namespace SOLROTIA.Database.Restore.List
 {
