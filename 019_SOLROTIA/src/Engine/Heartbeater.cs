@@ -3,8 +3,6 @@ using System.ServiceModel;
 
 using SOLROTIA.Common;
 using SOLROTIA.Common.Drive;
-using SOLROTIA.Common.Requests;
-using SOLROTIA.Common.Requests.MachineRequests;
 using SOLROTIA.Common.Threading;
 using SOLROTIA.ControlServer.ProfileService;
 using SOLROTIA.ControlServer.ProxyWrapper;
@@ -36,6 +34,11 @@ namespace SOLROTIA.Engine
         public Heartbeater()
             : base(new OperationCanceller())
         {
+        }
+
+        public void CancelAsync()
+        {
+            Canceller.CancelAsync();
         }
 
         public void Heartbeat(bool isPaused, bool isRebuildDBMode)

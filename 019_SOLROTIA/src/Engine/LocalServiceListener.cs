@@ -37,7 +37,8 @@ namespace SOLROTIA.Engine
         public LocalServiceListener(BackupAndScanAdmin backupAndScanAdmin)
         {
             BackupAndScanAdmin = backupAndScanAdmin;
-            // Each constructed listener adds another handler to the shared static timer.
+            // Each constructed listener adds its handler to the shared static timer; Close takes
+            // it off again.
             ScannerPausedTimer.Elapsed += ScannerPausedTimer_Elapsed;
         }
 
@@ -68,11 +69,12 @@ namespace SOLROTIA.Engine
         }
 
         /// <summary>
-        /// Safe to call when Open failed before the host was created; the handler is not removed
-        /// from the timer.
+        /// Safe to call when Open failed before the host was created; the handler is removed from
+        /// the timer so only the current listener's handler resumes the scanner.
         /// </summary>
         public void Close()
         {
+            ScannerPausedTimer.Elapsed -= ScannerPausedTimer_Elapsed;
             if (localServiceHost != null)
                 localServiceHost.Close();
         }
@@ -210,7 +212,7 @@ namespace SOLROTIA.Engine
             }
             catch (Exception ex)
             {
-                LANVADEXLogger.Error(LogKey.LocalServiceCommandOrigTypeFile, "Error in GetBackupStatus.", ex);
+                LANVADEXLogger.Error(LogKey.LocalServiceCommandOrigTypeFile, "Error in GetProtectedState.", ex);
                 return null;
             }
         }

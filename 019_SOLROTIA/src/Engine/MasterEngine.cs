@@ -440,8 +440,9 @@ namespace SOLROTIA.Engine
                     LANVADEXLogger.Error(LogKey.Lineage, "Error during init lineage.", ex);
                 }
 
-                // InitializeEngine also runs on every Resume, so this handler is added again each
-                // time.
+                // InitializeEngine also runs on every Resume, so the handler is taken off before it
+                // is added, leaving one.
+                P2PTransportProxy.Instance.NeedToRestart -= new EventHandler<EventArgs>(Instance_NeedToRestart);
                 P2PTransportProxy.Instance.NeedToRestart += new EventHandler<EventArgs>(Instance_NeedToRestart);
             }
             catch (Exception ex)
@@ -566,7 +567,7 @@ namespace SOLROTIA.Engine
         {
             try
             {
-                EngineState.Instance.CurrentFeatureStatus = AccountStatusRuleEngine.GetFeatures(AccountStatusCache.CachedStatus);
+                EngineState.Instance.CurrentFeatureStatus = AccountStatusRuleEngine.GetFeatures(AccountStatusCache.CachedStatus, new OperationCanceller());
             }
             catch (Exception ex)
             {

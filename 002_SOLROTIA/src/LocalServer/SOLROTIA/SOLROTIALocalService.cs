@@ -4,6 +4,7 @@ namespace SOLROTIA.LocalServer.SOLROTIA
     using System.Collections.Generic;
     using System.ServiceModel;
     using Common.DataTypes;
+    using FileExplorerDataModel = global::SOLROTIA.Common.DataTypes.FileExplorerDataModel;
 
     /// <summary>
     /// Implements the IDPSLocalService interface
