@@ -51,7 +51,7 @@ namespace DataProtectionService
             this.serviceInstaller1.DisplayName = Globals.BackupServiceName;
             this.serviceInstaller1.ServiceName = Globals.BackupServiceName;
             this.serviceInstaller1.ServicesDependedOn = new string[] {
-        "Digital Lifeboat Update Service"};
+        "TormeTec Update Service"};
             this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
             this.Installers.AddRange(new System.Configuration.Install.Installer[] {
             this.serviceProcessInstaller1,

@@ -37,18 +37,20 @@ namespace SOLROTIA.AutoUpdate
         }
 
         /// <summary>
-        /// Maps each of the two names to a fixed COM class ID; any other name returns null.
+        /// Maps each of the two names to a fixed COM class ID; any other name returns null. The class
+        /// is looked up through the NetFwTypeLib stand-in (stubs/NetFwTypeLib): Mono aborts the
+        /// process when a COM object cannot be created.
         /// </summary>
         protected Object getInstance(string typeName)
         {
             if (typeName == "INetFwMgr")
             {
-                Type type = Type.GetTypeFromCLSID(new Guid("{304CE942-6E39-40D8-943A-B913C40C9CD4}"));
+                Type type = FwClasses.GetTypeFromCLSID(new Guid("{304CE942-6E39-40D8-943A-B913C40C9CD4}"));
                 return Activator.CreateInstance(type);
             }
             else if (typeName == "INetAuthApp")
             {
-                Type type = Type.GetTypeFromCLSID(new Guid("{EC9846B3-2762-4A6B-A214-6ACB603462D2}"));
+                Type type = FwClasses.GetTypeFromCLSID(new Guid("{EC9846B3-2762-4A6B-A214-6ACB603462D2}"));
                 return Activator.CreateInstance(type);
             }
             return null;
