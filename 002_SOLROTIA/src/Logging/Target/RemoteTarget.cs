@@ -53,6 +53,12 @@ namespace SOLROTIA.Logging.Target
       catch (ThreadInterruptedException)
       {
       }
+      catch (InvalidOperationException)
+      {
+        // Mono's pipe client cannot open this channel at all (IDuplexSessionChannel); the lines
+        // still reach the file target, so the pipe is left alone like a missing listener.
+        _skipCount = 100;
+      }
       catch (CommunicationException)
       {
         // After a communication failure the next 100 messages are dropped without touching the
