@@ -4,7 +4,6 @@ using SOLROTIA.Common;
 using SOLROTIA.Common.Threading;
 using SOLROTIA.FileSystem;
 using SOLROTIA.IO;
-using SOLROTIA.IO.Utility;
 using SOLROTIA.Operations.BaseOperations;
 
 namespace SOLROTIA.Operations

@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using SOLROTIA.Common.Threading;
-using SOLROTIA.IO.Security;
-using SOLROTIA.IO.Streams;
-using SOLROTIA.IO.Utility;
 
 namespace SOLROTIA.Operations
 {

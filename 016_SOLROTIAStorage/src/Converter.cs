@@ -1,7 +1,7 @@
 using SOLROTIA.Common.Threading;
 using SOLROTIA.Config;
 using SOLROTIA.Database.FragWarehouse;
-using SOLROTIA.Database.Storage;
+using SOLROTIA.Storage.Databases;
 using SOLROTIA.IO;
 using SOLROTIA.Logging;
 using SOLROTIA.Shared.FragData;

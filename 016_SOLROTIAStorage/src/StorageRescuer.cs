@@ -3,7 +3,6 @@ using SOLROTIA.Common;
 using SOLROTIA.Common.Computer;
 using SOLROTIA.Common.Threading;
 using SOLROTIA.Database.FragWarehouse;
-using SOLROTIA.Database.Services.Machines;
 using SOLROTIA.IO;
 using SOLROTIA.Logging;
 using SOLROTIA.Shared.FragData;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using SOLROTIA.IO;
+using Convert = System.Convert;
 
 namespace SOLROTIA.Operations.BaseOperations
 {
@@ -79,6 +80,8 @@ namespace SOLROTIA.Operations.BaseOperations
         {
             switch (type)
             {
+                case HashType.CRC:
+                    return new Force.Crc32.Crc32Algorithm();
                 case HashType.MD5:
                     return new MD5CryptoServiceProvider();
                 case HashType.SHA1:

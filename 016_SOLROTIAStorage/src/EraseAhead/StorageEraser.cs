@@ -139,6 +139,7 @@ namespace SOLROTIA.Storage.EraseAhead
                     StorageRescuer.Rescue(RepositoryID.DictionaryID.Drive, RepositoryID.DictionaryID.SourceMachine, RepositoryID.DictionaryID.WorkingMachine, Canceller);
                     //Let's try it again.
                     HandleSeletedRepositories(RepositoryID, repositoriesDeleted);
+                    return;
                 }
 
                 writer.Delete(repositoriesDeleted);

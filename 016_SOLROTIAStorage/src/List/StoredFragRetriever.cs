@@ -9,7 +9,6 @@ using SOLROTIA.Common.Threading;
 using SOLROTIA.Shared.FragData;
 using SOLROTIA.Logging;
 using SOLROTIA.Common.Computer;
-using SOLROTIA.Database.Services.Machines;
 
 namespace SOLROTIA.Storage.List
 {
@@ -44,8 +43,7 @@ namespace SOLROTIA.Storage.List
 
         /// <summary>
         /// Relies on the input being grouped by store name then drive caption; each change of
-        /// either flushes the collected group as one store read. An empty input still calls
-        /// GetValidFragsFromStore once, with storeName -1 and a null drive.
+        /// either flushes the collected group as one store read. An empty input reads no store.
         /// </summary>
         private IEnumerable<Frag> GetValidatedFrags(List<DictionaryDTO> fragsToRetrieve)
         {
@@ -94,6 +92,7 @@ namespace SOLROTIA.Storage.List
                 }
             }
             //Get from the stores we have just now
+            if (storeName != -1)
             foreach (Frag validFrag in GetValidFragsFromStore(lastDrive, storeName, offsetsAndDescriptions, associatedDTOs))
             {
                 yield return validFrag;

@@ -15,6 +15,7 @@ using File = SOLROTIA.IO.File;
 using Directory = SOLROTIA.IO.Directory;
 using Path = SOLROTIA.IO.Path;
 using FileMode = SOLROTIA.IO.FileMode;
+using Convert = System.Convert;
 
 namespace SOLROTIA.Storage.Repository
 {
@@ -81,7 +82,7 @@ namespace SOLROTIA.Storage.Repository
             if (!Directory.Exists(Path.GetDirectoryName(RepositoryPath)))
             { Directory.CreateDirectory(Path.GetDirectoryName(RepositoryPath)); }
 
-            using (FileStream fs = File.Open(RepositoryPath, FileMode.OpenOrCreate))
+            using (FileStream fs = File.Open(RepositoryPath, FileMode.Append))
             {
                 using (BinaryWriter writer = new BinaryWriter(fs))
                 {

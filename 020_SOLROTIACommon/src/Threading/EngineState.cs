@@ -58,6 +58,11 @@ namespace SOLROTIA.Common.Threading
             PerfWait(controller.GetAlteredPerfWait(milliseconds), controller.DebugName, canceller);
         }
 
+        public static void PerfWait(EngineAreaIndex area, string debugName, OperationCanceller canceller)
+        {
+            PerfWait((int)area, debugName, canceller);
+        }
+
         /// <summary>
         /// Gives way to the user's own work before the next step of a long job.
         /// </summary>
