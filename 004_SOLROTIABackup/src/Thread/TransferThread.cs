@@ -354,9 +354,9 @@ namespace SOLROTIA.Backup.Thread
 
 
 
-                // The SHA1 covers only the first length bytes; the rest of the reused buffer can
+                // The hash covers only the first length bytes; the rest of the reused buffer can
                 // hold data from an earlier frag.
-                string hash = BaseHasher.HashBytes( FragBuffer, length, HashType.SHA1 );
+                string hash = BaseHasher.HashBytes( FragBuffer, length, HashType.SHA512 );
                 packageWriter.WriteFrag( fragDescription, FragBuffer, length, hash );
                 tempSentFrags.Add( fragPath );
 

@@ -178,7 +178,7 @@ namespace SOLROTIA.Listener.RestoreRequest
                 // the old count.
                 if (fragCount++ % 30 == 0)//limit disk usage for a long restore
                     EngineState.PerfWait( 145 , "SendStoredFrags", Canceller);
-                var hashString = Operations.BaseOperations.BaseHasher.HashBytes(frag.Data, HashType.CRC, () => false);
+                var hashString = Operations.BaseOperations.BaseHasher.HashBytes(frag.Data, HashType.SHA512, () => false);
                 packageToSend.FragList.Add( new HashedFrag( frag.Description.SourceFileGUID, frag.Description.ChunkID, frag.Description.FragID, frag.Data, hashString ) );
                 CurrentPackageSize += frag.Data.Length;
 

@@ -9,7 +9,7 @@ namespace SOLROTIA.Shared.FragData {
         /// <summary>
         /// Hash kind used for frag hashes; the Hash string itself is stored as supplied.
         /// </summary>
-        public const HashType FragHashType = HashType.SHA1;
+        public const HashType FragHashType = HashType.SHA512;
         
         public string Hash { get; set; }
         public Frag Fragment { get; set; }
