@@ -111,7 +111,7 @@ namespace SOLROTIA.IO
 
                     //dispose -> close -> close handle -> flush -> LengthMadeShort!
                     unbufferedFileStream.Dispose();
-                    unbufferedFileStream = new FileStream(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, Globals.MinSectorSize, FileOptions.WriteThrough);
+                    unbufferedFileStream = File.Open(FilePath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
                     unbufferedFileStream.SetLength(unbufferedFileStream.Length - (clusters - backingBufferPosition));
                 }
                 isFlushed = true;

@@ -198,5 +198,19 @@ namespace SOLROTIA.IO
         {
             return @"\\?\" + path;
         }        
+
+        /// <summary>
+        /// The path for a library that opens files itself rather than through kernel32 (SQLite):
+        /// where the file system has no drive letters, the drive letter's root is the file
+        /// system's, as in the kernel32 stand-in.
+        /// </summary>
+        public static string GetNativePath(string path)
+        {
+            if (DirectorySeparatorChar == '\\' || path.Length < 2 || path[1] != ':')
+            {
+                return path;
+            }
+            return path.Substring(2).Replace('\\', '/');
+        }
     }
 }

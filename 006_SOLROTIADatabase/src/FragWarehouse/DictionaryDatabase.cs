@@ -78,7 +78,7 @@ namespace SOLROTIA.Database.FragWarehouse
             // speed.
             this.ConnectionStringBuilder.JournalMode = System.Data.SQLite.SQLiteJournalModeEnum.Delete;
             this.ConnectionStringBuilder.SyncMode = System.Data.SQLite.SynchronizationModes.Full;
-            this.ConnectionStringBuilder.DataSource = this.DatabaseFileInfo.FullName;
+            this.ConnectionStringBuilder.DataSource = Path.GetNativePath(this.DatabaseFileInfo.FullName);
             // The file is created when it does not exist, because another machine may be
             // rebuilding it and the caller cannot tell.
             this.ConnectionStringBuilder.FailIfMissing = false; //syncMachine can() not know it is missing because a non source may hae rebuilding this datatabase

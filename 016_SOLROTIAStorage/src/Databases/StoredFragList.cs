@@ -27,7 +27,7 @@ namespace SOLROTIA.Storage.Databases
         /// </summary>
         public static IEnumerable<StoredFrag> GetAll(DBIdentifier dbID, int rowID, OperationCanceller oc)
         {
-            var builder = new SQLiteConnectionStringBuilder { DataSource = StorageDatabase.GetDBFilePath(dbID), FailIfMissing = true, ReadOnly = true };
+            var builder = new SQLiteConnectionStringBuilder { DataSource = IO.Path.GetNativePath(StorageDatabase.GetDBFilePath(dbID)), FailIfMissing = true, ReadOnly = true };
             using (var conn = new SQLiteConnection(builder.ConnectionString))
             {
                 conn.Open();
