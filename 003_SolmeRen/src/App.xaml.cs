@@ -258,9 +258,9 @@ namespace SolmeRen
             // in those cases.
             if (IsNewInstall())
             {
-                // includeInactive also finds a welcome message that was already dismissed, so the
+                // includeDeleted also finds a welcome message that was already dismissed, so the
                 // message is added at most once per device.
-                if (ClientMessageBroker.Instance.GetMessage( welcomeMessageKey, includeInactive: true) == null)
+                if (ClientMessageBroker.Instance.GetMessage( welcomeMessageKey, includeDeleted: true) == null)
                 {
                     ClientMessageBroker.Instance.AddMessage(
                         welcomeMessageKey,

@@ -197,8 +197,9 @@ namespace SolmeRen
                 if (++this.VerifyCodeCount < 10)
                 {
                     LANVADEXLogger.Fatal(LogKey.UpdateProcessor, "Unsigned updater detected!!!!!!!!!!!!!!", new Exception("Unsigned updater detected!"));
-                    return false;
                 }
+                // After ten failures only the logging stops: an unsigned updater is never run.
+                return false;
             }
 
             if (CertValidation.IsValidCert() == false)
@@ -206,8 +207,8 @@ namespace SolmeRen
                 if (++this.CertFailedCount < 10)
                 {
                     LANVADEXLogger.Fatal(LogKey.UpdateProcessor, "Tried to run update from non verified website. ChainData: " + CertValidation.GetChainData(), new Exception("non verified website!"));
-                    return false;
                 }
+                return false;
             }
             return true;
         }

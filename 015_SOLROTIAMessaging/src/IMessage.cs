@@ -120,6 +120,10 @@ namespace SOLROTIA.Messaging {
         /// <summary>
         ///     The message action execution has completed in error.
         /// </summary>
-        Failed = 1
+        Failed = 1,
+        // The names the desktop client (003) uses.
+        Success = Succeeded,
+        Completed = Succeeded,
+        Failure = Failed
     }
 }

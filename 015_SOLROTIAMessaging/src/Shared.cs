@@ -14,7 +14,10 @@ namespace SOLROTIA.Messaging {
         /// <summary>
         ///     High.
         /// </summary>
-        High
+        High,
+        // The names the desktop client (003) uses.
+        Normal = Medium,
+        Critical = High
     }
 
     /// <summary>
@@ -23,7 +26,14 @@ namespace SOLROTIA.Messaging {
     /// </summary>
     public enum MessageScope {
         Universal,
-        Process
+        Process,
+        // The names the desktop client (003) uses: only its own process, or everywhere.
+        Local = Process,
+        Device = Universal,
+        User = Universal,
+        Global = Universal,
+        Domain = Universal,
+        MessageCenter = Universal
     }
 
     /// <summary>
@@ -44,6 +54,21 @@ namespace SOLROTIA.Messaging {
         TrialStatus,
         FreeLimitWarning,
         SleepModeWarning,
-        Promotion
+        Promotion,
+        // The names the desktop client (003) uses.
+        NewClient = ContactLANVADEX,
+        GeneralMessage = Notification,
+        InformationShort = Notification,
+        BackupComplete = BackupStatus,
+        Info = BackupStatus,
+        Inform = RestoreStatus,
+        NotifyUser = RestoreComplete,
+        ClientError = ServicesStopped,
+        ClientUpdate = UpdateAvailable,
+        UpgradeMessage = TrialStatus,
+        StorageExceededMessage = FreeLimitWarning,
+        SleepMode = SleepModeWarning,
+        SleepModeDetectedMessage = SleepModeWarning,
+        PromotionMessage = Promotion
     }
 }

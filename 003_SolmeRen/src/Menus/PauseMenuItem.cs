@@ -21,8 +21,8 @@ namespace SolmeRen.Menus
 
         public PauseMenuItem()
         {
-            // Click fires in both states, so ResumeClicked is raised even while the pause
-            // drop-down is showing; handlers must tolerate that.
+            // Click fires in both states; ResumeMenu_Click raises ResumeClicked only for the
+            // "Resume Backup" item, which has no drop-down.
             this.Click += ResumeMenu_Click;
 
             Menu2Hour = new ToolStripButton("2 hours");
@@ -62,7 +62,7 @@ namespace SolmeRen.Menus
 
         void ResumeMenu_Click(object sender, EventArgs e)
         {            
-            if (ResumeClicked != null)
+            if (DropDownItems.Count == 0 && ResumeClicked != null)
                 ResumeClicked(this, new EventArgs());
           }
 

@@ -208,7 +208,7 @@ namespace SolmeRen.Messaging
 
         public IMessage GetMessage(string messageKey)
         {
-          return MapRecordToMessage(UserMessagesList.GetUserMessage(messageKey));
+          return MapRecordToMessage(UserMessagesList.GetUserMessage(messageKey, false));
         }
 
       
@@ -283,7 +283,7 @@ namespace SolmeRen.Messaging
             return null;
         }
 
-        public void AddMessage(string key, MessageType type, MessagePriority priority, MessageScope scope, string text, DateTime? expires)
+        public void AddMessage(string key, MessageType type, MessagePriority priority, MessageScope scope, string text, DateTime? expires = null)
         {
             try
             {
@@ -338,7 +338,7 @@ namespace SolmeRen.Messaging
             }
         }
 
-        public string AddMessage(MessageType type, MessagePriority priority, MessageScope scope, string text, DateTime? expires)
+        public string AddMessage(MessageType type, MessagePriority priority, MessageScope scope, string text, DateTime? expires = null)
         {
             try
             {

@@ -198,7 +198,7 @@ namespace SolmeRen.ViewModels
             PercentComplete = (double)status.ProtectedBytes / (double)status.TotalBytes;
             PercentCompleteCount = (double)status.ProtectedFiles / (double)status.TotalFiles;
 
-            // The milestone bands below are chosen from PercentComplete, the ratio by bytes.
+            // The milestone bands below are chosen from the ratio by file count.
             this.UpdateStatusMessage(this.PercentCompleteCount);
         }
 
@@ -209,7 +209,7 @@ namespace SolmeRen.ViewModels
         /// </summary>
         private void UpdateStatusMessage(double percentComplete)
         {
-            if (PercentComplete == 1)
+            if (percentComplete == 1)
             {
                 ClientMessageBroker.Instance.RemoveMessage("49DE59E3-F83E-459F-8B4A-DF4E558D19D2");
                 ClientMessageBroker.Instance.RemoveMessage("A9959EE2-DF3C-4C3A-8E5D-415CFE597E5F");
@@ -219,7 +219,7 @@ namespace SolmeRen.ViewModels
                 if (ClientMessageBroker.Instance.GetMessage("4F6AAC1D-48EC-4DE2-897B-FD4E34BD1060", true) == null)
                     ClientMessageBroker.Instance.AddMessage("4F6AAC1D-48EC-4DE2-897B-FD4E34BD1060", MessageType.Info , MessagePriority.Normal, MessageScope.Global, "All of your files are backed up.");
             }
-            else if (PercentComplete > 0.745)
+            else if (percentComplete > 0.745)
             {
                 ClientMessageBroker.Instance.RemoveMessage("A9959EE2-DF3C-4C3A-8E5D-415CFE597E5F");
                 ClientMessageBroker.Instance.RemoveMessage("83102F12-EC69-49ED-AD3B-1720805C5FBA");
@@ -229,7 +229,7 @@ namespace SolmeRen.ViewModels
                 if (ClientMessageBroker.Instance.GetMessage("49DE59E3-F83E-459F-8B4A-DF4E558D19D2", true) == null)
                     ClientMessageBroker.Instance.AddMessage("49DE59E3-F83E-459F-8B4A-DF4E558D19D2", MessageType.Info, MessagePriority.Normal, MessageScope.Global, "Your backup is more than 75% complete.");
             }
-            else if (PercentComplete >= 0.495 && PercentComplete < 0.745)
+            else if (percentComplete >= 0.495 && percentComplete < 0.745)
             {
                 ClientMessageBroker.Instance.RemoveMessage("83102F12-EC69-49ED-AD3B-1720805C5FBA");
                 ClientMessageBroker.Instance.RemoveMessage("49DE59E3-F83E-459F-8B4A-DF4E558D19D2");
@@ -237,7 +237,7 @@ namespace SolmeRen.ViewModels
                 if (ClientMessageBroker.Instance.GetMessage("A9959EE2-DF3C-4C3A-8E5D-415CFE597E5F", true) == null)
                     ClientMessageBroker.Instance.AddMessage("A9959EE2-DF3C-4C3A-8E5D-415CFE597E5F", MessageType.Info, MessagePriority.Normal, MessageScope.Global, "Your backup is more than 50% complete.");
             }
-            else if (PercentComplete >= 0.245 && PercentComplete < 0.495)
+            else if (percentComplete >= 0.245 && percentComplete < 0.495)
             {
                 ClientMessageBroker.Instance.RemoveMessage("A9959EE2-DF3C-4C3A-8E5D-415CFE597E5F");
                 ClientMessageBroker.Instance.RemoveMessage("49DE59E3-F83E-459F-8B4A-DF4E558D19D2");
