@@ -8,17 +8,11 @@ using SOLROTIA.Backup;
 using Microsoft.Win32;
 using System.Net.NetworkInformation;
 using SolmeRen.Workers;
-using SolmeRen.PanelManagement;
-using SolmeRen.BackupSummary;
-using SOLROTIA.Backup.BackupManager;
 using System.Windows.Threading;
 using System.ServiceProcess;
 using System.Windows.Controls;
-using SOLROTIA.Messaging.SourceClientMessaging;
-using SOLROTIA.ProtectedFiles;
 using SOLROTIA.Restore;
 using System.IO;
-using SOLROTIA.Backup.Audit;
 using SOLROTIA.Config;
 using SolmeRen.Messaging;
 using SOLROTIA.LocalServer;
@@ -29,17 +23,12 @@ using SOLROTIA.Common.DataTypes;
 using SOLROTIA.ControlServer;
 using SOLROTIA.ControlServer.ProfileService;
 using SOLROTIA.Common.Threading;
-using SOLROTIA.Config.DataTypes;
 using System.ServiceModel;
 using SOLROTIA.Messaging;
-using SOLROTIA.LocalServer.ClientApp;
-using SOLROTIA.Common.Utilities;
-using SOLROTIA.Process.ControlFile;
 using SOLROTIA.IO;
 using SOLROTIA.Shared;
 using SOLROTIA.IncludeExclude;
 using SolmeRen.Controls;
-using SOLROTIA.ControlServer.DataTypes;
 
 namespace SolmeRen
 {

@@ -16,8 +16,6 @@ using SOLROTIA.Common.Services;
 using SOLROTIA.Logging;
 using System.Diagnostics;
 using System.Security.Cryptography;
-using SOLROTIA.IO.Wrappers;
-using SOLROTIA.Common.Utility;
 using System.Drawing;
 using SolmeRen.Controls;
 using SOLROTIA.IO;

@@ -47,6 +47,17 @@ namespace SOLROTIA.IncludeExclude
             return !IsIncluded(path);
         }
 
+        /// <summary>
+        /// Whether the item may be chosen for backup at all: the files of Windows itself and of
+        /// installed programs may not.
+        /// </summary>
+        public bool IsEligible(string path)
+        {
+            return !new[] { Environment.SpecialFolder.Windows, Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 }
+                .Select(Environment.GetFolderPath)
+                .Any(folder => folder.Length > 0 && IsAtOrBelow(path, folder.TrimEnd('\\')));
+        }
+
         public virtual bool HasExplicitlyIncludedDescendent(string path)
         {
             string item = ListFile.DriveRelative(path);
@@ -87,6 +98,19 @@ namespace SOLROTIA.IncludeExclude
         public static void Exclude(TargetState target)
         {
             Apply(target, InclusionAction.Exclude);
+        }
+
+        /// <summary>
+        /// A library is listed by name in the lists of LibraryInclusionStateHelper ("Libs").
+        /// </summary>
+        public static void Include(LibraryTargetState target)
+        {
+            Include(new TargetState(target.LibraryName, LibraryInclusionStateHelper.LibrariesVSN));
+        }
+
+        public static void Exclude(LibraryTargetState target)
+        {
+            Exclude(new TargetState(target.LibraryName, LibraryInclusionStateHelper.LibrariesVSN));
         }
 
         private static void Apply(TargetState target, InclusionAction action)

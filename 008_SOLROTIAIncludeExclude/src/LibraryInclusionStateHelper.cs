@@ -10,8 +10,10 @@ namespace SOLROTIA.IncludeExclude
     /// </summary>
     public class LibraryInclusionStateHelper : InclusionStateHelper
     {
+        internal const string LibrariesVSN = "Libs";
+
         public LibraryInclusionStateHelper()
-            : base("Libs")
+            : base(LibrariesVSN)
         {
         }
 

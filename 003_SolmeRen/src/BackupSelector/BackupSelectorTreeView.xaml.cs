@@ -7,8 +7,6 @@ using System.Windows.Input;
 using SolmeRen.TreeView;
 using SolmeRen.Workers;
 using Microsoft.WindowsAPICodePack.Shell;
-using FolderInfo=SOLROTIA.IO.FolderInfo;
-using LibraryInfo=SOLROTIA.IO.LibraryInfo;
 
 namespace SolmeRen.BackupSelector
 {
@@ -39,20 +37,20 @@ namespace SolmeRen.BackupSelector
 
         public void HandleItemStateChanged(TreeViewItemViewModel source)
         {
-            // Busy and Ready are tracked per item, so a repeated Busy or Ready from the same item
+            // Busy and Idle are tracked per item, so a repeated Busy or Idle from the same item
             // adds or removes it at most once; any other state leaves the list as it is.
             if (source.State == TreeViewItemState.Busy && !_busyItems.Contains(source))
             {
                 _busyItems.Add(source);
             }
-            else if (source.State == TreeViewItemState.Ready && _busyItems.Contains(source))
+            else if (source.State == TreeViewItemState.Idle && _busyItems.Contains(source))
             {
                 _busyItems.Remove(source);
             }
 
             // Invoke runs the cursor change on the UI thread, so this method may be called from a
             // worker thread; the cursor stays Wait until every item that reported Busy has
-            // reported Ready again.
+            // reported Idle again.
             Dispatcher.Invoke(new ThreadStart(() => Cursor = (_busyItems.Count == 0) ? Cursors.Arrow : Cursors.Wait));
         }
 

@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using SOLROTIA.Common.DataTypes;
+using FileExplorerDataModel = SOLROTIA.Common.DataTypes.FileExplorerDataModel;
 using SOLROTIA.Common.Threading;
 using SOLROTIA.IncludeExclude;
 using SolmeRen.Utils;

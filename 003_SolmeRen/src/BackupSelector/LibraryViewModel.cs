@@ -8,7 +8,6 @@ using SOLROTIA.IncludeExclude;
 using SOLROTIA.Logging;
 using SolmeRen.TreeView;
 using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 
 namespace SolmeRen.BackupSelector
 {

@@ -4,13 +4,11 @@ using SOLROTIA.Config;
 using System.Data.Linq;
 using System.Net.NetworkInformation;
 using System.Windows.Media.Animation;
-using SOLROTIA.Backup.BackupManager;
 using System.Windows.Threading;
 using SOLROTIA.ControlServer;
 using System.Data.SqlClient;
 using System.Data.Common;
 using SOLROTIA.Restore;
-using SOLROTIA.ProtectedFiles;
 
 namespace SolmeRen.Controls
 {

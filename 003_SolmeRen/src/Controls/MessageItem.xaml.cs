@@ -26,7 +26,7 @@ namespace SolmeRen.Controls
             
             // A message counts as new only if created strictly after the last recorded view; equal
             // timestamps are treated as already seen.
-            if (message.CreatedDate > PersistedStore.CurrentStore.Instance.LastMessageView)
+            if (message.CreatedDate > SOLROTIA.Common.PersistedStore.CurrentStore.Instance.LastMessageView)
             {
                 IsNewMessage = true;
                 MessageTextBlock.FontWeight = FontWeights.Bold;                

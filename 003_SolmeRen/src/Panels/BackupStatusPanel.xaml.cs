@@ -9,7 +9,6 @@ using SolmeRen.ViewModels;
 using SolmeRen.Controls;
 using SolmeRen.Workers;
 using SOLROTIA.Logging;
-using SolmeRen.BackupMonitor;
 using SOLROTIA.Restore;
 using SOLROTIA.Common.Threading;
 

@@ -8,8 +8,6 @@ using System.Windows.Input;
 using SOLROTIA.Restore;
 using SOLROTIA.LocalServer;
 using SolmeRen.ViewModels;
-using SolmeRen.Util;
-using SOLROTIA.ControlServer.ServiceContracts;
 using SOLROTIA.Messaging;
 using SOLROTIA.Common;
 using SolmeRen.Controls;
@@ -100,7 +98,7 @@ namespace SolmeRen.Panels {
         /// the next visit.
         /// </summary>
         private void UserControl_Unloaded(object sender, RoutedEventArgs e) {
-            PersistedStore.CurrentStore.Instance.LastMessageView = DateTime.Now;
+            SOLROTIA.Common.PersistedStore.CurrentStore.Instance.LastMessageView = DateTime.Now;
         }
 
         private void BackupPanel_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {

@@ -51,7 +51,7 @@ namespace SolmeRen.Panels
     /// Fills one level below an expanded folder. Relies on paths being sorted so that all paths
     /// under startingPath are contiguous; it stops at the first non-matching path after a match.
     /// </summary>
-    static void PopulateTreeViewNode(TreeView treeView, IEnumerable<string> paths, char pathSeparator, string startingPath)
+    static void PopulateTreeViewNode(System.Windows.Forms.TreeView treeView, IEnumerable<string> paths, char pathSeparator, string startingPath)
     {
       var test = treeView.Nodes.Find(startingPath, true)[0];
 
@@ -108,7 +108,7 @@ namespace SolmeRen.Panels
       }
     }
 
-    static void PopulateTreeView(TreeView treeView, IEnumerable<string> paths, char pathSeparator, int displayDepth)
+    static void PopulateTreeView(System.Windows.Forms.TreeView treeView, IEnumerable<string> paths, char pathSeparator, int displayDepth)
     {
       TreeNode lastNode = null;
       string thisNodeName;

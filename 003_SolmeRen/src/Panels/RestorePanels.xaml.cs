@@ -23,12 +23,12 @@ namespace SolmeRen.Panels
 			{
 				switch (spec.Type)
 				{
-					case RestoreType.Full:
+					case RestorePanel.RestoreType.Full:
 						{
 							break;
 						}
 
-					case RestoreType.Partial:
+					case RestorePanel.RestoreType.Partial:
 						{
 							Action action = null;
 

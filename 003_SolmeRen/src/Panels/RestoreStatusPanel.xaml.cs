@@ -144,7 +144,7 @@ namespace SolmeRen.Panels
             }
             else
             {
-                LANVADEXLogger.Warn((LogKey)WarnLogKeys.Application, "The restore pause button was in an invalid state.");
+                LANVADEXLogger.Warn(LogKey.GenericClientApp, "The restore pause button was in an invalid state.");
             }
         }
 

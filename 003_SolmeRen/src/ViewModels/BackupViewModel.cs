@@ -4,12 +4,10 @@ using System.Windows.Threading;
 
 using SolmeRen.Messaging;
 using SOLROTIA.Common.DataTypes;
-using SOLROTIA.Common.Config;
 using SOLROTIA.Logging;
 using SOLROTIA.Database;
 
 using SOLROTIA.Restore;
-using SolmeRen.Views;
 using SOLROTIA.Messaging;
 
 namespace SolmeRen.ViewModels
@@ -152,7 +150,7 @@ namespace SolmeRen.ViewModels
             {
                 unprotectableFileCount = value;
                 this.OnPropertyChanged("UnprotectableFileCount");
-                this.OnPropertyChanged("UnprotectableFileMessage");
+                this.OnPropertyChanged("UnprotectableFileDetails");
             }
         }
         public string UnprotectableFileDetails

@@ -2,12 +2,9 @@ using System.Windows;
 
 using SolmeRen.Messaging;
 using SOLROTIA.Messaging;
-using SOLROTIA.LocalServer.Client;
-using SOLROTIA.Common.Config;
 
 using System.Windows.Controls;
 using SOLROTIA.Restore;
-using SolmeRen.Views;
 
 
 namespace SolmeRen.ViewModels

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using SolmeRen.Panels.RestorePanel;
+using static SolmeRen.Panels.RestorePanel;
 using SOLROTIA.Restore;
 using SOLROTIA.Restore.EngineEvents;
 using SOLROTIA.Logging;

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Data;
-using Utility.TreeView;
 
 namespace SolmeRen.BackupSelector.Converters
 {
