@@ -73,7 +73,7 @@ namespace SOLROTIA.P2P
                     return;
                 }
                 ConnectionResult = P2PTransportProxy.Instance.OpenConnection(TargetPeer, noImcomingLimit, relayMode, types);
-                if (ConnectionResult == P2PConnectionResult.Success)
+                if (ConnectionResult == P2PConnectionResult.ConnectionSucceeded)
                 {
                     IsConnected = true;
                     if (IsCancellationPending)

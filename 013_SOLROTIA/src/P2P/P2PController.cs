@@ -133,7 +133,7 @@ namespace SOLROTIA.P2P
                 // goes ahead over the relay.
                 if (pkt.ForceRelay == default(RelayMode))
                 {
-                    if (!(IsRestore && MyNatType == NatType.No_Nat))
+                    if (!(IsRestore && MyNatType == NatType.Direct_Internet))
                         return P2PConnectionResult.IAmRelayOnly;
                 }
             }

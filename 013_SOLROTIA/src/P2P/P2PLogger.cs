@@ -17,6 +17,15 @@ namespace SOLROTIA.P2P
         public const int BWTestingLog = 0x80000;
         public const int NDLog = 0x100000;
 
+        /// <summary>Flag names the UDT classes log under.</summary>
+        public static class LogLevel
+        {
+            public const int LEVEL_1 = UDTLogSender;
+            public const int LEVEL_2 = UDTLogReceiver;
+            public const int LEVEL_8 = UDTLogBuffer;
+            public const int VERBOSE = UDTLogCC;
+        }
+
         static int logFlags;
 
         string connectionID = "()";
@@ -73,5 +82,22 @@ namespace SOLROTIA.P2P
                 LANVADEXLogger.Debug(LogKey.ArchiveateP2P, log);
             }
         }
+    }
+
+    /// <summary>Flag names the signalling connection and RemotePeer log under.</summary>
+    public static class P2PLogFilter
+    {
+        public const int FILTER_SRConnection = P2PLogger.SRSConnectionLog;
+        public const int FILTER_RemotePeer = P2PLogger.RemotePeerEntryLog;
+    }
+}
+
+namespace SOLROTIA.Logging
+{
+    /// <summary>Log keys of the P2P connection and bandwidth test.</summary>
+    public static class P2PLogKeys
+    {
+        public const LogKey BWTesting = LogKey.BT;
+        public const LogKey P2PConnection = LogKey.P2P;
     }
 }

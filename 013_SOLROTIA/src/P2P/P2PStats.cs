@@ -40,7 +40,7 @@ namespace SOLROTIA.P2P
 
         private static void UploadStats(Object sender, ElapsedEventArgs e)
         {
-            LANVADEXLogger.Debug(DL.Keys.P2P, "P2PStats: upload p2p " + p2pStatsToSend);
+            LANVADEXLogger.Debug(LogKey.P2P, "P2PStats: upload p2p " + p2pStatsToSend);
             var statsService = new StatsProxyWrapper(new Credentials(CurrentConfig.Instance.MachineStorageName.ToString(), CurrentConfig.Instance.MachinePassword));
             try
             {

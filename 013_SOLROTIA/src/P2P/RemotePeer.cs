@@ -7,7 +7,6 @@ using SOLROTIA.P2P.SRProtocol;
 using SOLROTIA.NatDetection.Client;
 using SOLROTIA.UDT;
 using SOLROTIA.UDT.utils;
-using SOLROTIA.UDT.socket;
 using System.Security.Cryptography;
 using SOLROTIA.Config;
 using System.IO;
@@ -166,7 +165,7 @@ namespace SOLROTIA.P2P
 
             // Without NAT the local address is already reachable, so no outside address or
             // pre-opened socket is needed.
-            if (P2PController.MyNatType != NatType.No_Nat)
+            if (P2PController.MyNatType != NatType.Direct_Internet)
             {
                 if (!AddressGetter.GetOutsideAddressAndSocket(P2PController.NDServerEP, out outsideAddress, out udpSocket))
                 {

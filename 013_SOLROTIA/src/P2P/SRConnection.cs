@@ -157,7 +157,7 @@ namespace SOLROTIA.P2P
 
             bool isBackupTransfer = false;
             P2PConnectionResult result = P2PController.CheckToAcceptPeer(pkt, out isBackupTransfer);
-            if (result != P2PConnectionResult.SUCCESS)
+            if (result != P2PConnectionResult.ConnectionSucceeded)
             {
                 RejectIncomingPeer(pkt.FromUserId, result, pkt.SeqNo);
                 return;

@@ -214,9 +214,8 @@ namespace SOLROTIA.UDT
                         timeout = 0;
                     }
 
-                    // Socket.Poll takes microseconds, while this timeout is in milliseconds, so
-                    // the wait is 1000 times shorter than computed.
-                    bool bDataAvailable = udpSocket.Poll(timeout, SelectMode.SelectRead);
+                    // Socket.Poll takes microseconds; this timeout is in milliseconds.
+                    bool bDataAvailable = udpSocket.Poll(timeout * 1000, SelectMode.SelectRead);
 
                     // see if there is an error in socket reading
                     if (bDataAvailable)

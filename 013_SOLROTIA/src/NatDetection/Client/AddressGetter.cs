@@ -10,7 +10,7 @@ namespace SOLROTIA.NatDetection.Client
         {
             socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
-            NDResponsePacket resPacket = NDTest.Test(socket, remoteEP, PacketTypes.Test1);
+            NDResponsePacket resPacket = NDTest.Test(socket, remoteEP, PacketTypes.ReqNoChange);
             if (resPacket == null)
             {
                 outsideAddress = null;

@@ -66,7 +66,7 @@ namespace SOLROTIA.NatDetection.Client
             // Filtering Test:
             // test one: to primary, expect change addr and port in response
             LANVADEXLogger.Debug(LogKey.NatDetection,"Performing test one(to primary) for filtering");
-            NDResponsePacket resPacket = NDTest.Test(filterSocket, ServerEP, PacketTypes.Test1);
+            NDResponsePacket resPacket = NDTest.Test(filterSocket, ServerEP, PacketTypes.ReqNoChange);
             if (resPacket == null)
             {
                 // nothing can get to client, we can't decide nat type
@@ -92,7 +92,7 @@ namespace SOLROTIA.NatDetection.Client
             if (fDirectInternet)
             {
                 LANVADEXLogger.Debug(LogKey.NatDetection,"Direct internet, Performing test two(changed addr&port, to primary) for filtering");
-                resPacket = NDTest.Test(filterSocket, ServerEP, PacketTypes.Test2);
+                resPacket = NDTest.Test(filterSocket, ServerEP, PacketTypes.ReqChangeAddrAndPort);
                 if (resPacket != null)
                 {
                     FirewallType = NatType.Direct_Internet;
@@ -118,7 +118,7 @@ namespace SOLROTIA.NatDetection.Client
                 IPEndPoint mappedEP = resPacket.MappedAddress;
                 // test two: to primary, same port, lt addr
                 LANVADEXLogger.Debug(LogKey.NatDetection,"Natted, Performing test two(changed addr&port, to primary) for filtering");
-                resPacket = NDTest.Test(filterSocket, ServerEP, PacketTypes.Test2);
+                resPacket = NDTest.Test(filterSocket, ServerEP, PacketTypes.ReqChangeAddrAndPort);
                 if (resPacket != null)
                 {
                     LANVADEXLogger.Debug(LogKey.NatDetection,"Natted, endpoint independent filtering");
@@ -128,7 +128,7 @@ namespace SOLROTIA.NatDetection.Client
                 {
                     // test three to primary, same port, same addr
                     LANVADEXLogger.Debug(LogKey.NatDetection,"Natted, Performing test three(changed port, to primary)  for filtering");
-                    resPacket = NDTest.Test(filterSocket, ServerEP, PacketTypes.Test3);
+                    resPacket = NDTest.Test(filterSocket, ServerEP, PacketTypes.ReqChangePort);
                     if (resPacket == null)
                     {
                         flitering = NatFiltering.AddressAndPortDependent;
@@ -144,7 +144,7 @@ namespace SOLROTIA.NatDetection.Client
                 // Mapping Test:
                 // test one II, to secondary, ip&port expected
                 LANVADEXLogger.Debug(LogKey.NatDetection,"Performing test one II(to alt addr/alt port) for mapping later");
-                resPacket = NDTest.Test(filterSocket, altEP, PacketTypes.Test1);
+                resPacket = NDTest.Test(filterSocket, altEP, PacketTypes.ReqNoChange);
                 // if we got timeout
                 // we've found there is an firewall            
                 // if the mapping is same with the mapping then there is no symmetric nat
@@ -158,7 +158,7 @@ namespace SOLROTIA.NatDetection.Client
 
                 // test one to primary again
                 LANVADEXLogger.Debug(LogKey.NatDetection,"Performing test one(to primary) for mapping");
-                resPacket = NDTest.Test(mappingSocket, ServerEP, PacketTypes.Test1);
+                resPacket = NDTest.Test(mappingSocket, ServerEP, PacketTypes.ReqNoChange);
 
                 if (resPacket == null)
                 {
@@ -172,7 +172,7 @@ namespace SOLROTIA.NatDetection.Client
                 mappedEP = resPacket.MappedAddress;
 
                 LANVADEXLogger.Debug(LogKey.NatDetection,"Performing test one II(to alt addr/alt port) for mapping");
-                resPacket = NDTest.Test(mappingSocket, altEP, PacketTypes.Test1);            
+                resPacket = NDTest.Test(mappingSocket, altEP, PacketTypes.ReqNoChange);            
                 if (resPacket == null)
                 {
                     // nothing can get to client, we can't decide nat type
@@ -205,7 +205,7 @@ namespace SOLROTIA.NatDetection.Client
             {
                 if (FirewallType == NatType.Full_Cone ||
                     FirewallType == NatType.Restricted_Port_Cone ||
-                    FirewallType == NatType.Restricted_Port_Cone)
+                    FirewallType == NatType.Restricted_Cone)
                 {
                     FirewallType = (NatType)(((int)FirewallType)+1);
                 }

@@ -47,7 +47,7 @@ namespace SOLROTIA.NatDetection.Client
                     recvPacket = PacketParser.ParsePacket(buffer, receiveNum);
 
                     // check if it's the correct response packet
-                    if (recvPacket.Type == PacketTypes.NatDetectionResponse
+                    if (recvPacket.Type == PacketTypes.Response
                         && recvPacket.SeqNo == sendingPacket.SeqNo)
                     {
                         P2P.P2PLogger.StaticDebugLog(P2P.P2PLogger.NDLog, "receive " + recvPacket + " FOR " + sendingPacket);

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Net;
 using System.Net.Sockets;
 using SOLROTIA.UDT;
-using SOLROTIA.UDT.socket;
 using System.Security.Cryptography;
 using SOLROTIA.Config;
 using SOLROTIA.Logging;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using SOLROTIA.NatDetection.Client;
-using SOLROTIA.P2P.Core.Udp;
 
 namespace SOLROTIA.P2P.SRProtocol
 {

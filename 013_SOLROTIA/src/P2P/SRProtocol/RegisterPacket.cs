@@ -13,13 +13,13 @@ namespace SOLROTIA.P2P.SRProtocol
         public RegisterPacket()
         {
             Type = SRPacketTypes.PT_SR_Register;
-            ChallengerResponse = new byte[16];
+            ChallengerResponse = new byte[32];
         }
 
         public RegisterPacket(bool isRestore)
         {
-            Type = isRestore ? SRPacketTypes.PT_SR_InitiateRestoreRegister : SRPacketTypes.PT_SR_Register;
-            ChallengerResponse = new byte[16];
+            Type = isRestore ? SRPacketTypes.PT_SR_RegisterRestore : SRPacketTypes.PT_SR_Register;
+            ChallengerResponse = new byte[32];
         }
 
         public override void _Decode(BinaryReader reader)

@@ -234,7 +234,7 @@ namespace SOLROTIA.P2P.SRProtocol
                 return false;
             }
 
-            PacketParser.ParseAndHandlePacket(buffer, size, this.response);
+            PacketParser.ParseAndHandlePacket(buffer, packetSize, this.response);
 
             usedBytes = packetSize;
 
