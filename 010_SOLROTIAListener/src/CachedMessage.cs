@@ -27,7 +27,7 @@ namespace SOLROTIA.Listener
 
                 // Read can return fewer bytes than asked, so it loops until the buffer is full.
                 while(readThusFar < fs.Length)
-                    readThusFar += fs.Read(toReturn, readThusFar, (int)fs.Length);
+                    readThusFar += fs.Read(toReturn, readThusFar, (int)fs.Length - readThusFar);
             }
             
             // Only the six queued message types can be rebuilt; any other type number in the name
@@ -83,7 +83,7 @@ namespace SOLROTIA.Listener
             // Convert.ToInt32 throw.
             string simpleFileName = fileName.Split('.')[1];
 
-            return (P2PMessageType) Convert.ToInt32(simpleFileName);
+            return (P2PMessageType) System.Convert.ToInt32(simpleFileName);
         }
     }
 }

@@ -62,7 +62,7 @@ namespace SOLROTIA.Listener
                         if (getMsgThusFar >= 5)
                             break;
 
-                        string[] incomingMessages = Directory.GetFiles(ld.BackupRemoteIncomingDir(Config.CurrentConfig.Instance.MachineStorageName), "*.incomingmessage");
+                        var incomingMessages = Directory.GetFiles(ld.BackupRemoteIncomingDir(Config.CurrentConfig.Instance.MachineStorageName), "*.incomingmessage");
 
                         foreach (string incomingMessage in incomingMessages)
                         {

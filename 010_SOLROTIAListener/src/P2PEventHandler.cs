@@ -5,6 +5,7 @@ using SOLROTIA.P2P.Message;
 using SOLROTIA.P2P.Message.Contents;
 using SOLROTIA.Listener.MessageHandlers;
 using SOLROTIA.Common.Threading;
+using SOLROTIA.Common.Exceptions;
 using SOLROTIA.Logging;
 using SOLROTIA.Database.Record;
 using SOLROTIA.Listener.RestoreRequest;
@@ -38,6 +39,9 @@ namespace SOLROTIA.Listener
                 P2PTransportProxy.Instance.Events.RecvRSVRequest += Events_RecvRSVRequest;
                 P2PTransportProxy.Instance.Events.RecvRSVResponse += Events_RecvRSVResponse;
                 P2PTransportProxy.Instance.Events.RecvDeleteStoredFrags += Events_RecvDeleteStoredFrags;
+                P2PTransportProxy.Instance.Events.RecvRestoreTransfer += Events_RecvRestoreTransfer;
+                P2PTransportProxy.Instance.Events.RecvCancelRestore += Events_RecvCancelRestore;
+                P2PTransportProxy.Instance.Events.RecvResumeRestore += Events_RecvResumeRestore;
             }
             
         }
@@ -136,6 +140,15 @@ namespace SOLROTIA.Listener
         void Events_RecvBackupTransfer(object sender, P2PMessageRecvEventArgs args)
         {   
             incomingMessageQueue.AddToQueue(args.MessageContents);
+        }
+        void Events_RecvCancelRestore(object sender, P2PMessageRecvEventArgs e)
+        {
+            CancelRequestProcessor(e.MessageContents.SenderName);
+        }
+
+        void Events_RecvResumeRestore(object sender, P2PMessageRecvEventArgs e)
+        {
+            RequestSupervisor.ServiceRequests();
         }
         #endregion
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 
-using SOLROTIA.Common.Helpers;
 using SOLROTIA.Config;
 using SOLROTIA.Common.Drive;
 using SOLROTIA.Logging;

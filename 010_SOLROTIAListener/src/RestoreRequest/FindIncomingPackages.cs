@@ -40,7 +40,7 @@ namespace SOLROTIA.Listener.RestoreRequest
 
                 // Matches any file whose name ends with the source machine GUID and
                 // ".RecvPackageV2".
-                string[] packages = Directory.GetFiles(incomingDir, pattern);
+                var packages = Directory.GetFiles(incomingDir, pattern);
 
                 foreach (string package in packages)
                 {
@@ -62,7 +62,7 @@ namespace SOLROTIA.Listener.RestoreRequest
                             // Read may return fewer bytes than asked, so it loops until the length
                             // is reached.
                             while(readThusFar < fsRead.Length)
-                                readThusFar += fsRead.Read(packageIfValid, readThusFar, (int)fsRead.Length);
+                                readThusFar += fsRead.Read(packageIfValid, readThusFar, (int)fsRead.Length - readThusFar);
                         }
                         FoundPackages.Add(packageIfValid);
                     }

@@ -32,7 +32,7 @@ namespace SOLROTIA.Listener.RestoreRequest
             {
                 // Files are matched by name prefix, so a GUID removes only that machine's restore
                 // files.
-                string[] failedJobs = Directory.GetFiles(ld.RestoreWorkingDir(Config.CurrentConfig.Instance.MachineStorageName), search + "*");
+                var failedJobs = Directory.GetFiles(ld.RestoreWorkingDir(Config.CurrentConfig.Instance.MachineStorageName), search + "*");
                 foreach (string failedJob in failedJobs)
                 {
                     try

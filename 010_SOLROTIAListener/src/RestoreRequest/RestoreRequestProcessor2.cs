@@ -155,7 +155,7 @@ namespace SOLROTIA.Listener.RestoreRequest
         private bool SendIncomingPackages(P2P.P2PConnection conn)
         {
             var ffp = new FindIncomingPackages(RestoreRequest.SourceMachineName);
-            Computer.LocalMachine.LifeboatDriveLoop(ffp, Canceller);
+            Common.Computer.LocalMachine.LifeboatDriveLoop(ffp, Canceller);
             foreach (var package in ffp.FoundPackages)
             {
                 if (!SendPackage(conn, package))
@@ -225,6 +225,9 @@ namespace SOLROTIA.Listener.RestoreRequest
                 {
                     LANVADEXLogger.Debug(LogKey.RestoreTraffic, "FAILED sending restore package to " + RestoreRequest.DestinationMachineName);
                     retries++;
+                    // A failed send closes the connection; the caller opens a new one.
+                    if (!conn.IsConnected)
+                        break;
                     EngineState.WorkWait( 5000, Canceller );
                 }
                 else
@@ -237,12 +240,12 @@ namespace SOLROTIA.Listener.RestoreRequest
         }
 
         /// <summary>
-        /// Only AllFragsByHashSet is supported; any other type throws, and ProcessRequest still
+        /// Only GetJustThese is supported; any other type throws, and ProcessRequest still
         /// deletes the record.
         /// </summary>
         private StoredFragsContents GetStoredFragsMessage(RestoreRequestRecord request)
         {
-            if (request.RequestType == RestoreRequestRecord.RequestTypes.AllFragsByHashSet)
+            if (request.RequestType == RestoreRequestRecord.RequestTypes.GetJustThese)
                 return new P2P.Message.Contents.StoredFragsContents(CurrentConfig.Instance.MachineStorageName,
                     StoredFragCounter.GetCount(request.SourceMachineName, CurrentConfig.Instance.MachineStorageName, request.ChunksHashSet, Canceller));
             else

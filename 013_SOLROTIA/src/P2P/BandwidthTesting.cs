@@ -38,7 +38,7 @@ namespace SOLROTIA.P2P
             {
                 // Create a UdpClient that will not actually send the data since there are not
                 // packets that get sent until Send or BeginSend is called.
-                UdpClient udpc = new UdpClient("SRS.example", 1217);                
+                UdpClient udpc = new UdpClient(Globals.ServerHost("SRS.example"), 1217);                
                 localIPAddress = ((IPEndPoint)udpc.Client.LocalEndPoint).Address.ToString();
                 udpc.Close();
             }

@@ -10,6 +10,15 @@ namespace SOLROTIA.P2P
         public const string STUNAddress = "stun1.peerservice.example";
         public const string TURNAddress = "relay.peerservice.example";
 
+        /// <summary>
+        /// The app setting P2PServerHost, when present, stands for all the P2P servers' host
+        /// names (e.g. "localhost" for the stand-ins in stubs/P2PServers).
+        /// </summary>
+        public static string ServerHost(string name)
+        {
+            return System.Configuration.ConfigurationManager.AppSettings["P2PServerHost"] ?? name;
+        }
+
         public const int SRSPort = 1317;
         public const int NDServerPort = 1318;
         public const int RelayServerPort = 1320;

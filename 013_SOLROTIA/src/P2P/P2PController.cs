@@ -43,9 +43,9 @@ namespace SOLROTIA.P2P
         {
             // Each endpoint is resolved once, here, through DNS. Any of them can be null if the
             // name has no IPv4 address.
-            NDServerEP = P2PUtils.GetIPEPFromServerNameAndPort("stun1.peerservice.example", 1318);
-            SRSServerEP = P2PUtils.GetIPEPFromServerNameAndPort("srs.peerservice.example", 1317);
-            RelayServerEP = P2PUtils.GetIPEPFromServerNameAndPort("relay.peerservice.example", 1320);
+            NDServerEP = P2PUtils.GetIPEPFromServerNameAndPort(Globals.ServerHost(Globals.STUNAddress), Globals.NDServerPort);
+            SRSServerEP = P2PUtils.GetIPEPFromServerNameAndPort(Globals.ServerHost(Globals.SRSAddress), Globals.SRSPort);
+            RelayServerEP = P2PUtils.GetIPEPFromServerNameAndPort(Globals.ServerHost(Globals.TURNAddress), Globals.RelayServerPort);
 
             // Starts empty, so every offer is refused as MsgTypesNotAccepted until the caller
             // fills this list.

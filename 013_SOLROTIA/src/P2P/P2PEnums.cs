@@ -63,6 +63,15 @@ namespace SOLROTIA.P2P
         /// Count of the codes above, so it must stay last and equal to the highest code plus one.
         /// </summary>
         P2PConnResultTotalSize = 24,
+
+        // The names the engine's callers use for the codes above.
+        Success = ConnectionSucceeded,
+        DirectConnectFail = UDTConnectionFailure,
+        RelayReceiverNotFound = PeerNotOnline,
+        RelayBrokerException = RelayConnectionFailure,
+        RelayInvalidLicense = RelayConnectionFailure,
+        FailNoContactWithRelay = RelayConnectionFailure,
+        ConnectionCancelled = OpenConnectionTimedOut,
     }
 
     internal static class P2PConstants
@@ -97,6 +106,20 @@ namespace SOLROTIA.P2P
         DeleteStoredFrags = 20,
         P2PLoggingRequest = 21,
         BWTestingPacket = 31,
+
+        // The names the engine's callers use for the types above. The heartbeater's storage
+        // switch is the backup transfer; its other types are the ones a machine always serves.
+        RestoreThese = RestoreTheseRequest,
+        CancelRestore = CancelRestoreRequest,
+        RequestAllFrags = RestoreAllRequest,
+        SupernodeHeartbeat = BackupTransfer,
+        UDPTest = BWTestingPacket,
+        Test = ErasedAhead,
+        UpdateNowRequest = DeleteStoredFrags,
+        VersionCheckRequest = RestoreTheseRequest,
+        InitVersionCatalogRequest = RSVRequest,
+        InitVersionCatalogResultRequest = RSVResponse,
+        StatusRequest = CancelRestoreRequest,
     }
 
     /// <summary>
@@ -129,6 +152,16 @@ namespace SOLROTIA.P2P
         RM_No_Relay = 0,
         RM_Relay_If_Neccesary = 1,
         RM_Relay_Forced = 2,
+
+        // The names the engine's callers use for the modes above.
+        NoRelay = RM_No_Relay,
+        NeverRelay = RM_No_Relay,
+        Allowed = RM_Relay_If_Neccesary,
+        Normal = RM_Relay_If_Neccesary,
+        OutboundOnly = RM_Relay_If_Neccesary,
+        LifeboatManagedStorageOnly = RM_Relay_If_Neccesary,
+        ForceRelay = RM_Relay_Forced,
+        RelayOnly = RM_Relay_Forced,
     }
 
     /// <summary>

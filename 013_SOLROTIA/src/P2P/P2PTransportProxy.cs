@@ -198,15 +198,6 @@ namespace SOLROTIA.P2P
                 this.userName = SOLROTIA.Config.CurrentConfig.Instance.MachineStorageName;
                 this.password = SOLROTIA.Config.CurrentConfig.Instance.MachinePassword;
             }
-            bool isProdRelease = false;
-            // Always true. The false assignment above has no effect.
-            isProdRelease = true;
-            char[] statsFilePath = string.Format(CultureInfo.InvariantCulture, "{0}{1}",
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"\PeerVault\p2pstats").ToCharArray();
-            // Must run before any other native entry point. It also hands the native side the
-            // callback delegate that all later events come through.
-            InitP2PProxy("srs.peervault.example".ToCharArray(), "stun1.peervault.example".ToCharArray(), "relay.peervault.example".ToCharArray(), 
-                this.userName.ToString().ToCharArray(), SRSConverter.GetSRSPassword(this.password, this.userName.ToString()).ToCharArray(), statsFilePath, isProdRelease, CppCallBackDelegate);            
        }
 
         /// <summary>
@@ -216,6 +207,9 @@ namespace SOLROTIA.P2P
         /// <param name="e"></param>
         protected void DoHeartbeatCheck(Object sender, ElapsedEventArgs e)
         {
+            // A dropped signalling connection counts as signed out, so the heartbeat signs in again.
+            if (!P2PController.IsRegistered)
+                this.IsRegistered = false;
             // Whichever branch runs, the timer is started again at the end. AutoReset is false, so
             // each check schedules the next one, and a paused proxy keeps ticking without doing
             // any work.
@@ -806,54 +800,160 @@ namespace SOLROTIA.P2P
             }
         }
 
-        #region CPP native dll functions
+        #region Transport functions, served by the managed transport (P2PController, RemotePeer)
 
         private unsafe delegate int CppCallBackDel(CallbackType cbType, StringBuilder stringArg, ref int intArg, byte* byteArrayArg);
 
         /// <summary>
-        /// The strings are passed as char arrays with no terminator added by this code. The native
-        /// side works out their length on its own.
+        /// The types offers may carry, handed to P2PController on every register.
         /// </summary>
-        [DllImport("P2P.Transport.dll", EntryPoint = "InitP2PProxy", SetLastError = true)]
-        private static extern unsafe void InitP2PProxy(char[] sipAddress, char[] stunAddress, char[] turnAddress, char[] userName,
-                                                     char[] userPassword,char[] statsFilePath, bool isProdRelease, CppCallBackDel CppCallBackDelegate);
-            
-        [DllImport("P2P.Transport.dll", EntryPoint = "RegisterP2PProxy", SetLastError = true)]
-        private static extern RegisterResult RegisterP2PProxy(bool isRestore);
-        
-        [DllImport("P2P.Transport.dll", EntryPoint = "OpenConnection", SetLastError = true)]
-        private static extern P2PConnectionResult OpenConnection(char[] targetUserName, bool noImcomingLimit, RelayMode relayMode, P2PMessageType[] typesArray, int arraySize);
+        private static readonly List<P2PMessageType> AcceptedTypes = new List<P2PMessageType>();
 
-        [DllImport("P2P.Transport.dll", EntryPoint = "CloseConnection", SetLastError = true)]
-        private static extern int CloseConnection(char[] targetUserName, bool bForcedClose); 
-        
-        [DllImport("P2P.Transport.dll", EntryPoint = "SendMsg", SetLastError = true)]
-        private static extern int SendMsg(char[] targetUserName, byte[] pData, int iLen, out int sendingRate, out int droppedPackets);
+        /// <summary>
+        /// The open connections, by target peer name.
+        /// </summary>
+        private static readonly Dictionary<string, RemotePeer> OpenPeers = new Dictionary<string, RemotePeer>();
 
-        [DllImport("P2P.Transport.dll", EntryPoint = "Pause", SetLastError = true)]
-        private static extern void Pause();
+        private RegisterResult RegisterP2PProxy(bool isRestore)
+        {
+            if (P2PController.UserName != this.userName)
+            {
+                P2PController.Init(this.userName.ToString(), this.SRSPassword);
+                P2PController.DoNatDetection();
+            }
+            P2PController.AcceptedMessages = AcceptedTypes;
+            P2PController.Register(isRestore);
+            return P2PController.srConnection.RegResult;
+        }
 
-        [DllImport("P2P.Transport.dll", EntryPoint = "IsConnectionInUse", SetLastError = true)]
-        private static extern bool IsConnectionInUse(char[] targetUserName);
+        private static P2PConnectionResult OpenConnection(char[] targetUserName, bool noImcomingLimit, RelayMode relayMode, P2PMessageType[] typesArray, int arraySize)
+        {
+            string target = new string(targetUserName);
+            RemotePeer peer = new RemotePeer(false);
+            P2PConnectionResult result = peer.ConnectToPeer(new Guid(target), noImcomingLimit, relayMode, typesArray);
+            if (result != P2PConnectionResult.ConnectionSucceeded)
+            {
+                peer.Close();
+                return result;
+            }
+            lock (OpenPeers)
+            {
+                OpenPeers[target] = peer;
+            }
+            return result;
+        }
 
-        [DllImport("P2P.Transport.dll", EntryPoint = "SetAcceptedMessageTypes", SetLastError = true)]
-        private static extern void SetAcceptedMessageTypes(P2PMessageType[] typesArray, int arraySize, AcceptedMessageMode mode);
+        private static int CloseConnection(char[] targetUserName, bool bForcedClose)
+        {
+            RemotePeer peer;
+            lock (OpenPeers)
+            {
+                if (!OpenPeers.TryGetValue(new string(targetUserName), out peer))
+                    return 0;
+                OpenPeers.Remove(new string(targetUserName));
+            }
+            peer.Close();
+            return 1;
+        }
 
-        [DllImport("P2P.Transport.dll", EntryPoint = "ChangeSendingRate", SetLastError = true)]
-        private static extern void ChangeSendingRate(float ratio);  //for peer sending rate control
+        private static int SendMsg(char[] targetUserName, byte[] pData, int iLen, out int sendingRate, out int droppedPackets)
+        {
+            sendingRate = 0;
+            droppedPackets = 0;
+            RemotePeer peer;
+            lock (OpenPeers)
+            {
+                if (!OpenPeers.TryGetValue(new string(targetUserName), out peer))
+                    return (int)P2PSendMsgResult.ValidUserNotFound;
+            }
+            int sendTimeInMS = 0;
+            P2PSendMsgResult result = peer.SendMessage(pData, iLen, ref sendTimeInMS);
+            P2PStats.SendSucceeded(result == P2PSendMsgResult.Succeeded);
+            if (result != P2PSendMsgResult.Succeeded)
+                return (int)result;
+            P2PController.RecordSendAndRecvMsgResult((P2PMessageType)pData[(int)SharedConstants.P2PMessage_ReservedBytes], true, iLen, sendTimeInMS);
+            return iLen;
+        }
 
-        [DllImport("P2P.Transport.dll", EntryPoint = "GetP2PStatsFromCPP", SetLastError = true)]
-        private static extern bool GetP2PStatsFromCPP(ref int succConn, ref int failconn,
+        private static void Pause()
+        {
+            lock (OpenPeers)
+            {
+                foreach (RemotePeer peer in OpenPeers.Values)
+                    peer.Close();
+                OpenPeers.Clear();
+            }
+            P2PController.Close();
+        }
+
+        private static bool IsConnectionInUse(char[] targetUserName)
+        {
+            lock (OpenPeers)
+            {
+                return OpenPeers.ContainsKey(new string(targetUserName));
+            }
+        }
+
+        private static void SetAcceptedMessageTypes(P2PMessageType[] typesArray, int arraySize, AcceptedMessageMode mode)
+        {
+            lock (AcceptedTypes)
+            {
+                if (mode == AcceptedMessageMode.SetAcceptedMessage)
+                    AcceptedTypes.Clear();
+                foreach (P2PMessageType type in typesArray)
+                {
+                    if (mode == AcceptedMessageMode.RemoveAcceptedMessage)
+                        AcceptedTypes.Remove(type);
+                    else if (!AcceptedTypes.Contains(type))
+                        AcceptedTypes.Add(type);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The managed transport has no sending-rate control, so the ratio is only logged.
+        /// </summary>
+        private static void ChangeSendingRate(float ratio)
+        {
+            LANVADEXLogger.Debug(LogKey.P2PServices, "peer sending rate ratio " + ratio);
+        }
+
+        /// <summary>
+        /// Hands over the counts P2PStats gathered since the last call and starts them afresh.
+        /// </summary>
+        private static bool GetP2PStatsFromCPP(ref int succConn, ref int failconn,
                     ref int succSend, ref int failSend, ref int KBytesRelayed, ref int KBytesSent,
                     ref int KByteRecved, ref int MsgSentKB, ref int MsgRecvedKB,
                     ref int TransferSentKB, ref int TransferRecvedKB, ref int RestoreSentKB,
-                    ref int RestoreRecvedKB, ref int MiscSentKB, ref int MiscRecvedKB, ref int SendingBitrateKBS);
+                    ref int RestoreRecvedKB, ref int MiscSentKB, ref int MiscRecvedKB, ref int SendingBitrateKBS)
+        {
+            P2PStatsDTO stats = Interlocked.Exchange(ref P2PStats.p2pStatsToSend, new P2PStatsDTO());
+            succConn = stats.SuccessfulConn; failconn = stats.FailedConn;
+            succSend = stats.SuccessfulSend; failSend = stats.FailedSend;
+            KBytesRelayed = stats.bytesRelayed; KBytesSent = stats.KBytesSent; KByteRecved = stats.KBytesRecved;
+            MsgSentKB = stats.MsgSentKB; MsgRecvedKB = stats.MsgRecvedKB;
+            TransferSentKB = stats.TransferSentKB; TransferRecvedKB = stats.TransferRecvedKB;
+            RestoreSentKB = stats.RestoreSentKB; RestoreRecvedKB = stats.RestoreRecvedKB;
+            MiscSentKB = stats.MiscSentKB; MiscRecvedKB = stats.MiscRecvedKB;
+            SendingBitrateKBS = stats.SendingBRKBS;
+            return true;
+        }
 
-        [DllImport("P2P.Transport.dll", EntryPoint = "GetBandwidthInfo", SetLastError = true)]
-        private static extern bool GetBandwidthInfo(out int kbUpload, out int kbDownload);
+        /// <summary>
+        /// The managed transport measures no bandwidth of its own, so there is no result.
+        /// </summary>
+        private static bool GetBandwidthInfo(out int kbUpload, out int kbDownload)
+        {
+            kbUpload = kbDownload = 0;
+            return false;
+        }
 
-        [DllImport("P2P.Transport.dll", EntryPoint = "DoNatTypeChecking", SetLastError = true)]
-        private static extern void DoNatTypeChecking();
+        private void DoNatTypeChecking()
+        {
+            P2PController.DoNatDetection();
+            this.FirewallType = (int)P2PController.MyNatType;
+            this.UdpFirewallType = P2PController.MyNatType.ToString();
+        }
         #endregion
         private string password;
         public Guid userName;

@@ -31,15 +31,11 @@ namespace SOLROTIA.P2P.Message.Contents
 
         public RestoreTheseContents() { }
 
-        /// <summary>
-        /// ObjectVersion is this class's constant 3, so ForceRelay is always read here, whatever
-        /// version the sender wrote.
-        /// </summary>
         protected override void InitializeSubContents(BinaryReader reader)
         {
             IncludeChunkList = new ChunkDescriptionList(reader);
 
-            if (ObjectVersion > 2)
+            if (FileVersion > 2)
                 ForceRelay = reader.ReadBoolean();
             else
                 ForceRelay = false;
