@@ -1,0 +1,98 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using SOLROTIA.Common.ChunkData;
+using SOLROTIA.Common.Threading;
+using SOLROTIA.Listener;
+using SOLROTIA.P2P;
+using SOLROTIA.P2P.Message.Contents;
+using SOLROTIA.Shared;
+using Xunit;
+
+namespace SOLROTIA.Tests
+{
+    /// <summary>
+    /// Two machines on this machine, each in its own AppDomain (the transport is static) with its
+    /// own identity in its own config file, through the stand-ins in stubs/P2PServers.
+    /// </summary>
+    public class P2PTests
+    {
+        /// <summary>One machine's engine side, living in its own AppDomain.</summary>
+        public class Machine : MarshalByRefObject
+        {
+            RestoreTheseContents received;
+            readonly ManualResetEvent arrived = new ManualResetEvent(false);
+
+            public bool Register()
+            {
+                TestLog.Ensure();
+                P2PTransportProxy.Instance.Register(false);
+                return P2PTransportProxy.Instance.IsRegistered;
+            }
+
+            public void Listen()
+            {
+                P2PTransportProxy.Instance.Events.RecvRestoreThese += (s, e) => { received = (RestoreTheseContents)e.MessageContents; arrived.Set(); };
+                new P2PEventHandler();
+                P2PTransportProxy.Instance.SetAcceptedMessageTypes(P2PMessageType.RestoreTheseRequest);
+            }
+
+            public bool Send(Guid target, int restoreRequestID)
+            {
+                using (var conn = new P2PConnection(target, true, RelayMode.Allowed, new OperationCanceller(), P2PMessageType.RestoreTheseRequest))
+                {
+                    return conn.IsConnected && conn.SendMessage(new RestoreTheseContents(P2PTransportProxy.Instance.userName, P2PTransportProxy.Instance.userName, new ChunkDescriptionList(), restoreRequestID, false));
+                }
+            }
+
+            public string Received(int seconds)
+            {
+                return arrived.WaitOne(seconds * 1000) ? received.SenderName + "/" + received.RestoreRequestID : null;
+            }
+        }
+
+        static Machine Start(Guid id, string dir)
+        {
+            string config = Path.Combine(dir, id + ".config");
+            File.WriteAllText(config, "<configuration><appSettings>" +
+                "<add key=\"MachineStorageName\" value=\"" + id + "\"/><add key=\"MachineStoragePassword\" value=\"pw-" + id + "\"/>" +
+                "<add key=\"P2PServerHost\" value=\"127.0.0.1\"/></appSettings></configuration>");
+            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
+            AppDomain domain = AppDomain.CreateDomain("machine-" + id, null, setup);
+            return (Machine)domain.CreateInstanceAndUnwrap(typeof(Machine).Assembly.FullName, typeof(Machine).FullName);
+        }
+
+        [Fact]
+        public void RestoreRequestGoesFromOneMachineThroughTheRendezvousToTheOthersListener()
+        {
+            TestLog.Ensure();
+            Guid a = Guid.NewGuid(), b = Guid.NewGuid();
+            string dir = Path.Combine(TestLog.LogPath, "p2p");
+            Directory.CreateDirectory(dir);
+            // Both machines must answer the register challenge with their SRS password.
+            File.WriteAllLines(Path.Combine(dir, "passwords"), new[] {
+                a + "=" + SRSConverter.GetSRSPassword("pw-" + a, a.ToString()),
+                b + "=" + SRSConverter.GetSRSPassword("pw-" + b, b.ToString()) });
+            string servers = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/P2PServers/bin/Release/net48/P2PServers.exe"));
+            using (Process stub = Process.Start(new ProcessStartInfo("mono", "\"" + servers + "\" 127.0.0.1 \"" + Path.Combine(dir, "passwords") + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                try
+                {
+                    stub.StandardOutput.ReadLine();
+                    Machine sender = Start(a, dir), receiver = Start(b, dir);
+                    Assert.True(receiver.Register());
+                    receiver.Listen();
+                    Assert.True(sender.Register());
+
+                    Assert.True(sender.Send(b, 4711));
+                    Assert.Equal(a + "/4711", receiver.Received(30));
+                }
+                finally
+                {
+                    stub.Kill();
+                }
+            }
+        }
+    }
+}
