@@ -24,7 +24,7 @@ namespace SOLROTIA.ControlServer
                 case MachineStatusType.Canceled:
                 case MachineStatusType.EmailVerificationOpen:
                 case MachineStatusType.EmailVerificationExpired:
-                case MachineStatusType.Inactive:
+                case MachineStatusType.InActive:
                     return new ClientFeatureStatus(false, false, false);
                 case MachineStatusType.Active:
                     return HandleActiveAccount(status, canceller);

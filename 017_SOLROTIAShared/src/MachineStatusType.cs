@@ -13,6 +13,10 @@ namespace SOLROTIA.Shared
         NotLicensed,
         Expired,
         Revoked,
-        Dead //hasn't been heard from in a while
+        Dead, //hasn't been heard from in a while
+        Canceled,
+        EmailVerificationOpen,
+        EmailVerificationExpired,
+        BackupSuspended
     }
 }

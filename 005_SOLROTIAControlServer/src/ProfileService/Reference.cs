@@ -78,6 +78,10 @@ namespace SOLROTIA.ControlServer.ProfileService {
         /// <remarks/>
         [System.Runtime.Serialization.EnumMemberAttribute()]
         NotConnected = 2,
+        
+        /// <remarks/>
+        [System.Runtime.Serialization.EnumMemberAttribute()]
+        DirectorVerificationFailed = 3,
     }
     
     /// <summary>

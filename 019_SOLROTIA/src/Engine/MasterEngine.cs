@@ -566,7 +566,7 @@ namespace SOLROTIA.Engine
         {
             try
             {
-                EngineState.Instance.CurrentFeatureStatus = AccountStatusRuleEngine.GetFeatures(AccountStatusCache.CachedStatus);
+                EngineState.Instance.CurrentFeatureStatus = AccountStatusRuleEngine.GetFeatures(AccountStatusCache.CachedStatus, new OperationCanceller());
             }
             catch (Exception ex)
             {

@@ -1,3 +1,5 @@
+using SOLROTIA.ControlServer.AutoUpdateService;
+
 namespace SOLROTIA.AutoUpdate.AutoUpdateService {
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
