@@ -36,6 +36,7 @@ namespace SOLROTIA.Maintenance
         /// </summary>
         public static readonly TimeSpan VerifyStorageTargetsInterval = new TimeSpan(1,0,0); //1 Hr
         public static readonly TimeSpan FileDecayInterval = new TimeSpan(1, 0, 0, 0);
+        public static readonly TimeSpan ProfileUpdateInterval = new TimeSpan(1, 0, 0); //1 Hr
         /// <summary>
         /// Counted in missed hourly checks: 240 misses at one hour each is 10 days before the
         /// machine is out of compliance.
