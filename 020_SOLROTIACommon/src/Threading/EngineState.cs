@@ -73,17 +73,23 @@ namespace SOLROTIA.Common.Threading
 
         /// <summary>
         /// Waits up to the given time, in slices, and returns as soon as the canceller (if any) is
-        /// cancelled.
+        /// cancelled or the thread is interrupted (a stopping worker wakes its thread that way).
         /// </summary>
         public static void WorkWait(int milliseconds, OperationCanceller canceller)
         {
-            for (int waited = 0; waited < milliseconds; waited += WaitSliceMilliseconds)
+            try
             {
-                if (canceller != null && canceller.IsCancellationPending)
+                for (int waited = 0; waited < milliseconds; waited += WaitSliceMilliseconds)
                 {
-                    return;
+                    if (canceller != null && canceller.IsCancellationPending)
+                    {
+                        return;
+                    }
+                    Thread.Sleep(System.Math.Min(WaitSliceMilliseconds, milliseconds - waited));
                 }
-                Thread.Sleep(System.Math.Min(WaitSliceMilliseconds, milliseconds - waited));
+            }
+            catch (ThreadInterruptedException)
+            {
             }
         }
 
