@@ -9,7 +9,7 @@ namespace SOLROTIA.AutoUpdate
         /// </summary>
         public static string GetAutoUpdateAddress()
         {
-            return "https://cs0.TormeTec.example/UpdateService/autoupdate.svc";
+            return SOLROTIA.ControlServer.ProxyWrapper.ProxyHelper.AutoUpdateAddress;
         }
     }
 }

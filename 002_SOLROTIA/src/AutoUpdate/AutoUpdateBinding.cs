@@ -3,19 +3,18 @@ using System.ServiceModel;
 
 namespace SOLROTIA.AutoUpdate
 {
-    class AutoUpdateBinding : WSHttpBinding
+    class AutoUpdateBinding : BasicHttpBinding
     {
         /// <summary>
-        /// User name and password travel in the message over HTTPS, with no session or negotiation,
+        /// User name and password travel with the request, with no session or negotiation,
         /// so each call stands on its own.
         /// </summary>
         internal AutoUpdateBinding()
-            : base(SecurityMode.TransportWithMessageCredential)
+            : base(BasicHttpSecurityMode.TransportCredentialOnly)
         {
-            Security.Message.ClientCredentialType = MessageCredentialType.UserName;
-            ReliableSession.Enabled = false;
-            Security.Message.EstablishSecurityContext = false;
-            Security.Message.NegotiateServiceCredential = false;
+            // The machine's user name and password go as HTTP Basic on each call, as with the
+            // control server's own bindings (005 BaseBinding).
+            Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
 
             OpenTimeout = new TimeSpan(0, 1, 0);
             CloseTimeout = new TimeSpan(0, 1, 0);

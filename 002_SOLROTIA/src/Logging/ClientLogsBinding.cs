@@ -3,17 +3,14 @@ namespace SOLROTIA.Logging
     using System;
     using System.ServiceModel;
 
-    class ClientLogsBinding : WSHttpBinding
+    class ClientLogsBinding : BasicHttpBinding
     {
         public ClientLogsBinding()
-            : base(SecurityMode.TransportWithMessageCredential)
+            : base(BasicHttpSecurityMode.TransportCredentialOnly)
         {
-            // Credentials travel as a user name and password inside each message over HTTPS. With
-            // no security context, every call carries them.
-            Security.Message.ClientCredentialType = MessageCredentialType.UserName;
-            ReliableSession.Enabled = false;
-            Security.Message.EstablishSecurityContext = false;
-            Security.Message.NegotiateServiceCredential = false;
+            // The machine's user name and password go as HTTP Basic on each call, as with the
+            // control server's own bindings (005 BaseBinding).
+            Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
             OpenTimeout = new TimeSpan(0, 1, 0);
             CloseTimeout = new TimeSpan(0, 1, 0);
             SendTimeout = new TimeSpan(0, 5, 0);

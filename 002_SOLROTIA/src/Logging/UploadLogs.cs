@@ -22,7 +22,6 @@ namespace SOLROTIA.Logging
     /// IsValidLog).
     /// </summary>
     private const int LOGLEVEL_POSITION = 1;
-    private const string LOG_SERVICE_ADDRESS = "https://cs0.backupservice.example/LogService/ClientLogs.svc";
 
     /// <summary>
     /// Returns the ".Using" paths of files that failed validation. Afterwards every file still in
@@ -361,7 +360,7 @@ namespace SOLROTIA.Logging
 
     public static string GetAddress()
     {
-      return string.Format(CultureInfo.InvariantCulture, LOG_SERVICE_ADDRESS);
+      return SOLROTIA.ControlServer.ProxyWrapper.ProxyHelper.ClientLogsAddress;
     }
   }
 }

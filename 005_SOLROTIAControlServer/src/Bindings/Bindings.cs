@@ -3,18 +3,15 @@ using System.ServiceModel;
 
 namespace SOLROTIA.ControlServer.Bindings
 {
-    class BaseBinding : WSHttpBinding
+    class BaseBinding : BasicHttpBinding
     {
         public BaseBinding()
             : base()
         {
-            // Transport security with a username in the message. Without security-context
-            // negotiation, every call carries the credentials on its own.
-            Security.Mode = SecurityMode.TransportWithMessageCredential;
-            ReliableSession.Enabled = false; //Should not be needed
-            Security.Message.ClientCredentialType = MessageCredentialType.UserName;
-            Security.Message.EstablishSecurityContext = false; //Should not be needed
-            Security.Message.NegotiateServiceCredential = false;
+            // Plain HTTP carrying the machine's user name and password (HTTP Basic) on every call,
+            // which Mono's WCF can send; it has no TransportWithMessageCredential.
+            Security.Mode = BasicHttpSecurityMode.TransportCredentialOnly;
+            Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
             // Derived bindings replace some of these timeouts. Any they leave unset keep these
             // base values.
             OpenTimeout = new TimeSpan(0, 1, 10); //Default is 0, 1, 0

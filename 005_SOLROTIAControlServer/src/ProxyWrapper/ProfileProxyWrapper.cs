@@ -72,6 +72,18 @@ namespace SOLROTIA.ControlServer.ProxyWrapper {
             return status;
         }
 
+        /// <summary>
+        /// Registers this machine with the account named by userName and password; the reply
+        /// carries the machine's storage name, password, keys and control server.
+        /// </summary>
+        public RegisterMachineResult2 RegisterMachine(string userName, string password, string friendlyName, bool noteBook) {
+            RegisterMachineResult2 result = new RegisterMachineResult2 { MachineStatus = RegisterMachineStatus2.UnknownError };
+            ExecuteServiceCall(() => {
+                result = MyProxy.RegisterMachine3(userName, password, friendlyName, noteBook);
+            });
+            return result;
+        }
+
         public void SetPartnerID(int partnerID) {
             ExecuteServiceCall(() => {
                 MyProxy.SetPartnerID(partnerID);

@@ -1,4 +1,5 @@
 using System;
+using SOLROTIA.Config;
 
 namespace SOLROTIA.ControlServer.ProxyWrapper {
     public static class ProxyHelper {
@@ -61,13 +62,26 @@ namespace SOLROTIA.ControlServer.ProxyWrapper {
         }
 
         /// <summary>
+        /// Gets the address to the client log service
+        /// </summary>
+        public static string ClientLogsAddress {
+            get { return GetAddress("LogService", "ClientLogs.svc"); }
+        }
+
+        /// <summary>
+        /// The control server (host[:port]) the setup step registers with, before this machine has
+        /// a registration
+        /// </summary>
+        public static string ControlServerName { get; set; }
+
+        /// <summary>
         /// Gets the Host for url addresses
         /// </summary>
         private static string Host {
             get {
-                // Every service address is built on this one fixed host, so changing it moves all
-                // of them together.
-                return "cs0.controlserver.example";
+                // Every service address is built on this one host, so changing it moves all of
+                // them together: the control server named in this machine's registration.
+                return ControlServerName ?? CurrentConfig.Instance.ControlServerName;
             }
         }
 
@@ -78,7 +92,7 @@ namespace SOLROTIA.ControlServer.ProxyWrapper {
         /// <param name="service">The name of the service</param>
         /// <returns>The url address of the service specified</returns>
         private static string GetAddress(string virtualDirectory, string service) {
-            return String.Format("https://{0}/{1}/{2}", Host, virtualDirectory, service);
+            return String.Format("http://{0}/{1}/{2}", Host, virtualDirectory, service);
         }
     }
 }

@@ -1,0 +1,168 @@
+// Stand-in for the control server, the outside server that registers the machines and commands
+// them (profile, backup, maintenance, restore, statistics, messaging, update and log services).
+// A WCF host under Mono: the services listen on plain HTTP under the Address setting, on the
+// paths of 005's ProxyHelper, and take the machine's credentials as HTTP Basic, as 005's bindings
+// send them. Start: mono ControlServer.exe [address], settings in ControlServer.exe.config.
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IdentityModel.Selectors;
+using System.IdentityModel.Tokens;
+using System.Net;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.ServiceModel.Security;
+using System.Threading;
+using SOLROTIA.ControlServer.BackupService;
+using SOLROTIA.ControlServer.MaintenanceService;
+using SOLROTIA.ControlServer.MessagingService;
+using SOLROTIA.ControlServer.ProfileService;
+using SOLROTIA.ControlServer.RestoreService;
+using SOLROTIA.ControlServer.StatsService;
+using SOLROTIA.Logging.ClientLogsService;
+
+namespace SOLROTIA.Stubs.ControlServer
+{
+    public class Settings
+    {
+        public string Address = "http://localhost:8731/";
+        public Dictionary<string, string> Accounts = new Dictionary<string, string>();
+        public int MachineLimit = 5;
+        public int FreeSpaceGB;
+        public int FreeTimeDays;
+        public int OnlineMinutes = 30;
+        public string StateFile;
+        public string UpdatesFolder = "updates";
+        public int LogLevel = 2;
+        public string UploadedLogsFolder = "uploaded-logs";
+
+        /// <summary>
+        /// host:port of the Address, the name machines keep in their registration.
+        /// </summary>
+        public string ControlServerName
+        {
+            get { return new Uri(Address).Authority; }
+        }
+
+        public static Settings FromAppConfig(string[] args)
+        {
+            var app = ConfigurationManager.AppSettings;
+            var settings = new Settings
+                {
+                    Address = args.Length > 0 ? args[0] : app["Address"] ?? "http://localhost:8731/",
+                    MachineLimit = int.Parse(app["MachineLimit"] ?? "5"),
+                    FreeSpaceGB = int.Parse(app["FreeSpaceGB"] ?? "0"),
+                    FreeTimeDays = int.Parse(app["FreeTimeDays"] ?? "0"),
+                    OnlineMinutes = int.Parse(app["OnlineMinutes"] ?? "30"),
+                    StateFile = app["StateFile"] ?? "ControlServerState.xml",
+                    UpdatesFolder = app["UpdatesFolder"] ?? "updates",
+                    LogLevel = int.Parse(app["LogLevel"] ?? "2"),
+                    UploadedLogsFolder = app["UploadedLogsFolder"] ?? "uploaded-logs",
+                };
+            foreach (string pair in (app["Accounts"] ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int colon = pair.IndexOf(':');
+                settings.Accounts[pair.Substring(0, colon)] = pair.Substring(colon + 1);
+            }
+            return settings;
+        }
+    }
+
+    public static class Program
+    {
+        /// <summary>
+        /// Opens the services of the control server on settings.Address; Close the host to stop.
+        /// </summary>
+        public static ServiceHost Start(Settings settings)
+        {
+            var service = new ControlServerService(settings);
+            var host = new ServiceHost(service, new Uri(settings.Address));
+            var binding = new BasicHttpBinding(BasicHttpSecurityMode.TransportCredentialOnly)
+                {
+                    MaxReceivedMessageSize = 20048576,
+                };
+            binding.ReaderQuotas.MaxArrayLength = 20048576;
+            binding.ReaderQuotas.MaxStringContentLength = 10485760;
+            binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
+            host.AddServiceEndpoint(typeof(IProfile), binding, "ProfileService/profile.svc");
+            host.AddServiceEndpoint(typeof(IBackup), binding, "BackupService/backup.svc");
+            host.AddServiceEndpoint(typeof(IMaintenance), binding, "MaintenanceService/maintenance.svc");
+            host.AddServiceEndpoint(typeof(IRestore), binding, "RestoreService/restore.svc");
+            host.AddServiceEndpoint(typeof(IStats), binding, "StatisticsService/Stats.svc");
+            host.AddServiceEndpoint(typeof(IMessaging), binding, "MessagingService/Messaging.svc");
+            host.AddServiceEndpoint(typeof(SOLROTIA.ControlServer.AutoUpdateService.IAutoUpdate), binding, "UpdateService/autoupdate.svc");
+            host.AddServiceEndpoint(typeof(IClientLogs), binding, "LogService/ClientLogs.svc");
+            // Mono's host reads the credentials from a ServiceCredentials behavior of its own, not
+            // from host.Credentials.
+            var credentials = new ServiceCredentials();
+            credentials.UserNameAuthentication.UserNamePasswordValidationMode = UserNamePasswordValidationMode.Custom;
+            credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new CredentialValidator(service);
+            host.Description.Behaviors.Remove<ServiceCredentials>();
+            host.Description.Behaviors.Add(credentials);
+            host.Open();
+            WarmUp(settings.Address);
+            return host;
+        }
+
+        /// <summary>
+        /// Mono's listener drops the connection of the first 401 it answers to an
+        /// "Expect: 100-continue" request (as Mono's WCF client sends them) after the client has
+        /// sent the body, so the first call of a machine would fail: one such request is sent
+        /// here first.
+        /// </summary>
+        private static void WarmUp(string address)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(address), "ProfileService/profile.svc"));
+            request.Method = "POST";
+            request.ContentType = "text/xml; charset=utf-8";
+            byte[] body = new byte[16];
+            using (var stream = request.GetRequestStream())
+            {
+                stream.Write(body, 0, body.Length);
+            }
+            try
+            {
+                request.GetResponse().Close();
+            }
+            catch (WebException)
+            {
+                // The expected 401.
+            }
+        }
+
+        public static void Main(string[] args)
+        {
+            Settings settings = Settings.FromAppConfig(args);
+            ServiceHost host = Start(settings);
+            Console.WriteLine("Control server listening on " + settings.Address + " (ControlServerName " + settings.ControlServerName + ")");
+            using (var stop = new ManualResetEvent(false))
+            {
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+                stop.WaitOne();
+            }
+            host.Close();
+        }
+    }
+
+    /// <summary>
+    /// Lets through a registered machine with its password and an account with its password
+    /// (registration is called with the account's credentials).
+    /// </summary>
+    class CredentialValidator : UserNamePasswordValidator
+    {
+        private readonly ControlServerService service;
+
+        public CredentialValidator(ControlServerService service)
+        {
+            this.service = service;
+        }
+
+        public override void Validate(string userName, string password)
+        {
+            if (!service.IsKnown(userName, password))
+            {
+                throw new SecurityTokenException("Unknown user name or password");
+            }
+        }
+    }
+}
