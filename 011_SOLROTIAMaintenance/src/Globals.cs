@@ -1,20 +1,14 @@
 using SOLROTIA.Common;
 using System;
 using SOLROTIA.Common.Computer;
-using SOLROTIA.FileSystem.Iface;
 using SOLROTIA.Storage;
 using SOLROTIA.Database;
 using SOLROTIA.Config;
 using SOLROTIA.Database.Record;
-using SOLROTIA.FileSystem.Ntfs;
 using SOLROTIA.Common.Drive;
 using SOLROTIA.FileSystem;
 using SOLROTIA.Logging;
 using SOLROTIA.ControlServer.ProxyWrapper;
-using SOLROTIA.ControlServer.ControlCenterService;
-using SOLROTIA.Storage.Databases;
-using SOLROTIA.Common.Computer.Info;
-using SOLROTIA.Common.Extensions;
 using SOLROTIA.Database.Backup.List;
 using SOLROTIA.P2P;
 

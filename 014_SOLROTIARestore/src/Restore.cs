@@ -1,11 +1,8 @@
 using System;
 using SOLROTIA.Common;
-using SOLROTIA.Common.Clients;
 using SOLROTIA.Common.Computer;
-using SOLROTIA.Common.Secure;
-using SOLROTIA.Common.Utility;
 using SOLROTIA.Config;
-using SOLROTIA.Database.Record.StoragePeers;
+using static SOLROTIA.Database.Record.StoragePeers;
 using SOLROTIA.P2P;
 using SOLROTIA.P2P.Message.Contents;
 using SOLROTIA.Restore.Notes;

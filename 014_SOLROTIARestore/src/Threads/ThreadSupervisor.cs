@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SOLROTIA.Common.ChunkData;
-using SOLROTIA.Common.Computer.DriveLoop;
 using SOLROTIA.Database.Restore.Record;
 using SOLROTIA.Database.Restore.List;
 using SOLROTIA.Database.Record;

@@ -4,7 +4,6 @@ using SOLROTIA.Common.Computer;
 using SOLROTIA.Common.Drive;
 using SOLROTIA.Database;
 using SOLROTIA.Database.Record;
-using SOLROTIA.Common.Processing;
 using SOLROTIA.Logging;
 
 namespace SOLROTIA.Restore.Workers

@@ -5,7 +5,6 @@ using SOLROTIA.Common;
 using SOLROTIA.Common.Computer;
 using SOLROTIA.Common.Drive;
 using SOLROTIA.Common.Exceptions;
-using SOLROTIA.Common.Processing;
 using SOLROTIA.Common.Threading;
 using SOLROTIA.Config;
 using SOLROTIA.Database;

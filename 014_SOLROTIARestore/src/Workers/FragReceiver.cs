@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using SOLROTIA.Backup.Finders;
 using SOLROTIA.Backup.Operations;
 using SOLROTIA.Common.ChunkData;
 using SOLROTIA.Database;

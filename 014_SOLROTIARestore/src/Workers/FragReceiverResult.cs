@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using SOLROTIA.Common.ChunkData;
-using SOLROTIA.Common.Workers;
 using SOLROTIA.Restore.Workers;
 namespace SOLROTIA.Restore.Workers
 {

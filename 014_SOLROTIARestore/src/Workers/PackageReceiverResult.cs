@@ -1,4 +1,3 @@
-using SOLROTIA.Common.Workers;
 namespace SOLROTIA.Restore.Workers
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using SOLROTIA.Common;
 using SOLROTIA.Database;
-using SOLROTIA.Database.Transaction;
 using SOLROTIA.Shared;
 
 namespace SOLROTIA.Maintenance.DatabaseRecovery.SourcedFrags
