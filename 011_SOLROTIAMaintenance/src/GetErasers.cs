@@ -73,18 +73,18 @@ namespace SOLROTIA.Maintenance
                     // wait.
                     if (lifeboatDrive.EraseNow)
                     {
-                        LANVADEXLogger.Info((int)LogKey.EraseAhead, "We need to erase this drive now. It's below the danger zone " + lifeboatDrive.Caption + "Current Storage Size " + lifeboatDrive.StorageSize);
+                        LANVADEXLogger.Info(LogKey.EraseAhead, "We need to erase this drive now. It's below the danger zone " + lifeboatDrive.Caption + "Current Storage Size " + lifeboatDrive.StorageSize);
                         Erasers.Add(new Eraser(lifeboatDrive.Caption, Canceller));
                     }
                     else if (lifeboatDrive.IsInDangerZone)
                     {
                         if (!this.InDangerZone)
                         {
-                            LANVADEXLogger.Info((int)LogKey.EraseAhead, "This drive entered the danger zone " + lifeboatDrive.Caption);
+                            LANVADEXLogger.Info(LogKey.EraseAhead, "This drive entered the danger zone " + lifeboatDrive.Caption);
                         }
                         if (this.EraseNow)
                         {
-                            LANVADEXLogger.Info((int)LogKey.EraseAhead, "6 hours is up and we are still in the danger zone. Make some space.");
+                            LANVADEXLogger.Info(LogKey.EraseAhead, "6 hours is up and we are still in the danger zone. Make some space.");
                             Erasers.Add(new Eraser(lifeboatDrive.Caption, Canceller));
                         }
                         returnValue = true;
@@ -92,19 +92,19 @@ namespace SOLROTIA.Maintenance
                 }
                 catch (UnauthorizedAccessException ex)
                 {
-                    LANVADEXLogger.Error((int)LogKey.EraseAhead, string.Format("Unable to calculate erase ahead bytes on {0}", lifeboatDrive.Caption), ex);
+                    LANVADEXLogger.Error(LogKey.EraseAhead, string.Format("Unable to calculate erase ahead bytes on {0}", lifeboatDrive.Caption), ex);
                 }
                 catch (System.IO.IOException ex)
                 {
-                    LANVADEXLogger.Error((int)LogKey.EraseAhead, string.Format("Unable to calculate erase ahead bytes on {0}", lifeboatDrive.Caption), ex);
+                    LANVADEXLogger.Error(LogKey.EraseAhead, string.Format("Unable to calculate erase ahead bytes on {0}", lifeboatDrive.Caption), ex);
                 }
                 catch (DriveNotReadyException ex)
                 {
-                    LANVADEXLogger.Error((int)LogKey.EraseAhead, string.Format("Unable to calculate erase ahead bytes on {0}", lifeboatDrive.Caption), ex);
+                    LANVADEXLogger.Error(LogKey.EraseAhead, string.Format("Unable to calculate erase ahead bytes on {0}", lifeboatDrive.Caption), ex);
                 }
                 catch (Exception ex)
                 {
-                    LANVADEXLogger.Error((int)LogKey.EraseAhead, string.Format("Unable to calculate erase ahead bytes on {0}", lifeboatDrive.Caption), ex);
+                    LANVADEXLogger.Error(LogKey.EraseAhead, string.Format("Unable to calculate erase ahead bytes on {0}", lifeboatDrive.Caption), ex);
                     // Rethrowing this way resets the stack trace; unexpected errors end the pass,
                     // while I/O and access errors skip only that drive.
                     throw ex;
@@ -114,7 +114,7 @@ namespace SOLROTIA.Maintenance
             {
                 if (this.InDangerZone)
                 {
-                    LANVADEXLogger.Info((int)LogKey.EraseAhead, "We just left the danger zone.");
+                    LANVADEXLogger.Info(LogKey.EraseAhead, "We just left the danger zone.");
                 }
             }
             

@@ -70,7 +70,7 @@ namespace SOLROTIA.Maintenance
 
             if (File.Exists(filePath))
             {
-                SOLROTIA.Logging.LANVADEXLogger.Error((int)SOLROTIA.Logging.LogKey.EraseAhead, string.Format("Unable to delete {0}", filePath), ex);
+                SOLROTIA.Logging.LANVADEXLogger.Error(SOLROTIA.Logging.LogKey.EraseAhead, string.Format("Unable to delete {0}", filePath), ex);
             }
         }
     }

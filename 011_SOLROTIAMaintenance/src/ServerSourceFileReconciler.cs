@@ -68,7 +68,7 @@ namespace SOLROTIA.Maintenance
 
             try
             {
-                LANVADEXLogger.Warn((int)LogKey.MaintenanceError, string.Format("Deleting {0} extra source files from server", guidsToDelete.Count));
+                LANVADEXLogger.Warn(LogKey.MaintenanceError, string.Format("Deleting {0} extra source files from server", guidsToDelete.Count));
                 // Sends at most DeleteGuidBatchSize guids per call, each batch over a new
                 // connection; 4500 guids go as 2000, 2000 and 500.
                 for (int i = 0; i < guidsToDelete.Count; i+= DeleteGuidBatchSize)
@@ -84,7 +84,7 @@ namespace SOLROTIA.Maintenance
             }
             catch (Exception ex)
             {
-                LANVADEXLogger.Error((int)LogKey.MaintenanceError, "Error deleting extra source files from server", ex);
+                LANVADEXLogger.Error(LogKey.MaintenanceError, "Error deleting extra source files from server", ex);
                 return false;
             }
         }
@@ -115,7 +115,7 @@ namespace SOLROTIA.Maintenance
                 {
                     while (true)
                     {
-                        LANVADEXLogger.Debug((int)LogKey.MaintenanceError, "Getting source file Guids.  Start GUID: " + lastGuidChecked);
+                        LANVADEXLogger.Debug(LogKey.MaintenanceError, "Getting source file Guids.  Start GUID: " + lastGuidChecked);
 
                         filesOnServer = client.GetSourceFileGuids(lastGuidChecked);
 

@@ -7,6 +7,7 @@ using SOLROTIA.Database;
 using SOLROTIA.Database.Record;
 using SOLROTIA.Database.Restore;
 using SOLROTIA.Database.Restore.List;
+using Convert = System.Convert;
 using SOLROTIA.IO;
 using SOLROTIA.Logging;
 using SOLROTIA.Restore.EngineEvents;
@@ -61,7 +62,7 @@ namespace SOLROTIA.Restore
                 // Only corruption, not-a-database and I/O errors lead to deleting the file and
                 // starting again; other SQLite errors are swallowed here without raising
                 // WorkComplete.
-                if (e.ErrorCode == SQLiteErrorCode.Corrupt || e.ErrorCode == SQLiteErrorCode.NotADatabase || e.ErrorCode == SQLiteErrorCode.IOErr)
+                if (e.ResultCode == SQLiteErrorCode.Corrupt || e.ResultCode == SQLiteErrorCode.NotADb || e.ResultCode == SQLiteErrorCode.IoErr)
                 {
                     LANVADEXLogger.Error(LogKey.RestoreEngineError, "Malformed database.  Attempting to delete and start again.", e);
 

@@ -280,7 +280,7 @@ namespace SOLROTIA.Restore
 
         private bool CheckNewHash(byte[] data, string hash)
         {
-            string computedHash = BaseOperations.BaseHasher.HashBytes(data, HashType.BestForData, () => { return false; });
+            string computedHash = Operations.BaseOperations.BaseHasher.HashBytes(data, HashType.BestForData, () => { return false; });
             return (computedHash == hash);
         }
 

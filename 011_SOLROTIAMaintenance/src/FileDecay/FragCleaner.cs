@@ -48,7 +48,7 @@ namespace SOLROTIA.Maintenance.FileDecay
                 EngineState.CheckUserActivity();
             }
 
-            LANVADEXLogger.Debug((int)LogKey.FileDecay, "Found " + count + " frags to be cleaned.");
+            LANVADEXLogger.Debug(LogKey.FileDecay, "Found " + count + " frags to be cleaned.");
 
             if (machinesList.Any())
             {
@@ -69,12 +69,12 @@ namespace SOLROTIA.Maintenance.FileDecay
                 // Fragment records are always removed. Protected file records and the server
                 // copies are removed only for unneeded records, never for stranded fragments.
                 SourcedFragsHelper.DeleteFragsByStorageName(sourceFileList, Canceller);
-                LANVADEXLogger.Debug((int)LogKey.FileDecay, "Deleted frags for " + sourceFileList.Count + " source files.");
+                LANVADEXLogger.Debug(LogKey.FileDecay, "Deleted frags for " + sourceFileList.Count + " source files.");
 
                 if (deletePFRAndNotifyServer)
                 {
                     ClientSourceFilesHelper.DeleteProtectedFiles(sourceFileList, Canceller);
-                    LANVADEXLogger.Info((int)LogKey.FileDecay, "Deleted " + sourceFileList.Count + " source files.");
+                    LANVADEXLogger.Info(LogKey.FileDecay, "Deleted " + sourceFileList.Count + " source files.");
 
                     // The lineage table is cleaned after the protected files are deleted, so it
                     // can drop rows that refer to them.
@@ -95,7 +95,7 @@ namespace SOLROTIA.Maintenance.FileDecay
         {
             if (instructions == null) { throw new ArgumentNullException("Instructions"); }
 
-            LANVADEXLogger.Debug((int)LogKey.FileDecay, "Adding frag cleaning instructions to database.");
+            LANVADEXLogger.Debug(LogKey.FileDecay, "Adding frag cleaning instructions to database.");
 
             if (instructions.Any())
             {

@@ -29,7 +29,7 @@ namespace SOLROTIA.Maintenance.FileDecay
                 batchInput.Add(r);
                 if (batchInput.Count >= MaxRecordsPerUpdate)
                 {
-                    LANVADEXLogger.Debug((int)LogKey.FileDecay, "Updating batch of ProtectedFiles for FileDecay. Last ID in Batch: " + r.StorageName.ToString());
+                    LANVADEXLogger.Debug(LogKey.FileDecay, "Updating batch of ProtectedFiles for FileDecay. Last ID in Batch: " + r.StorageName.ToString());
                     ReliabilityRatingHelper.UpdateReliabilityRating(batchInput, Canceller);
                     RecordsCalculated += batchInput.Count;
                     batchInput.Clear();

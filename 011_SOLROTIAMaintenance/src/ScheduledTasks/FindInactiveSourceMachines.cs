@@ -37,7 +37,7 @@ namespace SOLROTIA.Maintenance.ScheduledTasks
         }
         public override bool Run()
         {
-            LANVADEXLogger.Debug((int)LogKey.Maintenance, "Running FindInactiveSourceMachines");
+            LANVADEXLogger.Debug(LogKey.Maintenance, "Running FindInactiveSourceMachines");
             var allSourceMachines = SourceMachineList.GetSourceMachines(CurrentConfig.Instance.MachineStorageName).ToArray();
             // An empty list counts as a completed run and waits a full day.
             if (allSourceMachines == null || allSourceMachines.Length == 0) { this.lastRun = DateTime.Now; return true; }
@@ -70,7 +70,7 @@ namespace SOLROTIA.Maintenance.ScheduledTasks
             // Storage sizes on all drives are recalculated only when something was removed.
             if (countRemoved > 0)
             {
-                LANVADEXLogger.Info((int)LogKey.Maintenance, string.Format("Deleted storage for {0} inactive or orphaned Machines", countRemoved));
+                LANVADEXLogger.Info(LogKey.Maintenance, string.Format("Deleted storage for {0} inactive or orphaned Machines", countRemoved));
                 StorageSizeCalculator.SetStorageSizeOnDiskAllDrives(CurrentConfig.Instance.MachineStorageName, this.Canceller);
             }
             this.lastRun = DateTime.Now;

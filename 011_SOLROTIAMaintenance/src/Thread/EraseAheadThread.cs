@@ -45,7 +45,7 @@ namespace SOLROTIA.Maintenance.Thread
 
             if (this._eraserGetter.Erasers.Count > 0)
             {
-                LANVADEXLogger.Debug((int)LogKey.EraseAhead, "We need to erase ahead");
+                LANVADEXLogger.Debug(LogKey.EraseAhead, "We need to erase ahead");
                 var erasedStorage = EraseStorage(this._eraserGetter);
                 // Reporting and size updates only follow a pass that freed bytes; leftover stats
                 // are resent whenever erasers exist.
@@ -73,7 +73,7 @@ namespace SOLROTIA.Maintenance.Thread
 
                 if (loadStats.EraseAheadStats.Count > 0)
                 {
-                    LANVADEXLogger.Debug((int)LogKey.Maintenance, "Resending Erased files.");
+                    LANVADEXLogger.Debug(LogKey.Maintenance, "Resending Erased files.");
                     bool success = false;
                     using (var client = new StatsProxyWrapper(new Credentials(
                         CurrentConfig.Instance.MachineStorageName.ToString(), 
@@ -99,7 +99,7 @@ namespace SOLROTIA.Maintenance.Thread
                 // After an exception the stats files are deleted without being uploaded, so a bad
                 // file cannot make every later pass fail.
                 foreach (var stat in loadStats.EraseAheadStats) { stat.Delete(); }
-                LANVADEXLogger.Error((int)LogKey.Maintenance, "UploadFailedEraseAheadStats error", ex, true);
+                LANVADEXLogger.Error(LogKey.Maintenance, "UploadFailedEraseAheadStats error", ex, true);
             }
         }
 
@@ -119,7 +119,7 @@ namespace SOLROTIA.Maintenance.Thread
                 }
                 catch (Exception ex)
                 {
-                    LANVADEXLogger.Error((int)LogKey.EraseAheadThread, string.Format("Error updating storage sizes on drive {0}", eraser.DriveLetter), ex);
+                    LANVADEXLogger.Error(LogKey.EraseAheadThread, string.Format("Error updating storage sizes on drive {0}", eraser.DriveLetter), ex);
                 }
             }
         }
@@ -138,13 +138,13 @@ namespace SOLROTIA.Maintenance.Thread
                     // On cancel the remaining drives go unreported, but their space has already
                     // been freed.
                     if (this.IsCancellationPending) { break; }
-                    LANVADEXLogger.Debug((int)LogKey.EraseAheadThread, "Reporting Erased Files.");
+                    LANVADEXLogger.Debug(LogKey.EraseAheadThread, "Reporting Erased Files.");
                     eraser.ReportToControlServer();
                     eraser.ReportToPeers();
                 }
                 catch (Exception ex)
                 {
-                    LANVADEXLogger.Error((int)LogKey.EraseAheadThread, string.Format("Error reporting erased files on drive {0}", eraser.DriveLetter), ex, true);
+                    LANVADEXLogger.Error(LogKey.EraseAheadThread, string.Format("Error reporting erased files on drive {0}", eraser.DriveLetter), ex, true);
                 }
             }
         }
@@ -165,13 +165,13 @@ namespace SOLROTIA.Maintenance.Thread
                 try
                 {
                     if (this.IsCancellationPending) { break; }
-                    LANVADEXLogger.Debug((int)LogKey.EraseAheadThread, "Erasing Files.");
+                    LANVADEXLogger.Debug(LogKey.EraseAheadThread, "Erasing Files.");
                     eraser.Erase();
                     totalErased += eraser.NumBytesErased;
                 }
                 catch (Exception ex)
                 {
-                    LANVADEXLogger.Error((int)LogKey.EraseAheadThread, string.Format("Error erasing files on drive {0}", eraser.DriveLetter), ex);
+                    LANVADEXLogger.Error(LogKey.EraseAheadThread, string.Format("Error erasing files on drive {0}", eraser.DriveLetter), ex);
                 }
             }
             return totalErased;

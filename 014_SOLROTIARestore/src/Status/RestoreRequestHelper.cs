@@ -21,13 +21,13 @@ namespace SOLROTIA.Restore.Status
         private const int MAX_CONNECTION_RETRYS = 10;
 
         /// <summary>
-        /// connectionResult starts as Was_UsedForMigration and changes only when a connection is
+        /// connectionResult starts as ConnectionPending and changes only when a connection is
         /// tried. Cancellation is checked before and after each blocking step so a cancel never
         /// starts new work.
         /// </summary>
         public static bool SendRequest(Guid target, bool relayOnly, out P2PConnectionResult connectionResult)
         {
-            connectionResult = P2PConnectionResult.Was_UsedForMigration;
+            connectionResult = P2PConnectionResult.ConnectionPending;
             if(RestoreEngine.EngineCanceller.IsCancellationPending)
                 return false;
             
@@ -77,19 +77,19 @@ namespace SOLROTIA.Restore.Status
 
         private static bool DoJustThese(Guid target, List<ChunkDescription> includedList, bool relayOnly, out P2PConnectionResult connectionResult)
         {
-            connectionResult = P2PConnectionResult.Was_UsedForMigration;
+            connectionResult = P2PConnectionResult.ConnectionPending;
             if (RestoreEngine.EngineCanceller.IsCancellationPending)
                 return false;
 
             // Opens a connection limited to RestoreThese messages, relayed only when relayOnly is
             // set.
-            using (var connection = new P2PConnection(target, true, relayOnly ? RelayMode.RelayOnly : RelayMode.Normal, RestoreEngine.EngineCanceller, new []{P2PMessageType.RestoreThese}))
+            using (var connection = new P2PConnection(target, true, relayOnly ? RelayMode.RM_Relay_Forced : RelayMode.RM_Relay_If_Neccesary, RestoreEngine.EngineCanceller, new []{P2PMessageType.RestoreTheseRequest}))
             {
                 if (connection.IsConnected && !RestoreEngine.EngineCanceller.IsCancellationPending)
                 {
                     // Success here means only that the connection opened; the return value says
                     // whether the message was sent.
-                    connectionResult = P2PConnectionResult.Success;
+                    connectionResult = P2PConnectionResult.ConnectionSucceeded;
                     return connection.SendMessage(new RestoreTheseContents
                         (CurrentConfig.Instance.MachineStorageName,
                          RestoreNotes.Instance.MachineStorageName,

@@ -45,7 +45,7 @@ namespace SOLROTIA.Restore.Status
         public static TransferModeAndList GetTransferMode()
         {
             // The mode is always Regular; only the chunk list changes between rebuilds.
-            return new TransferModeAndList(StoragePeers.TransferModes.Regular,new List<ChunkDescription>(ChunkList.GetAllNeedFrags()));
+            return new TransferModeAndList(StoragePeers.TransferModes.JustThese,new List<ChunkDescription>(ChunkList.GetAllNeedFrags()));
         }
     }
 }

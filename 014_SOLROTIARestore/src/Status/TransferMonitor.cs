@@ -27,8 +27,8 @@ namespace SOLROTIA.Restore.Status
         /// back by the object-typed wrapper, so a queued request always frees its permit even if it
         /// throws.
         /// </summary>
-        private Semaphore threadaphore = new Semaphore((int)(10 * Computer.LocalMachine.HardwareRating),
-                                                       (int)(10 * Computer.LocalMachine.HardwareRating));
+        private Semaphore threadaphore = new Semaphore((int)(10 * Common.Computer.LocalMachine.HardwareRating),
+                                                       (int)(10 * Common.Computer.LocalMachine.HardwareRating));
 
         private const int StaleSeconds = 10*60;
         private const int CurrentPeersSeconds = 120;
@@ -49,7 +49,7 @@ namespace SOLROTIA.Restore.Status
 
                 // Example: a rating of 2.0 gives 2.0*10*1.7 = 34, returned as is; 0.5 gives 8,
                 // raised to 10; 3.5 gives 59, capped at 50.
-                int maxConcurrent = ((int) (Computer.LocalMachine.GetHardwareRating()*10*1.7));
+                int maxConcurrent = ((int) (Common.Computer.LocalMachine.GetHardwareRating()*10*1.7));
                 if (maxConcurrent > 10 && maxConcurrent < 50)
                     return maxConcurrent;
 
@@ -242,8 +242,8 @@ namespace SOLROTIA.Restore.Status
 
                     LogSucessfulCommunication();
 
-                    target.TransferMode = StoragePeers.TransferModes.Regular;
-                    target.TransferState = StoragePeers.TransferStates.DownloadingData;
+                    target.TransferMode = StoragePeers.TransferModes.JustThese;
+                    target.TransferState = StoragePeers.TransferStates.InProgress;
                     target.RequestComplete = DateTime.Now;
                     target.LastContactAttempt = DateTime.Now;
                     target.JunkPackagesReceived = 0;
@@ -258,15 +258,15 @@ namespace SOLROTIA.Restore.Status
 
                 // A refused connection or invalid response means the peer is restarting, so it
                 // isn't counted as a consecutive failure.
-                if (testResult != P2PConnectionResult.FailConnectingConnectionRefused &&
-                    testResult != P2PConnectionResult.FailInvalidResponseFromSender) //means the peer is restarting
+                if (testResult != P2PConnectionResult.NotRegisteredYet &&
+                    testResult != P2PConnectionResult.RemotePeerInTheWrongState) //means the peer is restarting
                     target.ConsecutiveFails++;
 
                 target.TransferState = StoragePeers.TransferStates.Error;
 
                 // From the fourth consecutive failure on, or when there's no contact with the
                 // relay, the peer is only tried via relay from then on.
-                if (target.ConsecutiveFails >= 4 || testResult == P2PConnectionResult.FailNoContactWithRelay)
+                if (target.ConsecutiveFails >= 4 || testResult == P2PConnectionResult.RelayConnectionFailure)
                     target.RelayOnly = true;
                 target.Update();
 

@@ -300,7 +300,7 @@ namespace SOLROTIA.Restore.Task
                     return string.Empty;
 
                 string driveLetter = RestoreDrive.GetBest() + "\\";
-                string target = Path.Combine(RestoreNotes.GetRestoreToSubFolder(driveLetter), ((FileState.Types)fileRecord.FileStateID == FileState.Types.In_Use) ? string.Format("{0}", fileRecord.SourcePath.Replace(":", " Drive")) : string.Format("All Recovered Deleted Files from the {0}", fileRecord.SourcePath.Replace(":", " Drive")));
+                string target = Path.Combine(RestoreNotes.GetRestoreToSubFolder(driveLetter), ((Shared.FileState)fileRecord.FileStateID == Shared.FileState.Principle) ? string.Format("{0}", fileRecord.SourcePath.Replace(":", " Drive")) : string.Format("All Recovered Deleted Files from the {0}", fileRecord.SourcePath.Replace(":", " Drive")));
 
                 string path, name;
                 if (File.Exists(target))

@@ -198,7 +198,7 @@ namespace SOLROTIA.Restore.Threads
             LANVADEXLogger.Debug(LogKey.Restore, string.Format("{0} Packages", getIncomingFragsOnDisk.IncomingList.Count));
             List<string> addtoReceiveFromDiskList = new List<string>();
             string incomingPath = RestoreDrive.GetBest() + "\\";
-            incomingPath += LifeboatFileInfo.RestoreAppDirs.Incoming;
+            incomingPath += FileSystem.LifeboatFileInfo.RestoreAppDirs.Incoming;
             foreach (string package in getIncomingFragsOnDisk.IncomingList)
             {
                 addtoReceiveFromDiskList.Add(package);
@@ -236,7 +236,7 @@ namespace SOLROTIA.Restore.Threads
 
                 List<string> packageToProcess = new List<string>();
                 string incomingPath = RestoreDrive.GetBest() + "\\";
-                incomingPath += LifeboatFileInfo.RestoreAppDirs.Incoming;
+                incomingPath += FileSystem.LifeboatFileInfo.RestoreAppDirs.Incoming;
                 foreach (string package in getUnfinishedWork.UnpackList)
                 {
                     // Each package is queued singly, unlike frags, which are batched.

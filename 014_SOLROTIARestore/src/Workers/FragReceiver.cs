@@ -132,7 +132,7 @@ namespace SOLROTIA.Restore.Workers
         {
             
             //unpack to storage directory
-            string storageDriveRoot = Path.GetPathRoot(fragPath) + LifeboatFileInfo.RestoreAppDirs.Storage ;
+            string storageDriveRoot = Path.GetPathRoot(fragPath) + FileSystem.LifeboatFileInfo.RestoreAppDirs.Storage ;
             string chunkPath = Path.Combine(Path.Combine(storageDriveRoot, fragDesc.SourceFileGUID.ToString()), fragDesc.ChunkID.ToString());
 
 

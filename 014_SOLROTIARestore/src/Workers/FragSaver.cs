@@ -29,7 +29,7 @@ namespace SOLROTIA.Restore.Workers
                     return workerResult;
                 }
 
-                string incomingFolder = Path.Combine(RestoreDrive.GetBest() + "\\", LifeboatFileInfo.RestoreAppDirs.Incoming);
+                string incomingFolder = Path.Combine(RestoreDrive.GetBest() + "\\", FileSystem.LifeboatFileInfo.RestoreAppDirs.Incoming);
 
                 if (!Directory.Exists(incomingFolder))
                     Directory.CreateDirectory(incomingFolder);

@@ -30,7 +30,7 @@ namespace SOLROTIA.Restore.Workers
                 {
                     //The startup drive may not have enough space. We get the best quota excluded path
                     var unpackBase = Path.Combine(RestoreDrive.GetBest() + "\\",
-                                                  LifeboatFileInfo.RestoreAppDirs.Incoming);
+                                                  FileSystem.LifeboatFileInfo.RestoreAppDirs.Incoming);
 
 
                     if (!Directory.Exists(unpackBase))

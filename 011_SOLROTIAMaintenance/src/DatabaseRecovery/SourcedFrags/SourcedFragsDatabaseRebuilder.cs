@@ -68,7 +68,7 @@ namespace SOLROTIA.Maintenance.DatabaseRecovery.SourcedFrags
                     }
                     catch (SQLiteException e)
                     {
-                        if(e.ErrorCode == SQLiteErrorCode.Constraint)
+                        if(e.ResultCode == SQLiteErrorCode.Constraint)
                         {
                             //Ignore it.  This means we already have this machine.
                             continue;
@@ -259,7 +259,7 @@ namespace SOLROTIA.Maintenance.DatabaseRecovery.SourcedFrags
                                                   CurrentConfig.Instance.MachineStorageName, "");
 
             using (
-                var p2p = new P2PConnection(target, true, RelayMode.NoRelay, ThreadCanceller,
+                var p2p = new P2PConnection(target, true, RelayMode.RM_No_Relay, ThreadCanceller,
                                             new[] { P2PMessageType.RSVRequest }))
             {
                 if (p2p.IsConnected)
