@@ -45,12 +45,7 @@ namespace SOLROTIA.Maintenance
                 if (IsCancellationPending) { return; }
 
                 //Send the drive profile
-                if (calcWorkingSize)
-                {
-                    // Skipped completely when false, so no drive profile goes up without a size
-                    // recalculation.
-                    this.DriveProfile(calcWorkingSize);
-                }
+                this.DriveProfile(calcWorkingSize);
                 if (IsCancellationPending) { return; }
                 this.CheckLogLevel();
             }

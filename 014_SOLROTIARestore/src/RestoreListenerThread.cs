@@ -32,7 +32,7 @@ namespace SOLROTIA.Restore
     /// </summary>
     class RestoreListenerThread: RestoreThreadBase
     {
-        private TransferMonitor Monitor;
+        internal TransferMonitor Monitor;
 
         public bool IsStartUp
         {
@@ -120,6 +120,7 @@ namespace SOLROTIA.Restore
                 P2PTransportProxy.Instance.Events.RecvRestoreTransfer += new EventHandler<P2P.Message.P2PMessageRecvEventArgs>(Events_RecvRestoreTransfer);
                 P2PTransportProxy.Instance.Events.RecvRestoreTransferComplete += new EventHandler<P2P.Message.P2PMessageRecvEventArgs>(Events_RecvRestoreTransferComplete);
                 P2PTransportProxy.Instance.Events.RecvStoredFrags += new EventHandler<P2P.Message.P2PMessageRecvEventArgs>(Events_RecvStoredFrags);
+                P2PTransportProxy.Instance.Events.RecvNoOriginalRestoreRequest += (s, e) => Monitor.PeerNoRestoreRequestRecord(e.MessageContents.SenderName);
                 P2PTransportProxy.Instance.NeedToRestart += new EventHandler<EventArgs>(Instance_NeedToRestart);
                 this.StartFragReceiverQueue();
 

@@ -14,9 +14,7 @@ namespace SOLROTIA.Restore
         public static string GetRestoreToPath(string sourceFilePath, string driveCaption)
         {
 
-            // The second argument starts with "\", so Path.Combine gives back the rooted
-            // "\Lifeboat Restore\" without the drive caption.
-            var restoreToTopFolder = Path.Combine(driveCaption, "\\Lifeboat Restore\\");
+            var restoreToTopFolder = driveCaption.Replace("\\", "") + Globals.RestoreToFolder;
             // "C:\a\b.txt" becomes "C Drive\a\b.txt" under the restore subfolder, keeping the
             // source drive as a folder.
             var restoreToFolderAndFilePath = Path.Combine(RestoreNotes.GetRestoreToSubFolder(driveCaption), sourceFilePath.Replace(":", " Drive"));

@@ -189,7 +189,8 @@ namespace SOLROTIA.Maintenance.DatabaseRecovery
                                                                                       CurrentConfig.Instance.
                                                                                           MachinePassword)))
             {
-                return serverProxy.GetAllSourceFiles(startingPoint).ToList();
+                var sourceFiles = serverProxy.GetAllSourceFiles(startingPoint);
+                return sourceFiles == null ? null : sourceFiles.ToList();
             }
         }
     }

@@ -19,8 +19,8 @@ namespace SOLROTIA.Restore.ILogicalDriveWorkers
 		}
 
 		/// <summary>
-		/// Returns true to stop the walk as soon as a drive lacks the file; IsRestored stays true
-		/// if an earlier drive had it.
+		/// Stops the walk (returns false, as LifeboatDriveLoop reads it) as soon as a drive lacks
+		/// the file; IsRestored stays true if an earlier drive had it.
 		/// </summary>
 		public bool DoDriveWork(LifeboatDrive ld)
 		{
@@ -47,7 +47,7 @@ namespace SOLROTIA.Restore.ILogicalDriveWorkers
                 LANVADEXLogger.Error(LogKey.UnexpectedError, string.Format("Unable to verify restored files on {0}", ld.Caption), ex);
             }
 
-			return stopWalking;
+			return !stopWalking;
 		}
 	}
 }

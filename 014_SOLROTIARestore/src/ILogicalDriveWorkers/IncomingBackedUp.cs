@@ -17,7 +17,8 @@ namespace SOLROTIA.Restore.ILogicalDriveWorkers
 
 		/// <summary>
 		/// Files accumulates across drives, so two packages on different drives also set BackedUp.
-		/// stopWalking starts true, so every path returns true.
+		/// stopWalking starts true, so every path stops the walk (returns false, as
+		/// LifeboatDriveLoop reads it).
 		/// </summary>
 		public bool DoDriveWork(LifeboatDrive ld)
 		{
@@ -36,7 +37,7 @@ namespace SOLROTIA.Restore.ILogicalDriveWorkers
                     }
                 }
 			}
-            return stopWalking;
+            return !stopWalking;
 		}
 	}
 }

@@ -376,9 +376,13 @@ namespace SOLROTIA.Restore.Status
             return machines;
         }
 
+        public event EventHandler<EventArgs> SuccessfulCommunication;
+
         private void LogSucessfulCommunication()
         {
             LastSuccessfulCommunication = DateTime.Now;
+            if (SuccessfulCommunication != null)
+                SuccessfulCommunication(this, EventArgs.Empty);
         }
 
         private void LogFailedCommunication(string message)

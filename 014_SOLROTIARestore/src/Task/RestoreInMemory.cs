@@ -142,10 +142,10 @@ namespace SOLROTIA.Restore.Task
         private void SetSucessAndCleanup(Database.Restore.Record.ChunkRecord chunkRecord)
         {
 
-            chunkRecord.ParentFile.RestoreStatus = RestoreFiles.RestoreStatusTypes.Restored;
+            chunkRecord.ParentFile.RestoreStatus = RestoreFiles.RestoreStatusTypes.Completed;
             chunkRecord.ParentFile.Update();
 
-            chunkRecord.RestoreStatus = RestoreFiles.RestoreStatusTypes.Restored;
+            chunkRecord.RestoreStatus = RestoreFiles.RestoreStatusTypes.Completed;
             chunkRecord.Update();
 
             CleanStorage(chunkRecord.ParentFile.StorageName);
@@ -224,7 +224,7 @@ namespace SOLROTIA.Restore.Task
                             int encryptedLength = BaseEncryptor.Decrypt(Buffer2,
                                                                                  fileLenNoJacket,
                                                                                  Buffer1,
-                                                                                 encType,
+                                                                                 jacketHeader.EncryptionType,
                                                                                  RestoreNotes.Instance.EncryptData[1],
                                                                                  RestoreNotes.Instance.EncryptData[0]);
 

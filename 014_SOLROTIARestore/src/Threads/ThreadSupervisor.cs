@@ -65,6 +65,19 @@ namespace SOLROTIA.Restore.Threads
         private bool ScanForForgottenWork;
 
         DateTime LastUndoableWorkCheck = DateTime.Now;
+
+        public ThreadSupervisor()
+        {
+            FreeSpaceCheckTimer.Elapsed += FreeSpaceCheckTimer_Elapsed;
+        }
+
+        private void FreeSpaceCheckTimer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            if (RestoreDriveSpaceCheck.SpaceNeeded(RestoreDriveSpaceCheck.TotalFree()) < 0 && OnNoFreeSpaceAvailable != null)
+            {
+                OnNoFreeSpaceAvailable(this, new EventArgs());
+            }
+        }
         public event EventHandler<EventArgs> OnFragsUnpacked;
         public event EventHandler<RestoreChunkRebuiltEventArgs> OnChunkRebuilt;
         public event EventHandler<RestoreFileRebuiltEventArgs> OnFileRebuilt;
@@ -157,6 +170,7 @@ namespace SOLROTIA.Restore.Threads
         {
             ListenerThread.IsStartUp = true;
             ListenerThread.SetMonitor();
+            ListenerThread.Monitor.SuccessfulCommunication += TransferMonitor_SuccessfulCommunication;
             ListenerThread.FragsReceived += new EventHandler<FragsUnpackedEventArgs>(Listener_FragsReceived);
             ListenerThread.PackageReceived += new EventHandler<TransferMessageReceivedEventArgs>(Listener_PackageReceived);
 
@@ -171,6 +185,7 @@ namespace SOLROTIA.Restore.Threads
         private void StartPackageReceiverQueue()
         {
             PackageReceiverQueue.WorkComplete += new EventHandler<WorkCompleteEventArgs<PackageReceiverResult>>(PackageReceiverQueue_WorkComplete);
+            PackageReceiverQueue.ThreadStarved += new EventHandler<EventArgs>(UnpackerQueue_ThreadStarved);
             PackageReceiverQueue.Start();
         }
         private void LoadRebuilderQueuesFromDB()
@@ -403,14 +418,13 @@ namespace SOLROTIA.Restore.Threads
             else
             {
 
-                // This does not return after signalling, so the checks below still run.
-                // OnAllFilesRebuilt can therefore be raised more than once per starvation.
                 if (RestoreProgressTracker.AreAllFilesRebuilt)
                 {
                     if (OnAllFilesRebuilt != null)
                     {
                         OnAllFilesRebuilt(this, new EventArgs());//all done! signal to anyone listening for this event
                     }
+                    return;
                 }
                 // The database is scanned at most once every 10 minutes. If chunks were requeued,
                 // the rebuilder is no longer idle, so the finish checks are skipped for this
@@ -498,12 +512,12 @@ namespace SOLROTIA.Restore.Threads
                     LocalMachine.LifeboatDriveLoop(
                        restoredVerifier,
                        RestoreEngine.EngineCanceller);
-                    // A file already present on disk is marked Restored in the database instead of
+                    // A file already present on disk is marked Completed in the database instead of
                     // being rebuilt again.
                     if (restoredVerifier.IsRestored)
                     {
                         LANVADEXLogger.Warn(LogKey.Restore, "Found a file that was restored that we didn't have set as restored. Setting " + restoreFile.StorageName + " to restored now.");
-                        restoreFile.RestoreStatus = RestoreFiles.RestoreStatusTypes.Restored;
+                        restoreFile.RestoreStatus = RestoreFiles.RestoreStatusTypes.Completed;
                         restoreFile.Update();
                     }
                     else

@@ -29,7 +29,7 @@ namespace SOLROTIA.Restore.Workers
                 // for deletion.
                 if (chunkRecord.ParentFile == null ||
                     chunkRecord.ParentFile.RestoreStatus == RestoreFiles.RestoreStatusTypes.DeleteFile ||
-                    chunkRecord.ParentFile.RestoreStatus == RestoreFiles.RestoreStatusTypes.Restored)
+                    chunkRecord.ParentFile.RestoreStatus == RestoreFiles.RestoreStatusTypes.Completed)
                 {
                     return output;
                 }

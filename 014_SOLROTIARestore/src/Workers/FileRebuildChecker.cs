@@ -36,15 +36,14 @@ namespace SOLROTIA.Restore.Workers
         }
 
         /// <summary>
-        /// Chunk files are counted across all drives without removing duplicates, so a chunk found
-        /// on two drives is counted twice.
+        /// Chunk files are counted across all drives; a chunk found on two drives counts once.
         /// </summary>
         private int GetChunkCount(Guid name)
         {
             ChunkGetter worker = new ChunkGetter(name);
             LocalMachine.LifeboatDriveLoop(worker, RestoreEngine.EngineCanceller);
 
-            return worker.Chunks.Count;
+            return worker.Chunks.Distinct(new SOLROTIA.Common.FileNameComparer()).Count();
         }
 
     }
