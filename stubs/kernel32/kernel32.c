@@ -36,6 +36,7 @@
 #include <sys/stat.h>
 #include <sys/statvfs.h>
 #include <sys/syscall.h>
+#include <time.h>
 #include <sys/sysmacros.h>
 #include <unistd.h>
 #include <mono/metadata/appdomain.h>
@@ -882,4 +883,36 @@ BOOL SetThreadPriority(HANDLE thread, int priority)
     int set = priority == THREAD_MODE_BACKGROUND_BEGIN ? IOPRIO_PRIO_VALUE(IOPRIO_CLASS_IDLE, 0)
                                                       : IOPRIO_PRIO_VALUE(IOPRIO_CLASS_NONE, 0);
     return result(check((int)syscall(SYS_ioprio_set, IOPRIO_WHO_PROCESS, 0, set), NULL));
+}
+
+/* SYSTEMTIME as SyncTimeWithServer (011) lays it out. */
+typedef struct { int16_t year, month, day_of_week, day, hour, minute, second, milliseconds; } SYSTEMTIME;
+
+/* This machine's clock, in UTC. */
+void GetSystemTime(SYSTEMTIME *st)
+{
+    struct timespec now;
+    struct tm utc;
+    clock_gettime(CLOCK_REALTIME, &now);
+    gmtime_r(&now.tv_sec, &utc);
+    st->year = (int16_t)(utc.tm_year + 1900);
+    st->month = (int16_t)(utc.tm_mon + 1);
+    st->day_of_week = (int16_t)utc.tm_wday;
+    st->day = (int16_t)utc.tm_mday;
+    st->hour = (int16_t)utc.tm_hour;
+    st->minute = (int16_t)utc.tm_min;
+    st->second = (int16_t)utc.tm_sec;
+    st->milliseconds = (int16_t)(now.tv_nsec / 1000000);
+}
+
+/* Never changes this machine's clock: answers as Windows does for a process without the right to set
+ * the system time (ERROR_PRIVILEGE_NOT_HELD), after checking the time given as Windows would. */
+#define ERROR_PRIVILEGE_NOT_HELD 1314
+BOOL SetSystemTime(const SYSTEMTIME *st)
+{
+    if (st == NULL || st->month < 1 || st->month > 12 || st->day < 1 || st->day > 31 || st->hour < 0 ||
+        st->hour > 23 || st->minute < 0 || st->minute > 59 || st->second < 0 || st->second > 59 ||
+        st->milliseconds < 0 || st->milliseconds > 999)
+        return result(ERROR_INVALID_PARAMETER);
+    return result(ERROR_PRIVILEGE_NOT_HELD);
 }

@@ -184,6 +184,11 @@ namespace SOLROTIA.Maintenance.ScheduledTasks
         /// <returns></returns>
         private string[] GetDefaultServerAddresses()
         {
+            // The app setting TimeServerHost, when present, stands for the NIST servers (e.g.
+            // 127.0.0.1 for the stand-in in stubs/TimeServer); TimeServerPort for port 13.
+            string host = System.Configuration.ConfigurationManager.AppSettings["TimeServerHost"];
+            if (host != null)
+                return new string[] { host };
             return new string[]
             {
                 "132.163.4.101",
@@ -210,7 +215,7 @@ namespace SOLROTIA.Maintenance.ScheduledTasks
                 using (Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
                 {
                     // Port 13 is the daytime protocol port.
-                    RemoteEP = new IPEndPoint(IPAddress.Parse(server), 13);
+                    RemoteEP = new IPEndPoint(IPAddress.Parse(server), int.Parse(System.Configuration.ConfigurationManager.AppSettings["TimeServerPort"] ?? "13"));
                     stopWatch.Reset();
                     stopWatch.Start();
 
