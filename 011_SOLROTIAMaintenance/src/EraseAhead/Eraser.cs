@@ -152,7 +152,7 @@ namespace SOLROTIA.Maintenance.EraseAhead
             {
                 // One connection per decayed machine; a peer that cannot be reached is skipped
                 // silently and not retried.
-                using (P2PConnection conn = new P2PConnection(remoteSourceMachine, true, RelayMode.RM_Relay_If_Neccesary, this.Canceller, P2PMessageType.ErasedAhead))
+                using (P2PConnection conn = new P2PConnection(remoteSourceMachine, true, RelayMode.LifeboatManagedStorageOnly, this.Canceller, P2PMessageType.ErasedAhead))
                 {
                     if (conn.IsConnected)
                     {

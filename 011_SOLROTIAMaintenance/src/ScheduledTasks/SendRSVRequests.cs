@@ -47,7 +47,7 @@ namespace SOLROTIA.Maintenance.ScheduledTasks
                     continue;
 
                 string hash = SourcedFragsHelper.GetFragDescriptions(machine.StorageName, Canceller).GetHash();
-                using (var conn = new P2PConnection(machine.StorageName, true, RelayMode.RM_Relay_If_Neccesary, Canceller, P2PMessageType.RSVRequest))
+                using (var conn = new P2PConnection(machine.StorageName, true, RelayMode.Allowed, Canceller, P2PMessageType.RSVRequest))
                 {
                     if (conn.IsConnected && conn.SendMessage(new RSVRequestContents(me, me, hash)))
                     {

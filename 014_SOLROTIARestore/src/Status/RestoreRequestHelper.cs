@@ -83,13 +83,13 @@ namespace SOLROTIA.Restore.Status
 
             // Opens a connection limited to RestoreThese messages, relayed only when relayOnly is
             // set.
-            using (var connection = new P2PConnection(target, true, relayOnly ? RelayMode.RM_Relay_Forced : RelayMode.RM_Relay_If_Neccesary, RestoreEngine.EngineCanceller, new []{P2PMessageType.RestoreTheseRequest}))
+            using (var connection = new P2PConnection(target, true, relayOnly ? RelayMode.RelayOnly : RelayMode.Normal, RestoreEngine.EngineCanceller, new []{P2PMessageType.RestoreThese}))
             {
                 if (connection.IsConnected && !RestoreEngine.EngineCanceller.IsCancellationPending)
                 {
                     // Success here means only that the connection opened; the return value says
                     // whether the message was sent.
-                    connectionResult = P2PConnectionResult.ConnectionSucceeded;
+                    connectionResult = P2PConnectionResult.Success;
                     return connection.SendMessage(new RestoreTheseContents
                         (CurrentConfig.Instance.MachineStorageName,
                          RestoreNotes.Instance.MachineStorageName,

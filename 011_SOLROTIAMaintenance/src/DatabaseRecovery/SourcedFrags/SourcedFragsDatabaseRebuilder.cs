@@ -259,7 +259,7 @@ namespace SOLROTIA.Maintenance.DatabaseRecovery.SourcedFrags
                                                   CurrentConfig.Instance.MachineStorageName, "");
 
             using (
-                var p2p = new P2PConnection(target, true, RelayMode.RM_No_Relay, ThreadCanceller,
+                var p2p = new P2PConnection(target, true, RelayMode.NoRelay, ThreadCanceller,
                                             new[] { P2PMessageType.RSVRequest }))
             {
                 if (p2p.IsConnected)
