@@ -26,6 +26,7 @@ namespace SOLROTIA.Stubs.TimeServer
                 {
                     byte[] reply = Encoding.ASCII.GetBytes(Daytime(DateTime.UtcNow));
                     client.GetStream().Write(reply, 0, reply.Length);
+                    Console.WriteLine("Served " + client.Client.RemoteEndPoint);
                 }
             }
         }
