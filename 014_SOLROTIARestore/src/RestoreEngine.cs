@@ -83,7 +83,7 @@ namespace SOLROTIA.Restore
         /// </summary>
         public bool RestoringAnotherUser
         {
-            get { return InProgress && RestoreNotes.Instance.OwnerSID != System.Security.Principal.WindowsIdentity.GetCurrent().User.Value; }
+            get { return InProgress && RestoreNotes.Instance.OwnerSID != RestoreNotesVPO.CurrentUserSID(); }
         }
 
         public DateTime RestoreStarted { get { return RestoreNotes.Instance.StartDate; } }

@@ -68,12 +68,21 @@ namespace SOLROTIA.Restore.Notes
             RestoredToDrives = new List<string>();
             SourceMachineName = string.Empty;
             DestinationMachineName = string.Empty;
-            OwnerSID = WindowsIdentity.GetCurrent().User.Value;
+            OwnerSID = CurrentUserSID();
         }
 
         internal RestoreNotesVPO()
         {
             InitVPO();
+        }
+
+        /// <summary>
+        /// The current Windows user's SID; Mono has no SIDs, so there the user's name stands for it.
+        /// </summary>
+        internal static string CurrentUserSID()
+        {
+            WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            return Environment.OSVersion.Platform == PlatformID.Win32NT ? identity.User.Value : identity.Name;
         }
         
         /// <summary>
@@ -147,7 +156,7 @@ namespace SOLROTIA.Restore.Notes
             }
             else
             {
-                OwnerSID = WindowsIdentity.GetCurrent().User.Value;
+                OwnerSID = CurrentUserSID();
                 RestoreComplete = DateTime.Now;
             }
         }
