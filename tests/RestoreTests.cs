@@ -3,8 +3,20 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.ServiceModel;
+using System.Threading;
+using SOLROTIA.Common;
+using SOLROTIA.Common.Computer;
+using SOLROTIA.Common.Exceptions;
 using SOLROTIA.Common.Threading;
+using SOLROTIA.Config;
+using SOLROTIA.ControlServer.BackupService;
+using SOLROTIA.ControlServer.ProxyWrapper;
+using SOLROTIA.Database;
+using SOLROTIA.Database.Backup.Record;
+using SOLROTIA.Maintenance.DatabaseRecovery;
 using SOLROTIA.Maintenance.ScheduledTasks;
+using SOLROTIA.Stubs.ControlServer;
 using Xunit;
 
 namespace SOLROTIA.Tests
@@ -23,6 +35,83 @@ namespace SOLROTIA.Tests
                 var sync = new SyncTimeWithServer(new OperationCanceller());
                 double off = (sync.GetNISTTime() - DateTime.UtcNow).TotalSeconds;
                 return (Math.Abs(off) < 2) + "/" + sync.SystemTimeIncorrent() + "/" + sync.SetSystemTime(DateTime.UtcNow.AddHours(1));
+            }
+        }
+
+        /// <summary>
+        /// This machine, registered with the control server in its own AppDomain (so CurrentConfig
+        /// is read from this registration).
+        /// </summary>
+        public class Machine : MarshalByRefObject
+        {
+            public void Register(string controlServerName)
+            {
+                TestLog.Ensure();
+                SOLROTIA.Stubs.Register.Program.RegisterMachine(controlServerName, "alice", "secret", "this");
+            }
+
+            /// <summary>
+            /// Backs a file's record up to the control server, finds the Backup database corrupt as
+            /// the engine's start does (MasterEngine.AreCorruptDBs), rebuilds it and gives the path
+            /// the rebuilt database holds for the file.
+            /// </summary>
+            public string BackUpCorruptAndRebuild(string file)
+            {
+                var storageName = Guid.NewGuid();
+                string source = "C:" + file.Replace('/', '\\');
+                using (var proxy = new BackupProxyWrapper(new Credentials(CurrentConfig.Instance.MachineStorageName.ToString(), CurrentConfig.Instance.MachinePassword)))
+                {
+                    proxy.UpdateSourceFiles(new System.Collections.Generic.List<ServerSourceFile2> { new ServerSourceFile2 {
+                        StorageName = storageName, SourceName = source, DriveVSN = LocalMachine.LifeboatDrives[0].VolumeSerialNumber,
+                        SizeBytes = new FileInfo(file).Length, FileStateID = 1, ProcessStateID = 1, FileStateModifiedDate = DateTime.Now,
+                        ContentHash = "hash", ContentHashType = 1, IsCompressed = false, ErasureCount = 4, SourceCount = 8, SplitCount = 1 } });
+                }
+
+                if (!BackupDatabase.Exists())
+                    BackupDatabase.CreateDatabase();
+                var garbage = new byte[16384];
+                new Random(7).NextBytes(garbage);
+                File.WriteAllBytes(BackupDatabase.GetBackupDBPath().Replace('\\', '/'), garbage);
+                var corrupt = Assert.Throws<CorruptClientDatabaseException>(() => DatabaseUpdater.UpdateDatabases());
+                Assert.Equal(typeof(BackupDatabase), corrupt.DatabaseType);
+
+                var done = new ManualResetEvent(false);
+                var rebuilder = new BackupDatabaseRebuilder();
+                rebuilder.OnRebuildComplete += (s, e) => done.Set();
+                rebuilder.Start();
+                Assert.True(done.WaitOne(120000));
+                Assert.False(BackupDatabase.RebuildInProgress());
+                DatabaseUpdater.UpdateDatabases();
+                ClientSourceFile rebuilt = ClientSourceFile.SelectByStorageName(storageName.ToString(), new OperationCanceller());
+                return rebuilt == null ? null : rebuilt.FullPath;
+            }
+        }
+
+        static T InDomain<T>(string name)
+        {
+            AppDomain domain = AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            return (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
+        }
+
+        [Fact]
+        public void CorruptBackupDatabaseIsRebuiltFromTheSourceFilesTheControlServerHolds()
+        {
+            TestLog.Ensure();
+            var settings = new Settings { Address = "http://localhost:" + FreePort() + "/", StateFile = Path.Combine(TestLog.LogPath, "cs-state.xml") };
+            settings.Accounts["alice"] = "secret";
+            ServiceHost host = SOLROTIA.Stubs.ControlServer.Program.Start(settings);
+            try
+            {
+                string file = Path.Combine(TestLog.LogPath, "backed-up.txt");
+                File.WriteAllText(file, "a file backed up before the database broke");
+                Machine machine = InDomain<Machine>("rebuild");
+                machine.Register(settings.ControlServerName);
+
+                Assert.Equal("C:" + file.Replace('/', '\\'), machine.BackUpCorruptAndRebuild(file));
+            }
+            finally
+            {
+                host.Close();
             }
         }
 
