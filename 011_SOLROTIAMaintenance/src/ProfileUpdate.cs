@@ -3,20 +3,14 @@ using SOLROTIA.Common;
 using System;
 using SOLROTIA.Common.Computer;
 using System.Linq;
-using SOLROTIA.FileSystem.Iface;
 using SOLROTIA.Storage;
 using SOLROTIA.Database;
 using SOLROTIA.Config;
 using SOLROTIA.Database.Record;
-using SOLROTIA.FileSystem.Ntfs;
 using SOLROTIA.Common.Drive;
 using SOLROTIA.FileSystem;
 using SOLROTIA.Logging;
 using SOLROTIA.ControlServer.ProxyWrapper;
-using SOLROTIA.ControlServer.ControlCenterService;
-using SOLROTIA.Storage.Databases;
-using SOLROTIA.Common.Computer.Info;
-using SOLROTIA.Common.Extensions;
 using SOLROTIA.Database.Backup.List;
 using System.Net.NetworkInformation;
 using SOLROTIA.P2P;
@@ -51,12 +45,7 @@ namespace SOLROTIA.Maintenance
                 if (IsCancellationPending) { return; }
 
                 //Send the drive profile
-                if (calcWorkingSize)
-                {
-                    // Skipped completely when false, so no drive profile goes up without a size
-                    // recalculation.
-                    this.DriveProfile(calcWorkingSize);
-                }
+                this.DriveProfile(calcWorkingSize);
                 if (IsCancellationPending) { return; }
                 this.CheckLogLevel();
             }

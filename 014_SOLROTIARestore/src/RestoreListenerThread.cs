@@ -3,39 +3,25 @@ using System.Threading;
 using SOLROTIA.Common.Services;
 using SOLROTIA.ControlServer;
 using SOLROTIA.ControlServer.ProxyWrapper;
-using SOLROTIA.Core;
-using SOLROTIA.Core.Tools;
 using SOLROTIA.Shared;
-using SOLROTIA.Database.Models;
 using SOLROTIA.Logging;
 using SOLROTIA.Maintenance;
 using SOLROTIA.P2P;
 using SOLROTIA.P2P.Message.Contents;
-using SOLROTIA.P2P.P2PClasses;
-using SOLROTIA.P2P.P2PClasses.EventHandlers;
 using SOLROTIA.Restore.Workers;
-using SOLROTIA.Common.Wrappers;
 using SOLROTIA.Common;
 using System.Collections.Generic;
 using SOLROTIA.Restore.EngineEvents;
 using SOLROTIA.Restore.Notes;
-using SOLROTIA.Common.Assemble;
-using SOLROTIA.Common.Assemble.Errors;
-using SOLROTIA.P2P.Actions;
 using SOLROTIA.Operations;
 using SOLROTIA.FileSystem;
 using SOLROTIA.Restore.Status;
-using SOLROTIA.Common.Queues;
 using SOLROTIA.Common.Events;
-using SOLROTIA.Common.Constants;
 using SOLROTIA.Common.Threading;
-using SOLROTIA.Constants;
 using SOLROTIA.IO;
 using SOLROTIA.P2P.Stats;
 using SOLROTIA.Config;
-using SOLROTIA.Common.Utilities;
 using SOLROTIA.P2P.Message;
-using SOLROTIA.Shared.Diagnostics;
 using SOLROTIA.Shared.Stats;
 
 namespace SOLROTIA.Restore
@@ -46,7 +32,7 @@ namespace SOLROTIA.Restore
     /// </summary>
     class RestoreListenerThread: RestoreThreadBase
     {
-        private TransferMonitor Monitor;
+        internal TransferMonitor Monitor;
 
         public bool IsStartUp
         {
@@ -134,6 +120,7 @@ namespace SOLROTIA.Restore
                 P2PTransportProxy.Instance.Events.RecvRestoreTransfer += new EventHandler<P2P.Message.P2PMessageRecvEventArgs>(Events_RecvRestoreTransfer);
                 P2PTransportProxy.Instance.Events.RecvRestoreTransferComplete += new EventHandler<P2P.Message.P2PMessageRecvEventArgs>(Events_RecvRestoreTransferComplete);
                 P2PTransportProxy.Instance.Events.RecvStoredFrags += new EventHandler<P2P.Message.P2PMessageRecvEventArgs>(Events_RecvStoredFrags);
+                P2PTransportProxy.Instance.Events.RecvNoOriginalRestoreRequest += (s, e) => Monitor.PeerNoRestoreRequestRecord(e.MessageContents.SenderName);
                 P2PTransportProxy.Instance.NeedToRestart += new EventHandler<EventArgs>(Instance_NeedToRestart);
                 this.StartFragReceiverQueue();
 
@@ -294,7 +281,7 @@ namespace SOLROTIA.Restore
 
         private bool CheckNewHash(byte[] data, string hash)
         {
-            string computedHash = BaseOperations.BaseHasher.HashBytes(data, HashType.BestForData, () => { return false; });
+            string computedHash = Operations.BaseOperations.BaseHasher.HashBytes(data, HashType.BestForData, () => { return false; });
             return (computedHash == hash);
         }
 

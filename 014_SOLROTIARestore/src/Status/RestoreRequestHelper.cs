@@ -21,13 +21,13 @@ namespace SOLROTIA.Restore.Status
         private const int MAX_CONNECTION_RETRYS = 10;
 
         /// <summary>
-        /// connectionResult starts as Was_UsedForMigration and changes only when a connection is
+        /// connectionResult starts as ConnectionPending and changes only when a connection is
         /// tried. Cancellation is checked before and after each blocking step so a cancel never
         /// starts new work.
         /// </summary>
         public static bool SendRequest(Guid target, bool relayOnly, out P2PConnectionResult connectionResult)
         {
-            connectionResult = P2PConnectionResult.Was_UsedForMigration;
+            connectionResult = P2PConnectionResult.ConnectionPending;
             if(RestoreEngine.EngineCanceller.IsCancellationPending)
                 return false;
             
@@ -77,7 +77,7 @@ namespace SOLROTIA.Restore.Status
 
         private static bool DoJustThese(Guid target, List<ChunkDescription> includedList, bool relayOnly, out P2PConnectionResult connectionResult)
         {
-            connectionResult = P2PConnectionResult.Was_UsedForMigration;
+            connectionResult = P2PConnectionResult.ConnectionPending;
             if (RestoreEngine.EngineCanceller.IsCancellationPending)
                 return false;
 

@@ -142,10 +142,10 @@ namespace SOLROTIA.Restore.Task
         private void SetSucessAndCleanup(Database.Restore.Record.ChunkRecord chunkRecord)
         {
 
-            chunkRecord.ParentFile.RestoreStatus = RestoreFiles.RestoreStatusTypes.Restored;
+            chunkRecord.ParentFile.RestoreStatus = RestoreFiles.RestoreStatusTypes.Completed;
             chunkRecord.ParentFile.Update();
 
-            chunkRecord.RestoreStatus = RestoreFiles.RestoreStatusTypes.Restored;
+            chunkRecord.RestoreStatus = RestoreFiles.RestoreStatusTypes.Completed;
             chunkRecord.Update();
 
             CleanStorage(chunkRecord.ParentFile.StorageName);
@@ -224,7 +224,7 @@ namespace SOLROTIA.Restore.Task
                             int encryptedLength = BaseEncryptor.Decrypt(Buffer2,
                                                                                  fileLenNoJacket,
                                                                                  Buffer1,
-                                                                                 encType,
+                                                                                 jacketHeader.EncryptionType,
                                                                                  RestoreNotes.Instance.EncryptData[1],
                                                                                  RestoreNotes.Instance.EncryptData[0]);
 
@@ -300,7 +300,7 @@ namespace SOLROTIA.Restore.Task
                     return string.Empty;
 
                 string driveLetter = RestoreDrive.GetBest() + "\\";
-                string target = Path.Combine(RestoreNotes.GetRestoreToSubFolder(driveLetter), ((FileState.Types)fileRecord.FileStateID == FileState.Types.In_Use) ? string.Format("{0}", fileRecord.SourcePath.Replace(":", " Drive")) : string.Format("All Recovered Deleted Files from the {0}", fileRecord.SourcePath.Replace(":", " Drive")));
+                string target = Path.Combine(RestoreNotes.GetRestoreToSubFolder(driveLetter), ((Shared.FileState)fileRecord.FileStateID == Shared.FileState.Principle) ? string.Format("{0}", fileRecord.SourcePath.Replace(":", " Drive")) : string.Format("All Recovered Deleted Files from the {0}", fileRecord.SourcePath.Replace(":", " Drive")));
 
                 string path, name;
                 if (File.Exists(target))

@@ -4,7 +4,6 @@ using SOLROTIA.Common.Computer;
 using SOLROTIA.Common.Drive;
 using SOLROTIA.Database;
 using SOLROTIA.Database.Record;
-using SOLROTIA.Common.Processing;
 using SOLROTIA.Logging;
 
 namespace SOLROTIA.Restore.Workers
@@ -37,15 +36,14 @@ namespace SOLROTIA.Restore.Workers
         }
 
         /// <summary>
-        /// Chunk files are counted across all drives without removing duplicates, so a chunk found
-        /// on two drives is counted twice.
+        /// Chunk files are counted across all drives; a chunk found on two drives counts once.
         /// </summary>
         private int GetChunkCount(Guid name)
         {
             ChunkGetter worker = new ChunkGetter(name);
             LocalMachine.LifeboatDriveLoop(worker, RestoreEngine.EngineCanceller);
 
-            return worker.Chunks.Count;
+            return worker.Chunks.Distinct(new SOLROTIA.Common.FileNameComparer()).Count();
         }
 
     }

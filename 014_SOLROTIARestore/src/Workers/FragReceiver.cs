@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using SOLROTIA.Backup.Finders;
 using SOLROTIA.Backup.Operations;
 using SOLROTIA.Common.ChunkData;
 using SOLROTIA.Database;
@@ -133,7 +132,7 @@ namespace SOLROTIA.Restore.Workers
         {
             
             //unpack to storage directory
-            string storageDriveRoot = Path.GetPathRoot(fragPath) + LifeboatFileInfo.RestoreAppDirs.Storage ;
+            string storageDriveRoot = Path.GetPathRoot(fragPath) + FileSystem.LifeboatFileInfo.RestoreAppDirs.Storage ;
             string chunkPath = Path.Combine(Path.Combine(storageDriveRoot, fragDesc.SourceFileGUID.ToString()), fragDesc.ChunkID.ToString());
 
 

@@ -68,7 +68,7 @@ namespace SOLROTIA.Maintenance.DatabaseRecovery.SourcedFrags
                     }
                     catch (SQLiteException e)
                     {
-                        if(e.ErrorCode == SQLiteErrorCode.Constraint)
+                        if(e.ResultCode == SQLiteErrorCode.Constraint)
                         {
                             //Ignore it.  This means we already have this machine.
                             continue;
