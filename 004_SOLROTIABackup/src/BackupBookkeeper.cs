@@ -97,17 +97,13 @@ namespace SOLROTIA.Backup
 				return;
 			}
 
-			// On failure only Unknown becomes ErrorProcessing; Absent, IOError, AccessDenied and
-			// Invalid keep their state.
+			// On failure only Unknown becomes ErrorProcessing; Absent keeps its state.
 			switch (CSFRecord.FileState)
 			{
 				case FileState.Unknown:
 					SetUnableToProcess();
 					break;
 				case FileState.Absent:
-				case FileState.IOError:
-				case FileState.AccessDenied:
-				case FileState.Invalid:
 					break;
 			}
 

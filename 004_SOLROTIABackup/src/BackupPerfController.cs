@@ -1,4 +1,5 @@
 using SOLROTIA.Common;
+using SOLROTIA.Common.Threading;
 
 namespace SOLROTIA.Backup
 {

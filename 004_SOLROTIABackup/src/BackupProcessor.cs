@@ -9,6 +9,7 @@ using System.IO.Compression;
 using SOLROTIA.Common;
 using SOLROTIA.IO;
 using SOLROTIA.Logging;
+using Convert = System.Convert;
 
 namespace SOLROTIA.Backup
 {
@@ -296,7 +297,7 @@ namespace SOLROTIA.Backup
             // A N is valid if divides into the fraglen evenly.  
             // We have to make sure that we add the minum padding per split each time so it stays divisible by 
             // the split count.
-            while (!Globals.IsNValid(currLen / splitcount, sourceCount, erasureCount, 8))
+            while (!SOLROTIA.IO.Globals.IsNValid(currLen / splitcount, sourceCount, erasureCount, 8))
             {
                 // Growing by splitcount keeps the length divisible by the split count while
                 // searching for a valid N.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using SOLROTIA.Backup.Thread;
+using SOLROTIA.Common.Exceptions;
 using SOLROTIA.Common.Threading;
 
 namespace SOLROTIA.Backup

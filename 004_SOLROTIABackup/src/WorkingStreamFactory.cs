@@ -1,17 +1,8 @@
 using System;
 using System.Linq;
 using SOLROTIA.Operations;
-using SOLROTIA.Operations.FSInfoService;
-using SOLROTIA.Operations.Misc;
-using SOLROTIA.Operations.RestService;
-using SOLROTIA.Backup.ContentsAcquisition;
-using SOLROTIA.Backup.ContentsQualification;
 using SOLROTIA.Common.Threading;
-using SOLROTIA.ControlServer;
 using SOLROTIA.IO;
-using SOLROTIA.Shared.Enums;
-using DC = SOLROTIA.Config.LANVADEXConfig;
-using SOLROTIA.Operations.Misc.Compression;
 
 namespace SOLROTIA.Backup
 {

@@ -9,7 +9,6 @@ namespace SOLROTIA.Backup.Scan
     using SOLROTIA.Common.Threading;
     using SOLROTIA.IO;
     using SOLROTIA.Logging;
-    using SOLROTIA.Shared;
     using SOLROTIA.IncludeExclude;
 
     public class DeletedRenamedMovedMonitor : BackupSetMonitor

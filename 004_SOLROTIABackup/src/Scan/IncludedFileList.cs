@@ -5,7 +5,6 @@ using SOLROTIA.Common.Threading;
 
 using SOLROTIA.IO;
 using SOLROTIA.IncludeExclude;
-using SOLROTIA.Backup.Exceptions;
 using SOLROTIA.Logging;
 using File = SOLROTIA.IO.File;
 using Directory = SOLROTIA.IO.Directory;

@@ -1,7 +1,6 @@
 using SOLROTIA.Common.Threading;
 using SOLROTIA.Database.Backup.Record;
 using SOLROTIA.Shared;
-using SOLROTIA.Database.Record.Helper;
 using SOLROTIA.IO;
 using SOLROTIA.Database.Backup;
 using SOLROTIA.Database;

@@ -85,7 +85,7 @@ namespace SOLROTIA.Backup.Scan
             // IsBusy is set on the worker thread, not here, so two calls close together can both
             // start threads. The later one replaces actionThread.
             if (IsBusy) return;
-            actionThread = new Thread(FindBackupSetChanges);
+            actionThread = new System.Threading.Thread(FindBackupSetChanges);
             actionThread.Priority = ThreadPriority.Lowest;
             actionThread.Name = "Find Backup Set Changes Async";
 
@@ -95,7 +95,7 @@ namespace SOLROTIA.Backup.Scan
         public void FindNewFilesAsync()
         {
             if (IsBusy) return;
-            actionThread = new Thread(FindBackupSetChanges);
+            actionThread = new System.Threading.Thread(FindBackupSetChanges);
             actionThread.Priority = ThreadPriority.Lowest;
             actionThread.Name = "Find New Files Async";
 
@@ -104,7 +104,7 @@ namespace SOLROTIA.Backup.Scan
         }
         #endregion
         #region private stuff
-        Thread actionThread;
+        System.Threading.Thread actionThread;
         // Ran in new thread
         public void FindBackupSetChanges(object scanOnlyNew)
         {

@@ -5,7 +5,6 @@ using SOLROTIA.ControlServer;
 using SOLROTIA.Database.Backup;
 using SOLROTIA.Database.Backup.List;
 using SOLROTIA.Database.Backup.Record;
-using SOLROTIA.Database.Common.List;
 using SOLROTIA.Logging;
 using SOLROTIA.Shared;
 

@@ -7,9 +7,9 @@ using SOLROTIA.Backup.Scan;
 using SOLROTIA.Backup.Task;
 using SOLROTIA.Common;
 using SOLROTIA.Common.Exceptions;
+using SOLROTIA.Common.PersistedStore;
 using SOLROTIA.Common.Services;
 using SOLROTIA.Common.Threading;
-using SOLROTIA.Common.Utility;
 using SOLROTIA.Config;
 using SOLROTIA.Database.Backup.List;
 using SOLROTIA.Logging;
@@ -101,12 +101,24 @@ namespace SOLROTIA.Backup.Thread
             backupOrganizer.InterruptJoinAbort(4000);
         }
 
+        /// <summary>
+        /// Returns at once: the first scan and the wait for its first files run on their own
+        /// thread, so the engine goes on to start its other workers even with an empty backup set.
+        /// </summary>
         public void Start()
+        {
+            var starter = new System.Threading.Thread(StartScanAndBackup);
+            starter.Name = "BackupAndScanAdmin Start";
+            starter.IsBackground = true;
+            starter.Start();
+        }
+
+        private void StartScanAndBackup()
         {
             try
             {
                 status.Start();
-                if (!PersistedStore.CurrentStore.Instance.IsFirstScanComplete)
+                if (!CurrentStore.Instance.IsFirstScanComplete)
                 {
                     monitorManager.FindNewFilesAsync();
                     // Before the first scan has finished, backup waits until the scanner has
@@ -178,10 +190,10 @@ namespace SOLROTIA.Backup.Thread
 
         private void monitorManager_ScanComplete(object sender, EventArgs e)
         {
-            if (!PersistedStore.CurrentStore.Instance.IsFirstScanComplete && !IsCancellationPending)
+            if (!CurrentStore.Instance.IsFirstScanComplete && !IsCancellationPending)
             {
                 // Records when the first scan pass finished, unless cancellation is pending.
-                PersistedStore.CurrentStore.Instance.FirstScanPass = DateTime.Now;
+                CurrentStore.Instance.FirstScanPass = DateTime.Now;
             }
 
             LastScanPass = DateTime.Now;

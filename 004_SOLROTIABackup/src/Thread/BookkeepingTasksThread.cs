@@ -4,8 +4,6 @@ using SOLROTIA.Backup.BookkeepingTasks;
 using SOLROTIA.Backup.ScheduledTasks;
 using SOLROTIA.Common.ScheduledTasks;
 using SOLROTIA.Common.Threading;
-using SOLROTIA.Common.Utility;
-using SOLROTIA.Common.Utility.Extensions;
 using SOLROTIA.Logging;
 using SOLROTIA.Maintenance.ScheduledTasks;
 
