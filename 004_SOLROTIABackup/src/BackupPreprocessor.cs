@@ -171,8 +171,9 @@ namespace SOLROTIA.Backup
 		private bool HashesMatch(Stream input, string p)
 		{
 			
-			// Reads the stream to its end; callers must reset Position before reusing it.
-			return BaseHasher.HashStream(input, HashType.SHA1, () => { return IsCancellationPending; }) == p;
+			// Reads the stream to its end; callers must reset Position before reusing it. The hash
+			// kind is the one the backup processor stores (CRC32, see BackupOrganizer).
+			return BaseHasher.HashStream(input, HashType.CRC32, () => { return IsCancellationPending; }) == p;
 		}
 	}
 }

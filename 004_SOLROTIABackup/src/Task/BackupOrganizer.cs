@@ -208,10 +208,12 @@ namespace SOLROTIA.Backup.Task
                 bkp.RefreshFileInfo();
                 if (!backupPreprocessor.IsModified(csf, bkp.FileInfo, contentsStreamWrapper.BaseStream, isFirstFile))
                 {
+                    // IsModified may have read the contents to the end to hash them.
+                    contentsStreamWrapper.BaseStream.Position = 0;
                     bkp.SyncFileInfoToClientSourceFile();
-                    // Only LzmaMax goes through the compression stream; every other type is
+                    // Only Compressed goes through the compression stream; every other type is
                     // processed without it.
-                    if (compIns.CompressionType == CompressionType.LzmaMax)
+                    if (compIns.CompressionType == CompressionType.Compressed)
                     {
                         using (var compressionWrapper = WorkingStreamFactory.GetCompressionStream(bkp))
                         {
