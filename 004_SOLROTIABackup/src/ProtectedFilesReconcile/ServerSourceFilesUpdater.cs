@@ -49,7 +49,8 @@ namespace SOLROTIA.Backup.ProtectedFilesReconcile
                     ReliabilityRating = (short)csf.ReliabilityRating,
                     SourceCount = (short)csf.SourceCount,
                     ErasureCount = (short)csf.ErasureCount,
-                    SplitCount = (short)csf.SplitCount
+                    SplitCount = (short)csf.SplitCount,
+                    IsCompressed = csf.CompressionType == IO.CompressionType.Compressed
                 });
                 ClientSourceFilePool.Free(csf);
                 if (batch.Count >= BatchSize && !Send(batch))
