@@ -192,7 +192,7 @@ namespace SOLROTIA.Backup.Thread
                     }
 
                     LANVADEXLogger.Debug( LogKey.SendActivity, "Opening connection to " + target.Value );
-                    using ( var conn = new P2PConnection( target.Value, false, RelayMode.NeverRelay, ThreadCanceller, P2PMessageType.BackupTransfer ) )
+                    using ( var conn = new P2PConnection( target.Value, false, RelayMode.RM_No_Relay, ThreadCanceller, P2PMessageType.BackupTransfer ) )
                     {
 
                         if ( IsCancellationPending )
