@@ -22,9 +22,10 @@ namespace SOLROTIA.IO
         {
             get
             {
-                if (!_path.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+                // The engine's paths are Windows paths, so the separator is '\\' on every platform.
+                if (!_path.EndsWith("\\"))
                 {
-                    return _path + System.IO.Path.DirectorySeparatorChar + CurrentData.Name;
+                    return _path + "\\" + CurrentData.Name;
                 }
                 else
                 {
