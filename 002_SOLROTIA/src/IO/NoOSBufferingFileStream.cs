@@ -111,7 +111,8 @@ namespace SOLROTIA.IO
 
                     //dispose -> close -> close handle -> flush -> LengthMadeShort!
                     unbufferedFileStream.Dispose();
-                    unbufferedFileStream = new FileStream(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, Globals.MinSectorSize, FileOptions.WriteThrough);
+                    // Reopened through SOLROTIA.IO, which takes the engine's Windows paths.
+                    unbufferedFileStream = SOLROTIA.IO.File.Open(FilePath, SOLROTIA.IO.FileMode.Open, SOLROTIA.IO.FileAccess.Write, SOLROTIA.IO.FileShare.ReadWrite);
                     unbufferedFileStream.SetLength(unbufferedFileStream.Length - (clusters - backingBufferPosition));
                 }
                 isFlushed = true;
