@@ -85,7 +85,7 @@ namespace SOLROTIA.Tests
                     Assert.True(csf.SourceCount > 0 && csf.ErasureCount > 0);
                     var frags = OutgoingDropBoxList.GetContents(csf.StorageName + "*.Jacket", oc).ToList();
                     Assert.Equal(csf.SplitCount * (csf.SourceCount + csf.ErasureCount), frags.Count);
-                    Assert.All(frags, frag => Assert.True(new System.IO.FileInfo(frag).Length > 0));
+                    Assert.All(frags, frag => Assert.True(IO.File.GetLength(frag) > 0));
                 }
             }
             finally
