@@ -70,8 +70,18 @@ namespace SOLROTIA.Restore
         /// </summary>
         public bool InProgress
         {
+            get { return IsCandidateSelected; }
+        }
+
+        public bool IsCandidateSelected
+        {
             get { return RestoreNotes.Exists() && RestoreNotes.Instance.IsCandidateSelected; }
         }
+
+        /// <summary>
+        /// The machine the files are restored to: this one.
+        /// </summary>
+        public Guid DestinationMachine { get { return CurrentConfig.Instance.MachineStorageName; } }
 
         public bool IsInitializationComplete
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SOLROTIA.Backup;
+using SOLROTIA.Backup.Agent;
 using SOLROTIA.Backup.Scan;
 using SOLROTIA.Common.Threading;
 using SOLROTIA.IncludeExclude;
