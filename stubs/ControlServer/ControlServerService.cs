@@ -28,7 +28,7 @@ using RestoreSourceFile = SOLROTIA.ControlServer.RestoreService.ServerSourceFile
 namespace SOLROTIA.Stubs.ControlServer
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Single,
-        IncludeExceptionDetailInFaults = true)]
+        IncludeExceptionDetailInFaults = true, UseSynchronizationContext = false)]
     public class ControlServerService : IProfile, IBackup, IMaintenance, IRestore, IStats, IMessaging, IAutoUpdate, IClientLogs
     {
         /// <summary>

@@ -71,12 +71,15 @@ namespace SOLROTIA.Stubs.ControlServer
     public static class Program
     {
         /// <summary>
-        /// Opens the services of the control server on settings.Address; Close the host to stop.
+        /// Opens the services of the control server on settings.Address, one host each (Mono's
+        /// host answers only the first of several endpoints); close them to stop.
         /// </summary>
-        public static ServiceHost Start(Settings settings)
+        public static List<ServiceHost> Start(Settings settings)
         {
             var service = new ControlServerService(settings);
-            var host = new ServiceHost(service, new Uri(settings.Address));
+            var credentials = new ServiceCredentials();
+            credentials.UserNameAuthentication.UserNamePasswordValidationMode = UserNamePasswordValidationMode.Custom;
+            credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new CredentialValidator(service);
             var binding = new BasicHttpBinding(BasicHttpSecurityMode.TransportCredentialOnly)
                 {
                     MaxReceivedMessageSize = 20048576,
@@ -84,24 +87,30 @@ namespace SOLROTIA.Stubs.ControlServer
             binding.ReaderQuotas.MaxArrayLength = 20048576;
             binding.ReaderQuotas.MaxStringContentLength = 10485760;
             binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
-            host.AddServiceEndpoint(typeof(IProfile), binding, "ProfileService/profile.svc");
-            host.AddServiceEndpoint(typeof(IBackup), binding, "BackupService/backup.svc");
-            host.AddServiceEndpoint(typeof(IMaintenance), binding, "MaintenanceService/maintenance.svc");
-            host.AddServiceEndpoint(typeof(IRestore), binding, "RestoreService/restore.svc");
-            host.AddServiceEndpoint(typeof(IStats), binding, "StatisticsService/Stats.svc");
-            host.AddServiceEndpoint(typeof(IMessaging), binding, "MessagingService/Messaging.svc");
-            host.AddServiceEndpoint(typeof(SOLROTIA.ControlServer.AutoUpdateService.IAutoUpdate), binding, "UpdateService/autoupdate.svc");
-            host.AddServiceEndpoint(typeof(IClientLogs), binding, "LogService/ClientLogs.svc");
-            // Mono's host reads the credentials from a ServiceCredentials behavior of its own, not
-            // from host.Credentials.
-            var credentials = new ServiceCredentials();
-            credentials.UserNameAuthentication.UserNamePasswordValidationMode = UserNamePasswordValidationMode.Custom;
-            credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new CredentialValidator(service);
-            host.Description.Behaviors.Remove<ServiceCredentials>();
-            host.Description.Behaviors.Add(credentials);
-            host.Open();
-            WarmUp(settings.Address);
-            return host;
+            var hosts = new List<ServiceHost>();
+            foreach (var endpoint in new Dictionary<Type, string>
+                {
+                    { typeof(IProfile), "ProfileService/profile.svc" },
+                    { typeof(IBackup), "BackupService/backup.svc" },
+                    { typeof(IMaintenance), "MaintenanceService/maintenance.svc" },
+                    { typeof(IRestore), "RestoreService/restore.svc" },
+                    { typeof(IStats), "StatisticsService/Stats.svc" },
+                    { typeof(IMessaging), "MessagingService/Messaging.svc" },
+                    { typeof(SOLROTIA.ControlServer.AutoUpdateService.IAutoUpdate), "UpdateService/autoupdate.svc" },
+                    { typeof(IClientLogs), "LogService/ClientLogs.svc" },
+                })
+            {
+                var host = new ServiceHost(service, new Uri(new Uri(settings.Address), endpoint.Value));
+                host.AddServiceEndpoint(endpoint.Key, binding, "");
+                // Mono's host reads the credentials from a ServiceCredentials behavior of its own,
+                // not from host.Credentials.
+                host.Description.Behaviors.Remove<ServiceCredentials>();
+                host.Description.Behaviors.Add(credentials);
+                host.Open();
+                hosts.Add(host);
+                WarmUp(host.BaseAddresses[0]);
+            }
+            return hosts;
         }
 
         /// <summary>
@@ -110,9 +119,9 @@ namespace SOLROTIA.Stubs.ControlServer
         /// sent the body, so the first call of a machine would fail: one such request is sent
         /// here first.
         /// </summary>
-        private static void WarmUp(string address)
+        private static void WarmUp(Uri address)
         {
-            var request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(address), "ProfileService/profile.svc"));
+            var request = (HttpWebRequest)WebRequest.Create(address);
             request.Method = "POST";
             request.ContentType = "text/xml; charset=utf-8";
             byte[] body = new byte[16];
@@ -133,14 +142,14 @@ namespace SOLROTIA.Stubs.ControlServer
         public static void Main(string[] args)
         {
             Settings settings = Settings.FromAppConfig(args);
-            ServiceHost host = Start(settings);
+            List<ServiceHost> hosts = Start(settings);
             Console.WriteLine("Control server listening on " + settings.Address + " (ControlServerName " + settings.ControlServerName + ")");
             using (var stop = new ManualResetEvent(false))
             {
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
                 stop.WaitOne();
             }
-            host.Close();
+            hosts.ForEach(h => h.Close());
         }
     }
 
