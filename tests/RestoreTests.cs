@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -99,7 +100,7 @@ namespace SOLROTIA.Tests
             TestLog.Ensure();
             var settings = new Settings { Address = "http://localhost:" + FreePort() + "/", StateFile = Path.Combine(TestLog.LogPath, "cs-state.xml") };
             settings.Accounts["alice"] = "secret";
-            ServiceHost host = SOLROTIA.Stubs.ControlServer.Program.Start(settings);
+            List<ServiceHost> hosts = SOLROTIA.Stubs.ControlServer.Program.Start(settings);
             try
             {
                 string file = Path.Combine(TestLog.LogPath, "backed-up.txt");
@@ -111,7 +112,7 @@ namespace SOLROTIA.Tests
             }
             finally
             {
-                host.Close();
+                hosts.ForEach(h => h.Close());
             }
         }
 
