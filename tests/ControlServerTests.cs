@@ -37,44 +37,69 @@ namespace SOLROTIA.Tests
             TestLog.Ensure();
             var settings = new Settings { Address = "http://localhost:" + FreePort() + "/" };
             settings.Accounts["alice"] = "secret";
-            List<ServiceHost> hosts = SOLROTIA.Stubs.ControlServer.Program.Start(settings);
+            StandInControlServer server = StandInControlServer.Start(settings);
             try
             {
-                RegisterMachineResult2 other;
-                ProxyHelper.ControlServerName = settings.ControlServerName;
-                using (var proxy = new ProfileProxyWrapper(new Credentials("alice", "secret")))
+                // In an AppDomain of its own, where CurrentConfig is first loaded from this registration.
+                AppDomain domain = AppDomain.CreateDomain("machine", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+                try
                 {
-                    Assert.Equal(RegisterMachineStatus2.AuthenticationFailed, proxy.RegisterMachine("alice", "wrong", "other", false).MachineStatus);
-                    other = proxy.RegisterMachine("alice", "secret", "other", false);
+                    var machine = (Machine)domain.CreateInstanceAndUnwrap(typeof(Machine).Assembly.FullName, typeof(Machine).FullName);
+                    machine.Run(settings.ControlServerName);
                 }
-                Assert.Equal(RegisterMachineStatus2.MachineRegistered, other.MachineStatus);
-                using (var proxy = new ProfileProxyWrapper(new Credentials(other.MachineStorageName.ToString(), other.MachinePassword)))
+                finally
                 {
-                    proxy.MachineHeartbeat(true, true, false);
-                    Assert.True(proxy.Success);
+                    AppDomain.Unload(domain);
                 }
-
-                Assert.Equal(RegisterMachineStatus2.MachineRegistered,
-                    SOLROTIA.Stubs.Register.Program.RegisterMachine(settings.ControlServerName, "alice", "secret", "this"));
-                ProxyHelper.ControlServerName = null;
-                Assert.Equal(settings.ControlServerName, CurrentConfig.Instance.ControlServerName);
-
-                using (var proxy = new ProfileProxyWrapper(new Credentials(CurrentConfig.Instance.MachineStorageName.ToString(), CurrentConfig.Instance.MachinePassword)))
-                {
-                    proxy.MachineHeartbeat(true, true, false);
-                    Assert.True(proxy.Success);
-                }
-                AccountStatusCache.ForceStatusUpdate();
-                Assert.Equal((int)MachineStatusType.Active, AccountStatusCache.CachedStatus.MachineStatusTypeID);
-                Assert.True(AccountStatusRuleEngine.GetFeatures(AccountStatusCache.CachedStatus, new OperationCanceller()).BackupNewFiles);
-
-                Assert.Equal(other.MachineStorageName, StorageTargetManager2.Instance.GetNextBestStorageTarget());
-                Assert.Single(StorageTargetManager2.Instance.Targets);
             }
             finally
             {
-                ProxyHelper.ControlServerName = null;
-                hosts.ForEach(h => h.Close());
+                server.Dispose();
+            }
+        }
+
+        public sealed class Machine : MarshalByRefObject
+        {
+            public void Run(string controlServerName)
+            {
+                TestLog.Ensure();
+                try
+                {
+                    RegisterMachineResult2 other;
+                    ProxyHelper.ControlServerName = controlServerName;
+                    using (var proxy = new ProfileProxyWrapper(new Credentials("alice", "secret")))
+                    {
+                        Assert.Equal(RegisterMachineStatus2.AuthenticationFailed, proxy.RegisterMachine("alice", "wrong", "other", false).MachineStatus);
+                        other = proxy.RegisterMachine("alice", "secret", "other", false);
+                    }
+                    Assert.Equal(RegisterMachineStatus2.MachineRegistered, other.MachineStatus);
+                    using (var proxy = new ProfileProxyWrapper(new Credentials(other.MachineStorageName.ToString(), other.MachinePassword)))
+                    {
+                        proxy.MachineHeartbeat(true, true, false);
+                        Assert.True(proxy.Success);
+                    }
+
+                    Assert.Equal(RegisterMachineStatus2.MachineRegistered,
+                        SOLROTIA.Stubs.Register.Program.RegisterMachine(controlServerName, "alice", "secret", "this"));
+                    ProxyHelper.ControlServerName = null;
+                    Assert.Equal(controlServerName, CurrentConfig.Instance.ControlServerName);
+
+                    using (var proxy = new ProfileProxyWrapper(new Credentials(CurrentConfig.Instance.MachineStorageName.ToString(), CurrentConfig.Instance.MachinePassword)))
+                    {
+                        proxy.MachineHeartbeat(true, true, false);
+                        Assert.True(proxy.Success);
+                    }
+                    AccountStatusCache.ForceStatusUpdate();
+                    Assert.Equal((int)MachineStatusType.Active, AccountStatusCache.CachedStatus.MachineStatusTypeID);
+                    Assert.True(AccountStatusRuleEngine.GetFeatures(AccountStatusCache.CachedStatus, new OperationCanceller()).BackupNewFiles);
+
+                    Assert.Equal(other.MachineStorageName, StorageTargetManager2.Instance.GetNextBestStorageTarget());
+                    Assert.Single(StorageTargetManager2.Instance.Targets);
+                }
+                finally
+                {
+                    ProxyHelper.ControlServerName = null;
+                }
             }
         }
     }

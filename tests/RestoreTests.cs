@@ -100,7 +100,7 @@ namespace SOLROTIA.Tests
             TestLog.Ensure();
             var settings = new Settings { Address = "http://localhost:" + FreePort() + "/", StateFile = Path.Combine(TestLog.LogPath, "cs-state.xml") };
             settings.Accounts["alice"] = "secret";
-            List<ServiceHost> hosts = SOLROTIA.Stubs.ControlServer.Program.Start(settings);
+            StandInControlServer server = StandInControlServer.Start(settings);
             try
             {
                 string file = Path.Combine(TestLog.LogPath, "backed-up.txt");
@@ -112,7 +112,7 @@ namespace SOLROTIA.Tests
             }
             finally
             {
-                hosts.ForEach(h => h.Close());
+                server.Dispose();
             }
         }
 
