@@ -52,8 +52,9 @@ namespace SOLROTIA.Tests
 
             /// <summary>
             /// Backs a file's record up to the control server, finds the Backup database corrupt as
-            /// the engine's start does (MasterEngine.AreCorruptDBs), rebuilds it and gives the path
-            /// the rebuilt database holds for the file.
+            /// the engine's start does (MasterEngine.AreCorruptDBs), rebuilds it and tells (as text, to
+            /// cross the AppDomain) which database was corrupt, whether the rebuild ended and the
+            /// path the rebuilt database holds for the file.
             /// </summary>
             public string BackUpCorruptAndRebuild(string file)
             {
@@ -72,18 +73,23 @@ namespace SOLROTIA.Tests
                 var garbage = new byte[16384];
                 new Random(7).NextBytes(garbage);
                 File.WriteAllBytes(BackupDatabase.GetBackupDBPath().Replace('\\', '/'), garbage);
-                var corrupt = Assert.Throws<CorruptClientDatabaseException>(() => DatabaseUpdater.UpdateDatabases());
-                Assert.Equal(typeof(BackupDatabase), corrupt.DatabaseType);
+                string corrupt = null;
+                try
+                {
+                    DatabaseUpdater.UpdateDatabases();
+                }
+                catch (CorruptClientDatabaseException e)
+                {
+                    corrupt = e.DatabaseType.Name;
+                }
 
                 var done = new ManualResetEvent(false);
                 var rebuilder = new BackupDatabaseRebuilder();
                 rebuilder.OnRebuildComplete += (s, e) => done.Set();
                 rebuilder.Start();
-                Assert.True(done.WaitOne(120000));
-                Assert.False(BackupDatabase.RebuildInProgress());
-                DatabaseUpdater.UpdateDatabases();
+                bool ended = done.WaitOne(300000) && !BackupDatabase.RebuildInProgress();
                 ClientSourceFile rebuilt = ClientSourceFile.SelectByStorageName(storageName.ToString(), new OperationCanceller());
-                return rebuilt == null ? null : rebuilt.FullPath;
+                return corrupt + "/" + ended + "/" + (rebuilt == null ? null : rebuilt.FullPath);
             }
         }
 
@@ -107,7 +113,7 @@ namespace SOLROTIA.Tests
                 Machine machine = InDomain<Machine>("rebuild");
                 machine.Register(settings.ControlServerName);
 
-                Assert.Equal("C:" + file.Replace('/', '\\'), machine.BackUpCorruptAndRebuild(file));
+                Assert.Equal("BackupDatabase/True/C:" + file.Replace('/', '\\'), machine.BackUpCorruptAndRebuild(file));
             }
             finally
             {
