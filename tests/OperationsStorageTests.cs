@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
+using SOLROTIA.Backup;
 using SOLROTIA.Common.ChunkData;
 using SOLROTIA.Common.Exceptions;
 using SOLROTIA.Common.Computer;
@@ -74,37 +74,17 @@ namespace SOLROTIA.Tests
             Guid file = Guid.NewGuid();
             var oc = new OperationCanceller();
 
-            // Lengths and padding as BackupProcessor.Process works them out.
-            long encryptedLength = BaseEncryptor.GetEncryptedSize(content.Length);
-            int split = (int)Math.Ceiling(encryptedLength / 10485760.0);
-            long jacketLength = encryptedLength + 256;
-            int padding = (int)((split - jacketLength % split) % split);
-            while (!BaseEncoder.IsNValid((jacketLength + padding) / split, sc, ec, 8))
-            {
-                padding += split;
-            }
-            int chunkLength = (int)((jacketLength + padding) / split);
-
             var frags = new FragFolder(root + @"\frags\" + file, sc + ec);
-            string fileHash;
+            BackupResult packed;
             using (var input = new System.IO.MemoryStream(content))
-            using (var es = new EncodingStream(sc, ec, chunkLength, frags, new byte[chunkLength], oc, () => { }))
-            using (var js = new JacketizerStream(es, padding, EncryptionType.AES256, CompressionType.Uncompressed))
-            using (ICryptoTransform encryptor = BaseEncryptor.GetSymmetricAlgorithm(EncryptionType.AES256, key, iv).CreateEncryptor())
-            using (var cs = new CryptoStream(js, encryptor, CryptoStreamMode.Write))
-            using (HashAlgorithm hashalgo = BaseHasher.GetHashAlgorithmFromType(HashType.CRC32))
-            using (var rwBuffer = new ReusableReadWriteBuffer())
+            using (var buffer = new ResuableChunkBuffer())
             {
-                int numBytesRead;
-                while ((numBytesRead = input.Read(rwBuffer.Value, 0, rwBuffer.Value.Length)) > 0)
-                {
-                    hashalgo.TransformBlock(rwBuffer.Value, 0, numBytesRead, null, 0);
-                    cs.Write(rwBuffer.Value, 0, numBytesRead);
-                }
-                cs.FlushFinalBlock();
-                hashalgo.TransformFinalBlock(rwBuffer.Value, 0, 0);
-                fileHash = Convert.ToBase64String(hashalgo.Hash);
+                packed = new BackupProcessor(key, iv, EncryptionType.AES256, HashType.CRC32, new BackupPerfController(), oc)
+                    .Process(input, frags, sc, ec, buffer.Value);
             }
+            Assert.True(packed.Success);
+            int split = packed.SplitCount;
+            string fileHash = packed.FileHash;
             Assert.Equal(2, frags.CompleteChunks);
             Assert.Equal(2 * (sc + ec), System.IO.Directory.GetFiles(unixRoot + "/frags", "*.Jacket").Length);
 
