@@ -1212,7 +1212,7 @@ WHERE StorageName = $StorageName", (int)ProcessState.ProcessComplete);
 			LastWriteDate = SqlTypes.SqlDateTime.MinValue.Value;
 			FirstTimeProtectedDate = SqlTypes.SqlDateTime.Null;
 			ReliabilityRatingModifiedDate = SqlTypes.SqlDateTime.Null;
-			CompressionType = CompressionType.None;
+			CompressionType = CompressionType.Unknown;
 			FRN = new Nullable<UInt64>();
 		}
 
