@@ -359,7 +359,10 @@ namespace SOLROTIA.Stubs.ControlServer
                         .OrderBy(f => f.StorageName).Take(PageSize);
         }
 
-        public FragCleaningInstruction[] GetFragCleaningInstructions() { throw NotOffered(); }
+        public FragCleaningInstruction[] GetFragCleaningInstructions()
+        {
+            return settings.FragCleaning.Select(rule => new FragCleaningInstruction { FileStateID = rule.Key, DaysBeforeDelete = rule.Value }).ToArray();
+        }
         public Guid[] GetSourceFileGuidList(Guid startingPoint) { throw NotOffered(); }
         public long GetSourceFilesCheckSum() { throw NotOffered(); }
 

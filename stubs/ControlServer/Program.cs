@@ -35,6 +35,8 @@ namespace SOLROTIA.Stubs.ControlServer
         public string UpdatesFolder = "updates";
         public int LogLevel = 2;
         public string UploadedLogsFolder = "uploaded-logs";
+        /// <summary>Days after which the frags of a file in a FileState are deleted (FileStateID to days).</summary>
+        public Dictionary<int, int> FragCleaning = new Dictionary<int, int>();
 
         /// <summary>
         /// host:port of the Address, the name machines keep in their registration.
@@ -63,6 +65,11 @@ namespace SOLROTIA.Stubs.ControlServer
             {
                 int colon = pair.IndexOf(':');
                 settings.Accounts[pair.Substring(0, colon)] = pair.Substring(colon + 1);
+            }
+            foreach (string pair in (app["FragCleaning"] ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] parts = pair.Split(':');
+                settings.FragCleaning[int.Parse(parts[0])] = int.Parse(parts[1]);
             }
             return settings;
         }
