@@ -18,6 +18,21 @@ using SOLROTIA.Database.Backup.Record;
 using SOLROTIA.Maintenance.DatabaseRecovery;
 using SOLROTIA.Maintenance.ScheduledTasks;
 using SOLROTIA.Stubs.ControlServer;
+using System.Linq;
+using SOLROTIA.Backup;
+using SOLROTIA.Backup.BookkeepingTasks;
+using SOLROTIA.Backup.Scan;
+using SOLROTIA.Backup.Task;
+using SOLROTIA.Common.Drive;
+using SOLROTIA.Common.DropBoxes;
+using SOLROTIA.ControlServer.ProfileService;
+using SOLROTIA.Engine;
+using SOLROTIA.IncludeExclude;
+using SOLROTIA.IncludeExclude.DataFile;
+using SOLROTIA.Listener;
+using SOLROTIA.P2P;
+using SOLROTIA.Restore;
+using SOLROTIA.Shared;
 using Xunit;
 
 namespace SOLROTIA.Tests
@@ -91,6 +106,149 @@ namespace SOLROTIA.Tests
                 bool ended = done.WaitOne(300000) && !BackupDatabase.RebuildInProgress();
                 ClientSourceFile rebuilt = ClientSourceFile.SelectByStorageName(storageName.ToString(), new OperationCanceller());
                 return corrupt + "/" + ended + "/" + (rebuilt == null ? null : rebuilt.FullPath);
+            }
+        }
+
+        /// <summary>
+        /// A machine with its own registration in its own AppDomain (the transport is static),
+        /// backing up to and restoring from the other through the stand-ins.
+        /// </summary>
+        public class Peer : MarshalByRefObject
+        {
+            readonly OperationCanceller oc = new OperationCanceller();
+
+            /// <summary>This domain's registration (loaded once by CurrentConfig) and what the engine sets up as it starts.</summary>
+            public void Install(string controlServerName, Guid storageName, string password, byte[][] cryptoData)
+            {
+                TestLog.Ensure();
+                Registration.SaveRegistrationData(controlServerName, storageName, password, cryptoData);
+                Assert.Equal(storageName, CurrentConfig.Instance.MachineStorageName);
+                if (!BackupDatabase.Exists())
+                    BackupDatabase.CreateDatabase();
+                if (!FragsDatabase.Exists())
+                    FragsDatabase.CreateDatabase();
+                DatabaseUpdater.UpdateDatabases();
+                LocalMachine.LifeboatDriveLoop(new DriveTableUpdater(false));
+                DirVerification.VerifyBackupStructureAndDrives(storageName);
+                DirVerification.VerifyDropBoxes(ErasureCodeCounts.MaxFragsPossible, storageName);
+                EngineState.Instance.CurrentFeatureStatus = new ClientFeatureStatus(true, true, true);
+            }
+
+            public void Heartbeat()
+            {
+                // Two heartbeats, as the engine's: the second after the storage size is known.
+                var heartbeater = new Heartbeater();
+                heartbeater.Heartbeat(false, false);
+                Thread.Sleep(3000);
+                heartbeater.Heartbeat(false, false);
+            }
+
+            public void Listen()
+            {
+                new P2PEventHandler().Start();
+            }
+
+            /// <summary>Packs the folder, sends its frags to the storage peer and tells the control server (bookkeeping).</summary>
+            public bool BackUp(string winFolder)
+            {
+                DataFileHelper.Include(new TargetState(winFolder, LifeboatDrive.GetVolumeSerialNumber(@"c:\")));
+                new MonitorManager(oc).FindBackupSetChanges(true);
+                new BackupOrganizer(oc).BackupAndRepairScannedFiles();
+                var controller = new TransferController(1);
+                controller.Start();
+                var watch = Stopwatch.StartNew();
+                while (OutgoingDropBoxList.GetContents("*.Jacket*", oc).Any() && watch.Elapsed.TotalSeconds < 120)
+                    Thread.Sleep(1000);
+                controller.CancelAsync();
+                controller.Stop();
+                return !OutgoingDropBoxList.GetContents("*.Jacket*", oc).Any()
+                    & new UpdateServerStorageMachinesTask(oc).Run() & new UpdateServerSourceFilesTask(oc).Run();
+            }
+
+            /// <summary>The service stops for a restore (RestoreListenerThread.SetServicesInRestoreMode): its transport closes.</summary>
+            public void StopService()
+            {
+                P2PTransportProxy.Instance.Close();
+            }
+
+            /// <summary>
+            /// Restores the machine of the registration as the client's restore wizard does, in the
+            /// client's own domain; whether the rebuild completed in time.
+            /// </summary>
+            public bool Restore(string controlServerName, Guid storageName, string password, byte[][] cryptoData, int seconds)
+            {
+                TestLog.Ensure();
+                Registration.SaveRegistrationData(controlServerName, storageName, password, cryptoData);
+                var done = new ManualResetEvent(false);
+                RestoreEngine.Instance.OnRebuildComplete += (s, e) => done.Set();
+                RestoreEngine.Instance.CreateRestore(CurrentConfig.Instance.MachineStorageName);
+                RestoreEngine.Instance.Run();
+                bool rebuilt = done.WaitOne(seconds * 1000);
+                RestoreEngine.Instance.Stop(true);
+                return rebuilt;
+            }
+        }
+
+        static Peer StartPeer(string name, string dir)
+        {
+            string config = Path.Combine(dir, name + ".config");
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"P2PServerHost\" value=\"127.0.0.1\"/></appSettings></configuration>");
+            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
+            return (Peer)AppDomain.CreateDomain("peer-" + name, null, setup).CreateInstanceAndUnwrap(typeof(Peer).Assembly.FullName, typeof(Peer).FullName);
+        }
+
+        [Fact]
+        public void ABackedUpFileDeletedHereIsRestoredFromTheMachineStoringItsFrags()
+        {
+            TestLog.Ensure();
+            string dir = Path.Combine(TestLog.LogPath, "restore");
+            Directory.CreateDirectory(dir);
+            var settings = new Settings { Address = "http://localhost:" + FreePort() + "/", StateFile = Path.Combine(dir, "state.xml") };
+            settings.Accounts["alice"] = "secret";
+            StandInControlServer server = StandInControlServer.Start(settings);
+            string folder = "/tmp/restoreset-" + Guid.NewGuid().ToString("N");
+            Process stub = null;
+            try
+            {
+                RegisterMachineResult2 a, b;
+                ProxyHelper.ControlServerName = settings.ControlServerName;
+                using (var proxy = new ProfileProxyWrapper(new Credentials("alice", "secret")))
+                {
+                    a = proxy.RegisterMachine("alice", "secret", "a", false);
+                    b = proxy.RegisterMachine("alice", "secret", "b", false);
+                }
+                ProxyHelper.ControlServerName = null;
+                File.WriteAllLines(Path.Combine(dir, "passwords"), new[] { a, b }.Select(m =>
+                    m.MachineStorageName + "=" + SRSConverter.GetSRSPassword(m.MachinePassword, m.MachineStorageName.ToString())));
+                string servers = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/P2PServers/bin/Release/net48/P2PServers.exe"));
+                stub = Process.Start(new ProcessStartInfo("mono", "\"" + servers + "\" 127.0.0.1 \"" + Path.Combine(dir, "passwords") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+                stub.StandardOutput.ReadLine();
+
+                Directory.CreateDirectory(folder);
+                byte[] content = new byte[3000000];
+                new Random(13).NextBytes(content);
+                File.WriteAllBytes(folder + "/letter.bin", content);
+
+                Peer source = StartPeer("a", dir), storage = StartPeer("b", dir);
+                source.Install(a.ControlServerName, a.MachineStorageName, a.MachinePassword, a.CryptoData);
+                storage.Install(b.ControlServerName, b.MachineStorageName, b.MachinePassword, b.CryptoData);
+                storage.Heartbeat();
+                storage.Listen();
+                source.Heartbeat();
+                Assert.True(source.BackUp("C:" + folder.Replace('/', '\\')));
+                File.Delete(folder + "/letter.bin");
+
+                source.StopService();
+                Assert.True(StartPeer("a-client", dir).Restore(a.ControlServerName, a.MachineStorageName, a.MachinePassword, a.CryptoData, 600));
+                Assert.Equal(content, File.ReadAllBytes(folder + "/letter.bin"));
+            }
+            finally
+            {
+                if (stub != null)
+                    stub.Kill();
+                server.Dispose();
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
             }
         }
 
