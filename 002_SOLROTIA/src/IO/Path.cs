@@ -56,6 +56,10 @@ namespace SOLROTIA.IO
         /// <returns>The combination of path1 and path2</returns>
         public static string Combine(string path1, string path2)
         {
+            // A Windows-style path is joined with a backslash, as on Windows, also where the file
+            // system's separator is '/' (Directory.CreateDirectory splits on backslashes only).
+            if (DirectorySeparatorChar != '\\' && path1.IndexOf('\\') >= 0 && path2.Length > 0 && path2[0] != '/' && path2.IndexOf(':') < 0)
+                return path1.EndsWith("\\") ? path1 + path2 : path1 + "\\" + path2;
             return System.IO.Path.Combine(path1, path2);
         }
 
