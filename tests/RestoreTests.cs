@@ -173,9 +173,9 @@ namespace SOLROTIA.Tests
 
             /// <summary>
             /// Restores the machine of the registration as the client's restore wizard does, in the
-            /// client's own domain; whether the rebuild completed in time.
+            /// client's own domain; where the files were restored to, once the rebuild completed.
             /// </summary>
-            public bool Restore(string controlServerName, Guid storageName, string password, byte[][] cryptoData, int seconds)
+            public string Restore(string controlServerName, Guid storageName, string password, byte[][] cryptoData, int seconds)
             {
                 TestLog.Ensure();
                 Registration.SaveRegistrationData(controlServerName, storageName, password, cryptoData);
@@ -183,9 +183,9 @@ namespace SOLROTIA.Tests
                 RestoreEngine.Instance.OnRebuildComplete += (s, e) => done.Set();
                 RestoreEngine.Instance.CreateRestore(CurrentConfig.Instance.MachineStorageName);
                 RestoreEngine.Instance.Run();
-                bool rebuilt = done.WaitOne(seconds * 1000);
+                string restoredTo = done.WaitOne(seconds * 1000) ? RestoreEngine.Instance.RestoredToLocations.Single() : null;
                 RestoreEngine.Instance.Stop(true);
-                return rebuilt;
+                return restoredTo;
             }
         }
 
@@ -208,6 +208,7 @@ namespace SOLROTIA.Tests
             StandInControlServer server = StandInControlServer.Start(settings);
             string folder = "/tmp/restoreset-" + Guid.NewGuid().ToString("N");
             Process stub = null;
+            string restoredTo = null;
             try
             {
                 RegisterMachineResult2 a, b;
@@ -239,8 +240,10 @@ namespace SOLROTIA.Tests
                 File.Delete(folder + "/letter.bin");
 
                 source.StopService();
-                Assert.True(StartPeer("a-client", dir).Restore(a.ControlServerName, a.MachineStorageName, a.MachinePassword, a.CryptoData, 600));
-                Assert.Equal(content, File.ReadAllBytes(folder + "/letter.bin"));
+                string location = StartPeer("a-client", dir).Restore(a.ControlServerName, a.MachineStorageName, a.MachinePassword, a.CryptoData, 600);
+                Assert.StartsWith(@"C:\Lifeboat Restore\", location);
+                restoredTo = location.Substring(2).Replace('\\', '/');
+                Assert.Equal(content, File.ReadAllBytes(Directory.GetFiles(restoredTo, "letter.bin", SearchOption.AllDirectories).Single()));
             }
             finally
             {
@@ -249,6 +252,8 @@ namespace SOLROTIA.Tests
                 server.Dispose();
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
+                if (restoredTo != null && Directory.Exists(restoredTo))
+                    Directory.Delete(restoredTo, true);
             }
         }
 
