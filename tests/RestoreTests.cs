@@ -123,10 +123,11 @@ namespace SOLROTIA.Tests
                 TestLog.Ensure();
                 Registration.SaveRegistrationData(controlServerName, storageName, password, cryptoData);
                 Assert.Equal(storageName, CurrentConfig.Instance.MachineStorageName);
-                if (!BackupDatabase.Exists())
-                    BackupDatabase.CreateDatabase();
-                if (!FragsDatabase.Exists())
-                    FragsDatabase.CreateDatabase();
+                // A new machine: what other tests of this process left in the same database files is not its own.
+                BackupDatabase.DeleteDatabase();
+                FragsDatabase.DeleteDatabase();
+                BackupDatabase.CreateDatabase();
+                FragsDatabase.CreateDatabase();
                 DatabaseUpdater.UpdateDatabases();
                 LocalMachine.LifeboatDriveLoop(new DriveTableUpdater(false));
                 DirVerification.VerifyBackupStructureAndDrives(storageName);
@@ -231,8 +232,8 @@ namespace SOLROTIA.Tests
                 File.WriteAllBytes(folder + "/letter.bin", content);
 
                 Peer source = StartPeer("a", dir), storage = StartPeer("b", dir);
-                source.Install(a.ControlServerName, a.MachineStorageName, a.MachinePassword, a.CryptoData);
                 storage.Install(b.ControlServerName, b.MachineStorageName, b.MachinePassword, b.CryptoData);
+                source.Install(a.ControlServerName, a.MachineStorageName, a.MachinePassword, a.CryptoData);
                 storage.Heartbeat();
                 storage.Listen();
                 source.Heartbeat();
