@@ -243,8 +243,9 @@ namespace SOLROTIA.Tests
                 source.StopService();
                 string location = StartPeer("a-client", dir).Restore(a.ControlServerName, a.MachineStorageName, a.MachinePassword, a.CryptoData, 600);
                 Assert.StartsWith(@"C:\Lifeboat Restore\", location);
-                restoredTo = location.Substring(2).Replace('\\', '/');
-                Assert.Equal(content, File.ReadAllBytes(Directory.GetFiles(restoredTo, "letter.bin", SearchOption.AllDirectories).Single()));
+                // The source's path under the restore folder, its drive as a folder (Utils.GetRestoreToPath).
+                restoredTo = location.Substring(2).Replace('\\', '/') + "/C Drive" + folder;
+                Assert.Equal(content, File.ReadAllBytes(restoredTo + "/letter.bin"));
             }
             finally
             {
