@@ -56,6 +56,10 @@ namespace SOLROTIA.IO
         /// <returns>The combination of path1 and path2</returns>
         public static string Combine(string path1, string path2)
         {
+            // A Windows-style path is joined with a backslash, as on Windows, also where the file
+            // system's separator is '/' (Directory.CreateDirectory splits on backslashes only).
+            if (DirectorySeparatorChar != '\\' && path1.IndexOf('\\') >= 0 && path2.Length > 0 && path2[0] != '/' && path2.IndexOf(':') < 0)
+                return path1.EndsWith("\\") ? path1 + path2 : path1 + "\\" + path2;
             return System.IO.Path.Combine(path1, path2);
         }
 
@@ -202,15 +206,15 @@ namespace SOLROTIA.IO
         /// <summary>
         /// The path for a library that opens files itself rather than through kernel32 (SQLite):
         /// where the file system has no drive letters, the drive letter's root is the file
-        /// system's, as in the kernel32 stand-in.
+        /// system's, as in the kernel32 stand-in, and backslashes are the file system's separator.
         /// </summary>
         public static string GetNativePath(string path)
         {
-            if (DirectorySeparatorChar == '\\' || path.Length < 2 || path[1] != ':')
+            if (DirectorySeparatorChar == '\\')
             {
                 return path;
             }
-            return path.Substring(2).Replace('\\', '/');
+            return (path.Length < 2 || path[1] != ':' ? path : path.Substring(2)).Replace('\\', '/');
         }
     }
 }
