@@ -944,7 +944,8 @@ namespace SOLROTIA.Database
                 }
                 catch (SQLiteException e)
                 {
-                    if (e.ResultCode == SQLiteErrorCode.ReadOnly || e.ResultCode == SQLiteErrorCode.Locked)
+                    // A database file another connection is writing comes back as Busy ("database is locked").
+                    if (e.ResultCode == SQLiteErrorCode.ReadOnly || e.ResultCode == SQLiteErrorCode.Locked || e.ResultCode == SQLiteErrorCode.Busy)
                     {
                         if (++numTries < 5)
                         {
