@@ -82,13 +82,17 @@ namespace SOLROTIA.Stubs.ControlServer
             {
                 return;
             }
-            string temp = path + ".tmp";
-            using (var stream = File.Create(temp))
+            // The services' hosts share this state and call in at the same time.
+            lock (this)
             {
-                new DataContractSerializer(typeof(ControlServerState)).WriteObject(stream, this);
+                string temp = path + ".tmp";
+                using (var stream = File.Create(temp))
+                {
+                    new DataContractSerializer(typeof(ControlServerState)).WriteObject(stream, this);
+                }
+                File.Copy(temp, path, true);
+                File.Delete(temp);
             }
-            File.Copy(temp, path, true);
-            File.Delete(temp);
         }
     }
 }

@@ -488,7 +488,7 @@ namespace SOLROTIA.Logging
         {
             // Windows file name matching ignores case, so *.Log also matches .log files. A missing
             // directory makes GetFiles throw, and that is not caught.
-            DeleteFiles(logDirectory, "*.Log");
+            DeleteFiles(logDirectory, "*.log");
             DeleteFiles(logDirectory, "*.Using");
         }
 

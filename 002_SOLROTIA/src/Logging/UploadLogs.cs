@@ -36,7 +36,7 @@ namespace SOLROTIA.Logging
       List<LogError> errorList = new List<LogError>();
       List<LogFatal> fatalList = new List<LogFatal>();
 
-      foreach (string logFile in Directory.GetFiles(logPath, "*.Log"))
+      foreach (string logFile in Directory.GetFiles(logPath, "*.log"))
       {
         // The file is renamed to "*.Log.Using" before it is read. An empty result means the rename
         // failed, and the file is skipped without a pause.
@@ -77,7 +77,7 @@ namespace SOLROTIA.Logging
       List<LogError> errorList = new List<LogError>();
       List<LogFatal> fatalList = new List<LogFatal>();
 
-      foreach (string logFile in Directory.GetFiles(logPath, "*.Log"))
+      foreach (string logFile in Directory.GetFiles(logPath, "*.log"))
       {
         string file = MakeUsingFile(logFile);
 
