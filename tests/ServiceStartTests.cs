@@ -1,12 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
-using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
 using SOLROTIA.AutoUpdate;
@@ -69,28 +67,45 @@ namespace SOLROTIA.Tests
             listener.Stop();
             var settings = new Settings { Address = "http://localhost:" + port + "/", UpdatesFolder = folder, StateFile = Path.Combine(folder, "state.xml") };
             settings.Accounts["alice"] = "secret";
-            List<ServiceHost> hosts = SOLROTIA.Stubs.ControlServer.Program.Start(settings);
+            StandInControlServer server = StandInControlServer.Start(settings);
+            AppDomain domain = AppDomain.CreateDomain("update service", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
             try
             {
-                SOLROTIA.Stubs.Register.Program.RegisterMachine(settings.ControlServerName, "alice", "secret", "this");
+                // The update service's machine in an AppDomain of its own, where CurrentConfig is
+                // first loaded from this registration.
+                var machine = (UpdateServiceMachine)domain.CreateInstanceAndUnwrap(typeof(UpdateServiceMachine).Assembly.FullName, typeof(UpdateServiceMachine).FullName);
 
-                // The service's own thread object, without its constructor's second logger start.
-                var thread = (AutoUpdateThread)FormatterServices.GetUninitializedObject(typeof(AutoUpdateThread));
-                Set(thread, "InstallFolder", folder);
-                Set(thread, "lastUpdateCheck", DateTime.Now.AddMinutes(-61));
-
-                bool updateFound = (bool)typeof(AutoUpdateThread).GetMethod("RunWorker", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(thread, null);
-
-                Assert.True(updateFound);
+                Assert.Equal("True/1", machine.RegisterAndCheckForUpdate(settings.ControlServerName, folder));
                 string[] saved = Directory.GetFiles(folder, "TormeTecUpdate-*.exe");
                 Assert.Single(saved);
                 Assert.Equal(updater, File.ReadAllBytes(saved[0]));
-                Assert.Equal(1, Get(thread, "VerifyCodeCount"));
             }
             finally
             {
-                hosts.ForEach(h => h.Close());
+                AppDomain.Unload(domain);
+                server.Dispose();
                 Directory.Delete(folder, true);
+            }
+        }
+
+        public sealed class UpdateServiceMachine : MarshalByRefObject
+        {
+            /// <summary>
+            /// Registers this machine, then runs the update thread's check once its interval has
+            /// passed: whether it found an update, and how many updaters it refused unsigned.
+            /// </summary>
+            public string RegisterAndCheckForUpdate(string controlServerName, string installFolder)
+            {
+                TestLog.Ensure();
+                SOLROTIA.Stubs.Register.Program.RegisterMachine(controlServerName, "alice", "secret", "this");
+
+                // The service's own thread object, without its constructor's second logger start.
+                var thread = (AutoUpdateThread)FormatterServices.GetUninitializedObject(typeof(AutoUpdateThread));
+                Set(thread, "InstallFolder", installFolder);
+                Set(thread, "lastUpdateCheck", DateTime.Now.AddMinutes(-61));
+
+                object updateFound = typeof(AutoUpdateThread).GetMethod("RunWorker", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(thread, null);
+                return updateFound + "/" + Get(thread, "VerifyCodeCount");
             }
         }
 

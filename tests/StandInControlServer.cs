@@ -19,9 +19,9 @@ namespace SOLROTIA.Tests
         {
             private List<ServiceHost> _hosts;
 
-            public void Open(string address, string stateFile, string[] accounts)
+            public void Open(string address, string stateFile, string[] accounts, string updatesFolder)
             {
-                var settings = new Settings { Address = address, StateFile = stateFile };
+                var settings = new Settings { Address = address, StateFile = stateFile, UpdatesFolder = updatesFolder };
                 foreach (string account in accounts)
                     settings.Accounts[account.Substring(0, account.IndexOf(':'))] = account.Substring(account.IndexOf(':') + 1);
                 _hosts = Program.Start(settings);
@@ -41,7 +41,7 @@ namespace SOLROTIA.Tests
             var accounts = new List<string>();
             foreach (var account in settings.Accounts)
                 accounts.Add(account.Key + ":" + account.Value);
-            server._host.Open(settings.Address, settings.StateFile, accounts.ToArray());
+            server._host.Open(settings.Address, settings.StateFile, accounts.ToArray(), settings.UpdatesFolder);
             return server;
         }
 
