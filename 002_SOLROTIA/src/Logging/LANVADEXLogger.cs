@@ -486,7 +486,7 @@ namespace SOLROTIA.Logging
 
         public static void DeleteAllLogs(string logDirectory)
         {
-            // Windows file name matching ignores case, so *.Log also matches .log files. A missing
+            // The logger writes .log files (matched in any case on Windows only). A missing
             // directory makes GetFiles throw, and that is not caught.
             DeleteFiles(logDirectory, "*.log");
             DeleteFiles(logDirectory, "*.Using");
