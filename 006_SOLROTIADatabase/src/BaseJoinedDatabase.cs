@@ -76,9 +76,9 @@ namespace SOLROTIA.Database
             try
             {
                 // The alias is formatted into the SQL because ATTACH cannot bind a schema name;
-                // only the path is a parameter.
+                // only the path is a parameter. SQLite opens the file itself, so it gets the native path.
                 _cmd = new SQLiteCommand(String.Format("ATTACH $DatabasePath as {0}", JoinedDBJoinData.JoinName));
-                _cmd.Parameters.AddWithValue("$DatabasePath", JoinedDBJoinData.DatabasePath);
+                _cmd.Parameters.AddWithValue("$DatabasePath", SOLROTIA.IO.Path.GetNativePath(JoinedDBJoinData.DatabasePath));
                 _cmd.Connection = _CurrentConnection;
                
                 _cmd.ExecuteNonQuery();

@@ -202,15 +202,15 @@ namespace SOLROTIA.IO
         /// <summary>
         /// The path for a library that opens files itself rather than through kernel32 (SQLite):
         /// where the file system has no drive letters, the drive letter's root is the file
-        /// system's, as in the kernel32 stand-in.
+        /// system's, as in the kernel32 stand-in, and backslashes are the file system's separator.
         /// </summary>
         public static string GetNativePath(string path)
         {
-            if (DirectorySeparatorChar == '\\' || path.Length < 2 || path[1] != ':')
+            if (DirectorySeparatorChar == '\\')
             {
                 return path;
             }
-            return path.Substring(2).Replace('\\', '/');
+            return (path.Length < 2 || path[1] != ':' ? path : path.Substring(2)).Replace('\\', '/');
         }
     }
 }

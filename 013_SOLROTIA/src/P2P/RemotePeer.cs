@@ -163,15 +163,12 @@ namespace SOLROTIA.P2P
                 return P2PConnectionResult.SRServerConnectionBroken;
             }
 
-            // Without NAT the local address is already reachable, so no outside address or
-            // pre-opened socket is needed.
-            if (P2PController.MyNatType != NatType.Direct_Internet)
+            // Even without NAT the peer needs this side's address in the offer, and the managed
+            // transport needs the socket it was seen from (as in OnOffer).
+            if (!AddressGetter.GetOutsideAddressAndSocket(P2PController.NDServerEP, out outsideAddress, out udpSocket))
             {
-                if (!AddressGetter.GetOutsideAddressAndSocket(P2PController.NDServerEP, out outsideAddress, out udpSocket))
-                {
-                    logger.EntryLog(P2PLogFilter.FILTER_RemotePeer, "RemotePeer::ConnectToPeer 2");
-                    return P2PConnectionResult.StunGetIpAddressFailed;
-                }
+                logger.EntryLog(P2PLogFilter.FILTER_RemotePeer, "RemotePeer::ConnectToPeer 2");
+                return P2PConnectionResult.StunGetIpAddressFailed;
             }
 
             connectionID = randomGen.Next();
