@@ -1,0 +1,60 @@
+#!/bin/sh
+# Two machines on this one host (issue 16): the stand-in control server and P2P servers on this
+# host, and two backup services ("a" and "b"), each in its own mount namespace where its own
+# folders stand over /usr/share/DigitalLifeboat, /usr/share/TormeTec, /usr/share/NetFw and
+# /LifeboatStorage, each registered with the stand-in under the account alice:secret.
+# Run as root from the repository root after `dotnet build SOLROTIA.slnx -c Release`:
+#   stubs/two-machines.sh start <folder>   folder goes into a's backup set
+#   stubs/two-machines.sh status           b's stored frags, a's drop boxes, the server's view
+#   stubs/two-machines.sh stop
+# Everything lives under $TWO_MACHINES (default /tmp/solrotia-two); <dir>/<m>/TormeTec/Logs has the logs.
+set -e
+R=${TWO_MACHINES:-/tmp/solrotia-two}
+W=$(pwd)
+SHARED="/usr/share/DigitalLifeboat /usr/share/TormeTec /usr/share/NetFw /LifeboatStorage"
+
+machine() { # name [folder]: register, fill the backup set, start the service, in a new mount namespace
+    M=$R/$1
+    mkdir -p $M/svc
+    cp -r $W/001_DataProtectionService/bin/Release/net48/. $M/svc/
+    sed -i 's|</configuration>|<appSettings><add key="P2PServerHost" value="127.0.0.1"/></appSettings></configuration>|' $M/svc/DataProtectionService.exe.config
+    MOUNTS=""
+    for d in $SHARED; do
+        mkdir -p $d $M/$(basename $d)
+        MOUNTS="$MOUNTS mount --bind $M/$(basename $d) $d;"
+    done
+    INCLUDE=""
+    [ -n "$2" ] && INCLUDE="mono $W/stubs/BackupSet/bin/Release/net48/BackupSet.exe include $2;"
+    unshare -m --propagation private sh -c "$MOUNTS
+        MONO_IOMAP=all mono $W/stubs/Register/bin/Release/net48/Register.exe localhost:8731 alice secret $1 &&
+        $INCLUDE
+        cd $M/svc && MONO_IOMAP=all mono-service -l:$M/service.lock -d:$M/svc DataProtectionService.exe"
+}
+
+case "$1" in
+start)
+    [ -d "$2" ] || { echo "usage: $0 start <folder>"; exit 2; }
+    mkdir -p $R/cs
+    cp -r $W/stubs/ControlServer/bin/Release/net48/. $R/cs/
+    sed -i 's|key="Accounts" value=""|key="Accounts" value="alice:secret"|' $R/cs/ControlServer.exe.config
+    (cd $R/cs && exec mono ControlServer.exe > $R/cs.out 2>&1 < /dev/null) & echo $! > $R/cs.pid
+    (exec mono $W/stubs/P2PServers/bin/Release/net48/P2PServers.exe 127.0.0.1 > $R/p2p.out 2>&1 < /dev/null) & echo $! > $R/p2p.pid
+    until grep -q listening $R/cs.out 2>/dev/null; do sleep 1; done
+    machine b
+    machine a "$(realpath "$2")"
+    echo "started; the services' workers begin 4 minutes after their start"
+    ;;
+status)
+    echo "b's repository and dictionaries:"; find $R/b/LifeboatStorage -name '*.rep' -o -name '*.dict' | sed "s|$R/b||"
+    echo "frags b stores: $(cat $R/b/LifeboatStorage/*/Backup/Remote/Storage/*.dict 2>/dev/null | wc -c) dictionary bytes"
+    echo "frags left in a's drop boxes: $(find $R/a/LifeboatStorage -path '*Outgoing*' -name '*.Jacket*' | wc -l)"
+    echo "control server: $(grep -o '<a:StorageMachines>.*</a:StorageMachines>\|<a:SourceMachines>.*</a:SourceMachines>' $R/cs/ControlServerState.xml | sed 's/<[^>]*Guid>//g')"
+    ;;
+stop)
+    for m in a b; do [ -f $R/$m/service.lock ] && kill -TERM $(cat $R/$m/service.lock) || true; done
+    kill $(cat $R/cs.pid) $(cat $R/p2p.pid) 2>/dev/null || true
+    ;;
+*)
+    echo "usage: $0 start <folder> | status | stop"; exit 2
+    ;;
+esac
