@@ -45,10 +45,19 @@ start)
     echo "started; the services' workers begin 4 minutes after their start"
     ;;
 status)
-    echo "b's repository and dictionaries:"; find $R/b/LifeboatStorage -name '*.rep' -o -name '*.dict' | sed "s|$R/b||"
-    echo "frags b stores: $(cat $R/b/LifeboatStorage/*/Backup/Remote/Storage/*.dict 2>/dev/null | wc -c) dictionary bytes"
+    echo "b's repository and dictionaries:"
+    find $R/b/LifeboatStorage \( -name '*.rep' -o -name '*.dict' \) -printf '  %s bytes %P\n'
     echo "frags left in a's drop boxes: $(find $R/a/LifeboatStorage -path '*Outgoing*' -name '*.Jacket*' | wc -l)"
-    echo "control server: $(grep -o '<a:StorageMachines>.*</a:StorageMachines>\|<a:SourceMachines>.*</a:SourceMachines>' $R/cs/ControlServerState.xml | sed 's/<[^>]*Guid>//g')"
+    echo "control server (machine: allows storage, source files, its storage machines, its source machines):"
+    sed 's/></>\n</g' $R/cs/ControlServerState.xml | awk -F'[<>]' '
+        $2 == "AllowStorage" { allow = $3; files = 0; list = ""; storage = ""; source = "" }
+        $2 == "FriendlyName" { name = $3 }
+        $2 ~ /ServerSourceFile2$/ { files++ }
+        $2 == "SourceMachines" || $2 == "StorageMachines" { list = $2 }
+        $2 == "/SourceMachines" || $2 == "/StorageMachines" { list = "" }
+        $2 ~ /guid$/ && list == "SourceMachines" { source = source " " $3 }
+        $2 ~ /guid$/ && list == "StorageMachines" { storage = storage " " $3 }
+        $2 == "StorageName" { print "  " name " " $3 ": " allow ", " files ", [" storage " ], [" source " ]" }'
     ;;
 stop)
     for m in a b; do [ -f $R/$m/service.lock ] && kill -TERM $(cat $R/$m/service.lock) || true; done
