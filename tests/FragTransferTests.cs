@@ -142,9 +142,9 @@ namespace SOLROTIA.Tests
             List<ServiceHost> hosts = SOLROTIA.Stubs.ControlServer.Program.Start(settings);
             string folder = "/tmp/backupset-" + Guid.NewGuid().ToString("N");
             Process stub = null;
+            RegisterMachineResult2 a = new RegisterMachineResult2(), b = new RegisterMachineResult2();
             try
             {
-                RegisterMachineResult2 a, b;
                 ProxyHelper.ControlServerName = settings.ControlServerName;
                 using (var proxy = new ProfileProxyWrapper(new Credentials("alice", "secret")))
                 {
@@ -196,6 +196,8 @@ namespace SOLROTIA.Tests
                 hosts.ForEach(h => h.Close());
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
+                foreach (RegisterMachineResult2 machine in new[] { a, b }.Where(m => m.MachineStorageName != Guid.Empty && Directory.Exists("/LifeboatStorage/" + m.MachineStorageName)))
+                    Directory.Delete("/LifeboatStorage/" + machine.MachineStorageName, true);
             }
         }
     }
