@@ -52,7 +52,7 @@ status)
     sed 's/></>\n</g' $R/cs/ControlServerState.xml | awk -F'[<>]' '
         $2 == "AllowStorage" { allow = $3; files = 0; list = ""; storage = ""; source = "" }
         $2 == "FriendlyName" { name = $3 }
-        $2 ~ /ServerSourceFile2$/ { files++ }
+        $2 ~ /ServerSourceFile2$/ && $2 !~ /^\// { files++ }
         $2 == "SourceMachines" || $2 == "StorageMachines" { list = $2 }
         $2 == "/SourceMachines" || $2 == "/StorageMachines" { list = "" }
         $2 ~ /guid$/ && list == "SourceMachines" { source = source " " $3 }
