@@ -18,7 +18,6 @@ using SOLROTIA.Common.DropBoxes;
 using SOLROTIA.Common.Threading;
 using SOLROTIA.Config;
 using SOLROTIA.ControlServer.ProfileService;
-using SOLROTIA.ControlServer.ProxyWrapper;
 using SOLROTIA.Database;
 using SOLROTIA.Engine;
 using SOLROTIA.IncludeExclude;
@@ -44,12 +43,12 @@ namespace SOLROTIA.Tests
             readonly OperationCanceller oc = new OperationCanceller();
             readonly Heartbeater heartbeater = new Heartbeater();
 
-            /// <summary>This domain's registration: saved, then loaded once by CurrentConfig.</summary>
-            public void Install(string controlServerName, Guid storageName, string password, byte[][] cryptoData)
+            /// <summary>Registers this machine as setup does (CurrentConfig loads it once); its storage name.</summary>
+            public Guid Install(string controlServerName, string name)
             {
                 TestLog.Ensure();
-                Registration.SaveRegistrationData(controlServerName, storageName, password, cryptoData);
-                Assert.Equal(storageName, CurrentConfig.Instance.MachineStorageName);
+                Assert.Equal(RegisterMachineStatus2.MachineRegistered, SOLROTIA.Stubs.Register.Program.RegisterMachine(controlServerName, "alice", "secret", name));
+                Guid storageName = CurrentConfig.Instance.MachineStorageName;
                 if (!BackupDatabase.Exists())
                     BackupDatabase.CreateDatabase();
                 if (!FragsDatabase.Exists())
@@ -59,6 +58,7 @@ namespace SOLROTIA.Tests
                 Assert.Empty(DirVerification.VerifyBackupStructureAndDrives(storageName));
                 DirVerification.VerifyDropBoxes(ErasureCodeCounts.MaxFragsPossible, storageName);
                 EngineState.Instance.CurrentFeatureStatus = new ClientFeatureStatus(true, true, true);
+                return storageName;
             }
 
             /// <summary>Two heartbeats, as the engine's: the second after the storage size is known.</summary>
@@ -142,20 +142,11 @@ namespace SOLROTIA.Tests
             List<ServiceHost> hosts = SOLROTIA.Stubs.ControlServer.Program.Start(settings);
             string folder = "/tmp/backupset-" + Guid.NewGuid().ToString("N");
             Process stub = null;
-            RegisterMachineResult2 a = new RegisterMachineResult2(), b = new RegisterMachineResult2();
+            Guid a = Guid.Empty, b = Guid.Empty;
             try
             {
-                ProxyHelper.ControlServerName = settings.ControlServerName;
-                using (var proxy = new ProfileProxyWrapper(new Credentials("alice", "secret")))
-                {
-                    a = proxy.RegisterMachine("alice", "secret", "a", false);
-                    b = proxy.RegisterMachine("alice", "secret", "b", false);
-                }
-                ProxyHelper.ControlServerName = null;
-                File.WriteAllLines(Path.Combine(dir, "passwords"), new[] { a, b }.Select(m =>
-                    m.MachineStorageName + "=" + SRSConverter.GetSRSPassword(m.MachinePassword, m.MachineStorageName.ToString())));
                 string servers = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/P2PServers/bin/Release/net48/P2PServers.exe"));
-                stub = Process.Start(new ProcessStartInfo("mono", "\"" + servers + "\" 127.0.0.1 \"" + Path.Combine(dir, "passwords") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+                stub = Process.Start(new ProcessStartInfo("mono", "\"" + servers + "\" 127.0.0.1") { UseShellExecute = false, RedirectStandardOutput = true });
                 stub.StandardOutput.ReadLine();
 
                 Directory.CreateDirectory(folder);
@@ -168,9 +159,9 @@ namespace SOLROTIA.Tests
                 }
 
                 Machine source = Start("a", dir);
-                source.Install(a.ControlServerName, a.MachineStorageName, a.MachinePassword, a.CryptoData);
+                a = source.Install(settings.ControlServerName, "a");
                 Machine storage = Start("b", dir);
-                storage.Install(b.ControlServerName, b.MachineStorageName, b.MachinePassword, b.CryptoData);
+                b = storage.Install(settings.ControlServerName, "b");
                 string winFolder = "C:" + folder.Replace('/', '\\');
                 int frags = source.Pack(winFolder);
                 Assert.True(frags > 0);
@@ -179,13 +170,13 @@ namespace SOLROTIA.Tests
                 storage.Listen();
                 Assert.True(source.Heartbeat());
                 Assert.Equal(0, source.Transfer(120));
-                Assert.Equal(frags, storage.StoredFrom(a.MachineStorageName));
+                Assert.Equal(frags, storage.StoredFrom(a));
                 Assert.True(source.Bookkeeping());
 
                 ControlServerState state = ControlServerState.Load(settings.StateFile);
-                Assert.Contains(a.MachineStorageName, state.Machines[b.MachineStorageName].SourceMachines);
-                Assert.Contains(b.MachineStorageName, state.Machines[a.MachineStorageName].StorageMachines);
-                var reported = state.Machines[a.MachineStorageName].SourceFiles.Where(f => f.SourceName.StartsWith(winFolder)).ToList();
+                Assert.Contains(a, state.Machines[b].SourceMachines);
+                Assert.Contains(b, state.Machines[a].StorageMachines);
+                var reported = state.Machines[a].SourceFiles.Where(f => f.SourceName.StartsWith(winFolder)).ToList();
                 Assert.Equal(3, reported.Count);
                 Assert.All(reported, f => Assert.Equal((byte)ProcessState.ProcessComplete, f.ProcessStateID));
             }
@@ -196,8 +187,8 @@ namespace SOLROTIA.Tests
                 hosts.ForEach(h => h.Close());
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
-                foreach (RegisterMachineResult2 machine in new[] { a, b }.Where(m => m.MachineStorageName != Guid.Empty && Directory.Exists("/LifeboatStorage/" + m.MachineStorageName)))
-                    Directory.Delete("/LifeboatStorage/" + machine.MachineStorageName, true);
+                foreach (Guid machine in new[] { a, b }.Where(m => m != Guid.Empty && Directory.Exists("/LifeboatStorage/" + m)))
+                    Directory.Delete("/LifeboatStorage/" + machine, true);
             }
         }
     }
