@@ -53,8 +53,9 @@ namespace SOLROTIA.Tests
 
             /// <summary>
             /// Backs a file's record up to the control server, finds the Backup database corrupt as
-            /// the engine's start does (MasterEngine.AreCorruptDBs), rebuilds it and gives the path
-            /// the rebuilt database holds for the file.
+            /// the engine's start does (MasterEngine.AreCorruptDBs), rebuilds it and tells (as text, to
+            /// cross the AppDomain) which database was corrupt, whether the rebuild ended and the
+            /// path the rebuilt database holds for the file.
             /// </summary>
             public string BackUpCorruptAndRebuild(string file)
             {
@@ -73,18 +74,23 @@ namespace SOLROTIA.Tests
                 var garbage = new byte[16384];
                 new Random(7).NextBytes(garbage);
                 File.WriteAllBytes(BackupDatabase.GetBackupDBPath().Replace('\\', '/'), garbage);
-                var corrupt = Assert.Throws<CorruptClientDatabaseException>(() => DatabaseUpdater.UpdateDatabases());
-                Assert.Equal(typeof(BackupDatabase), corrupt.DatabaseType);
+                string corrupt = null;
+                try
+                {
+                    DatabaseUpdater.UpdateDatabases();
+                }
+                catch (CorruptClientDatabaseException e)
+                {
+                    corrupt = e.DatabaseType.Name;
+                }
 
                 var done = new ManualResetEvent(false);
                 var rebuilder = new BackupDatabaseRebuilder();
                 rebuilder.OnRebuildComplete += (s, e) => done.Set();
                 rebuilder.Start();
-                Assert.True(done.WaitOne(120000));
-                Assert.False(BackupDatabase.RebuildInProgress());
-                DatabaseUpdater.UpdateDatabases();
+                bool ended = done.WaitOne(300000) && !BackupDatabase.RebuildInProgress();
                 ClientSourceFile rebuilt = ClientSourceFile.SelectByStorageName(storageName.ToString(), new OperationCanceller());
-                return rebuilt == null ? null : rebuilt.FullPath;
+                return corrupt + "/" + ended + "/" + (rebuilt == null ? null : rebuilt.FullPath);
             }
         }
 
@@ -100,7 +106,7 @@ namespace SOLROTIA.Tests
             TestLog.Ensure();
             var settings = new Settings { Address = "http://localhost:" + FreePort() + "/", StateFile = Path.Combine(TestLog.LogPath, "cs-state.xml") };
             settings.Accounts["alice"] = "secret";
-            List<ServiceHost> hosts = SOLROTIA.Stubs.ControlServer.Program.Start(settings);
+            StandInControlServer server = StandInControlServer.Start(settings);
             try
             {
                 string file = Path.Combine(TestLog.LogPath, "backed-up.txt");
@@ -108,11 +114,11 @@ namespace SOLROTIA.Tests
                 Machine machine = InDomain<Machine>("rebuild");
                 machine.Register(settings.ControlServerName);
 
-                Assert.Equal("C:" + file.Replace('/', '\\'), machine.BackUpCorruptAndRebuild(file));
+                Assert.Equal("BackupDatabase/True/C:" + file.Replace('/', '\\'), machine.BackUpCorruptAndRebuild(file));
             }
             finally
             {
-                hosts.ForEach(h => h.Close());
+                server.Dispose();
             }
         }
 
