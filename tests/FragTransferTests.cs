@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.ServiceModel;
 using System.Threading;
 using SOLROTIA.Backup;
 using SOLROTIA.Backup.BookkeepingTasks;
@@ -139,7 +138,7 @@ namespace SOLROTIA.Tests
             Directory.CreateDirectory(dir);
             var settings = new Settings { Address = "http://localhost:" + FreePort() + "/", StateFile = Path.Combine(dir, "state.xml") };
             settings.Accounts["alice"] = "secret";
-            List<ServiceHost> hosts = SOLROTIA.Stubs.ControlServer.Program.Start(settings);
+            StandInControlServer server = StandInControlServer.Start(settings);
             string folder = "/tmp/backupset-" + Guid.NewGuid().ToString("N");
             Process stub = null;
             Guid a = Guid.Empty, b = Guid.Empty;
@@ -184,7 +183,7 @@ namespace SOLROTIA.Tests
             {
                 if (stub != null)
                     stub.Kill();
-                hosts.ForEach(h => h.Close());
+                server.Dispose();
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
                 foreach (Guid machine in new[] { a, b }.Where(m => m != Guid.Empty && Directory.Exists("/LifeboatStorage/" + m)))

@@ -95,22 +95,6 @@ namespace SOLROTIA.Stubs.ControlServer
             binding.ReaderQuotas.MaxStringContentLength = 10485760;
             binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
             var hosts = new List<ServiceHost>();
-            // Mono's listener leaves a transaction scope of its own as the current one of the thread
-            // that opens it (completed as it closes), which breaks SQLite connections opened on that
-            // thread later: the hosts are opened on a thread of their own.
-            Exception failure = null;
-            var opener = new Thread(() => { try { Open(service, credentials, binding, settings, hosts); } catch (Exception e) { failure = e; } });
-            opener.Start();
-            opener.Join();
-            if (failure != null)
-            {
-                throw failure;
-            }
-            return hosts;
-        }
-
-        private static void Open(ControlServerService service, ServiceCredentials credentials, BasicHttpBinding binding, Settings settings, List<ServiceHost> hosts)
-        {
             foreach (var endpoint in new Dictionary<Type, string>
                 {
                     { typeof(IProfile), "ProfileService/profile.svc" },
@@ -133,6 +117,7 @@ namespace SOLROTIA.Stubs.ControlServer
                 hosts.Add(host);
                 WarmUp(host.BaseAddresses[0]);
             }
+            return hosts;
         }
 
         /// <summary>
