@@ -42,15 +42,8 @@ namespace SOLROTIA.Tests
             {
                 // In an AppDomain of its own, where CurrentConfig is first loaded from this registration.
                 AppDomain domain = AppDomain.CreateDomain("machine", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
-                try
-                {
-                    var machine = (Machine)domain.CreateInstanceAndUnwrap(typeof(Machine).Assembly.FullName, typeof(Machine).FullName);
-                    machine.Run(settings.ControlServerName);
-                }
-                finally
-                {
-                    AppDomain.Unload(domain);
-                }
+                var machine = (Machine)domain.CreateInstanceAndUnwrap(typeof(Machine).Assembly.FullName, typeof(Machine).FullName);
+                machine.Run(settings.ControlServerName);
             }
             finally
             {

@@ -321,8 +321,6 @@ namespace SOLROTIA.Tests
                 }
                 finally
                 {
-                    if (domain != null)
-                        AppDomain.Unload(domain);
                     stub.Kill();
                 }
             }

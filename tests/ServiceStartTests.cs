@@ -82,7 +82,6 @@ namespace SOLROTIA.Tests
             }
             finally
             {
-                AppDomain.Unload(domain);
                 server.Dispose();
                 Directory.Delete(folder, true);
             }

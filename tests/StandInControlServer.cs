@@ -12,7 +12,6 @@ namespace SOLROTIA.Tests
     /// </summary>
     public sealed class StandInControlServer : IDisposable
     {
-        private AppDomain _domain;
         private Host _host;
 
         public sealed class Host : MarshalByRefObject
@@ -36,8 +35,8 @@ namespace SOLROTIA.Tests
         public static StandInControlServer Start(Settings settings)
         {
             var server = new StandInControlServer();
-            server._domain = AppDomain.CreateDomain("control server", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
-            server._host = (Host)server._domain.CreateInstanceAndUnwrap(typeof(Host).Assembly.FullName, typeof(Host).FullName);
+            AppDomain domain = AppDomain.CreateDomain("control server", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            server._host = (Host)domain.CreateInstanceAndUnwrap(typeof(Host).Assembly.FullName, typeof(Host).FullName);
             var accounts = new List<string>();
             foreach (var account in settings.Accounts)
                 accounts.Add(account.Key + ":" + account.Value);
@@ -45,10 +44,13 @@ namespace SOLROTIA.Tests
             return server;
         }
 
+        /// <summary>
+        /// Closes the hosts; the AppDomain is left loaded, as Mono's listener threads crash the
+        /// process when their domain is unloaded.
+        /// </summary>
         public void Dispose()
         {
             _host.Close();
-            AppDomain.Unload(_domain);
         }
     }
 }
