@@ -15,6 +15,7 @@ using SOLROTIA.ControlServer.MaintenanceService;
 using SOLROTIA.ControlServer.MessagingService;
 using SOLROTIA.ControlServer.ProfileService;
 using SOLROTIA.ControlServer.RestoreService;
+using SOLROTIA.ControlServer.SpeedTestService;
 using SOLROTIA.ControlServer.StatsService;
 using SOLROTIA.Logging.ClientLogsService;
 using SOLROTIA.Shared;
@@ -29,7 +30,7 @@ namespace SOLROTIA.Stubs.ControlServer
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Single,
         IncludeExceptionDetailInFaults = true, UseSynchronizationContext = false)]
-    public class ControlServerService : IProfile, IBackup, IMaintenance, IRestore, IStats, IMessaging, IAutoUpdate, IClientLogs
+    public class ControlServerService : IProfile, IBackup, IMaintenance, IRestore, IStats, IMessaging, IAutoUpdate, IClientLogs, ISpeedTest
     {
         /// <summary>
         /// Source files handed out per page (GetAllSourceFiles, GetStoredFiles2).
@@ -285,6 +286,30 @@ namespace SOLROTIA.Stubs.ControlServer
         }
 
         public ErasureCodeCount[] GetErasureCodeCounts() { throw NotOffered(); }
+
+        // ---- Speed test ----
+
+        public bool UploadTestReady() { throw NotOffered(); }
+
+        public bool UploadTest(byte[] bytes)
+        {
+            Caller();
+            return true;
+        }
+
+        public byte[] DownloadTest(int requestSize)
+        {
+            Caller();
+            return new byte[requestSize];
+        }
+
+        public void UpdateBandwidthSpeed(int uploadSpeed, int downloadSpeed)
+        {
+            Machine machine = Caller();
+            machine.UploadSpeed = uploadSpeed;
+            machine.DownloadSpeed = downloadSpeed;
+            state.Save();
+        }
 
         // ---- Maintenance ----
 

@@ -18,6 +18,7 @@ using SOLROTIA.ControlServer.MaintenanceService;
 using SOLROTIA.ControlServer.MessagingService;
 using SOLROTIA.ControlServer.ProfileService;
 using SOLROTIA.ControlServer.RestoreService;
+using SOLROTIA.ControlServer.SpeedTestService;
 using SOLROTIA.ControlServer.StatsService;
 using SOLROTIA.Logging.ClientLogsService;
 
@@ -102,6 +103,7 @@ namespace SOLROTIA.Stubs.ControlServer
                     { typeof(IMaintenance), "MaintenanceService/maintenance.svc" },
                     { typeof(IRestore), "RestoreService/restore.svc" },
                     { typeof(IStats), "StatisticsService/Stats.svc" },
+                    { typeof(ISpeedTest), "SpeedTestService/SpeedTest.svc" },
                     { typeof(IMessaging), "MessagingService/Messaging.svc" },
                     { typeof(SOLROTIA.ControlServer.AutoUpdateService.IAutoUpdate), "UpdateService/autoupdate.svc" },
                     { typeof(IClientLogs), "LogService/ClientLogs.svc" },

@@ -27,7 +27,9 @@ namespace SOLROTIA.Backup.BookkeepingTasks
                 if (!proxy.Success || online == null)
                     return false;
             }
-            StorageMachineUpdater.UpdateOnlineCheck(online, Canceller);
+            // With none online, no storage name matches: every storage machine missed this check
+            // (UpdateOnlineCheck takes no empty list).
+            StorageMachineUpdater.UpdateOnlineCheck(online.Length > 0 ? online : new[] { Guid.Empty }, Canceller);
             return true;
         }
     }
