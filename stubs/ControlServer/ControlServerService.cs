@@ -388,23 +388,8 @@ namespace SOLROTIA.Stubs.ControlServer
         {
             return settings.FragCleaning.Select(rule => new FragCleaningInstruction { FileStateID = rule.Key, DaysBeforeDelete = rule.Value }).ToArray();
         }
-
-        /// <summary>
-        /// The storage names of the caller's reported source files from startingPoint on.
-        /// </summary>
-        public Guid[] GetSourceFileGuidList(Guid startingPoint)
-        {
-            return Page(Caller().SourceFiles, startingPoint).Select(f => f.StorageName).ToArray();
-        }
-
-        /// <summary>
-        /// The caller's reported source files' sizes in thousands of bytes, summed, as the machine
-        /// sums its own (ClientSourceFilesList.GetCheckSum).
-        /// </summary>
-        public long GetSourceFilesCheckSum()
-        {
-            return (long)Caller().SourceFiles.Sum(f => f.SizeBytes * .001);
-        }
+        public Guid[] GetSourceFileGuidList(Guid startingPoint) { throw NotOffered(); }
+        public long GetSourceFilesCheckSum() { throw NotOffered(); }
 
         // ---- Restore ----
 
