@@ -1,6 +1,7 @@
 #!/bin/sh
-# Two machines on this one host (issue 16): the stand-in control server and P2P servers on this
-# host, and two backup services ("a" and "b"), each in its own mount namespace where its own
+# Two machines on this one host (issue 16): the stand-in control server, P2P servers (which know
+# the machines Register adds to their passwords file) and daytime server on this host, and two
+# backup services ("a" and "b"), each in its own mount namespace where its own
 # folders stand over /usr/share/DigitalLifeboat, /usr/share/TormeTec, /usr/share/NetFw and
 # /LifeboatStorage, each registered with the stand-in under the account alice:secret.
 # Run as root from the repository root after `dotnet build SOLROTIA.slnx -c Release`:
@@ -17,7 +18,7 @@ machine() { # name [folder]: register, fill the backup set, start the service, i
     M=$R/$1
     mkdir -p $M/svc
     cp -r $W/001_DataProtectionService/bin/Release/net48/. $M/svc/
-    sed -i 's|</configuration>|<appSettings><add key="P2PServerHost" value="127.0.0.1"/></appSettings></configuration>|' $M/svc/DataProtectionService.exe.config
+    sed -i 's|</configuration>|<appSettings><add key="P2PServerHost" value="127.0.0.1"/><add key="TimeServerHost" value="127.0.0.1"/></appSettings></configuration>|' $M/svc/DataProtectionService.exe.config
     MOUNTS=""
     for d in $SHARED; do
         mkdir -p $d $M/$(basename $d)
@@ -26,7 +27,7 @@ machine() { # name [folder]: register, fill the backup set, start the service, i
     INCLUDE=""
     [ -n "$2" ] && INCLUDE="mono $W/stubs/BackupSet/bin/Release/net48/BackupSet.exe include $2;"
     unshare -m --propagation private sh -c "$MOUNTS
-        MONO_IOMAP=all mono $W/stubs/Register/bin/Release/net48/Register.exe localhost:8731 alice secret $1 &&
+        MONO_IOMAP=all mono $W/stubs/Register/bin/Release/net48/Register.exe localhost:8731 alice secret $1 $R/passwords &&
         $INCLUDE
         cd $M/svc && MONO_IOMAP=all mono-service -l:$M/service.lock -d:$M/svc DataProtectionService.exe"
 }
@@ -38,7 +39,8 @@ start)
     cp -r $W/stubs/ControlServer/bin/Release/net48/. $R/cs/
     sed -i 's|key="Accounts" value=""|key="Accounts" value="alice:secret"|' $R/cs/ControlServer.exe.config
     (cd $R/cs && exec mono ControlServer.exe > $R/cs.out 2>&1 < /dev/null) & echo $! > $R/cs.pid
-    (exec mono $W/stubs/P2PServers/bin/Release/net48/P2PServers.exe 127.0.0.1 > $R/p2p.out 2>&1 < /dev/null) & echo $! > $R/p2p.pid
+    (exec mono $W/stubs/P2PServers/bin/Release/net48/P2PServers.exe 127.0.0.1 $R/passwords > $R/p2p.out 2>&1 < /dev/null) & echo $! > $R/p2p.pid
+    (exec mono $W/stubs/TimeServer/bin/Release/net48/TimeServer.exe 13 127.0.0.1 > $R/time.out 2>&1 < /dev/null) & echo $! > $R/time.pid
     until grep -q listening $R/cs.out 2>/dev/null; do sleep 1; done
     machine b
     machine a "$(realpath "$2")"
@@ -61,7 +63,7 @@ status)
     ;;
 stop)
     for m in a b; do [ -f $R/$m/service.lock ] && kill -TERM $(cat $R/$m/service.lock) || true; done
-    kill $(cat $R/cs.pid) $(cat $R/p2p.pid) 2>/dev/null || true
+    kill $(cat $R/cs.pid) $(cat $R/p2p.pid) $(cat $R/time.pid) 2>/dev/null || true
     ;;
 *)
     echo "usage: $0 start <folder> | status | stop"; exit 2

@@ -8,11 +8,14 @@ using SOLROTIA.Common.Drive;
 using SOLROTIA.Common.DropBoxes;
 using SOLROTIA.Common.Threading;
 using SOLROTIA.Config;
+using SOLROTIA.ControlServer;
+using SOLROTIA.ControlServer.ProfileService;
 using SOLROTIA.Database;
 using SOLROTIA.Database.Backup.Record;
 using SOLROTIA.IncludeExclude;
 using SOLROTIA.IncludeExclude.DataFile;
 using SOLROTIA.Shared;
+using SOLROTIA.Stubs.ControlServer;
 using Xunit;
 
 namespace SOLROTIA.Tests
@@ -24,18 +27,16 @@ namespace SOLROTIA.Tests
     public class BackupTests
     {
         /// <summary>
-        /// The registration the engine reads its machine name and keys from, made as setup makes it
-        /// when this machine has none yet.
+        /// This machine in an AppDomain of its own, registered with the stand-in control server as
+        /// setup registers it (CurrentConfig loads that registration).
         /// </summary>
-        private static void EnsureRegistration()
+        public sealed class Machine : MarshalByRefObject
         {
-            if (!System.IO.File.Exists("/usr/share/DigitalLifeboat/Config2.dat"))
+            public void Run(string controlServerName)
             {
-                var random = new Random();
-                byte[] iv = new byte[16], key = new byte[32];
-                random.NextBytes(iv);
-                random.NextBytes(key);
-                Registration.SaveRegistrationData("localhost", Guid.NewGuid(), "password", new[] { iv, key });
+                TestLog.Ensure();
+                Assert.Equal(RegisterMachineStatus2.MachineRegistered, SOLROTIA.Stubs.Register.Program.RegisterMachine(controlServerName, "alice", "secret", "this"));
+                new BackupTests().PackTheBackupSet();
             }
         }
 
@@ -43,18 +44,34 @@ namespace SOLROTIA.Tests
         public void AFolderInTheBackupSetIsScannedAndEachFileIsPackedIntoFragsInOutgoing()
         {
             TestLog.Ensure();
-            EnsureRegistration();
+            var settings = new Settings { Address = "http://localhost:" + ControlServerTests.FreePort() + "/" };
+            settings.Accounts["alice"] = "secret";
+            StandInControlServer server = StandInControlServer.Start(settings);
+            try
+            {
+                AppDomain domain = AppDomain.CreateDomain("backup", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+                ((Machine)domain.CreateInstanceAndUnwrap(typeof(Machine).Assembly.FullName, typeof(Machine).FullName)).Run(settings.ControlServerName);
+            }
+            finally
+            {
+                server.Dispose();
+            }
+        }
+
+        private void PackTheBackupSet()
+        {
             if (!BackupDatabase.Exists())
                 BackupDatabase.CreateDatabase();
             if (!FragsDatabase.Exists())
                 FragsDatabase.CreateDatabase();
             DatabaseUpdater.UpdateDatabases();
-            // What MasterEngine does as it starts: drive rows, backup folders, drop boxes.
+            // What MasterEngine does as it starts: drive rows, backup folders, drop boxes, the
+            // account's features from the control server.
             Guid machine = CurrentConfig.Instance.MachineStorageName;
             LocalMachine.LifeboatDriveLoop(new DriveTableUpdater(false));
             Assert.Empty(DirVerification.VerifyBackupStructureAndDrives(machine));
             DirVerification.VerifyDropBoxes(ErasureCodeCounts.MaxFragsPossible, machine);
-            EngineState.Instance.CurrentFeatureStatus = new ClientFeatureStatus(true, true, true);
+            EngineState.Instance.CurrentFeatureStatus = AccountStatusRuleEngine.GetFeatures(AccountStatusCache.CachedStatus, new OperationCanceller());
 
             string folder = "/tmp/backupset-" + Guid.NewGuid().ToString("N");
             string vsn = LifeboatDrive.GetVolumeSerialNumber(@"c:\");

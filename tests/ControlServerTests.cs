@@ -17,7 +17,7 @@ namespace SOLROTIA.Tests
 {
     public class ControlServerTests
     {
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -35,7 +35,7 @@ namespace SOLROTIA.Tests
         public void RegisteredMachineHeartbeatsGetsItsAccountStatusAndTheOtherMachineAsStorageTarget()
         {
             TestLog.Ensure();
-            var settings = new Settings { Address = "http://localhost:" + FreePort() + "/" };
+            var settings = new Settings { Address = "http://localhost:" + FreePort() + "/", StateFile = System.IO.Path.Combine(TestLog.LogPath, "account-state.xml") };
             settings.Accounts["alice"] = "secret";
             StandInControlServer server = StandInControlServer.Start(settings);
             try
@@ -43,7 +43,15 @@ namespace SOLROTIA.Tests
                 // In an AppDomain of its own, where CurrentConfig is first loaded from this registration.
                 AppDomain domain = AppDomain.CreateDomain("machine", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
                 var machine = (Machine)domain.CreateInstanceAndUnwrap(typeof(Machine).Assembly.FullName, typeof(Machine).FullName);
-                machine.Run(settings.ControlServerName);
+                machine.Run(settings.ControlServerName, settings.FreeSpaceGB, settings.FreeTimeDays);
+
+                // The account's free period, from its first machine's registration on, is over.
+                server.Dispose();
+                ControlServerState state = ControlServerState.Load(settings.StateFile);
+                state.Accounts["alice"].StartDateUTC = DateTime.UtcNow.AddDays(-settings.FreeTimeDays - 1);
+                state.Save();
+                server = StandInControlServer.Start(settings);
+                Assert.False(machine.CanBackUpNewFilesAfterExpiry());
             }
             finally
             {
@@ -53,7 +61,7 @@ namespace SOLROTIA.Tests
 
         public sealed class Machine : MarshalByRefObject
         {
-            public void Run(string controlServerName)
+            public void Run(string controlServerName, int freeSpaceGB, int freeTimeDays)
             {
                 TestLog.Ensure();
                 try
@@ -82,9 +90,13 @@ namespace SOLROTIA.Tests
                         proxy.MachineHeartbeat(true, true, false);
                         Assert.True(proxy.Success);
                     }
-                    AccountStatusCache.ForceStatusUpdate();
-                    Assert.Equal((int)MachineStatusType.Active, AccountStatusCache.CachedStatus.MachineStatusTypeID);
-                    Assert.True(AccountStatusRuleEngine.GetFeatures(AccountStatusCache.CachedStatus, new OperationCanceller()).BackupNewFiles);
+                    // As MasterEngine takes it at its start.
+                    if (!SOLROTIA.Database.BackupDatabase.Exists())
+                        SOLROTIA.Database.BackupDatabase.CreateDatabase();
+                    AccountStatus2 status = AccountStatusCache.CachedStatus;
+                    Assert.Equal((int)MachineStatusType.Active, status.MachineStatusTypeID);
+                    Assert.Equal(freeSpaceGB + "/" + freeTimeDays, status.FreeSpace + "/" + status.FreeTime);
+                    Assert.True(AccountStatusRuleEngine.GetFeatures(status, new OperationCanceller()).BackupNewFiles);
 
                     Assert.Equal(other.MachineStorageName, StorageTargetManager2.Instance.GetNextBestStorageTarget());
                     Assert.Single(StorageTargetManager2.Instance.Targets);
@@ -93,6 +105,15 @@ namespace SOLROTIA.Tests
                 {
                     ProxyHelper.ControlServerName = null;
                 }
+            }
+
+            /// <summary>The status fetched anew, and whether the engine's features then allow a backup of new files.</summary>
+            public bool CanBackUpNewFilesAfterExpiry()
+            {
+                AccountStatusCache.ForceStatusUpdate();
+                Assert.Equal((int)MachineStatusType.Expired, AccountStatusCache.CachedStatus.MachineStatusTypeID);
+                EngineState.Instance.CurrentFeatureStatus = AccountStatusRuleEngine.GetFeatures(AccountStatusCache.CachedStatus, new OperationCanceller());
+                return EngineState.Instance.CurrentFeatureStatus.BackupNewFiles;
             }
         }
     }

@@ -16,6 +16,7 @@ using SOLROTIA.Common.Drive;
 using SOLROTIA.Common.DropBoxes;
 using SOLROTIA.Common.Threading;
 using SOLROTIA.Config;
+using SOLROTIA.ControlServer;
 using SOLROTIA.ControlServer.ProfileService;
 using SOLROTIA.Database;
 using SOLROTIA.Engine;
@@ -43,10 +44,10 @@ namespace SOLROTIA.Tests
             readonly Heartbeater heartbeater = new Heartbeater();
 
             /// <summary>Registers this machine as setup does (CurrentConfig loads it once); its storage name.</summary>
-            public Guid Install(string controlServerName, string name)
+            public Guid Install(string controlServerName, string name, string passwordsFile)
             {
                 TestLog.Ensure();
-                Assert.Equal(RegisterMachineStatus2.MachineRegistered, SOLROTIA.Stubs.Register.Program.RegisterMachine(controlServerName, "alice", "secret", name));
+                Assert.Equal(RegisterMachineStatus2.MachineRegistered, SOLROTIA.Stubs.Register.Program.RegisterMachine(controlServerName, "alice", "secret", name, passwordsFile));
                 Guid storageName = CurrentConfig.Instance.MachineStorageName;
                 if (!BackupDatabase.Exists())
                     BackupDatabase.CreateDatabase();
@@ -56,7 +57,7 @@ namespace SOLROTIA.Tests
                 LocalMachine.LifeboatDriveLoop(new DriveTableUpdater(false));
                 Assert.Empty(DirVerification.VerifyBackupStructureAndDrives(storageName));
                 DirVerification.VerifyDropBoxes(ErasureCodeCounts.MaxFragsPossible, storageName);
-                EngineState.Instance.CurrentFeatureStatus = new ClientFeatureStatus(true, true, true);
+                EngineState.Instance.CurrentFeatureStatus = AccountStatusRuleEngine.GetFeatures(AccountStatusCache.CachedStatus, new OperationCanceller());
                 return storageName;
             }
 
@@ -112,15 +113,6 @@ namespace SOLROTIA.Tests
             }
         }
 
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         static Machine Start(string name, string dir)
         {
             string config = Path.Combine(dir, name + ".config");
@@ -136,7 +128,7 @@ namespace SOLROTIA.Tests
             TestLog.Ensure();
             string dir = Path.Combine(TestLog.LogPath, "transfer");
             Directory.CreateDirectory(dir);
-            var settings = new Settings { Address = "http://localhost:" + FreePort() + "/", StateFile = Path.Combine(dir, "state.xml") };
+            var settings = new Settings { Address = "http://localhost:" + ControlServerTests.FreePort() + "/", StateFile = Path.Combine(dir, "state.xml") };
             settings.Accounts["alice"] = "secret";
             StandInControlServer server = StandInControlServer.Start(settings);
             string folder = "/tmp/backupset-" + Guid.NewGuid().ToString("N");
@@ -145,7 +137,8 @@ namespace SOLROTIA.Tests
             try
             {
                 string servers = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/P2PServers/bin/Release/net48/P2PServers.exe"));
-                stub = Process.Start(new ProcessStartInfo("mono", "\"" + servers + "\" 127.0.0.1") { UseShellExecute = false, RedirectStandardOutput = true });
+                string passwords = Path.Combine(dir, "passwords");
+                stub = Process.Start(new ProcessStartInfo("mono", "\"" + servers + "\" 127.0.0.1 \"" + passwords + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
                 stub.StandardOutput.ReadLine();
 
                 Directory.CreateDirectory(folder);
@@ -158,9 +151,9 @@ namespace SOLROTIA.Tests
                 }
 
                 Machine source = Start("a", dir);
-                a = source.Install(settings.ControlServerName, "a");
+                a = source.Install(settings.ControlServerName, "a", passwords);
                 Machine storage = Start("b", dir);
-                b = storage.Install(settings.ControlServerName, "b");
+                b = storage.Install(settings.ControlServerName, "b", passwords);
                 string winFolder = "C:" + folder.Replace('/', '\\');
                 int frags = source.Pack(winFolder);
                 Assert.True(frags > 0);

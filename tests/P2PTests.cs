@@ -38,17 +38,19 @@ namespace SOLROTIA.Tests
                 P2PTransportProxy.Instance.SetAcceptedMessageTypes(P2PMessageType.RestoreTheseRequest);
             }
 
-            public bool Send(Guid target, int restoreRequestID)
+            public bool Send(Guid target, int restoreRequestID, RelayMode relayMode)
             {
-                using (var conn = new P2PConnection(target, true, RelayMode.Allowed, new OperationCanceller(), P2PMessageType.RestoreTheseRequest))
+                using (var conn = new P2PConnection(target, true, relayMode, new OperationCanceller(), P2PMessageType.RestoreTheseRequest))
                 {
-                    return conn.IsConnected && conn.SendMessage(new RestoreTheseContents(P2PTransportProxy.Instance.userName, P2PTransportProxy.Instance.userName, new ChunkDescriptionList(), restoreRequestID, false));
+                    return conn.IsConnected && conn.SendMessage(new RestoreTheseContents(P2PTransportProxy.Instance.userName, P2PTransportProxy.Instance.userName, new ChunkDescriptionList(), restoreRequestID, relayMode == RelayMode.RelayOnly));
                 }
             }
 
             public string Received(int seconds)
             {
-                return arrived.WaitOne(seconds * 1000) ? received.SenderName + "/" + received.RestoreRequestID : null;
+                string what = arrived.WaitOne(seconds * 1000) ? received.SenderName + "/" + received.RestoreRequestID : null;
+                arrived.Reset();
+                return what;
             }
         }
 
@@ -64,10 +66,10 @@ namespace SOLROTIA.Tests
         }
 
         [Fact]
-        public void RestoreRequestGoesFromOneMachineThroughTheRendezvousToTheOthersListener()
+        public void RestoreRequestGoesFromOneMachineThroughTheRendezvousToTheOthersListenerDirectOrThroughTheRelay()
         {
             TestLog.Ensure();
-            Guid a = Guid.NewGuid(), b = Guid.NewGuid();
+            Guid a = Guid.NewGuid(), b = Guid.NewGuid(), unknown = Guid.NewGuid();
             string dir = Path.Combine(TestLog.LogPath, "p2p");
             Directory.CreateDirectory(dir);
             // Both machines must answer the register challenge with their SRS password.
@@ -85,8 +87,13 @@ namespace SOLROTIA.Tests
                     receiver.Listen();
                     Assert.True(sender.Register());
 
-                    Assert.True(sender.Send(b, 4711));
+                    Assert.True(sender.Send(b, 4711, RelayMode.Allowed));
                     Assert.Equal(a + "/4711", receiver.Received(30));
+                    // As a restoring machine asks a peer it could not reach directly (RestoreRequestHelper, relay only).
+                    Assert.True(sender.Send(b, 4712, RelayMode.RelayOnly));
+                    Assert.Equal(a + "/4712", receiver.Received(30));
+
+                    Assert.False(Start(unknown, dir).Register());
                 }
                 finally
                 {

@@ -11,6 +11,7 @@ using SOLROTIA.Common.Computer;
 using SOLROTIA.Common.Exceptions;
 using SOLROTIA.Common.Threading;
 using SOLROTIA.Config;
+using SOLROTIA.ControlServer;
 using SOLROTIA.ControlServer.BackupService;
 using SOLROTIA.ControlServer.ProxyWrapper;
 using SOLROTIA.Database;
@@ -132,7 +133,7 @@ namespace SOLROTIA.Tests
                 LocalMachine.LifeboatDriveLoop(new DriveTableUpdater(false));
                 DirVerification.VerifyBackupStructureAndDrives(storageName);
                 DirVerification.VerifyDropBoxes(ErasureCodeCounts.MaxFragsPossible, storageName);
-                EngineState.Instance.CurrentFeatureStatus = new ClientFeatureStatus(true, true, true);
+                EngineState.Instance.CurrentFeatureStatus = AccountStatusRuleEngine.GetFeatures(AccountStatusCache.CachedStatus, new OperationCanceller());
             }
 
             public void Heartbeat()
@@ -204,7 +205,7 @@ namespace SOLROTIA.Tests
             TestLog.Ensure();
             string dir = Path.Combine(TestLog.LogPath, "restore");
             Directory.CreateDirectory(dir);
-            var settings = new Settings { Address = "http://localhost:" + FreePort() + "/", StateFile = Path.Combine(dir, "state.xml") };
+            var settings = new Settings { Address = "http://localhost:" + ControlServerTests.FreePort() + "/", StateFile = Path.Combine(dir, "state.xml") };
             settings.Accounts["alice"] = "secret";
             StandInControlServer server = StandInControlServer.Start(settings);
             string folder = "/tmp/restoreset-" + Guid.NewGuid().ToString("N");
@@ -269,7 +270,7 @@ namespace SOLROTIA.Tests
         public void CorruptBackupDatabaseIsRebuiltFromTheSourceFilesTheControlServerHolds()
         {
             TestLog.Ensure();
-            var settings = new Settings { Address = "http://localhost:" + FreePort() + "/", StateFile = Path.Combine(TestLog.LogPath, "cs-state.xml") };
+            var settings = new Settings { Address = "http://localhost:" + ControlServerTests.FreePort() + "/", StateFile = Path.Combine(TestLog.LogPath, "cs-state.xml") };
             settings.Accounts["alice"] = "secret";
             StandInControlServer server = StandInControlServer.Start(settings);
             try
@@ -287,20 +288,11 @@ namespace SOLROTIA.Tests
             }
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public void ClockIsCheckedAgainstTheTimeServiceOfTheSettingAndThisMachinesClockIsNotChanged()
         {
             TestLog.Ensure();
-            int port = FreePort();
+            int port = ControlServerTests.FreePort();
             string config = Path.Combine(TestLog.LogPath, "time.config");
             File.WriteAllText(config, "<configuration><appSettings><add key=\"TimeServerHost\" value=\"127.0.0.1\"/>" +
                 "<add key=\"TimeServerPort\" value=\"" + port + "\"/></appSettings></configuration>");

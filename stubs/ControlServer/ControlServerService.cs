@@ -1,6 +1,9 @@
 // Stand-in for the control server: the operations of its contracts that the engine calls, each
 // answered from what the machines told it (ControlServerState). Lists come back empty, never null.
-// Operations nothing in the repository calls answer with a fault.
+// Operations nothing in the repository calls answer with a fault, and so do two that
+// ServerSourceFileReconciler calls: GetSourceFilesCheckSum and GetSourceFileGuidList.
+// Accounts are answered as accounts nobody has paid for: a size limit and a free period, both
+// above zero, from the settings.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,6 +45,10 @@ namespace SOLROTIA.Stubs.ControlServer
 
         public ControlServerService(Settings settings)
         {
+            if (settings.FreeSpaceGB <= 0 || settings.FreeTimeDays <= 0)
+            {
+                throw new ArgumentException("FreeSpaceGB and FreeTimeDays must be above zero");
+            }
             this.settings = settings;
             state = ControlServerState.Load(settings.StateFile);
             foreach (var account in settings.Accounts)
@@ -49,7 +56,7 @@ namespace SOLROTIA.Stubs.ControlServer
                 Account known;
                 if (!state.Accounts.TryGetValue(account.Key, out known))
                 {
-                    state.Accounts[account.Key] = known = new Account { StartDateUTC = DateTime.UtcNow };
+                    state.Accounts[account.Key] = known = new Account();
                 }
                 known.Password = account.Value;
             }
@@ -140,6 +147,11 @@ namespace SOLROTIA.Stubs.ControlServer
             {
                 return new RegisterMachineResult2 { MachineStatus = RegisterMachineStatus2.MachineLimitReached, UserStatus = UserStatus2.Exists };
             }
+            if (account.StartDateUTC == default(DateTime))
+            {
+                // The account's free period starts with its first machine.
+                account.StartDateUTC = DateTime.UtcNow;
+            }
             var machine = new Machine
                 {
                     StorageName = Guid.NewGuid(),
@@ -149,7 +161,6 @@ namespace SOLROTIA.Stubs.ControlServer
                     NoteBook = noteBook,
                     // The backup's AES IV and key (BackupOrganizer takes [1] as key, [0] as IV).
                     CryptoData = new[] { RandomBytes(16), RandomBytes(32) },
-                    AllowStorage = true,
                     StorageState = StorageState.Active,
                     Drives = new List<DriveData2>(),
                     StorageMachines = new List<Guid>(),
@@ -191,12 +202,12 @@ namespace SOLROTIA.Stubs.ControlServer
         }
 
         /// <summary>
-        /// Active, or Expired once the account's trial (FreeTimeDays) is over.
+        /// Active, or Expired once the account's free period (FreeTimeDays) is over.
         /// </summary>
         public AccountStatus2 GetAccountStatus2()
         {
             Account account = state.Accounts[Caller().UserName];
-            bool expired = settings.FreeTimeDays > 0 && account.StartDateUTC.AddDays(settings.FreeTimeDays) < DateTime.UtcNow;
+            bool expired = account.StartDateUTC.AddDays(settings.FreeTimeDays) < DateTime.UtcNow;
             return new AccountStatus2
                 {
                     FreeSpace = settings.FreeSpaceGB,
@@ -291,10 +302,13 @@ namespace SOLROTIA.Stubs.ControlServer
 
         public bool UploadTestReady() { throw NotOffered(); }
 
+        /// <summary>
+        /// Whether an upload came.
+        /// </summary>
         public bool UploadTest(byte[] bytes)
         {
             Caller();
-            return true;
+            return bytes != null && bytes.Length > 0;
         }
 
         public byte[] DownloadTest(int requestSize)

@@ -29,8 +29,9 @@ namespace SOLROTIA.Stubs.ControlServer
         public string Address = "http://localhost:8731/";
         public Dictionary<string, string> Accounts = new Dictionary<string, string>();
         public int MachineLimit = 5;
-        public int FreeSpaceGB;
-        public int FreeTimeDays;
+        /// <summary>Every account's size limit (GB) and free period (days from its first machine's registration).</summary>
+        public int FreeSpaceGB = 5;
+        public int FreeTimeDays = 30;
         public int OnlineMinutes = 30;
         public string StateFile;
         public string UpdatesFolder = "updates";
@@ -54,8 +55,8 @@ namespace SOLROTIA.Stubs.ControlServer
                 {
                     Address = args.Length > 0 ? args[0] : app["Address"] ?? "http://localhost:8731/",
                     MachineLimit = int.Parse(app["MachineLimit"] ?? "5"),
-                    FreeSpaceGB = int.Parse(app["FreeSpaceGB"] ?? "0"),
-                    FreeTimeDays = int.Parse(app["FreeTimeDays"] ?? "0"),
+                    FreeSpaceGB = int.Parse(app["FreeSpaceGB"] ?? "5"),
+                    FreeTimeDays = int.Parse(app["FreeTimeDays"] ?? "30"),
                     OnlineMinutes = int.Parse(app["OnlineMinutes"] ?? "30"),
                     StateFile = app["StateFile"] ?? "ControlServerState.xml",
                     UpdatesFolder = app["UpdatesFolder"] ?? "updates",

@@ -1,9 +1,12 @@
 // Stand-in for the outside servers 013's managed transport talks to: the rendezvous (SR) server
-// (TCP, 1317) and the NAT-detection server (UDP, 1318). It speaks the frames of 013's SRProtocol
-// and the packets of 017's NatDetection. Usage:
+// (TCP, 1317), the NAT-detection server (UDP, 1318) and the relay server (TCP, 1320). It speaks
+// the frames of 013's SRProtocol and the packets of 017's NatDetection. Usage:
 //   mono P2PServers.exe [host (default 127.0.0.1)] [passwords file: lines "<guid>=<SRS password>"]
-// A machine listed in the passwords file must answer the register challenge with
-// SHA-256(ASCII(password) || challenge); the others are taken at their word.
+// A machine registers (with the SR or the relay server) by answering the challenge with
+// SHA-256(ASCII(password) || challenge), its password taken from the passwords file, which is read
+// again for a machine not yet in it (stubs/Register adds machines to it); a machine not in it is
+// refused (AuthFailed). On the relay, two registered machines that each asked for the other
+// (RelayRequest) are paired, told so, and from then on each one's frames go to the other.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,30 +21,52 @@ namespace SOLROTIA.Stubs.P2PServers
 {
     public static class Program
     {
-        const short Register = 1, RegisterResponse = 2, RegisterRestore = 5, Offer = 6, Answer = 7;
+        const short Register = 1, RegisterResponse = 2, RegisterRestore = 5, Offer = 6, Answer = 7, RelayRequest = 8;
         const short Success = 0, Challenging = 1, AuthFailed = 2;
         const byte PeerNotOnline = 12;
 
         static readonly Dictionary<Guid, Client> Registered = new Dictionary<Guid, Client>();
         static readonly Dictionary<Guid, string> Passwords = new Dictionary<Guid, string>();
+        static string passwordsFile;
+        /// <summary>Relay connections that asked for a peer not yet there.</summary>
+        static readonly List<Client> Waiting = new List<Client>();
 
         public static void Main(string[] args)
         {
             IPAddress host = IPAddress.Parse(args.Length > 0 ? args[0] : "127.0.0.1");
-            if (args.Length > 1)
-                foreach (string line in File.ReadAllLines(args[1]).Where(l => l.Contains("=")))
-                    Passwords[new Guid(line.Substring(0, line.IndexOf('=')))] = line.Substring(line.IndexOf('=') + 1);
+            passwordsFile = args.Length > 1 ? args[1] : null;
 
             var nd = new UdpClient(new IPEndPoint(host, 1318));
             new Thread(() => NatDetection(nd)) { IsBackground = true }.Start();
             var sr = new TcpListener(host, 1317);
             sr.Start();
+            var relay = new TcpListener(host, 1320);
+            relay.Start();
+            new Thread(() => Accept(relay, true)) { IsBackground = true }.Start();
             new Thread(KeepAlive) { IsBackground = true }.Start();
-            Console.WriteLine("P2P stand-ins: SR tcp {0}:1317, NAT detection udp {0}:1318", host);
+            Console.WriteLine("P2P stand-ins: SR tcp {0}:1317, NAT detection udp {0}:1318, relay tcp {0}:1320", host);
+            Accept(sr, false);
+        }
+
+        static void Accept(TcpListener listener, bool relay)
+        {
             while (true)
             {
-                var client = new Client(sr.AcceptTcpClient());
+                var client = new Client(listener.AcceptTcpClient(), relay);
                 new Thread(client.Run) { IsBackground = true }.Start();
+            }
+        }
+
+        /// <summary>The machine's SRS password, the passwords file read again when it is not known yet; null for a machine not in it.</summary>
+        static string PasswordOf(Guid machine)
+        {
+            lock (Passwords)
+            {
+                if (!Passwords.ContainsKey(machine) && passwordsFile != null && File.Exists(passwordsFile))
+                    foreach (string line in File.ReadAllLines(passwordsFile).Where(l => l.Contains("=")))
+                        Passwords[new Guid(line.Substring(0, line.IndexOf('=')))] = line.Substring(line.IndexOf('=') + 1);
+                string password;
+                return Passwords.TryGetValue(machine, out password) ? password : null;
             }
         }
 
@@ -92,11 +117,16 @@ namespace SOLROTIA.Stubs.P2PServers
             readonly TcpClient tcp;
             readonly NetworkStream stream;
             readonly byte[] challenge = new byte[16];
+            readonly bool relay;
             Guid id;
+            /// <summary>On the relay: the machine asked for, and the connection paired with this one.</summary>
+            Guid wanted;
+            volatile Client peer;
 
-            public Client(TcpClient tcp)
+            public Client(TcpClient tcp, bool relay)
             {
                 this.tcp = tcp;
+                this.relay = relay;
                 stream = tcp.GetStream();
                 new RNGCryptoServiceProvider().GetBytes(challenge);
             }
@@ -153,7 +183,11 @@ namespace SOLROTIA.Stubs.P2PServers
                 lock (Registered)
                     if (id != Guid.Empty && Registered.ContainsKey(id) && Registered[id] == this)
                         Registered.Remove(id);
+                lock (Waiting)
+                    Waiting.Remove(this);
                 tcp.Close();
+                if (peer != null)
+                    peer.tcp.Close();
             }
 
             static Guid GuidAt(byte[] frame, int offset)
@@ -163,19 +197,52 @@ namespace SOLROTIA.Stubs.P2PServers
                 return new Guid(b);
             }
 
+            /// <summary>
+            /// Pairs this relay connection with the first waiting one of the machine asked for that
+            /// asked for this one, and tells both (a RelayRequest naming the peer, then the asker);
+            /// else it waits.
+            /// </summary>
+            void Pair(Guid machine)
+            {
+                Client other;
+                lock (Waiting)
+                {
+                    other = Waiting.FirstOrDefault(c => c.id == machine && c.wanted == id);
+                    if (other == null)
+                    {
+                        wanted = machine;
+                        Waiting.Add(this);
+                        return;
+                    }
+                    Waiting.Remove(other);
+                    other.peer = this;
+                    peer = other;
+                }
+                Console.WriteLine("Relaying between {0} and {1}", id, machine);
+                foreach (Client side in new[] { this, other })
+                    side.Send(Frame(RelayRequest, 0, side.peer.id.ToByteArray().Concat(side.id.ToByteArray()).ToArray()));
+            }
+
             void Handle(byte[] frame)
             {
                 short type = BitConverter.ToInt16(frame, 4);
                 int seqNo = BitConverter.ToInt32(frame, 8);
-                if (type == Register || type == RegisterRestore)
+                if (peer != null)
+                {
+                    peer.Send(frame);
+                }
+                else if (type == Register || type == RegisterRestore)
                 {
                     Guid user = GuidAt(frame, 12);
                     var response = new byte[32];
                     Array.Copy(frame, 28, response, 0, Math.Min(32, frame.Length - 28));
                     short result;
-                    string password;
-                    if (!Passwords.TryGetValue(user, out password))
-                        result = Success;
+                    string password = PasswordOf(user);
+                    if (password == null)
+                    {
+                        result = AuthFailed;
+                        Console.WriteLine("Refused {0}: not in the passwords file", user);
+                    }
                     else if (response.All(b => b == 0))
                         result = Challenging;
                     else
@@ -187,11 +254,16 @@ namespace SOLROTIA.Stubs.P2PServers
                     if (result == Success)
                     {
                         id = user;
-                        lock (Registered) Registered[user] = this;
+                        if (!relay)
+                            lock (Registered) Registered[user] = this;
                     }
                     Send(Frame(RegisterResponse, seqNo, BitConverter.GetBytes(result).Concat(challenge).ToArray()));
                 }
-                else if (type == Offer || type == Answer)
+                else if (relay && type == RelayRequest && id != Guid.Empty)
+                {
+                    Pair(GuidAt(frame, 12));
+                }
+                else if (!relay && (type == Offer || type == Answer))
                 {
                     // The frame goes on unchanged to the machine it names: an offer's ToUserId
                     // follows two bytes of flags, an answer's follows its FromUserId.
