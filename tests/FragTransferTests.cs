@@ -113,10 +113,10 @@ namespace SOLROTIA.Tests
             }
         }
 
-        static Machine Start(string name, string dir)
+        static Machine Start(string name, string dir, string p2pHost)
         {
             string config = Path.Combine(dir, name + ".config");
-            File.WriteAllText(config, "<configuration><appSettings><add key=\"P2PServerHost\" value=\"127.0.0.1\"/></appSettings></configuration>");
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"P2PServerHost\" value=\"" + p2pHost + "\"/></appSettings></configuration>");
             var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
             AppDomain domain = AppDomain.CreateDomain("machine-" + name, null, setup);
             return (Machine)domain.CreateInstanceAndUnwrap(typeof(Machine).Assembly.FullName, typeof(Machine).FullName);
@@ -132,14 +132,12 @@ namespace SOLROTIA.Tests
             settings.Accounts["alice"] = "secret";
             StandInControlServer server = StandInControlServer.Start(settings);
             string folder = "/tmp/backupset-" + Guid.NewGuid().ToString("N");
-            Process stub = null;
+            P2PStandIns servers = null;
             Guid a = Guid.Empty, b = Guid.Empty;
             try
             {
-                string servers = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/P2PServers/bin/Release/net48/P2PServers.exe"));
                 string passwords = Path.Combine(dir, "passwords");
-                stub = Process.Start(new ProcessStartInfo("mono", "\"" + servers + "\" 127.0.0.1 \"" + passwords + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-                stub.StandardOutput.ReadLine();
+                servers = new P2PStandIns(passwords);
 
                 Directory.CreateDirectory(folder);
                 var random = new Random(16);
@@ -150,9 +148,9 @@ namespace SOLROTIA.Tests
                     File.WriteAllBytes(folder + "/file" + i + ".bin", content);
                 }
 
-                Machine source = Start("a", dir);
+                Machine source = Start("a", dir, servers.Host);
                 a = source.Install(settings.ControlServerName, "a", passwords);
-                Machine storage = Start("b", dir);
+                Machine storage = Start("b", dir, servers.Host);
                 b = storage.Install(settings.ControlServerName, "b", passwords);
                 string winFolder = "C:" + folder.Replace('/', '\\');
                 int frags = source.Pack(winFolder);
@@ -174,8 +172,8 @@ namespace SOLROTIA.Tests
             }
             finally
             {
-                if (stub != null)
-                    stub.Kill();
+                if (servers != null)
+                    servers.Dispose();
                 server.Dispose();
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);

@@ -54,12 +54,12 @@ namespace SOLROTIA.Tests
             }
         }
 
-        static Machine Start(Guid id, string dir)
+        static Machine Start(Guid id, string dir, string p2pHost)
         {
             string config = Path.Combine(dir, id + ".config");
             File.WriteAllText(config, "<configuration><appSettings>" +
                 "<add key=\"MachineStorageName\" value=\"" + id + "\"/><add key=\"MachineStoragePassword\" value=\"pw-" + id + "\"/>" +
-                "<add key=\"P2PServerHost\" value=\"127.0.0.1\"/></appSettings></configuration>");
+                "<add key=\"P2PServerHost\" value=\"" + p2pHost + "\"/></appSettings></configuration>");
             var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
             AppDomain domain = AppDomain.CreateDomain("machine-" + id, null, setup);
             return (Machine)domain.CreateInstanceAndUnwrap(typeof(Machine).Assembly.FullName, typeof(Machine).FullName);
@@ -76,30 +76,46 @@ namespace SOLROTIA.Tests
             File.WriteAllLines(Path.Combine(dir, "passwords"), new[] {
                 a + "=" + SRSConverter.GetSRSPassword("pw-" + a, a.ToString()),
                 b + "=" + SRSConverter.GetSRSPassword("pw-" + b, b.ToString()) });
-            string servers = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/P2PServers/bin/Release/net48/P2PServers.exe"));
-            using (Process stub = Process.Start(new ProcessStartInfo("mono", "\"" + servers + "\" 127.0.0.1 \"" + Path.Combine(dir, "passwords") + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (var servers = new P2PStandIns(Path.Combine(dir, "passwords")))
             {
-                try
-                {
-                    stub.StandardOutput.ReadLine();
-                    Machine sender = Start(a, dir), receiver = Start(b, dir);
-                    Assert.True(receiver.Register());
-                    receiver.Listen();
-                    Assert.True(sender.Register());
+                Machine sender = Start(a, dir, servers.Host), receiver = Start(b, dir, servers.Host);
+                Assert.True(receiver.Register());
+                receiver.Listen();
+                Assert.True(sender.Register());
 
-                    Assert.True(sender.Send(b, 4711, RelayMode.Allowed));
-                    Assert.Equal(a + "/4711", receiver.Received(30));
-                    // As a restoring machine asks a peer it could not reach directly (RestoreRequestHelper, relay only).
-                    Assert.True(sender.Send(b, 4712, RelayMode.RelayOnly));
-                    Assert.Equal(a + "/4712", receiver.Received(30));
+                Assert.True(sender.Send(b, 4711, RelayMode.Allowed));
+                Assert.Equal(a + "/4711", receiver.Received(30));
+                // As a restoring machine asks a peer it could not reach directly (RestoreRequestHelper, relay only).
+                Assert.True(sender.Send(b, 4712, RelayMode.RelayOnly));
+                Assert.Equal(a + "/4712", receiver.Received(30));
 
-                    Assert.False(Start(unknown, dir).Register());
-                }
-                finally
-                {
-                    stub.Kill();
-                }
+                Assert.False(Start(unknown, dir, servers.Host).Register());
             }
+        }
+    }
+
+    /// <summary>
+    /// stubs/P2PServers on a loopback address of the test's own, so that servers of other programs
+    /// on the fixed ports of 127.0.0.1 take none of its machines; stopped when disposed.
+    /// </summary>
+    public sealed class P2PStandIns : IDisposable
+    {
+        public readonly string Host;
+        private readonly Process process;
+
+        public P2PStandIns(string passwordsFile)
+        {
+            var random = new Random();
+            Host = "127.0." + random.Next(1, 255) + "." + random.Next(1, 255);
+            string servers = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/P2PServers/bin/Release/net48/P2PServers.exe"));
+            process = Process.Start(new ProcessStartInfo("mono", "\"" + servers + "\" " + Host + " \"" + passwordsFile + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.StartsWith("P2P stand-ins", process.StandardOutput.ReadLine());
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.Dispose();
         }
     }
 }

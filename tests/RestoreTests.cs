@@ -185,16 +185,21 @@ namespace SOLROTIA.Tests
                 RestoreEngine.Instance.OnRebuildComplete += (s, e) => done.Set();
                 RestoreEngine.Instance.CreateRestore(CurrentConfig.Instance.MachineStorageName);
                 RestoreEngine.Instance.Run();
-                string restoredTo = done.WaitOne(seconds * 1000) ? RestoreEngine.Instance.RestoredToLocations.Single() : null;
-                RestoreEngine.Instance.Stop(true);
-                return restoredTo;
+                try
+                {
+                    return done.WaitOne(seconds * 1000) ? RestoreEngine.Instance.RestoredToLocations.Single() : null;
+                }
+                finally
+                {
+                    RestoreEngine.Instance.Stop(true);
+                }
             }
         }
 
-        static Peer StartPeer(string name, string dir)
+        static Peer StartPeer(string name, string dir, string p2pHost)
         {
             string config = Path.Combine(dir, name + ".config");
-            File.WriteAllText(config, "<configuration><appSettings><add key=\"P2PServerHost\" value=\"127.0.0.1\"/></appSettings></configuration>");
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"P2PServerHost\" value=\"" + p2pHost + "\"/></appSettings></configuration>");
             var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
             return (Peer)AppDomain.CreateDomain("peer-" + name, null, setup).CreateInstanceAndUnwrap(typeof(Peer).Assembly.FullName, typeof(Peer).FullName);
         }
@@ -209,7 +214,7 @@ namespace SOLROTIA.Tests
             settings.Accounts["alice"] = "secret";
             StandInControlServer server = StandInControlServer.Start(settings);
             string folder = "/tmp/restoreset-" + Guid.NewGuid().ToString("N");
-            Process stub = null;
+            P2PStandIns servers = null;
             string restoredTo = null;
             try
             {
@@ -223,16 +228,14 @@ namespace SOLROTIA.Tests
                 ProxyHelper.ControlServerName = null;
                 File.WriteAllLines(Path.Combine(dir, "passwords"), new[] { a, b }.Select(m =>
                     m.MachineStorageName + "=" + SRSConverter.GetSRSPassword(m.MachinePassword, m.MachineStorageName.ToString())));
-                string servers = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/P2PServers/bin/Release/net48/P2PServers.exe"));
-                stub = Process.Start(new ProcessStartInfo("mono", "\"" + servers + "\" 127.0.0.1 \"" + Path.Combine(dir, "passwords") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-                stub.StandardOutput.ReadLine();
+                servers = new P2PStandIns(Path.Combine(dir, "passwords"));
 
                 Directory.CreateDirectory(folder);
                 byte[] content = new byte[3000000];
                 new Random(13).NextBytes(content);
                 File.WriteAllBytes(folder + "/letter.bin", content);
 
-                Peer source = StartPeer("a", dir), storage = StartPeer("b", dir);
+                Peer source = StartPeer("a", dir, servers.Host), storage = StartPeer("b", dir, servers.Host);
                 storage.Install(b.ControlServerName, b.MachineStorageName, b.MachinePassword, b.CryptoData);
                 source.Install(a.ControlServerName, a.MachineStorageName, a.MachinePassword, a.CryptoData);
                 storage.Heartbeat();
@@ -242,7 +245,7 @@ namespace SOLROTIA.Tests
                 File.Delete(folder + "/letter.bin");
 
                 source.StopService();
-                string location = StartPeer("a-client", dir).Restore(a.ControlServerName, a.MachineStorageName, a.MachinePassword, a.CryptoData, 600);
+                string location = StartPeer("a-client", dir, servers.Host).Restore(a.ControlServerName, a.MachineStorageName, a.MachinePassword, a.CryptoData, 600);
                 Assert.StartsWith(@"C:\Lifeboat Restore\", location);
                 // The source's path under the restore folder, its drive as a folder (Utils.GetRestoreToPath).
                 restoredTo = location.Substring(2).Replace('\\', '/') + "/C Drive" + folder;
@@ -250,8 +253,8 @@ namespace SOLROTIA.Tests
             }
             finally
             {
-                if (stub != null)
-                    stub.Kill();
+                if (servers != null)
+                    servers.Dispose();
                 server.Dispose();
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);

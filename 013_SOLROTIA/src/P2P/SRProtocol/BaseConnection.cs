@@ -72,8 +72,8 @@ namespace SOLROTIA.P2P.SRProtocol
 
             if (!succeeded)
             {
-                RegisteredDoneEvent.Set();
                 RegResult = RegisterResult.ConnectionFailed;
+                RegisteredDoneEvent.Set();
                 return;
             }
 
