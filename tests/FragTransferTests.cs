@@ -19,6 +19,7 @@ using SOLROTIA.Config;
 using SOLROTIA.ControlServer;
 using SOLROTIA.ControlServer.ProfileService;
 using SOLROTIA.Database;
+using SOLROTIA.Database.Backup.List;
 using SOLROTIA.Engine;
 using SOLROTIA.IncludeExclude;
 using SOLROTIA.IncludeExclude.DataFile;
@@ -85,13 +86,16 @@ namespace SOLROTIA.Tests
                 return OutgoingDropBoxList.GetContents("*.Jacket", oc).Count();
             }
 
-            /// <summary>Runs the transfer worker until the drop boxes are empty; what is left in them.</summary>
-            public int Transfer(int seconds)
+            /// <summary>
+            /// Runs the transfer worker until the folder's files are protected (their sent frags
+            /// settled, SentFragProcessor); what is left in the drop boxes.
+            /// </summary>
+            public int Transfer(string winFolder, int seconds)
             {
                 var controller = new TransferController(1);
                 controller.Start();
                 var watch = Stopwatch.StartNew();
-                while (OutgoingDropBoxList.GetContents("*.Jacket*", oc).Any() && watch.Elapsed.TotalSeconds < seconds)
+                while (ClientSourceFilesList.GetUnprotectedFileCount(LifeboatDrive.GetVolumeSerialNumber(@"c:"), winFolder, oc) > 0 && watch.Elapsed.TotalSeconds < seconds)
                 {
                     Thread.Sleep(1000);
                 }
@@ -159,7 +163,7 @@ namespace SOLROTIA.Tests
                 Assert.True(storage.Heartbeat());
                 storage.Listen();
                 Assert.True(source.Heartbeat());
-                Assert.Equal(0, source.Transfer(120));
+                Assert.Equal(0, source.Transfer(winFolder, 120));
                 Assert.Equal(frags, storage.StoredFrom(a));
                 Assert.True(source.Bookkeeping());
 

@@ -15,6 +15,7 @@ using SOLROTIA.ControlServer;
 using SOLROTIA.ControlServer.BackupService;
 using SOLROTIA.ControlServer.ProxyWrapper;
 using SOLROTIA.Database;
+using SOLROTIA.Database.Backup.List;
 using SOLROTIA.Database.Backup.Record;
 using SOLROTIA.Maintenance.DatabaseRecovery;
 using SOLROTIA.Maintenance.ScheduledTasks;
@@ -159,7 +160,8 @@ namespace SOLROTIA.Tests
                 var controller = new TransferController(1);
                 controller.Start();
                 var watch = Stopwatch.StartNew();
-                while (OutgoingDropBoxList.GetContents("*.Jacket*", oc).Any() && watch.Elapsed.TotalSeconds < 120)
+                // Until the folder's files are protected (their sent frags settled, SentFragProcessor).
+                while (ClientSourceFilesList.GetUnprotectedFileCount(LifeboatDrive.GetVolumeSerialNumber(@"c:\"), winFolder, oc) > 0 && watch.Elapsed.TotalSeconds < 120)
                     Thread.Sleep(1000);
                 controller.CancelAsync();
                 controller.Stop();
