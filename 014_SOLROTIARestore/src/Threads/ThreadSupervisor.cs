@@ -38,9 +38,10 @@ namespace SOLROTIA.Restore.Threads
         private static QueuedThread<FragReceiver, string[], FragReceiverResult>
             ReceiveFragQueue =
             new QueuedThread<FragReceiver, string[], FragReceiverResult>(60000);
+        // Its starvation is an hour with no package, counted as such by UnpackerQueue_ThreadStarved.
         private static QueuedThread<PackageReceiver, string, PackageReceiverResult>
             PackageReceiverQueue =
-            new QueuedThread<PackageReceiver, string, PackageReceiverResult>(Math.Max((int)(LocalMachine.HardwareRating * 2), 1), 5000);
+            new QueuedThread<PackageReceiver, string, PackageReceiverResult>(Math.Max((int)(LocalMachine.HardwareRating * 2), 1), TransferStoppedTimeoutMilliseconds);
         private static InitializeDBThread InitDBThread = new InitializeDBThread();
         private const int RebuilderTimoutMilliseconds = 60000;
         /// <summary>
