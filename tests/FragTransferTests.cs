@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using SOLROTIA.Backup;
 using SOLROTIA.Backup.BookkeepingTasks;
@@ -94,8 +92,9 @@ namespace SOLROTIA.Tests
             {
                 var controller = new TransferController(1);
                 controller.Start();
+                string vsn = LifeboatDrive.GetVolumeSerialNumber(@"c:\");
                 var watch = Stopwatch.StartNew();
-                while (ClientSourceFilesList.GetUnprotectedFileCount(LifeboatDrive.GetVolumeSerialNumber(@"c:"), winFolder, oc) > 0 && watch.Elapsed.TotalSeconds < seconds)
+                while (ClientSourceFilesList.GetUnprotectedFileCount(vsn, winFolder, oc) > 0 && watch.Elapsed.TotalSeconds < seconds)
                 {
                     Thread.Sleep(1000);
                 }

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using SOLROTIA.Common;
@@ -154,14 +152,15 @@ namespace SOLROTIA.Tests
             /// <summary>Packs the folder, sends its frags to the storage peer and tells the control server (bookkeeping).</summary>
             public bool BackUp(string winFolder)
             {
-                DataFileHelper.Include(new TargetState(winFolder, LifeboatDrive.GetVolumeSerialNumber(@"c:\")));
+                string vsn = LifeboatDrive.GetVolumeSerialNumber(@"c:\");
+                DataFileHelper.Include(new TargetState(winFolder, vsn));
                 new MonitorManager(oc).FindBackupSetChanges(true);
                 new BackupOrganizer(oc).BackupAndRepairScannedFiles();
                 var controller = new TransferController(1);
                 controller.Start();
                 var watch = Stopwatch.StartNew();
                 // Until the folder's files are protected (their sent frags settled, SentFragProcessor).
-                while (ClientSourceFilesList.GetUnprotectedFileCount(LifeboatDrive.GetVolumeSerialNumber(@"c:\"), winFolder, oc) > 0 && watch.Elapsed.TotalSeconds < 120)
+                while (ClientSourceFilesList.GetUnprotectedFileCount(vsn, winFolder, oc) > 0 && watch.Elapsed.TotalSeconds < 120)
                     Thread.Sleep(1000);
                 controller.CancelAsync();
                 controller.Stop();
