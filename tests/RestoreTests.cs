@@ -21,6 +21,7 @@ using SOLROTIA.Stubs.ControlServer;
 using System.Linq;
 using SOLROTIA.Backup;
 using SOLROTIA.Backup.BookkeepingTasks;
+using SOLROTIA.Backup.ScheduledTasks;
 using SOLROTIA.Backup.Scan;
 using SOLROTIA.Backup.Task;
 using SOLROTIA.Common.Drive;
@@ -168,6 +169,22 @@ namespace SOLROTIA.Tests
                     & new UpdateServerStorageMachinesTask(oc).Run() & new UpdateServerSourceFilesTask(oc).Run();
             }
 
+            /// <summary>
+            /// The bookkeeping's reconcile pass, with a source file on the control server that this
+            /// machine's Backup database does not hold; the guids the server holds after it.
+            /// </summary>
+            public Guid[] ReconcileWithAStrayFile(out Guid stray)
+            {
+                var credentials = new Credentials(CurrentConfig.Instance.MachineStorageName.ToString(), CurrentConfig.Instance.MachinePassword);
+                stray = Guid.NewGuid();
+                using (var proxy = new BackupProxyWrapper(credentials))
+                    proxy.UpdateSourceFiles(new List<ServerSourceFile2> { new ServerSourceFile2 { StorageName = stray, SourceName = @"C:\gone.txt",
+                        DriveVSN = LifeboatDrive.GetVolumeSerialNumber(@"c:"), SizeBytes = 5000, FileStateID = 1, ProcessStateID = 3, FileStateModifiedDate = DateTime.Now } });
+                Assert.True(new ReconcileServerSourceFilesTask(oc).Run());
+                using (var proxy = new MaintenanceProxyWrapper(credentials))
+                    return proxy.GetSourceFileGuids(Guid.Empty);
+            }
+
             /// <summary>The service stops for a restore (RestoreListenerThread.SetServicesInRestoreMode): its transport closes.</summary>
             public void StopService()
             {
@@ -243,6 +260,11 @@ namespace SOLROTIA.Tests
                 storage.Listen();
                 source.Heartbeat();
                 Assert.True(source.BackUp("C:" + folder.Replace('/', '\\')));
+                // The stray file goes; the backed-up letter stays.
+                Guid stray;
+                Guid[] held = source.ReconcileWithAStrayFile(out stray);
+                Assert.DoesNotContain(stray, held);
+                Assert.Single(held);
                 File.Delete(folder + "/letter.bin");
 
                 source.StopService();

@@ -1,7 +1,6 @@
 // Stand-in for the control server: the operations of its contracts that the engine calls, each
 // answered from what the machines told it (ControlServerState). Lists come back empty, never null.
-// Operations nothing in the repository calls answer with a fault, and so do two that
-// ServerSourceFileReconciler calls: GetSourceFilesCheckSum and GetSourceFileGuidList.
+// Operations nothing in the repository calls answer with a fault.
 // Accounts are answered as accounts nobody has paid for: a size limit and a free period, both
 // above zero, from the settings.
 using System;
@@ -402,8 +401,23 @@ namespace SOLROTIA.Stubs.ControlServer
         {
             return settings.FragCleaning.Select(rule => new FragCleaningInstruction { FileStateID = rule.Key, DaysBeforeDelete = rule.Value }).ToArray();
         }
-        public Guid[] GetSourceFileGuidList(Guid startingPoint) { throw NotOffered(); }
-        public long GetSourceFilesCheckSum() { throw NotOffered(); }
+
+        /// <summary>
+        /// The storage names of the caller's reported source files from startingPoint on.
+        /// </summary>
+        public Guid[] GetSourceFileGuidList(Guid startingPoint)
+        {
+            return Page(Caller().SourceFiles, startingPoint).Select(f => f.StorageName).ToArray();
+        }
+
+        /// <summary>
+        /// The caller's reported source files' sizes in thousands of bytes, summed, as the machine
+        /// sums its own (ClientSourceFilesList.GetCheckSum).
+        /// </summary>
+        public long GetSourceFilesCheckSum()
+        {
+            return (long)Caller().SourceFiles.Sum(f => f.SizeBytes * .001);
+        }
 
         // ---- Restore ----
 
