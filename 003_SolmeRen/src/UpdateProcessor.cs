@@ -252,8 +252,7 @@ namespace SolmeRen
 
             uint result = 0;
             WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO(fileName, Guid.Empty);
-            WINTRUST_DATA data = new WINTRUST_DATA(fileInfo);
-
+            using (WINTRUST_DATA data = new WINTRUST_DATA(fileInfo))
             using (UnmanagedPointer guidPtr = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Guid))), AllocMethod.HGlobal),
                 dataPtr = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA))), AllocMethod.HGlobal))
             {

@@ -6,10 +6,10 @@ namespace SolmeRen
     /// <summary>
     /// The WINTRUST_DATA structure of WinVerifyTrust, set up to check the signature of one file
     /// without any UI or revocation lookup. The file's WINTRUST_FILE_INFO is copied to unmanaged
-    /// memory that pFile points at.
+    /// memory that pFile points at, which Dispose frees.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    internal struct WINTRUST_DATA
+    internal struct WINTRUST_DATA : IDisposable
     {
         public uint cbStruct;
         public IntPtr pPolicyCallbackData;
@@ -39,6 +39,12 @@ namespace SolmeRen
             pwszURLReference = IntPtr.Zero;
             dwProvFlags = TrustProviderFlags.Safer;
             dwUIContext = UIContext.Execute;
+        }
+
+        public void Dispose()
+        {
+            Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
+            Marshal.FreeHGlobal(pFile);
         }
     }
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.WindowsAPICodePack.Shell;
+using SOLROTIA.Common.Computer;
 using SOLROTIA.IncludeExclude.DataFile;
 
 namespace SOLROTIA.IncludeExclude
@@ -16,9 +18,24 @@ namespace SOLROTIA.IncludeExclude
         private readonly List<string> _included;
         private readonly List<string> _excluded;
 
+        /// <summary>
+        /// The drive's lists; the folders on the drive of each library listed for backup (the
+        /// "Libs" list of LibraryInclusionStateHelper) count as included items of the drive.
+        /// </summary>
         public InclusionStateHelper(string vsn)
             : this(ListFile.Read(IncludeDataFile.GetFilePath(vsn)), ListFile.Read(ListFile.GetExcludeFilePath(vsn)))
         {
+            if (vsn == LibraryInclusionStateHelper.LibrariesVSN)
+                return;
+            var libraries = new LibraryInclusionStateHelper();
+            foreach (ShellObject listed in ShellLibrary.LibrariesKnownFolder.Where(library => libraries.IsIncluded(library.Name)))
+            {
+                using (ShellLibrary library = ShellLibrary.Load(listed.Name, true))
+                {
+                    _included.AddRange(library.Where(folder => LifeboatDrive.GetVolumeSerialNumber(folder.Path) == vsn)
+                        .Select(folder => ListFile.DriveRelative(folder.Path)));
+                }
+            }
         }
 
         internal InclusionStateHelper(List<string> included, List<string> excluded)

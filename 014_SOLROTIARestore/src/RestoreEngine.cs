@@ -276,7 +276,9 @@ namespace SOLROTIA.Restore
 
         private void Supervisor_OnDBInitComplete(object sender, DatabaseInitEventArgs e)
         {
-            if (CurrentState != State.Running)
+            // A paused or stopped restore takes no more of its events; a partial restore loads its
+            // file list while idle, and its workers start when Run is called.
+            if (EngineCanceller.IsCancellationPending)
                 return;
             if (e.InitState == DatabaseInitEventArgs.State.Failed)
             {
@@ -284,7 +286,8 @@ namespace SOLROTIA.Restore
             }
             else if (IsInitializationComplete)
             {
-                StartWorkers(e);
+                if (CurrentState == State.Running)
+                    StartWorkers(e);
             }
             else
             {

@@ -20,8 +20,8 @@ namespace SOLROTIA.AutoUpdate
             uint result = 0;
             // An empty subject leaves pgKnownSubject zero, so nothing extra is allocated.
             using (WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO(fileName, System.Guid.Empty))
+            using (WINTRUST_DATA wd = new WINTRUST_DATA(fileInfo))
             {
-                WINTRUST_DATA wd = new WINTRUST_DATA(fileInfo);
                 // The action GUID and the trust data are copied to unmanaged memory, which the
                 // using blocks free after the call.
                 using (UnmanagedPointer guidPtr = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Guid))),

@@ -9,7 +9,7 @@ namespace SOLROTIA.AutoUpdate
     /// IntPtr and integer fields, so StructureToPtr with fDeleteOld frees nothing.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    struct WINTRUST_DATA
+    struct WINTRUST_DATA : IDisposable
     {
         public uint cbStruct;
         public IntPtr pPolicyCallbackData;
@@ -32,8 +32,7 @@ namespace SOLROTIA.AutoUpdate
             dwUIChoice = 2;             // WTD_UI_NONE
             fdwRevocationChecks = 0;    // WTD_REVOKE_NONE
             dwUnionChoice = 1;          // WTD_CHOICE_FILE
-            // The file info is copied to unmanaged memory that lives as long as the process; it is
-            // small and made once per downloaded updater.
+            // The file info is copied to unmanaged memory that Dispose frees.
             pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
             Marshal.StructureToPtr(fileInfo, pFile, false);
             dwStateAction = 0;          // WTD_STATEACTION_IGNORE
@@ -41,6 +40,15 @@ namespace SOLROTIA.AutoUpdate
             pwszURLReference = IntPtr.Zero;
             dwProvFlags = 0;
             dwUIContext = 0;
+        }
+
+        /// <summary>
+        /// Frees the file info pFile points at, with the path copied into it.
+        /// </summary>
+        public void Dispose()
+        {
+            Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
+            Marshal.FreeHGlobal(pFile);
         }
     }
 }
