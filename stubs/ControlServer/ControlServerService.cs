@@ -526,6 +526,15 @@ namespace SOLROTIA.Stubs.ControlServer
             int count;
             machine.StatsReceived.TryGetValue(statType.ToString(), out count);
             machine.StatsReceived[statType.ToString()] = count + stats.Length;
+            if (statType == StatTypes.RSV)
+            {
+                foreach (byte[] bytes in stats)
+                {
+                    var rsv = new SOLROTIA.Shared.Stats.RSVStatsDTO();
+                    rsv.Initialize(bytes);
+                    machine.RSVMachinesReconciled += rsv.MachinesReconciled;
+                }
+            }
             state.Save();
         }
 

@@ -47,6 +47,8 @@ namespace SOLROTIA.Stubs.ControlServer
         [DataMember] public RestoreSummaryData3 RestoreSummary { get; set; }
         [DataMember] public byte[] RestoreDB { get; set; }
         [DataMember] public Dictionary<string, int> StatsReceived { get; set; }
+        /// <summary>The storage machines its RSV stats uploads say were reconciled, summed.</summary>
+        [DataMember] public int RSVMachinesReconciled { get; set; }
         [DataMember] public int UploadSpeed { get; set; }
         [DataMember] public int DownloadSpeed { get; set; }
     }

@@ -4,13 +4,14 @@ using SOLROTIA.Common.Threading;
 using SOLROTIA.Config;
 using SOLROTIA.ControlServer.ProxyWrapper;
 using SOLROTIA.Database.Frags.List;
+using SOLROTIA.Maintenance.RSV;
 using SOLROTIA.Shared.Stats;
 
 namespace SOLROTIA.Backup.BookkeepingTasks
 {
     /// <summary>
-    /// Reports once a day how many storage machines were expected to answer the stored-frag
-    /// verification (RSV) in the last day and how many did.
+    /// Reports once a day what the stored-frag verification (RSV) answers reconciled, and how many
+    /// storage machines were expected to answer in the last day and how many did.
     /// </summary>
     public class UploadRSVStats : IntervalTask
     {
@@ -22,11 +23,10 @@ namespace SOLROTIA.Backup.BookkeepingTasks
         protected override bool RunOnce()
         {
             DateTime since = DateTime.Now.AddDays(-1);
-            var stats = new RSVStatsDTO
-            {
-                TotalReconciledExpected = StorageMachineList.GetExpectedVerifedCount(since, Canceller),
-                TotalReconciledActual = StorageMachineList.GetActualVerifiedCount(since, Canceller)
-            };
+            // The totals RSVResponseHandler added up since the last upload, with the counts.
+            RSVStatsDTO stats = RSVStatCollector.GetStatsAndReset();
+            stats.TotalReconciledExpected = StorageMachineList.GetExpectedVerifedCount(since, Canceller);
+            stats.TotalReconciledActual = StorageMachineList.GetActualVerifiedCount(since, Canceller);
             using (var proxy = new StatsProxyWrapper(new Credentials(CurrentConfig.Instance.MachineStorageName.ToString(), CurrentConfig.Instance.MachinePassword)))
             {
                 proxy.UploadRSVStats(stats);

@@ -45,8 +45,16 @@ namespace SOLROTIA.Maintenance.ScheduledTasks
                 // A request still awaiting its answer is not sent again until it times out.
                 if (machine.LastRSVRequest > machine.LastRSVResponse && machine.LastRSVRequest > DateTime.Now.Subtract(Globals.RSVTimeOutInterval))
                     continue;
+                // One that timed out gets no answer to release the machine's lock (below).
+                if (machine.LastRSVRequest > machine.LastRSVResponse)
+                    StorageTargetSync.Instance.ReleaseLock(machine.StorageName);
 
                 string hash = SourcedFragsHelper.GetFragDescriptions(machine.StorageName, Canceller).GetHash();
+                // The machine's lock is held from the request until RSVResponseHandler releases it
+                // with the answer; a machine a transfer is sending to is passed over.
+                if (!StorageTargetSync.Instance.AcquireLock(machine.StorageName))
+                    continue;
+
                 using (var conn = new P2PConnection(machine.StorageName, true, RelayMode.Allowed, Canceller, P2PMessageType.RSVRequest))
                 {
                     if (conn.IsConnected && conn.SendMessage(new RSVRequestContents(me, me, hash)))
@@ -55,6 +63,7 @@ namespace SOLROTIA.Maintenance.ScheduledTasks
                     }
                     else
                     {
+                        StorageTargetSync.Instance.ReleaseLock(machine.StorageName);
                         LANVADEXLogger.Debug(LogKey.RSVRequest, string.Format("RSV request to {0} not sent: {1}", machine.StorageName, conn.ConnectionResult));
                     }
                 }

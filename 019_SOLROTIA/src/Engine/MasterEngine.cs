@@ -226,12 +226,13 @@ namespace SOLROTIA.Engine
             }
 
             // Pause runs on a pool thread because this handler fires on a worker's thread, and
-            // Pause stops that same worker.
+            // Pause stops that same worker. The canceller Pause set is reset once the workers have
+            // stopped, so DBRebuilder_OnRebuildComplete resumes the engine when the rebuild completes.
             if (e.DatabaseType == typeof(BackupDatabase))
-                ThreadPoolWrapper.QueueWithCatch(() => { Pause(); RunBackupDBRebuilderAsync(); });
+                ThreadPoolWrapper.QueueWithCatch(() => { Pause(); engineOpCanceller.Reset(); RunBackupDBRebuilderAsync(); });
 
             if (e.DatabaseType == typeof(FragsDatabase))
-                ThreadPoolWrapper.QueueWithCatch(() => { Pause(); RunSourcedFragsDBRebuilderAsync(); });
+                ThreadPoolWrapper.QueueWithCatch(() => { Pause(); engineOpCanceller.Reset(); RunSourcedFragsDBRebuilderAsync(); });
         }
 
         /// <summary>

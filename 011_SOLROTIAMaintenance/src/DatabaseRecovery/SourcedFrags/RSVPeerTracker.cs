@@ -55,7 +55,7 @@ namespace SOLROTIA.Maintenance.DatabaseRecovery.SourcedFrags
         {
             lock (CurrentPeerSync)
             {
-                StorageMachinesHelper.SetRSVRequestSent(peer, Canceller);
+                StorageMachinesHelper.SetRSVRequestSent(peer, Canceller, true);
 
                 if (CurrentPeers.ContainsKey(peer))
                 {
@@ -77,9 +77,9 @@ namespace SOLROTIA.Maintenance.DatabaseRecovery.SourcedFrags
                 LastResponse = DateTime.Now;
                 int storageMachineID = StorageMachineList.SelectMachineIDByStorageName(peer, new OperationCanceller(), true);
 
-                SourcedFragsHelper.InsertOrIgnoreFragDescriptions(frags, storageMachineID, Canceller);
+                SourcedFragsHelper.InsertOrIgnoreFragDescriptions(frags, storageMachineID, Canceller, true);
 
-                StorageMachinesHelper.SetRSVResponseReceived(peer, Canceller);
+                StorageMachinesHelper.SetRSVResponseReceived(peer, Canceller, true);
             }
         }
 
