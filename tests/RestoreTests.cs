@@ -111,6 +111,52 @@ namespace SOLROTIA.Tests
         }
 
         /// <summary>
+        /// A partial restore of this machine as the client's restore panel starts it; whether its
+        /// file list was loaded (the panel's wait ended) and whether OnError came, as text.
+        /// </summary>
+        public class PartialRestore : MarshalByRefObject
+        {
+            bool error;
+
+            public void Start(string controlServerName)
+            {
+                TestLog.Ensure();
+                SOLROTIA.Stubs.Register.Program.RegisterMachine(controlServerName, "alice", "secret", "this");
+                RestoreEngine.Instance.OnError += (s, e) => error = true;
+                RestoreEngine.Instance.GetFilesForPartialRestore(CurrentConfig.Instance.MachineStorageName);
+            }
+
+            public string Wait(int seconds)
+            {
+                var watch = Stopwatch.StartNew();
+                while (!RestoreEngine.Instance.IsInitializationComplete && !error && watch.Elapsed.TotalSeconds < seconds)
+                    Thread.Sleep(300);
+                try
+                {
+                    return RestoreEngine.Instance.IsInitializationComplete + "/" + error;
+                }
+                finally
+                {
+                    RestoreEngine.Instance.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public void APartialRestoreTheControlServerRefusesEndsWithAnError()
+        {
+            TestLog.Ensure();
+            var settings = new Settings { Address = "http://localhost:" + ControlServerTests.FreePort() + "/", StateFile = Path.Combine(TestLog.LogPath, "partial-state.xml") };
+            settings.Accounts["alice"] = "secret";
+            StandInControlServer server = StandInControlServer.Start(settings);
+            PartialRestore restore = InDomain<PartialRestore>("partial");
+            restore.Start(settings.ControlServerName);
+            // The server answers no more while the restore loads its list.
+            server.Dispose();
+            Assert.Equal("False/True", restore.Wait(120));
+        }
+
+        /// <summary>
         /// A machine with its own registration in its own AppDomain (the transport is static),
         /// backing up to and restoring from the other through the stand-ins.
         /// </summary>

@@ -178,6 +178,8 @@ namespace SOLROTIA.Restore
             using (var client = new RestoreProxyWrapper(new Common.Credentials(Config.CurrentConfig.Instance.MachineStorageName.ToString(), Config.CurrentConfig.Instance.MachinePassword)))
             {
                 storageTargets = client.GetAllStorageTargets2(storageName);
+                if (!client.Success)
+                    throw new InvalidOperationException("Unable to get the storage targets");
             }
             PersistStorageTargets(storageTargets);
             return true;

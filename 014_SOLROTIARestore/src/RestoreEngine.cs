@@ -289,9 +289,10 @@ namespace SOLROTIA.Restore
                 if (CurrentState == State.Running)
                     StartWorkers(e);
             }
-            else
+            else if (e.InitState == DatabaseInitEventArgs.State.Success)
             {
-                // The control server was busy: ask again later.
+                // The control server was busy: ask again later. A run that was told to retry ends
+                // with this Success too, so each run asks again once.
                 ThreadPoolWrapper.QueueWithCatch(() =>
                 {
                     EngineState.WorkWaitSeconds(InitRetrySeconds, EngineCanceller);
