@@ -7,6 +7,7 @@
 # Run as root from the repository root after `dotnet build SOLROTIA.slnx -c Release`:
 #   stubs/two-machines.sh start <folder>   folder goes into a's backup set
 #   stubs/two-machines.sh status           b's stored frags, a's drop boxes, the server's view
+#   stubs/two-machines.sh restart a|b       the service again, as registered (B_ROOT_MB=<n>: b's drive C: a tmpfs of n MB)
 #   stubs/two-machines.sh stop
 # Everything lives under $TWO_MACHINES (default /tmp/solrotia-two); <dir>/<m>/TormeTec/Logs has the logs.
 set -e
@@ -14,22 +15,33 @@ R=${TWO_MACHINES:-/tmp/solrotia-two}
 W=$(pwd)
 SHARED="/usr/share/DigitalLifeboat /usr/share/TormeTec /usr/share/NetFw /LifeboatStorage"
 
-machine() { # name [folder]: register, fill the backup set, start the service, in a new mount namespace
+machine() { # name [folder]: register (not on restart), fill the backup set, start the service, in a new mount namespace
     M=$R/$1
-    mkdir -p $M/svc
-    cp -r $W/001_DataProtectionService/bin/Release/net48/. $M/svc/
-    sed -i 's|</configuration>|<appSettings><add key="P2PServerHost" value="127.0.0.1"/><add key="TimeServerHost" value="127.0.0.1"/></appSettings></configuration>|' $M/svc/DataProtectionService.exe.config
+    if [ -z "$RESTART" ]; then
+        mkdir -p $M/svc
+        cp -r $W/001_DataProtectionService/bin/Release/net48/. $M/svc/
+        sed -i 's|</configuration>|<appSettings><add key="P2PServerHost" value="127.0.0.1"/><add key="TimeServerHost" value="127.0.0.1"/></appSettings></configuration>|' $M/svc/DataProtectionService.exe.config
+    fi
     MOUNTS=""
     for d in $SHARED; do
         mkdir -p $d $M/$(basename $d)
         MOUNTS="$MOUNTS mount --bind $M/$(basename $d) $d;"
     done
+    CHROOT=""
+    if [ "$1" = b ] && [ -n "$B_ROOT_MB" ]; then # b's drive C: (its root) a tmpfs of B_ROOT_MB MB, the system's folders bound in
+        mkdir -p $M/root
+        MOUNTS="$MOUNTS mount -t tmpfs -o size=${B_ROOT_MB}m tmpfs $M/root; cp -a /bin /lib /lib64 /sbin $M/root/;
+            for d in /usr /etc /dev /proc /sys /run /tmp /root $(dirname $W) $SHARED; do mkdir -p $M/root\$d; mount --rbind \$d $M/root\$d; done;"
+        CHROOT="chroot $M/root"
+    fi
     INCLUDE=""
     [ -n "$2" ] && INCLUDE="mono $W/stubs/BackupSet/bin/Release/net48/BackupSet.exe include $2;"
+    REGISTER="MONO_IOMAP=all mono $W/stubs/Register/bin/Release/net48/Register.exe localhost:8731 alice secret $1 $R/passwords &&"
+    [ -n "$RESTART" ] && REGISTER=""
     unshare -m --propagation private sh -c "$MOUNTS
-        MONO_IOMAP=all mono $W/stubs/Register/bin/Release/net48/Register.exe localhost:8731 alice secret $1 $R/passwords &&
+        $REGISTER
         $INCLUDE
-        cd $M/svc && MONO_IOMAP=all mono-service -l:$M/service.lock -d:$M/svc DataProtectionService.exe"
+        $CHROOT sh -c 'cd $M/svc && MONO_IOMAP=all mono-service -l:$M/service.lock -d:$M/svc DataProtectionService.exe'"
 }
 
 case "$1" in
@@ -61,11 +73,19 @@ status)
         $2 ~ /guid$/ && list == "StorageMachines" { storage = storage " " $3 }
         $2 == "StorageName" { print "  " name " " $3 ": " allow ", " files ", [" storage " ], [" source " ]" }'
     ;;
+restart)
+    # The machine's service again, as registered, after a's or b's databases were edited for a try
+    [ "$2" = a ] || [ "$2" = b ] || { echo "usage: $0 restart a|b"; exit 2; }
+    kill -TERM $(cat $R/$2/service.lock) 2>/dev/null || true
+    while [ -f $R/$2/service.lock ] && kill -0 $(cat $R/$2/service.lock) 2>/dev/null; do sleep 1; done
+    rm -f $R/$2/service.lock
+    RESTART=1 machine $2
+    ;;
 stop)
     for m in a b; do [ -f $R/$m/service.lock ] && kill -TERM $(cat $R/$m/service.lock) || true; done
     kill $(cat $R/cs.pid) $(cat $R/p2p.pid) $(cat $R/time.pid) 2>/dev/null || true
     ;;
 *)
-    echo "usage: $0 start <folder> | status | stop"; exit 2
+    echo "usage: $0 start <folder> | status | restart a|b | stop"; exit 2
     ;;
 esac

@@ -18,10 +18,13 @@ using SOLROTIA.ControlServer;
 using SOLROTIA.ControlServer.ProfileService;
 using SOLROTIA.Database;
 using SOLROTIA.Database.Backup.List;
+using SOLROTIA.Database.Frags;
+using SOLROTIA.Database.Frags.List;
 using SOLROTIA.Engine;
 using SOLROTIA.IncludeExclude;
 using SOLROTIA.IncludeExclude.DataFile;
 using SOLROTIA.Listener;
+using SOLROTIA.Maintenance.ScheduledTasks;
 using SOLROTIA.P2P;
 using SOLROTIA.Shared;
 using SOLROTIA.Storage.List;
@@ -109,6 +112,22 @@ namespace SOLROTIA.Tests
                 return new UpdateServerStorageMachinesTask(oc).Run() & new UpdateServerSourceFilesTask(oc).Run();
             }
 
+            /// <summary>
+            /// The stored-frag verification (RSV), with the storage machines' rows dated back past the
+            /// five days SendRSVRequests waits: whether the answer came in a minute, freed the
+            /// machine's lock and went up with the RSV stats.
+            /// </summary>
+            public bool VerifyStorage(Guid storage)
+            {
+                FragsHelper.ExecuteNonQuery("UPDATE StorageMachines SET Created = datetime('now','localtime','-6 days')", oc);
+                Assert.True(new SendRSVRequests(oc).Run());
+                Func<bool> unanswered = () => StorageMachineList.GetAllByLastRSVResponseDate(DateTime.Now.AddMinutes(-1), oc).Any(m => m.StorageName == storage);
+                var watch = Stopwatch.StartNew();
+                while (unanswered() && watch.Elapsed.TotalSeconds < 60)
+                    Thread.Sleep(1000);
+                return !unanswered() && !StorageTargetSync.Instance.IsInUse(storage) && new UploadRSVStats(oc).Run();
+            }
+
             /// <summary>The source's frags in this machine's repository that match its dictionary.</summary>
             public int StoredFrom(Guid source)
             {
@@ -172,6 +191,10 @@ namespace SOLROTIA.Tests
                 var reported = state.Machines[a].SourceFiles.Where(f => f.SourceName.StartsWith(winFolder)).ToList();
                 Assert.Equal(3, reported.Count);
                 Assert.All(reported, f => Assert.Equal((byte)ProcessState.ProcessComplete, f.ProcessStateID));
+
+                source.Listen();
+                Assert.True(source.VerifyStorage(b));
+                Assert.Equal(1, ControlServerState.Load(settings.StateFile).Machines[a].RSVMachinesReconciled);
             }
             finally
             {
