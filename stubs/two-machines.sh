@@ -7,7 +7,7 @@
 # Run as root from the repository root after `dotnet build SOLROTIA.slnx -c Release`:
 #   stubs/two-machines.sh start <folder>   folder goes into a's backup set
 #   stubs/two-machines.sh status           b's stored frags, a's drop boxes, the server's view
-#   stubs/two-machines.sh restart a|b       the service again, as registered (B_ROOT_MB=<n>: b's drive C: a tmpfs of n MB)
+#   stubs/two-machines.sh restart a|b       the service again, as registered (B_ROOT_MB=<n>: b's drive C: n MB)
 #   stubs/two-machines.sh stop
 # Everything lives under $TWO_MACHINES (default /tmp/solrotia-two); <dir>/<m>/TormeTec/Logs has the logs.
 set -e
@@ -28,9 +28,10 @@ machine() { # name [folder]: register (not on restart), fill the backup set, sta
         MOUNTS="$MOUNTS mount --bind $M/$(basename $d) $d;"
     done
     CHROOT=""
-    if [ "$1" = b ] && [ -n "$B_ROOT_MB" ]; then # b's drive C: (its root) a tmpfs of B_ROOT_MB MB, the system's folders bound in
+    if [ "$1" = b ] && [ -n "$B_ROOT_MB" ]; then # b's drive C: (its root) an ext4 image of B_ROOT_MB MB, the system's folders bound in
         mkdir -p $M/root
-        MOUNTS="$MOUNTS mount -t tmpfs -o size=${B_ROOT_MB}m tmpfs $M/root; cp -a /bin /lib /lib64 /sbin $M/root/;
+        truncate -s ${B_ROOT_MB}M $M/root.img && mkfs.ext4 -q -F $M/root.img
+        MOUNTS="$MOUNTS mount -o loop $M/root.img $M/root; cp -a /bin /lib /lib64 /sbin $M/root/;
             for d in /usr /etc /dev /proc /sys /run /tmp /root $(dirname $W) $SHARED; do mkdir -p $M/root\$d; mount --rbind \$d $M/root\$d; done;"
         CHROOT="chroot $M/root"
     fi

@@ -49,6 +49,10 @@ namespace SOLROTIA.Storage.EraseAhead
                 File.Delete(proposedRepPath);
 
                 eraseFilePathList.Add(proposedRepPath);
+                // The machine whose frags these were, for Eraser.ReportToPeers to tell.
+                Guid sourceMachine = FragRepository.GetRepositoryIDFromPath(proposedRepPath).DictionaryID.SourceMachine;
+                if (!SourceMachinesDecayed.Contains(sourceMachine))
+                    SourceMachinesDecayed.Add(sourceMachine);
                 
                 // The drive reports its remaining need after each deletion, and the loop stops
                 // once nothing more is needed.
