@@ -105,7 +105,7 @@ namespace SOLROTIA.Maintenance.DatabaseRecovery.SourcedFrags
                 {
                     if (IsCancellationPending) return;
                     LANVADEXLogger.Debug(LogKey.RSV, "Sent request to everyone online.  Checking interupted peers for timeouts.");
-                    allStorageMachinesNotRequested = StorageMachineList.GetAllMachinesPendingRSVResponse(ThreadCanceller)
+                    allStorageMachinesNotRequested = StorageMachineList.GetAllMachinesPendingRSVResponse(ThreadCanceller, true)
                                                                        .Select(rsv => rsv.StorageName)
                                                                        .ToList();
                 }
