@@ -26,6 +26,14 @@ namespace SOLROTIA.Tests
             return port;
         }
 
+        /// <summary>A stand-in control server's settings: a free port of this machine, the account alice:secret.</summary>
+        internal static Settings AliceSettings(string stateFile)
+        {
+            var settings = new Settings { Address = "http://localhost:" + FreePort() + "/", StateFile = stateFile };
+            settings.Accounts["alice"] = "secret";
+            return settings;
+        }
+
         /// <summary>
         /// Two machines of one account registered with the stand-in control server: this one
         /// through the setup step (saved, so CurrentConfig loads it), and it reaches the server
@@ -35,8 +43,7 @@ namespace SOLROTIA.Tests
         public void RegisteredMachineHeartbeatsGetsItsAccountStatusAndTheOtherMachineAsStorageTarget()
         {
             TestLog.Ensure();
-            var settings = new Settings { Address = "http://localhost:" + FreePort() + "/", StateFile = System.IO.Path.Combine(TestLog.LogPath, "account-state.xml") };
-            settings.Accounts["alice"] = "secret";
+            var settings = AliceSettings(System.IO.Path.Combine(TestLog.LogPath, "account-state.xml"));
             StandInControlServer server = StandInControlServer.Start(settings);
             try
             {

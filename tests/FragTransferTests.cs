@@ -150,8 +150,7 @@ namespace SOLROTIA.Tests
             TestLog.Ensure();
             string dir = Path.Combine(TestLog.LogPath, "transfer");
             Directory.CreateDirectory(dir);
-            var settings = new Settings { Address = "http://localhost:" + ControlServerTests.FreePort() + "/", StateFile = Path.Combine(dir, "state.xml") };
-            settings.Accounts["alice"] = "secret";
+            var settings = ControlServerTests.AliceSettings(Path.Combine(dir, "state.xml"));
             StandInControlServer server = StandInControlServer.Start(settings);
             string folder = "/tmp/backupset-" + Guid.NewGuid().ToString("N");
             P2PStandIns servers = null;

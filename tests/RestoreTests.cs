@@ -146,13 +146,18 @@ namespace SOLROTIA.Tests
         public void APartialRestoreTheControlServerRefusesEndsWithAnError()
         {
             TestLog.Ensure();
-            var settings = new Settings { Address = "http://localhost:" + ControlServerTests.FreePort() + "/", StateFile = Path.Combine(TestLog.LogPath, "partial-state.xml") };
-            settings.Accounts["alice"] = "secret";
+            var settings = ControlServerTests.AliceSettings(Path.Combine(TestLog.LogPath, "partial-state.xml"));
             StandInControlServer server = StandInControlServer.Start(settings);
             PartialRestore restore = InDomain<PartialRestore>("partial");
-            restore.Start(settings.ControlServerName);
-            // The server answers no more while the restore loads its list.
-            server.Dispose();
+            try
+            {
+                restore.Start(settings.ControlServerName);
+            }
+            finally
+            {
+                // The server answers no more while the restore loads its list.
+                server.Dispose();
+            }
             Assert.Equal("False/True", restore.Wait(120));
         }
 
@@ -225,7 +230,7 @@ namespace SOLROTIA.Tests
                 stray = Guid.NewGuid();
                 using (var proxy = new BackupProxyWrapper(credentials))
                     proxy.UpdateSourceFiles(new List<ServerSourceFile2> { new ServerSourceFile2 { StorageName = stray, SourceName = @"C:\gone.txt",
-                        DriveVSN = LifeboatDrive.GetVolumeSerialNumber(@"c:"), SizeBytes = 5000, FileStateID = 1, ProcessStateID = 3, FileStateModifiedDate = DateTime.Now } });
+                        DriveVSN = LifeboatDrive.GetVolumeSerialNumber(@"c:\"), SizeBytes = 5000, FileStateID = 1, ProcessStateID = 3, FileStateModifiedDate = DateTime.Now } });
                 Assert.True(new ReconcileServerSourceFilesTask(oc).Run());
                 using (var proxy = new MaintenanceProxyWrapper(credentials))
                     return proxy.GetSourceFileGuids(Guid.Empty);
@@ -274,8 +279,7 @@ namespace SOLROTIA.Tests
             TestLog.Ensure();
             string dir = Path.Combine(TestLog.LogPath, "restore");
             Directory.CreateDirectory(dir);
-            var settings = new Settings { Address = "http://localhost:" + ControlServerTests.FreePort() + "/", StateFile = Path.Combine(dir, "state.xml") };
-            settings.Accounts["alice"] = "secret";
+            var settings = ControlServerTests.AliceSettings(Path.Combine(dir, "state.xml"));
             StandInControlServer server = StandInControlServer.Start(settings);
             string folder = "/tmp/restoreset-" + Guid.NewGuid().ToString("N");
             P2PStandIns servers = null;
@@ -342,8 +346,7 @@ namespace SOLROTIA.Tests
         public void CorruptBackupDatabaseIsRebuiltFromTheSourceFilesTheControlServerHolds()
         {
             TestLog.Ensure();
-            var settings = new Settings { Address = "http://localhost:" + ControlServerTests.FreePort() + "/", StateFile = Path.Combine(TestLog.LogPath, "cs-state.xml") };
-            settings.Accounts["alice"] = "secret";
+            var settings = ControlServerTests.AliceSettings(Path.Combine(TestLog.LogPath, "cs-state.xml"));
             StandInControlServer server = StandInControlServer.Start(settings);
             try
             {
