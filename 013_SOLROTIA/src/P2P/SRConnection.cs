@@ -48,7 +48,8 @@ namespace SOLROTIA.P2P
 
         public void RemoveFromOutgoingList(RemotePeer rp)
         {
-            outgoingPeerList.Remove(rp);
+            lock (outgoingPeerList)
+                outgoingPeerList.Remove(rp);
         }
 
         public bool TooManyIncomingConnections(bool isBackupTransfer)
@@ -87,12 +88,16 @@ namespace SOLROTIA.P2P
 
             InitExchangePacket(packet, outsideAddress, peer, remotePeer.ConnectionID);
 
-            protcolHandler.SendPacket(packet);
+            // Add to outgoingPeerList so can route the answer properly. The lock holds OnAnswer
+            // back until the peer is listed, because on a fast link the answer can come in before
+            // the send returns.
+            lock (outgoingPeerList)
+            {
+                protcolHandler.SendPacket(packet);
 
-            remotePeer.OfferSeqNo = packet.SeqNo;
-
-            // Add to outgoingPeerList so can route the answer properly.
-            outgoingPeerList.Add(remotePeer);
+                remotePeer.OfferSeqNo = packet.SeqNo;
+                outgoingPeerList.Add(remotePeer);
+            }
 
             P2PLogger.StaticDebugLog(4096, "SRConnection::SendOffer " + offerRecved + " " + answerSent + " " + packet.ToString());
 
@@ -133,15 +138,16 @@ namespace SOLROTIA.P2P
 
             RemotePeer rp = null;
 
-            foreach (RemotePeer r in outgoingPeerList)
-            {
-                if (r.OfferSeqNo == pkt.SeqNo && r.PeerID == pkt.FromUserId)
+            lock (outgoingPeerList)
+                foreach (RemotePeer r in outgoingPeerList)
                 {
-                    rp = r;
-                    outgoingPeerList.Remove(r);
-                    break;
+                    if (r.OfferSeqNo == pkt.SeqNo && r.PeerID == pkt.FromUserId)
+                    {
+                        rp = r;
+                        outgoingPeerList.Remove(r);
+                        break;
+                    }
                 }
-            }
 
             if (rp != null)
             {
