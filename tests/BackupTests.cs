@@ -81,6 +81,7 @@ namespace SOLROTIA.Tests
             random.NextBytes(binary);
             System.IO.File.WriteAllBytes(folder + "/photo.jpg", binary);
             System.IO.File.WriteAllText(folder + "/notes.txt", string.Concat(Enumerable.Repeat("the same line again\n", 5000)));
+            System.IO.File.WriteAllText(folder + "/empty.txt", "");
             string winFolder = "C:" + folder.Replace('/', '\\');
             try
             {
@@ -104,6 +105,11 @@ namespace SOLROTIA.Tests
                     Assert.Equal(csf.SplitCount * (csf.SourceCount + csf.ErasureCount), frags.Count);
                     Assert.All(frags, frag => Assert.True(IO.File.GetLength(frag) > 0));
                 }
+
+                // The empty file, skipped by the backup, is not scanned in again.
+                new MonitorManager(oc).FindBackupSetChanges(true);
+                Assert.Single(ClientSourceFile.SelectByFullPaths(new[] { winFolder + @"\empty.txt" }, vsn, oc,
+                    FileState.Principle, FileState.Deleted, FileState.Modified, FileState.Excluded, FileState.Unavailable));
             }
             finally
             {

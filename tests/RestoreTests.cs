@@ -315,6 +315,9 @@ namespace SOLROTIA.Tests
                 Guid[] held = source.ReconcileWithAStrayFile(out stray);
                 Assert.DoesNotContain(stray, held);
                 Assert.Single(held);
+                // A file added empty, after the reconcile: skipped, it is no stored file to restore.
+                File.WriteAllText(folder + "/empty.txt", "");
+                Assert.True(source.BackUp("C:" + folder.Replace('/', '\\')));
                 File.Delete(folder + "/letter.bin");
 
                 source.StopService();

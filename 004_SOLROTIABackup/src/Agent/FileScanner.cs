@@ -16,7 +16,8 @@ namespace SOLROTIA.Backup.Agent
     {
         /// <summary>
         /// Adds to the cache a new record for each path of the volume that is an existing file and
-        /// not yet in the backup set (as a principle or unavailable record).
+        /// not yet in the backup set (as a principle or unavailable record, or, while the file is
+        /// empty, as the deleted record the backup leaves on a file it skips as empty).
         /// </summary>
         public static void IncludeFiles(IEnumerable<string> fullPaths, string vsn, NewCSFCache cache, OperationCanceller canceller)
         {
@@ -25,9 +26,10 @@ namespace SOLROTIA.Backup.Agent
                 return;
 
             var known = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (ClientSourceFile csf in ClientSourceFile.SelectByFullPaths(files, vsn, canceller, Shared.FileState.Principle, Shared.FileState.Unavailable))
+            foreach (ClientSourceFile csf in ClientSourceFile.SelectByFullPaths(files, vsn, canceller, Shared.FileState.Principle, Shared.FileState.Unavailable, Shared.FileState.Deleted))
             {
-                known.Add(csf.FullPath);
+                if (csf.FileState != Shared.FileState.Deleted || File.GetLength(csf.FullPath) == 0)
+                    known.Add(csf.FullPath);
                 ClientSourceFilePool.Free(csf);
             }
 

@@ -27,13 +27,14 @@ namespace SOLROTIA.Backup.ProtectedFilesReconcile
         }
 
         /// <summary>
-        /// Sends the records whose state or rating changed in [from, to) in batches; false when a
-        /// batch did not reach the server or on cancellation.
+        /// Sends the packaged records (those the reconcile keeps on the server) whose state or
+        /// rating changed in [from, to) in batches; false when a batch did not reach the server or
+        /// on cancellation.
         /// </summary>
         public bool UploadRecentChanges(DateTime from, DateTime to)
         {
             var batch = new List<ServerSourceFile2>();
-            foreach (ClientSourceFile csf in PagedCSFList.GetByModifiedDateRange(from, to, Canceller))
+            foreach (ClientSourceFile csf in PagedCSFList.GetOnceProtectedByModifiedDateRange(from, to, Canceller))
             {
                 batch.Add(new ServerSourceFile2
                 {
