@@ -57,15 +57,15 @@ namespace SOLROTIA.FileSystem
             for (int i = 0; i < accessRules.Count; i++)
             {
                 account = accessRules[i].IdentityReferenceValue; 
-                // Lookups below assume a "DOMAIN\name" form; with no backslash, Substring(-1)
-                // throws.
+                // Lookups below use the "\name" part; a name with no domain part is used as "\name".
                 int index = account.IndexOf('\\');
+                string accountPart = index < 0 ? "\\" + account : account.Substring(index);
                 if (UserOrGroupExists(account) || 
                     account.StartsWith(NTAUTHORITY) || account.StartsWith(NTSERVICE))
                 {
                     accntName = accessRules[i].IdentityReferenceValue; 
                 } 
-                else if (account == (builtInNTAccountName = NTBUILTIN + account.Substring(index)))
+                else if (account == (builtInNTAccountName = NTBUILTIN + accountPart))
                 {
                     accntName = builtInNTAccountName;
                 }
@@ -75,9 +75,9 @@ namespace SOLROTIA.FileSystem
                     // current process identity.
                     WindowsIdentity windowsId = WindowsIdentity.GetCurrent();
                     string localMachineName = windowsId.Name.Substring(0, windowsId.Name.IndexOf('\\'));
-                    string localAccount = localMachineName + account.Substring(index);
+                    string localAccount = localMachineName + accountPart;
                     if (UserOrGroupExists(localAccount))
-                        accntName = localAccount;                    
+                        accntName = index < 0 ? account : localAccount;                    
                 }
 
                 if (accntName == string.Empty)
