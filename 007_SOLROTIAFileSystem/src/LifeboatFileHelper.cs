@@ -246,7 +246,7 @@ namespace SOLROTIA.FileSystem
             get { return string.Format(@"{0}\{1}{2}\{3}", WorkingDrive, RestoreAppDirs.Storage, StorageName, ChunkID); }
         }
 
-        public string ProcessingFullName
+        public override string ProcessingFullName
         {
             get { return string.Format(@"{0}{1}.{2}.0{3}", ProcessingDir, StorageName, ChunkID.ToString(), ".Jacket"); }
         }

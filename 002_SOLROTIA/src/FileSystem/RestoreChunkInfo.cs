@@ -58,7 +58,7 @@ namespace SOLROTIA.FileSystem
             }
         }
 
-        public string ProcessingFullName
+        public override string ProcessingFullName
         {
             get
             {
