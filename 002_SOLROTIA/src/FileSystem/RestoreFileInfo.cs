@@ -17,9 +17,9 @@ namespace SOLROTIA.FileSystem
         {
             get
             {
-                // "file\" is followed directly by the GUID with no closing backslash, so names
-                // built from this have the GUID run straight into the next name.
-                return string.Format("{0}\\{1}{2}{3}", 
+                // "file\" is followed by the GUID and a closing backslash, so names
+                // built from this land inside the per-file folder.
+                return string.Format("{0}\\{1}{2}{3}\\", 
                                 this.WorkingDrive, RestoreAppDirs.Processing, "file\\", this.StorageName);
             }
         }
