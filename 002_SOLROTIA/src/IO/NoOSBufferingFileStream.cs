@@ -68,6 +68,7 @@ namespace SOLROTIA.IO
         {
             if (unbufferedFileStream != null)
                 unbufferedFileStream.Dispose();
+            isClosed = true;
         }
 
         public override void Close()
@@ -113,6 +114,8 @@ namespace SOLROTIA.IO
                     unbufferedFileStream.Dispose();
                     unbufferedFileStream = File.Open(FilePath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
                     unbufferedFileStream.SetLength(unbufferedFileStream.Length - (clusters - backingBufferPosition));
+                    unbufferedFileStream.Position = unbufferedFileStream.Length;
+                    backingBufferPosition = 0;
                 }
                 isFlushed = true;
             }
@@ -146,10 +149,12 @@ namespace SOLROTIA.IO
             set 
             { 
                 CheckClosed();
-                if (unbufferedFileStream.Position != 0)
-                    unbufferedFileStream.Position = value;
-                else
-                    unbufferedFileStream.Position = 0;
+                unbufferedFileStream.Position = value;
+                if (canRead)
+                {
+                    unbufferedStreamPosition = value;
+                    backingBufferPosition = 0;
+                }
                 return;
             }
         }
@@ -185,9 +190,9 @@ namespace SOLROTIA.IO
                 return 0L;
             }
             long num = offset - offset % (long) Globals.MinSectorSize;
-            this.unbufferedStreamPosition += this.unbufferedFileStream.Seek(num, SeekOrigin.Begin);
+            this.unbufferedStreamPosition = this.unbufferedFileStream.Seek(num, SeekOrigin.Begin);
             this.unbufferedStreamPosition += this.unbufferedFileStream.Read(this.backingBuffer, 0, this.backingBuffer.Length);
-            this.backingBufferPosition = Globals.MinSectorSize - (int) (offset - num);
+            this.backingBufferPosition = (int) (offset - num);
             return this.Position;
         }
 
@@ -202,6 +207,7 @@ namespace SOLROTIA.IO
                 throw new InvalidOperationException("Stream is not writable");
             if (count + offset > buffer.Length)
                 throw new ArgumentException("count + offset > buffer.Length");
+            isFlushed = false;
             int countOfBytesWritten = 0;
 
             if ((this.backingBufferPosition == 0) && (offset == 0))
