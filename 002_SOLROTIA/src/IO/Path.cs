@@ -140,7 +140,10 @@ namespace SOLROTIA.IO
         /// <returns>The root of path. For example, "C:\" is returned for the path string "C:\MyDir\MySubDir" </returns>
         public static string GetPathRoot(string path)
         {
-            return string.Format("{0}\\", path.Substring(0, 2));
+            // A drive path keeps its "C:\" root, which System.IO under Mono does not give.
+            if (path.Length >= 2 && path[1] == ':')
+                return string.Format("{0}\\", path.Substring(0, 2));
+            return System.IO.Path.GetPathRoot(path);
         }
 
         /// <summary>
