@@ -52,9 +52,9 @@ namespace SOLROTIA.IO.Persistence
         public void WriteData(BinaryWriter writer)
         {
             writer.Write(Count);
-            while(Count > 0)
+            foreach (string item in this)
             {
-                writer.Write(Dequeue());
+                writer.Write(item);
             }
         }
 
