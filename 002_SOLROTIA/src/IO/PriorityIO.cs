@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 using SOLROTIA.Logging;
 using Microsoft.Win32.SafeHandles;
@@ -22,9 +23,12 @@ namespace SOLROTIA.IO
         private static uint THREAD_MODE_BACKGROUND_BEGIN = 0x00010000;
         private static uint THREAD_MODE_BACKGROUND_END = 0x00020000;
 
+        [ThreadStatic]
+        private static bool inBackgroundMode;
+
         public static bool IsBackground()
         {
-            return GetThreadPriority(GetCurrentThread()) == THREAD_MODE_BACKGROUND_BEGIN;
+            return inBackgroundMode;
         }
 
         public static bool IsNormal()
@@ -34,12 +38,14 @@ namespace SOLROTIA.IO
 
         public static void SetBackground()
         {
-            SetThreadPriority(GetCurrentThread(), THREAD_MODE_BACKGROUND_BEGIN);
+            if (SetThreadPriority(GetCurrentThread(), THREAD_MODE_BACKGROUND_BEGIN))
+                inBackgroundMode = true;
         }
 
         public static void SetNormal()
         {
-            SetThreadPriority(GetCurrentThread(), THREAD_MODE_BACKGROUND_END);
+            if (SetThreadPriority(GetCurrentThread(), THREAD_MODE_BACKGROUND_END))
+                inBackgroundMode = false;
         }
     }
 }
