@@ -54,6 +54,7 @@ namespace SolmeRen
         AccountStatusMonitor accountMonitor;
         RestoreEngine restoreEngine;
         MainWindow mainWindow;
+        int startupStarted;
 
         #region Startup and Shutdown
 
@@ -200,7 +201,7 @@ namespace SolmeRen
             }
             else
             {
-                // starting again, moving to home page
+                // active again; startup already ran, so DoStartup returns at once
                 DoStartup();
 
                 mainWindow.Dispatcher.Invoke((ThreadStart)delegate
@@ -212,11 +213,16 @@ namespace SolmeRen
 
         /// <summary>
         /// Starts the monitors, the welcome message, the local service host and the update timer.
-        /// Each call attaches new event handlers and creates new monitors, so running it twice
-        /// duplicates them.
+        /// Only the first call does any work; later calls return at once so handlers and monitors
+        /// are not duplicated.
         /// </summary>
         void DoStartup()
         {
+            if (Interlocked.Exchange(ref startupStarted, 1) == 1)
+            {
+                return;
+            }
+
             ThreadPoolWrapper.QueueWithCatch(delegate
             {
                 #region Initialize Restore Engine Singleton and set status to Idle
