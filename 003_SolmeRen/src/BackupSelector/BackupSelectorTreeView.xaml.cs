@@ -24,6 +24,7 @@ namespace SolmeRen.BackupSelector
         public bool ShowExcluded { get; set; }
 
         private readonly List<TreeViewItemViewModel> _busyItems = new List<TreeViewItemViewModel>();
+        private FolderViewModel _menuFolder;
 
         public BackupSelectorTreeView()
         {
@@ -97,6 +98,7 @@ namespace SolmeRen.BackupSelector
             // Folder is most basic type, other than drives, but can span libraries
             if (source is FolderViewModel)
             {
+                _menuFolder = (FolderViewModel)source;
                 TreeView.ContextMenu.Items.Add(openExplorerMenuItem);
                 TreeView.ContextMenu.Items.Add(scanMenuItem);
                 TreeView.ContextMenu.Visibility = Visibility.Visible;
@@ -107,9 +109,8 @@ namespace SolmeRen.BackupSelector
         private void openExplorerMenuItem_Click(object sender, RoutedEventArgs e)
         {
 
-            // The menu only opens with exactly one item selected, so index zero is the item the
-            // menu was built for.
-            FolderViewModel fvm = (FolderViewModel)TreeView.SelectedItems[0].Header;
+            // The folder recorded when the menu was built is the item the menu was built for.
+            FolderViewModel fvm = _menuFolder;
             string dir = fvm.FolderInfo.FullPath;
 
             if (!System.IO.Directory.Exists(dir))
@@ -125,7 +126,7 @@ namespace SolmeRen.BackupSelector
 
         private void scanMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            FolderViewModel fvm = (FolderViewModel)TreeView.SelectedItems[0].Header;
+            FolderViewModel fvm = _menuFolder;
             // ScanAsync takes an array of paths, so a single folder is wrapped in a one-item
             // array.
             BackupFileScanner.Instance.ScanAsync(new[] { fvm.FolderInfo.FullPath });
