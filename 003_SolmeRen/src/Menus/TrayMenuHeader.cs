@@ -52,7 +52,8 @@ namespace SolmeRen.Menus
           string byteStatusText = BackupStatusFormatter.GetStatusByBytesString(stats);
 
           // BeginInvoke throws InvalidOperationException until the control has a window handle.
-          // The catch below waits 100 ms and queues the whole refresh again, stats query included.
+          // Unless the control is disposed, the catch below waits 100 ms and queues the whole
+          // refresh again, stats query included.
           BeginInvoke((ThreadStart)(() =>
           {
             // The scan flag is read when the update runs on the UI thread, so stats fetched before
@@ -70,6 +71,9 @@ namespace SolmeRen.Menus
         }
         catch (InvalidOperationException)
         {
+          if (IsDisposed || Disposing)
+            return;
+
           Thread.Sleep(100);
           RefreshBackupStatus();
         }
@@ -107,6 +111,9 @@ namespace SolmeRen.Menus
         }
         catch (InvalidOperationException)
         {
+          if (IsDisposed || Disposing)
+            return;
+
           Thread.Sleep(100);
           RefreshRestoreStatus();
         }
