@@ -67,8 +67,8 @@ namespace SolmeRen.Panels
         }
 
         /// <summary>
-        /// Besides updating the UI, this replaces refreshTimer with a new 60 second timer; the
-        /// previous timer object is not stopped or detached here.
+        /// Besides updating the UI, this stops refreshTimer and replaces it with a new 60 second
+        /// timer.
         /// </summary>
         void model_ResumeInvoked(object sender, EventArgs e)
         {
@@ -79,6 +79,12 @@ namespace SolmeRen.Panels
                 this.IsEnabled = true;
                 SetParentWindowCursor(Cursors.Arrow);
             }));
+
+            if (refreshTimer != null)
+            {
+                refreshTimer.Stop();
+                refreshTimer.Dispose();
+            }
 
             refreshTimer = new Timer(REFRESH_INTERVAL);
             refreshTimer.Elapsed += new ElapsedEventHandler(refreshTimer_Elapsed);
@@ -147,8 +153,8 @@ namespace SolmeRen.Panels
                 refreshTimer.Stop();
             }
 
-            // While a restore runs, the model is not refreshed and the timer is left stopped; only
-            // the next scanner event, load or resume runs this again.
+            // While a restore runs, the model is not refreshed; the timer keeps running so the
+            // status is checked again once the restore is done.
             if (RestoreEngine.Instance.InProgress)
             {
                 // A restore in running, don't allow them to pause, resume, or click to view files
@@ -163,6 +169,11 @@ namespace SolmeRen.Panels
                 // Forces the busy screen on the next refresh so stale numbers are not shown after
                 // the restore.
                 refreshOnLoad = true;   // Get an accurate status when the restore is done
+
+                if (refreshTimer != null)
+                {
+                    refreshTimer.Start();
+                }
 
                 return;
             }
