@@ -42,6 +42,9 @@ namespace SolmeRen.Panels {
             }
         }
         private void NextButton_Click(object sender, RoutedEventArgs e) {
+            if (MachineComboBox.SelectedValue == null) {
+                return;
+            }
             Guid selectedId = ((MachineComboBoxItem)MachineComboBox.SelectedValue).Key;
             // The wizard shares one spec object; writing the ID here is what later panels read.
             spec.SourceMachineStorageID = ((MachineComboBoxItem)MachineComboBox.SelectedValue).Key;
