@@ -38,7 +38,30 @@ namespace SolmeRen.Panels
 			ThreadPoolWrapper.QueueWithCatch(() =>
 			                                 	{
 													// make sure we have the latest copy
-			                                 		AccountStatusCache.ForceStatusUpdate();
+			                                 		try
+			                                 		{
+			                                 			AccountStatusCache.ForceStatusUpdate();
+			                                 		}
+			                                 		catch (Exception x)
+			                                 		{
+			                                 			LANVADEXLogger.Error(LogKey.DLApp, "Error updating account status: " + x.Message, x);
+			                                 			// status could not be read - show it as unavailable and let the user try again
+			                                 			Dispatcher.Invoke(new ThreadStart(() =>
+			                                 			                                  	{
+			                                 			                                  		AccountStatusActive.Visibility =
+			                                 			                                  			Visibility.Hidden;
+			                                 			                                  		AccountStatusInfo.Visibility =
+			                                 			                                  			Visibility.Visible;
+			                                 			                                  		AccountStatusInactive.Visibility =
+			                                 			                                  			Visibility.Hidden;
+			                                 			                                  		AccountStatusUnavailable.Visibility =
+			                                 			                                  			Visibility.Visible;
+			                                 			                                  		NextButton.IsEnabled = true;
+			                                 			                                  		Cursor = Cursors.Arrow;
+			                                 			                                  	}
+			                                 			                                  ));
+			                                 			return;
+			                                 		}
 
 													// is this account allowed to restore?
 			                                 		if (!AccountStatusRuleEngine.AllowRestore(AccountStatusCache.CachedStatus))
