@@ -324,8 +324,11 @@ namespace SolmeRen.Panels
         {
             ShowBusy(GATHERING_RESTORE_DATA_TEXT);
 
-            CancelButtonText.Text = CANCEL_BUTTON_LABEL;
-            CancelRestoreButton.Visibility = Visibility.Visible;
+            Dispatcher.Invoke(delegate
+            {
+                CancelButtonText.Text = CANCEL_BUTTON_LABEL;
+                CancelRestoreButton.Visibility = Visibility.Visible;
+            });
         }
 
         private void ShowCompleteUI(long filesRestored)
@@ -432,6 +435,7 @@ namespace SolmeRen.Panels
                                      PauseButton.Visibility = Visibility.Collapsed;
                                      RestorePausedText.Text = "Your restore has been cancelled.";
                                      RestorePausedText.Visibility = Visibility.Visible;
+                                     FileDetailsPanel.Visibility = Visibility.Visible;
                                      ViewFilesText.Visibility = Visibility.Visible;
                                      EnableControls();
                                      // The button stays visible here because it is the only way to
