@@ -193,8 +193,8 @@ namespace SolmeRen.ViewModels
             UnprotectedFileCount = status.TotalFiles - status.ProtectedFiles;
             // This is a ratio from 0 to 1, not a percentage: 300 protected bytes of 1,200 total
             // gives 0.25.
-            PercentComplete = (double)status.ProtectedBytes / (double)status.TotalBytes;
-            PercentCompleteCount = (double)status.ProtectedFiles / (double)status.TotalFiles;
+            PercentComplete = status.TotalBytes == 0 ? 0 : (double)status.ProtectedBytes / (double)status.TotalBytes;
+            PercentCompleteCount = status.TotalFiles == 0 ? 0 : (double)status.ProtectedFiles / (double)status.TotalFiles;
 
             // The milestone bands below are chosen from the ratio by file count.
             this.UpdateStatusMessage(this.PercentCompleteCount);
