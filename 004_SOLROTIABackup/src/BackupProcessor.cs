@@ -192,6 +192,10 @@ namespace SOLROTIA.Backup
 
 				compressOutputStream.Position = 0; // Reset the read pointer.
 				BackupResult results = ProcessCompressedStream(fragFactory, sourceCount, erasureCount, encodingBuffer, compIns, compressOutputStream);
+				if (results == null)
+				{
+					return null;
+				}
 				backupResults.SplitCount = results.SplitCount;
 				backupResults.Success = true;
 			}
