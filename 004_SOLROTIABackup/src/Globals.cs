@@ -44,8 +44,8 @@ namespace SOLROTIA.Backup
         //determines the minimum number of frags needed for recovery
         public static int GetMinFragsNeeded(int sourceCount, int erasureCount)
         {
-            // Adds the two counts; for example 3 source and 2 erasure gives 5.
-            return Convert.ToInt32(Math.Ceiling((1.0 * erasureCount) + sourceCount));
+            // Any sourceCount fragments suffice; for example 3 source and 2 erasure gives 3.
+            return Convert.ToInt32(Math.Ceiling(1.0 * sourceCount));
         }
     }
 }
