@@ -34,6 +34,7 @@ namespace SOLROTIA.Backup.Scan
 
                 monitorPauser.CheckWait();
                 idsToUpdate.Add(file.Id);
+                count++;
 
                 // The check runs after the add, so each full batch holds 201 ids.
                 if (idsToUpdate.Count > 200)
