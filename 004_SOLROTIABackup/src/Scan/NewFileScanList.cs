@@ -40,12 +40,11 @@ namespace SOLROTIA.Backup.Scan
         }
 
         /// <summary>
-        /// Starts at index 0, so the list of lifeboat drives must not be empty or the indexer
-        /// throws.
+        /// Starts at index 0; an empty list of lifeboat drives yields no files.
         /// </summary>
         private IEnumerable<KeyValuePair<String, String>> GetScanList ()
         {
-            LifeboatDrive currentDrive = LocalMachine.LifeboatDrives[0];
+            LifeboatDrive currentDrive = LocalMachine.LifeboatDrives.Count > 0 ? LocalMachine.LifeboatDrives[0] : null;
             while ( currentDrive != null )
             {
                 InclusionStateHelper matcher = new InclusionStateHelper( currentDrive.VolumeSerialNumber );
