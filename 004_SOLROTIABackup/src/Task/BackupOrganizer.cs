@@ -111,13 +111,13 @@ namespace SOLROTIA.Backup.Task
 
                 // Each item taken from the strategist is returned to ClientSourceFilePool in the
                 // finally block, whether it was processed, failed or skipped by a cancellation
-                // return.
+                // break.
                 foreach (ClientSourceFile work in strategist.BackupStrategistList())
                 {
                     FilesPendingTransferSignal.IsBackupWorking = true;
-                    // Returning here still runs the cleanup after the outer try, because the
-                    // return leaves the loop normally.
-                    if (IsCancellationPending == true) return;
+                    // Breaking here still runs the cleanup after the outer try, because the
+                    // break leaves the loop normally.
+                    if (IsCancellationPending == true) break;
                     try
                     {
                         try
@@ -125,7 +125,7 @@ namespace SOLROTIA.Backup.Task
                             if (IsOutgoingFull())
                                 WaitForOutgoing();
 
-                            if (IsCancellationPending == true) return;
+                            if (IsCancellationPending == true) break;
 
                             ProcessFile(work, false);
                         }
