@@ -71,7 +71,7 @@ namespace SOLROTIA.Tests
             /// Backs a file's record up to the control server, finds the Backup database corrupt as
             /// the engine's start does (MasterEngine.AreCorruptDBs), rebuilds it and tells (as text, to
             /// cross the AppDomain) which database was corrupt, whether the rebuild ended and the
-            /// path the rebuilt database holds for the file.
+            /// path the rebuilt database holds for the file (uploaded unrated, as the client does).
             /// </summary>
             public string BackUpCorruptAndRebuild(string file)
             {
@@ -82,7 +82,8 @@ namespace SOLROTIA.Tests
                     proxy.UpdateSourceFiles(new System.Collections.Generic.List<ServerSourceFile2> { new ServerSourceFile2 {
                         StorageName = storageName, SourceName = source, DriveVSN = LocalMachine.LifeboatDrives[0].VolumeSerialNumber,
                         SizeBytes = new FileInfo(file).Length, FileStateID = 1, ProcessStateID = 1, FileStateModifiedDate = DateTime.Now,
-                        ContentHash = "hash", ContentHashType = 1, IsCompressed = false, ErasureCount = 4, SourceCount = 8, SplitCount = 1 } });
+                        ContentHash = "hash", ContentHashType = 1, IsCompressed = false, ErasureCount = 4, SourceCount = 8, SplitCount = 1,
+                        ReliabilityRating = -1 } });
                 }
 
                 if (!BackupDatabase.Exists())

@@ -1145,11 +1145,11 @@ WHERE StorageName = $StorageName", (int)ProcessState.ProcessComplete);
 				else
 					LastWriteDate = SqlTypes.SqlDateTime.MinValue.Value;
 
-				// The rating is read only when its modified date is present. Otherwise it becomes
-				// -1 and a null date, which AssignData writes back as NULL.
+				// The rating is read only when its modified date is present; a NULL rating becomes -1.
+				// Without a date it becomes -1 and a null date, which AssignData writes back as NULL.
 				if (dr["DecayRatingModifiedDate"] != DBNull.Value)
 				{
-					ReliabilityRating = Convert.ToInt32(dr["DecayRating"].ToString());
+					ReliabilityRating = (dr["DecayRating"] != DBNull.Value) ? Convert.ToInt32(dr["DecayRating"].ToString()) : -1;
 					ReliabilityRatingModifiedDate = DateTime.Parse(dr["DecayRatingModifiedDate"].ToString());
 				}
 				else
