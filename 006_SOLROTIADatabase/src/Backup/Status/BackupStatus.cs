@@ -7,9 +7,9 @@ namespace SOLROTIA.Database.Backup.Status
     {
         public static void GetTotals(out Int64 TotalBytes ,out Int32 TotalCount,OperationCanceller canceller)
         {
-            // SUM over an empty table yields NULL while COUNT yields 0, so the Convert.ToInt64
-            // below can throw when ProtectedFiles has no rows or no sizes.
-            var row = BackupHelper.ExecuteRowQuery(@"SELECT SUM(SizeBytes) AS TotalBytes, COUNT(SizeBytes) AS TotalCount FROM ProtectedFiles", canceller);
+            // SUM over an empty table yields NULL while COUNT yields 0, so the SUM is wrapped in
+            // COALESCE to give 0 when ProtectedFiles has no rows or no sizes.
+            var row = BackupHelper.ExecuteRowQuery(@"SELECT COALESCE(SUM(SizeBytes),0) AS TotalBytes, COUNT(SizeBytes) AS TotalCount FROM ProtectedFiles", canceller);
 
             // COUNT(SizeBytes) skips rows whose SizeBytes is NULL, so TotalCount can be lower than
             // the row count.
