@@ -219,6 +219,13 @@ namespace SOLROTIA.Database
                     Monitor.Exit(SyncRoot);
                     throw new CorruptClientDatabaseException(GetType());
                 }
+
+                if (SyncRoot != null)
+                {
+                    Monitor.Exit(SyncRoot);
+                }
+
+                throw;
             }
             catch (Exception e)
             {
@@ -927,7 +934,6 @@ namespace SOLROTIA.Database
             _CurrentConnection = new SQLiteConnection(ConnectString);
             if (EngineState.Instance.RestoreCancel || (_canceller != null && _canceller.IsCancellationPending))
             {
-                Monitor.Exit(SyncRoot);
                 _CurrentConnection = null;
                 throw new CancelException();
             }
@@ -1103,7 +1109,7 @@ namespace SOLROTIA.Database
                     if (isRetry)
                     {
                         ServiceOperations.StopBackupService();
-                        return false;
+                        throw;
                     }
 
                     return false;
