@@ -663,7 +663,7 @@ namespace SOLROTIA.Database
                 }, true);
             }
 
-            if (result != null)
+            if (result != null && result != DBNull.Value)
             {
                 return Convert.ToInt64(result);
             }

@@ -174,7 +174,7 @@ namespace SOLROTIA.Database
      
             ExecuteCommand.WithRetry(() => result = cmd.ExecuteScalar());
 
-            if (result != null)
+            if (result != null && result != DBNull.Value)
             {
                 return Convert.ToInt64(result);
             }
