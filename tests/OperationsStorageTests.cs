@@ -6,6 +6,7 @@ using SOLROTIA.Common.ChunkData;
 using SOLROTIA.Common.Exceptions;
 using SOLROTIA.Common.Computer;
 using SOLROTIA.Common.Threading;
+using SOLROTIA.Database.FragWarehouse;
 using SOLROTIA.FileSystem;
 using SOLROTIA.IO;
 using SOLROTIA.Operations;
@@ -149,6 +150,10 @@ namespace SOLROTIA.Tests
                 Assert.Equal(second.Select(f => f.Description), new StoredFragRetriever(source, local, oc).GetValidatedFrags(chunkOne).Select(f => f.Description).OrderBy(d => d.FragID));
                 Assert.Equal(10, StoredFragCounter.GetCount(source, local, null, oc));
                 Assert.Equal(5, StoredFragCounter.GetCount(source, local, chunkOne, oc));
+                // In pages of two rows, chunk 1's rows come after pages that match nothing.
+                var reader = new DictionaryReader(new DictionaryID(drive, source, local), oc);
+                Assert.Equal(5, reader.ReadFiltered(chunkOne, 2).Count());
+                Assert.Single(reader.ReadFiltered(new List<FragDescription> { second[4].Description }.AsReadOnly(), 2));
 
                 var unknown = new HashSet<ChunkDescription> { new ChunkDescription(Guid.NewGuid(), 0) };
                 Assert.Empty(new StoredFragRetriever(source, local, oc).GetValidatedFrags(unknown));

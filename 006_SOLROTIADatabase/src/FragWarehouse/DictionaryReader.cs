@@ -44,22 +44,21 @@ namespace SOLROTIA.Database.FragWarehouse
             while (true)
             {
                 int lastProcessedID = -1;
-                // The next page resumes after the last matched ID, not the last row read, so rows
-                // after it on this page are read again.
+                // The next page resumes after the last row read.
                 foreach (DictionaryDTO item in this.SelectPage(startIDExclusive, pageSize))
                 {
+                    lastProcessedID = item.ID;
                     if (remaining.Remove(item.Description))
                     {
-                        lastProcessedID = item.ID;
                         yield return item;
                     }
-                    if (remaining.Count == 0) //if this happens set lastProcessedID so that we don't re-scan the whole DB on the next iteration for nothing.
-                        break; //because of the above test this line won't cause problems when lastProcessedID is -1.
+                    if (remaining.Count == 0) //nothing is left to find, so the test after the loop stops paging.
+                        break;
                 }
-                //This test happens once all pages have been scanned OR remaining.Count reached zero
-                if (lastProcessedID != -1 && filter.Count > 0) //if the enumerator found is stuff this page. This test happens once all pages have been scanned.
+                //This test happens after each page, or once remaining.Count reached zero
+                if (lastProcessedID != -1 && remaining.Count > 0) //if this page had rows and entries are still missing.
                     startIDExclusive = lastProcessedID;
-                else //if body could not find anything, neither pages nor remaining.Count() were modified. There's just nothing to find, just bail out
+                else //if the page was empty or nothing remains, there's just nothing more to find, just bail out
                     break;
             }
         }
@@ -71,19 +70,19 @@ namespace SOLROTIA.Database.FragWarehouse
                 int lastProcessedID = -1;
                 foreach (DictionaryDTO item in this.SelectPage(startIDExclusive, pageSize))
                 {
+                    lastProcessedID = item.ID;
                     // A row matches when its source file and chunk ID equal any entry, so every
                     // fragment of a listed chunk is returned. The set is scanned in full for each
                     // row.
                     if (filter.Any(cd => cd.SourceFileGUID == item.Description.SourceFileGUID && cd.ChunkID == item.Description.ChunkID))
                     {
-                        lastProcessedID = item.ID;
                         yield return item;
                     }
                 }
                 //This test happens once the page has been scanned
-                if (lastProcessedID != -1) //if the enumerator found is stuff this page.
+                if (lastProcessedID != -1) //if this page had any rows.
                     startIDExclusive = lastProcessedID;
-                else //if body could not find anything, there's just nothing to find, just bail out
+                else //if the page was empty, there's just nothing more to read, just bail out
                     break;
             }
         }
