@@ -188,9 +188,10 @@ namespace SOLROTIA.Database.Paging
             }
             catch (SQLiteException ex)
             {
-                // A SQLite error is logged and yields an empty page, so paging moves on to the
-                // next range instead of failing.
+                // A SQLite error is logged and rethrown, so the rows of this range are not
+                // silently passed over.
                 LANVADEXLogger.Error(LANVADEXLogger.DefaultCategoryID, string.Format("Failure in single database page enumerator type 2.  SQL = {0}", sql), ex);
+                throw;
             }
 
             // get ready for the next time
