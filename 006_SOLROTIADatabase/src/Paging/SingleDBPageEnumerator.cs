@@ -132,10 +132,12 @@ namespace SOLROTIA.Database.Paging
             catch (FormatException fe)
             {
                 LANVADEXLogger.Error(LogKey.DatabaseQuery, $"Failure in single database page enumerator.  SQL = {sqlQuery}", fe, true);
+                throw;
             }
             catch (SQLiteException se)
             {
                 LANVADEXLogger.Error(LogKey.DatabaseQuery, $"Failure in single database page enumerator.  SQL = {sqlQuery}", se);
+                throw;
             }
 
             CurrentFirstRowID = NextRowID;
