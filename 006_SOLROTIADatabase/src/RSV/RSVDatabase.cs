@@ -352,7 +352,7 @@ VALUES
             // SourceCount) × 100 / ErasureCount, in integer division. For example, 14 frags with
             // SourceCount 10 and ErasureCount 6 give 400/6 = 66. A file with fewer distinct chunks
             // than SplitCount gets −1 and counts as decayed. Because of the LEFT JOIN, a file with
-            // no frags lands in one group with a null ChunkID, and its COUNT of 0 is below
+            // no frags lands in a group of its own with a null ChunkID, and its COUNT of 0 is below
             // SplitCount. The outer COALESCE turns the empty-table sums into 0. ErasureCount 0
             // gives NULL under SQLite division, which also counts as decayed.
             const string SQL = @"
@@ -381,7 +381,7 @@ FROM
             SplitCount AS SplitCount   
             FROM RSVSourceFiles
             LEFT OUTER JOIN RSVFrags f ON f.Name = RSVSourceFiles.StorageName
-            GROUP BY f.Name, f.ChunkID 
+            GROUP BY RSVSourceFiles.StorageName, f.ChunkID 
         )
         GROUP BY StorageName
     )
