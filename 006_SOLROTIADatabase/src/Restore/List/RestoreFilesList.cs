@@ -300,7 +300,7 @@ namespace SOLROTIA.Database.Restore.List
             ChunksSchema schema = new ChunksSchema();
             // Any of the four transferred chunk states counts, so a chunk is counted both before
             // and after its file is restored.
-            string msg = String.Format("SELECT COUNT(Id) FROM {0} WHERE RestoreStatus in ({1}, {2}, {3}, {4})",
+            string msg = String.Format("SELECT COUNT(ChunkRecordID) FROM {0} WHERE ChunkRestoreStatus in ({1}, {2}, {3}, {4})",
                 schema.TableName,
                 (int)ChunkRestoreStatus.ChunkTransferred,
                 (int)ChunkRestoreStatus.ChunkTransferredRestoringDone,
