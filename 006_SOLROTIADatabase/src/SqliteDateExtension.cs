@@ -13,7 +13,7 @@ namespace SOLROTIA.Database
         {
             // Uses the format SQLite date functions expect. It drops fractional seconds and any
             // time zone, and converts no time zone.
-            return date.ToString("yyyy-MM-dd HH:mm:ss");
+            return date.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         }
 
     }

@@ -297,7 +297,7 @@ WHERE FileStateID in (1,11)
             // format must match the one used in the column.
             string statement = String.Format("SELECT StorageName FROM ProtectedFiles WHERE ProcessStateID = {0} AND ProcessStateModifiedDate < '{1}'",
                                             (int)state,
-                                            beforeDate.ToString("yyyy-MM-dd HH:mm:ss"));
+                                            beforeDate.ToSqliteDateString());
             List<Guid> fileGuids = new List<Guid>();
             DataTable dt = BackupHelper.ExecuteQuery(statement, canceller);
             foreach (DataRow dr in dt.Select())

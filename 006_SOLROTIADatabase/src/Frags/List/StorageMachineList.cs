@@ -135,9 +135,7 @@ namespace SOLROTIA.Database.Frags.List
         public static Guid[] SelectStorageNamesAddedSince(DateTime addedSince, OperationCanceller canceller)
         {
             string sql = "SELECT StorageName FROM StorageMachines WHERE Created > '{0}'";
-            // The cutoff is formatted here directly instead of through ToSqliteDateString, so both
-            // formats must sort the same way as stored Created text.
-            DataTable dt = FragsHelper.ExecuteQuery(string.Format(sql, addedSince.ToString("yyyy-MM-dd HH:mm:ss")), canceller);
+            DataTable dt = FragsHelper.ExecuteQuery(string.Format(sql, addedSince.ToSqliteDateString()), canceller);
             if (dt.Rows.Count > 0)
             {
                 Guid[] mGuids = new Guid[dt.Rows.Count];
