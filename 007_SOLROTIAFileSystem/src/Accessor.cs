@@ -74,6 +74,9 @@ namespace SOLROTIA.FileSystem
             {
                 identityName = accessRules[addinRule].IdentityReferenceValue;
                 int windowsDomainIndex = identityName.IndexOf('\\');
+                string accountPart = windowsDomainIndex < 0
+                    ? "\\" + identityName
+                    : identityName.Substring(windowsDomainIndex);
 
                 // Names found locally, and well-known NT AUTHORITY or NT SERVICE accounts, are
                 // used unchanged.
@@ -83,7 +86,7 @@ namespace SOLROTIA.FileSystem
                 {
                     identityNameToUse = accessRules[addinRule].IdentityReferenceValue;
                 }
-                else if (identityName == (localName = (NTBUILTIN + identityName.Substring(windowsDomainIndex))))
+                else if (identityName == (localName = (NTBUILTIN + accountPart)))
                 {
                     identityNameToUse = localName;
                 }
@@ -94,11 +97,11 @@ namespace SOLROTIA.FileSystem
                     WindowsIdentity wi = WindowsIdentity.GetCurrent();
 
                     string userNameToCheck = wi.Name.Substring(0, wi.Name.IndexOf('\\')) +
-                        identityName.Substring(windowsDomainIndex);
+                        accountPart;
 
                     if (UserOrGroupExists(userNameToCheck))
                     {
-                        identityNameToUse = userNameToCheck;
+                        identityNameToUse = windowsDomainIndex < 0 ? identityName : userNameToCheck;
                     }
                 }
 
