@@ -265,7 +265,7 @@ namespace SOLROTIA.FileSystem
             WorkingDrive = workingDrive;
             OutgoingDirNoDrive = RestoreAppDirs.Outgoing;
             IncomingDirNoDrive = RestoreAppDirs.Incoming;
-            StorageDirNoDrive = RestoreAppDirs.Storage;
+            StorageDirNoDrive = @"\" + RestoreAppDirs.Storage;
             ChunkID = chunkID;
         }
 

@@ -84,7 +84,7 @@ namespace SOLROTIA.FileSystem
             // their own paths.
             base.OutgoingDirNoDrive = RestoreAppDirs.Outgoing;
             base.IncomingDirNoDrive = RestoreAppDirs.Incoming;
-            base.StorageDirNoDrive = RestoreAppDirs.Storage;
+            base.StorageDirNoDrive = @"\" + RestoreAppDirs.Storage;
 
             this.ChunkID = chunkID;
         }
