@@ -12,7 +12,8 @@ namespace SOLROTIA.IO.Crypto
     {
         public static readonly string AppDataPath = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"\TormeTec");
         const string DES_KEY_NAME = "key3.dat";
-        private static DESCryptoServiceProvider _desKey = null;
+        private static volatile DESCryptoServiceProvider _desKey = null;
+        private static readonly object _desKeyLock = new object();
 
         public static DESCryptoServiceProvider DesKey
         {
@@ -20,7 +21,13 @@ namespace SOLROTIA.IO.Crypto
             {
                 if (_desKey == null)
                 {
-                    InitializeDESKey();
+                    lock (_desKeyLock)
+                    {
+                        if (_desKey == null)
+                        {
+                            InitializeDESKey();
+                        }
+                    }
                 }
                 return _desKey;
             }
