@@ -16,9 +16,11 @@ namespace SOLROTIA.IO
         {
             get
             {
-                int index = _fullPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
+                string path = _fullPath.Length > 3 ? _fullPath.TrimEnd(System.IO.Path.DirectorySeparatorChar) : _fullPath;
+                int index = path.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
+                string root = System.IO.Path.GetPathRoot(path);
                 return index == -1 || _fullPath.Length <= 3 ?
-                    new DirectoryInfo(_fullPath) : new DirectoryInfo(_fullPath.Substring(0, index));
+                    new DirectoryInfo(_fullPath) : new DirectoryInfo(index < root.Length ? root : path.Substring(0, index));
             }
         }
 
