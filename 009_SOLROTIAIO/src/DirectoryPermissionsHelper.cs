@@ -64,7 +64,7 @@ namespace SOLROTIA.IO
             bool success = false;
             try
             {
-                string file = directoryName + "verify.verify";
+                string file = Path.Combine(directoryName, "verify.verify");
                 string test = "TESTTEST";
 
                 using (System.IO.FileStream fs = File.OpenWrite(file))
