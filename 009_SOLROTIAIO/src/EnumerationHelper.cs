@@ -53,11 +53,9 @@ namespace SOLROTIA.IO
 
         public virtual void Dispose(bool disposing)
         {
-            if (disposing)
-            {
+            if (IsValidHandle(_findHandle))
                 Win32.FindClose(_findHandle);
-                _findHandle = IntPtr.Zero;
-            }
+            _findHandle = IntPtr.Zero;
         }
 
         public bool MoveNext()
