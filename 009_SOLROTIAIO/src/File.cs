@@ -256,8 +256,8 @@ namespace SOLROTIA.IO
 				// so the byte length is halved to get the character count; for example 40 bytes
 				// give 20 characters.
 				int iLen = Marshal.ReadInt32 (ptrInfo, 0);
-				// The pointer is cast to int, which only holds a full address in a 32-bit process.
-				filepath = Marshal.PtrToStringUni (new IntPtr ((int)ptrInfo + 4), iLen / 2);
+				// The pointer is widened to long so the full address is kept in any process.
+				filepath = Marshal.PtrToStringUni (new IntPtr (ptrInfo.ToInt64 () + 4), iLen / 2);
 
 				Marshal.FreeHGlobal (ptrInfo);
 				Marshal.FreeHGlobal (ptrUS);
