@@ -171,7 +171,9 @@ namespace SOLROTIA.IO
 			SafeFileHandle handle = null;
 			try {
 				handle = File.CreateOrOpenFile (path, FileMode.Open, FileAccess.Read, FileShare.All);
-				FileSystemError.Handle ();
+				if (handle == null || handle.IsInvalid) {
+					FileSystemError.Handle ();
+				}
 				return File.GetFileIdentifier (handle);
 			} catch (Exception) {
 				return 0;

@@ -59,7 +59,9 @@ namespace SOLROTIA.IO
 			Microsoft.Win32.SafeHandles.SafeFileHandle handle = null;
 			try {
 				handle = File.CreateOrOpenFile (_fullPath, FileMode.Open, FileAccess.Read, FileShare.All);
-				FileSystemError.Handle ();
+				if (handle == null || handle.IsInvalid) {
+					FileSystemError.Handle ();
+				}
 				return File.GetFileIdentifier (handle);
 			} catch (Exception) {
 				return 0;
@@ -80,7 +82,9 @@ namespace SOLROTIA.IO
 
 			try {
 				handle = File.CreateOrOpenFile (_fullPath, FileMode.Open, FileAccess.Read, FileShare.All);
-				FileSystemError.Handle ();
+				if (handle == null || handle.IsInvalid) {
+					FileSystemError.Handle ();
+				}
 				FileTime tempCreationTime = new FileTime ();
 				FileTime tempLastAccessedTime = new FileTime ();
 				FileTime tempLastWriteTime = new FileTime ();
@@ -88,6 +92,7 @@ namespace SOLROTIA.IO
 				createTime = DateTime.FromFileTime ((long)tempCreationTime.dwHighDateTime << 32 | tempCreationTime.dwLowDateTime);
 				lastAccessTime = DateTime.FromFileTime ((long)tempLastAccessedTime.dwHighDateTime << 32 | tempLastAccessedTime.dwLowDateTime);
 				lastWriteTime = DateTime.FromFileTime ((long)tempLastWriteTime.dwHighDateTime << 32 | tempLastWriteTime.dwLowDateTime);
+			} catch (UnauthorizedAccessException) {
 			} catch (AccessViolationException) {
 			} catch (FileNotFoundException) {
 			} finally {
