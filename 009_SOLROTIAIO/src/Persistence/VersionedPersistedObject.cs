@@ -142,6 +142,7 @@ namespace SOLROTIA.IO.Persistence
                     stream.Flush();
                 }
             }
+            _fullPath = fullPath;
         }
 
         public virtual void Delete()

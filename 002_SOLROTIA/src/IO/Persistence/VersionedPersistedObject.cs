@@ -135,6 +135,7 @@ namespace SOLROTIA.IO.Persistence
                     fs.Flush();
                 }
             }
+            _fullPath = fullPath;
         }
 
         public virtual void Delete()
