@@ -62,7 +62,13 @@ namespace SOLROTIA.IO
         internal static extern bool FindNextFile(IntPtr hFindFile, out WIN32_FIND_DATA lpFindFileData);
 
         [DllImport("kernel32.dll", EntryPoint = "GetCurrentDirectory", CharSet = CharSet.Unicode, SetLastError = true)]
-        internal static extern uint GetCurrentDirectory(uint nBufferLength, out System.Text.StringBuilder lpBuffer);
+        private static extern uint GetCurrentDirectoryNative(uint nBufferLength, System.Text.StringBuilder lpBuffer);
+
+        internal static uint GetCurrentDirectory(uint nBufferLength, out System.Text.StringBuilder lpBuffer)
+        {
+            lpBuffer = new System.Text.StringBuilder((int)nBufferLength);
+            return GetCurrentDirectoryNative(nBufferLength, lpBuffer);
+        }
 
         /// <summary>
         /// CharSet.Auto resolves to the Unicode export on Windows NT platforms; free bytes = free
