@@ -141,6 +141,11 @@ namespace SOLROTIA.Maintenance.DatabaseRecovery
             if (!IO.File.Exists(serverSourceFile.SourceName))
                 return null;
 
+            //old machines didn't have these values
+            if (!serverSourceFile.ErasureCount.HasValue || !serverSourceFile.SourceCount.HasValue ||
+                !serverSourceFile.SplitCount.HasValue)
+                return null;
+
             // setup new client source file
             ClientSourceFile clientSourceFile = ClientSourceFilePool.Get();
 
