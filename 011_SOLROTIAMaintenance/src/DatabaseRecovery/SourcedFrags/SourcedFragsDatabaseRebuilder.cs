@@ -73,6 +73,7 @@ namespace SOLROTIA.Maintenance.DatabaseRecovery.SourcedFrags
                             //Ignore it.  This means we already have this machine.
                             continue;
                         }
+                        throw;
                     }
                 }
             }
