@@ -79,11 +79,11 @@ namespace SOLROTIA.Operations.BaseOperations
           break;
       }
 
-      // Every algorithm is forced to a 256-bit key and 128-bit block; setting these throws for
-      // algorithms that do not support those sizes.
-      algorithm.KeySize = 256;
+      // Key and block sizes follow the supplied key and IV; setting these throws for
+      // sizes the algorithm does not support.
+      algorithm.KeySize = key.Length * 8;
       algorithm.Key = key;
-      algorithm.BlockSize = 128;
+      algorithm.BlockSize = iv.Length * 8;
       algorithm.IV = iv;
 
       return algorithm;
