@@ -17,7 +17,7 @@ namespace SOLROTIA.Operations.BaseOperations
                 while ((actualRead = readStream.Read(rwb.Value, 0, rwb.Value.Length)) > 0)
                 {
                     writeStream.Write(rwb.Value, 0, actualRead);
-                    if (checkCancel())
+                    if (checkCancel != null && checkCancel())
                         break;
                 }
             }
