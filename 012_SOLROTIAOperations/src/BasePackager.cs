@@ -84,6 +84,8 @@ namespace SOLROTIA.Operations
                 File.Copy(Package, WorkingPackage);
 
                 PutFileInPackage(WorkingPackage);
+                if (Cancel)
+                    return;
 
                 // Between the delete and the move the package does not exist. A failure in that
                 // gap leaves only the working file.
@@ -93,6 +95,8 @@ namespace SOLROTIA.Operations
             else
             {
                 PutFileInPackage(WorkingPackage);
+                if (Cancel)
+                    return;
                 File.Move(WorkingPackage, Package);
             }
         }
