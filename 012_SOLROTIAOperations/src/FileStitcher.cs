@@ -57,6 +57,12 @@ namespace SOLROTIA.Operations
 
     protected override void SuccessCleanUp()
     {
+      // A single chunk is left as it is; there is nothing to delete or rename.
+      if (ChunkNames == null || ChunkNames.Count == 1)
+      {
+        return;
+      }
+
       // Chunks are deleted before the move, so a failed move leaves only the ".using" file.
       foreach (var chunkName in ChunkNames)
       {
