@@ -84,11 +84,13 @@ namespace SOLROTIA.Backup.Operations
         /// <returns></returns>
         public static UnpackResult UnpackAndDelete(string directory, string packagePath, OperationCanceller canceller)
         {
-            // The package file is deleted right after it is loaded, before any frag is saved. A
-            // failed or cancelled unpack therefore cannot be retried from that file.
+            // The package file is deleted only after its unpack ran to the end. A failed or
+            // cancelled unpack can therefore be retried from that file.
             var package = new PackageVPO(packagePath);
-            package.Delete();
-            return Unpack(directory, package, canceller);
+            var res = Unpack(directory, package, canceller);
+            if (!canceller.IsCancellationPending)
+                package.Delete();
+            return res;
         }
 
         /// <summary>
