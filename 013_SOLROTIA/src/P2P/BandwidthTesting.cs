@@ -78,7 +78,8 @@ namespace SOLROTIA.P2P
 
             if (p2ptransportRoot == null || bandwidthTestingTag == null)
             {
-                p2ptransportRoot = new XElement("P2PTransport", bandwidthTestingTag);
+                if (p2ptransportRoot == null)
+                    p2ptransportRoot = new XElement("P2PTransport", bandwidthTestingTag);
                 p2ptransportRoot.Add(xmlBT);
             }
             else
