@@ -48,7 +48,7 @@ namespace SOLROTIA.P2P
                 if (totalSendTime > 0)
                 {
                     if (totalSendTime >= 10)
-                        p2pStatsToSend.SendingBRKBS = p2pStatsToSend.MsgSentKB / (totalSendTime / 10) * 100;
+                        p2pStatsToSend.SendingBRKBS = (int)((long)p2pStatsToSend.MsgSentKB * 1000 / totalSendTime);
                     totalSendTime = 0;
                 }
                 statsService.UploadP2PStats(p2pStatsToSend);
@@ -59,9 +59,9 @@ namespace SOLROTIA.P2P
                 {
                     statsService.Dispose();
                 }
+                StatUploadTimer.Start();
             }
             p2pStatsToSend = new P2PStatsDTO();
-            StatUploadTimer.Start();
         }  
 
         public static void ConnectionSucceeded(bool succ)
