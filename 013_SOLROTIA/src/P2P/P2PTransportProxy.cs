@@ -213,6 +213,8 @@ namespace SOLROTIA.P2P
             // Whichever branch runs, the timer is started again at the end. AutoReset is false, so
             // each check schedules the next one, and a paused proxy keeps ticking without doing
             // any work.
+            try
+            {
             if (_bPaused)
             {
                 LANVADEXLogger.Debug(LogKey.P2PServices, @"SOLROTIA.P2P heartbeatChecker: P2PTransportProxy is paused");
@@ -265,8 +267,13 @@ namespace SOLROTIA.P2P
                 }
             }
 
-            // Re-arms the one-shot timer. An exception thrown earlier in this handler skips this
-            // line, and heartbeat checks then stop.
+            }
+            catch (Exception ex)
+            {
+                LANVADEXLogger.Error(LogKey.P2PServices, @"SOLROTIA.P2P heartbeatChecker: heartbeat check failed", ex);
+            }
+
+            // Re-arms the one-shot timer, also after an exception in the checks above.
             this._HeartbeatChecker.Start();
         }
 
