@@ -13,6 +13,7 @@ namespace SOLROTIA.P2P
         List<RemotePeer> incomingPeerList = new List<RemotePeer>();
 
         System.Timers.Timer keepAliveTimer = new System.Timers.Timer(30000);
+        bool keepAliveStopped = false;
         int offerRecved = 0;
         int answerSent = 0;
 
@@ -27,7 +28,11 @@ namespace SOLROTIA.P2P
         {
             if (keepAliveTimer != null)
             {
-                keepAliveTimer.Stop();
+                lock (keepAliveTimer)
+                {
+                    keepAliveStopped = true;
+                    keepAliveTimer.Stop();
+                }
             }
 
             base.CloseConnection();
@@ -198,7 +203,11 @@ namespace SOLROTIA.P2P
         {
             P2PLogger.StaticDebugLog(4096, "SRConnection::OnDisconnect");
 
-            keepAliveTimer.Stop();
+            lock (keepAliveTimer)
+            {
+                keepAliveStopped = true;
+                keepAliveTimer.Stop();
+            }
 
             P2PController.IsRegistered = false;
         }
@@ -216,9 +225,16 @@ namespace SOLROTIA.P2P
             if (protcolHandler.SecondsSinceLastRecv > 180)
             {
                 OnDisconnect();
+                return;
             }
 
-            keepAliveTimer.Start();
+            lock (keepAliveTimer)
+            {
+                if (!keepAliveStopped)
+                {
+                    keepAliveTimer.Start();
+                }
+            }
         }
 
         public void DebugIncomingList()
