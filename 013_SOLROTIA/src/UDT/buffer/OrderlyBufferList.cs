@@ -21,8 +21,8 @@ namespace SOLROTIA.UDT.buffer
 		/// </summary>
 		public virtual void AddDataPacket(DataPacket packet)
 		{
-            // Counted before the duplicate check, so a duplicate still raises TotalPacketSize
-            // although it is not stored.
+            // Counted before the duplicate check; a duplicate is subtracted again
+            // because it is not stored.
             this.TotalPacketSize += packet.Payload.Length;
 
 			LinkedListNode<DataPacket> current = bufferList.Last;
@@ -37,6 +37,7 @@ namespace SOLROTIA.UDT.buffer
 			else if (current.Value.PacketSeqNo == packet.PacketSeqNo)
 			{
 				// A packet whose sequence number is already buffered is discarded.
+				this.TotalPacketSize -= packet.Payload.Length;
 				return;
 			}
 			else
