@@ -27,6 +27,7 @@ namespace SOLROTIA.UDT.buffer
 			int i = 0;
 			DataPacket packet = null;
 			bool f = true;
+			List<DataPacket> batch = new List<DataPacket>();
 			while(i < length)
 			{
 				packet = new DataPacket();
@@ -34,12 +35,8 @@ namespace SOLROTIA.UDT.buffer
 				packet.Payload = new byte[size];
 				packet.MessageNo = msgNo;
 				Array.Copy(message, i, packet.Payload, 0, size);
-				// Each packet is queued before its type is set, so a concurrent dequeue may see a
-				// packet without its final type.
-				lock (qLock)
-				{
-					packetList.Enqueue(packet);
-				}
+				// Packets are collected first and queued only once their final type is set.
+				batch.Add(packet);
 				i += size;
 				if (f)
 				{
@@ -63,6 +60,13 @@ namespace SOLROTIA.UDT.buffer
 			if ((packet != null) && (packet.DPType != DataPacketType.OnlyOne))
 			{
 				packet.DPType = DataPacketType.Last;
+			}
+			lock (qLock)
+			{
+				foreach (DataPacket p in batch)
+				{
+					packetList.Enqueue(p);
+				}
 			}
 			// ushort wraps to zero after 65535.
 			msgNo++;
