@@ -53,7 +53,7 @@ namespace SOLROTIA.Restore
                         // without an item.
                         if (_queue.Count == 0)
                         {
-                            QueueStarved(this, new EventArgs());
+                            QueueStarved?.Invoke(this, new EventArgs());
                         }
                     }
                     else
