@@ -59,8 +59,6 @@ namespace SOLROTIA.Restore
             get { return _workItems.ListCount; }
         }
 
-        private TWorkResult workResult;
-
         /// <summary>
         /// Uses the default queue, so no starvation timeout is set and ThreadStarved never fires.
         /// </summary>
@@ -144,16 +142,13 @@ namespace SOLROTIA.Restore
 
                 
 
-                // workResult is a shared field, so concurrent pool workers can overwrite one
-                // another's result before it is checked.
-                workResult = worker.DoWork(); //this result is the path to the frag after it has been decrypted and released from the storage folder.
+                // The result is held in a local, so each pool worker checks and reports only its own.
+                TWorkResult workResult = worker.DoWork(); //this result is the path to the frag after it has been decrypted and released from the storage folder.
                 
                 if (workResult.ShouldContinue)
                 {
                     OnWorkComplete(new WorkCompleteEventArgs<TWorkResult>(workResult));
                 }
-
-                workResult = default(TWorkResult);
 
             }
                 
