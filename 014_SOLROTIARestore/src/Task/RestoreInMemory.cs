@@ -326,6 +326,10 @@ namespace SOLROTIA.Restore.Task
                             return "";
                         }
                     }
+                    if (File.Exists(target))
+                    {
+                        target = target + ".Duplicate" + Directory.GetFileCount(Path.GetDirectoryName(target), "*" + Path.GetFileName(target) + "*");
+                    }
                 }
 
 

@@ -189,6 +189,10 @@ namespace SOLROTIA.Restore.Workers
                             return "";
                         }
                     }
+                    if (File.Exists(buildFile))
+                    {
+                        buildFile = buildFile + ".Duplicate" + SOLROTIA.IO.Directory.GetFileCount(Path.GetDirectoryName(buildFile), "*" + Path.GetFileName(buildFile) + "*");
+                    }
                 }
 
                 try
