@@ -523,6 +523,7 @@ namespace SOLROTIA.Restore.Threads
                     }
                     else
                     {
+                        foundWork = true;
                         FileCheckerAndRebuilderQueue.AddToQueue(restoreFile.StorageName);
                     }
                 }
