@@ -64,6 +64,7 @@ namespace SOLROTIA.Restore.Workers
                     //Are we expecting this frag?
                     if (chunkRecord != null)
                     {
+                        int fragLength = chunkRecord.ParentFile.FragSizeBytes == 0 ? (int)File.GetLength(WorkItem[i]) : 0;
                         //move the frag to our storage queue
                         if (!MoveToStorage(fragDescList[i], WorkItem[i]))
                         {
@@ -77,7 +78,7 @@ namespace SOLROTIA.Restore.Workers
                         // disk; later frags keep that value.
                         if (chunkRecord.ParentFile.FragSizeBytes == 0)
                         {
-                            chunkRecord.ParentFile.FragSizeBytes =(int)File.GetLength(WorkItem[i]); 
+                            chunkRecord.ParentFile.FragSizeBytes = fragLength;
                             chunkRecord.ParentFile.Update(_rdb);
                         }
 
