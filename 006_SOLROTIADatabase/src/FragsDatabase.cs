@@ -141,9 +141,7 @@ namespace SOLROTIA.Database
 
         public static bool DeleteDatabase()
         {
-            var isAlreadyDeleted = BaseDatabase.Delete(FragsDatabase.GetFragsDBPath(), fragsSyncRoot) == true;
-
-            return isAlreadyDeleted;
+            return BaseDatabase.Delete(FragsDatabase.GetFragsDBPath(), fragsSyncRoot);
         }
 
         public static void MoveRebuiltToRegularLocation()

@@ -80,9 +80,7 @@ namespace SOLROTIA.Database
 
         public static bool DeleteDatabase()
         {
-            var isAlreadyDeleted = BaseDatabase.Delete(LineageDatabase.GetLineageDBPath(), lineageSyncRoot) == true;
-
-            return isAlreadyDeleted;
+            return BaseDatabase.Delete(LineageDatabase.GetLineageDBPath(), lineageSyncRoot);
         }
 
         public static bool Exists()

@@ -84,14 +84,14 @@ namespace SOLROTIA.Restore
                 var getter = new FragGetter(f.StorageName);
                 // Scans the local drives for frags already held for this file.
                 LocalMachine.LifeboatDriveLoop(getter, RestoreEngine.EngineCanceller);
-                var etp = getter.Frags;
+                var heldFrags = getter.Frags;
                     
                 bool fileCanStillRebuild = true;
                 int chunkCounter;
                 for (chunkCounter = 0; chunkCounter < f.SplitCount; chunkCounter++)
                 {
                     //Get the number of frags we have for this chunk
-                    int chunkCount = etp.Where(frag => IsMatchingChunk(chunkCounter, frag)).Count();
+                    int chunkCount = heldFrags.Where(frag => IsMatchingChunk(chunkCounter, frag)).Count();
 
                     //If you add all the ones we have and all the ones we could have and it's still not enough
                     if (chunkCount + (remainingMachines * FRAGS_PER_MACHINE) < f.SourceCount)

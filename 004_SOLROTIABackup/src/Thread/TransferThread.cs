@@ -86,9 +86,9 @@ namespace SOLROTIA.Backup.Thread
 
         protected override void DoWork ()
         {
-            // Despite the name, this becomes true once a drop box was handed out, which skips the
-            // idle waits at the end of the pass.
-            bool nothingToSend = false;
+            // This becomes true once a drop box was handed out, which skips the idle waits at the
+            // end of the pass.
+            bool somethingSent = false;
 
             OutgoingDropBox dBox = null;
             try
@@ -122,7 +122,7 @@ namespace SOLROTIA.Backup.Thread
                             break;
                         }
 
-                        nothingToSend = true; //i.e. something has been sent
+                        somethingSent = true;
                         TransferContents( dBox );
                         new SentFragProcessor( dBox ).ProcessSentFrags();
                     }
@@ -154,14 +154,14 @@ namespace SOLROTIA.Backup.Thread
 
 
             //wait until disk check, for the small amount of extra time, or until the next test to send.
-            while ( !nothingToSend && !FilesPendingTransferSignal.IsBackupWorking && LastDiskCheck.Add( CheckDiskForFragsWait ) > DateTime.Now && !IsCancellationPending )
+            while ( !somethingSent && !FilesPendingTransferSignal.IsBackupWorking && LastDiskCheck.Add( CheckDiskForFragsWait ) > DateTime.Now && !IsCancellationPending )
             {
                 SOLROTIA.Common.Threading.EngineState.WorkWaitSeconds( 30, ThreadCanceller );
             }
 
             // Adds a 5-minute pause after an idle pass, so an empty queue is not polled
             // continuously.
-            if ( nothingToSend == false )
+            if ( somethingSent == false )
             {
                 SOLROTIA.Common.Threading.EngineState.WorkWaitMinutes( 5, ThreadCanceller );
             }

@@ -145,15 +145,13 @@ namespace SOLROTIA.P2P
 
             // record success status
             bool sendResult = false;
+            int sendingRate = 0;
             int droppedPackets = 0;
-            int dataSize = 0;
             var start = DateTime.Now;
 
             try
             {
-                // dataSize is filled by the transport but recorded as the dropped packet count in
-                // UpdateSuccess.
-                sendResult = P2PTransportProxy.Instance.SendData(message, length, TargetPeer, out droppedPackets, out dataSize);
+                sendResult = P2PTransportProxy.Instance.SendData(message, length, TargetPeer, out sendingRate, out droppedPackets);
             }
             catch (Exception e)
             {
@@ -190,7 +188,7 @@ namespace SOLROTIA.P2P
             else
             {
                 SendPackagesStatsAggregator.Instance.UpdateSuccess(
-                    StatCollectionKey, length, dataSize, start, DateTime.Now);
+                    StatCollectionKey, length, droppedPackets, start, DateTime.Now);
             }
 
             return sendResult;

@@ -166,15 +166,15 @@ namespace SOLROTIA.P2P
 
             P2PLogger.StaticDebugLog(4096, "SRConnection::OnOffer " + offerRecved + " " + answerSent + " " + pkt.ToString());
 
-            bool isBackupTransfer = false;
-            P2PConnectionResult result = P2PController.CheckToAcceptPeer(pkt, out isBackupTransfer);
+            bool forceRelay = false;
+            P2PConnectionResult result = P2PController.CheckToAcceptPeer(pkt, out forceRelay);
             if (result != P2PConnectionResult.ConnectionSucceeded)
             {
                 RejectIncomingPeer(pkt.FromUserId, result, pkt.SeqNo);
                 return;
             }
 
-            RemotePeer rp = new RemotePeer(isBackupTransfer);
+            RemotePeer rp = new RemotePeer(forceRelay);
             incomingPeerList.Add(rp);
             rp.OnOffer(pkt);
         }

@@ -157,12 +157,12 @@ namespace SOLROTIA.Restore.Workers
         private List<FragDescription> GetFragsDescsFromDisk()
         {
             var result = new List<FragDescription>();
-            Guid machineName; int chunk; int secondPart;
+            Guid sourceFileGuid; int chunk; int secondPart;
             foreach (var f in WorkItem)
             {
                 // The file name alone supplies the source file guid, chunk id and frag part.
-                FileNameHelper.GetFragDescFromPath(f, out machineName, out chunk, out secondPart);
-                result.Add(new FragDescription(machineName, chunk, secondPart));
+                FileNameHelper.GetFragDescFromPath(f, out sourceFileGuid, out chunk, out secondPart);
+                result.Add(new FragDescription(sourceFileGuid, chunk, secondPart));
             }
 
             return result;

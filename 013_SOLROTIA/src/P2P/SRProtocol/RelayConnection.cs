@@ -103,12 +103,12 @@ namespace SOLROTIA.P2P.SRProtocol
         }
 
         /// <summary>
-        /// Sends in chunks of at most 1500 bytes, paced at kX bytes per millisecond, which is 5000
+        /// Sends in chunks of at most 1500 bytes, paced at bytesPerMillisecond (5), which is 5000
         /// bytes per second. Stops early if the connection closes.
         /// </summary>
         public bool SendMsg(Byte[] message, int length)
         {
-            int kX = 5; //this number, if too big, relay server will drop packets
+            int bytesPerMillisecond = 5; //this number, if too big, relay server will drop packets
             
             int lengthRemain = length;
             int offset = 0;
@@ -135,7 +135,7 @@ namespace SOLROTIA.P2P.SRProtocol
 
                 // This sleeps until the average rate drops back to the target. For example, after
                 // 3000 bytes in 100 ms: 3000/5 - 100 = 500 ms of sleep.
-                int slowDownMS = (length - lengthRemain)/kX - HiResTimer.TimeElapseInMillSeconds(timeStart);
+                int slowDownMS = (length - lengthRemain)/bytesPerMillisecond - HiResTimer.TimeElapseInMillSeconds(timeStart);
                 if (slowDownMS > 0)
                     Thread.Sleep(slowDownMS);
             }
