@@ -30,14 +30,11 @@ namespace SOLROTIA.Restore
             }
         }
 
-        /// <summary>
-        /// The interval check uses a fixed 60 seconds, not PackageReceivedCacheIntervalS.
-        /// </summary>
         public static void FlushPackageReceivedCacheAsync()
         {
             lock (PackageReceivedSync)
             {
-                if (LastPackageReceivedCacheFlush.AddSeconds(60) < DateTime.Now)
+                if (LastPackageReceivedCacheFlush.AddSeconds(PackageReceivedCacheIntervalS) < DateTime.Now)
                 {
                     // A snapshot is taken before Clear so the background write sees the counts
                     // collected so far while new ones start from zero.

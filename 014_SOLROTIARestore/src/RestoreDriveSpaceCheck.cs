@@ -20,7 +20,7 @@ namespace SOLROTIA.Restore
             {
                 // keep 5 gig of each drive free for metadata space needs - this is for restore, not backup
 
-                long currentAvailable = drive.FreeSpaceReal - 5368709120;
+                long currentAvailable = drive.FreeSpaceReal - Globals.RestoreFreeSpaceBufferBytes;
                 if (currentAvailable > 0)
                     freeSpace += currentAvailable;
             }

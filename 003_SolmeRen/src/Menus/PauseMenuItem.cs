@@ -69,19 +69,19 @@ namespace SolmeRen.Menus
         void menu2_Click(object sender, EventArgs e)
         {
             if (PauseClicked != null)
-                PauseClicked(this, new PauseBackupEventArgs() { DurationMS = 7200000 });
+                PauseClicked(this, new PauseBackupEventArgs() { DurationMS = Globals.Pause2HoursInMS });
         }
 
         void menu4_Click(object sender, EventArgs e)
         {
             if (PauseClicked != null)
-                PauseClicked(this, new PauseBackupEventArgs() { DurationMS = 14400000 });
+                PauseClicked(this, new PauseBackupEventArgs() { DurationMS = Globals.Pause4HoursInMS });
         } 
 
         void menu8_Click(object sender, EventArgs e)
         {
             if (PauseClicked != null)
-                PauseClicked(this, new PauseBackupEventArgs() { DurationMS = 28800000 });
+                PauseClicked(this, new PauseBackupEventArgs() { DurationMS = Globals.Pause8HoursInMS });
         }
 
         void Menu15Seconds_Click(object sender, EventArgs e)

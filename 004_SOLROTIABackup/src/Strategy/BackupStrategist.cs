@@ -140,7 +140,7 @@ namespace SOLROTIA.Backup.Strategy
                 {
                     // Feature status is only recomputed for files over 100 MB when a size limit
                     // applies, which keeps the cost of the rule engine off the many small files.
-                    if (csf.SizeBytes > 1024 * 1024 * 100 && AccountStatusRuleEngine.IsBoundBySizeLimit(AccountStatusCache.CachedStatus)) // 100MB
+                    if (csf.SizeBytes > RefreshFeatureStatusSize && AccountStatusRuleEngine.IsBoundBySizeLimit(AccountStatusCache.CachedStatus))
                     {
                         EngineState.Instance.CurrentFeatureStatus = AccountStatusRuleEngine.GetFeatures(AccountStatusCache.CachedStatus, canceller);
                     }

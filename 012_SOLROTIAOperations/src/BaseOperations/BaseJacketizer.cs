@@ -87,13 +87,13 @@ namespace SOLROTIA.Operations.BaseOperations
 
       // The header must fit in 256 bytes, because readers always look for the contents at that
       // offset.
-      if (jacketStream.Position > 256)
+      if (jacketStream.Position > Globals.JacketHeaderLength)
       {
         throw new InvalidJacketHeaderException("Header is too long.  Length: " + jacketStream.Position);
       }
 
       // Fills with zeros so the contents always begin at offset 256.
-      while (jacketStream.Position < 256)
+      while (jacketStream.Position < Globals.JacketHeaderLength)
       {
         jacketStream.WriteByte(0);
       }
@@ -114,7 +114,7 @@ namespace SOLROTIA.Operations.BaseOperations
       var jacketHeader = new JacketHeader();
       jacketHeader.Initialize(reader);
       // Seeking past the header needs a seekable input.
-      jacketStream.Seek(256, SeekOrigin.Begin);
+      jacketStream.Seek(Globals.JacketHeaderLength, SeekOrigin.Begin);
 
       return jacketHeader;
     }
@@ -124,7 +124,7 @@ namespace SOLROTIA.Operations.BaseOperations
       int bytesRead = 0;
       long totalBytes = 0;
       // Example: a length of 1000 with padding 44 gives 700 content bytes.
-      long actualContentLength = jacketStream.Length - paddingLength - 256;
+      long actualContentLength = jacketStream.Length - paddingLength - Globals.JacketHeaderLength;
 
       using (var chunkData = new ReusableReadWriteBuffer())
       {

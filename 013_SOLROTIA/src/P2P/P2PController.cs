@@ -159,7 +159,7 @@ namespace SOLROTIA.P2P
         /// </summary>
         private static bool NeedToForceRelay(NatType natType)
         {
-            return (NatTypesMatrix.RelayOrNot[(int)ndClient.FirewallType, (int)natType] != 5);
+            return (NatTypesMatrix.RelayOrNot[(int)ndClient.FirewallType, (int)natType] != NatTypesMatrix.IS_GOOD);
         }
 
         private static bool AcceptAllMessages(P2PMessageType[] offerMsgs)

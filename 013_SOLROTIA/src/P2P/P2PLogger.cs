@@ -47,7 +47,7 @@ namespace SOLROTIA.P2P
         {
             logFlags = flags;
             // add local peer logging
-            logFlags |= 4096 + 8192 + 16384 + 64;
+            logFlags |= SRSConnectionLog + RemotePeerLog + RemotePeerEntryLog + UDTEssential;
         }
 
         public static int GetFlags()

@@ -31,7 +31,7 @@ namespace SOLROTIA.P2P
         {
             if (StatUploadTimer == null)
             {
-                StatUploadTimer = new System.Timers.Timer(TimeSpan.FromMinutes(30).TotalMilliseconds);
+                StatUploadTimer = new System.Timers.Timer(Globals.StatsUploadIntervalIntValue);
                 StatUploadTimer.Enabled = true;
                 StatUploadTimer.AutoReset = false;
                 StatUploadTimer.Elapsed += new ElapsedEventHandler(UploadStats);

@@ -21,7 +21,7 @@ namespace SOLROTIA.P2P
     /// </summary>
     public class RemotePeer : IP2PTransportResponse, ITranportPacketHandler, IUnexpectedPacket
     {
-        const int TraceLogFilter = 8192;
+        const int TraceLogFilter = P2PLogger.RemotePeerLog;
 
         /// <summary>
         /// Shared by every instance and used to choose connection IDs. The IDs are random, not

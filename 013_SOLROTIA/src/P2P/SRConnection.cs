@@ -12,7 +12,7 @@ namespace SOLROTIA.P2P
         List<RemotePeer> outgoingPeerList = new List<RemotePeer>();
         List<RemotePeer> incomingPeerList = new List<RemotePeer>();
 
-        System.Timers.Timer keepAliveTimer = new System.Timers.Timer(30000);
+        System.Timers.Timer keepAliveTimer = new System.Timers.Timer(Globals.KeepAliveInterval);
         bool keepAliveStopped = false;
         int offerRecved = 0;
         int answerSent = 0;
@@ -47,7 +47,7 @@ namespace SOLROTIA.P2P
         /// <param name="rp"></param>
         public void RemoveFromIncomingList(RemotePeer rp)
         {
-            P2PLogger.StaticDebugLog(4096, "RemoveFromIncomingList peer " + rp.PeerID);
+            P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "RemoveFromIncomingList peer " + rp.PeerID);
             incomingPeerList.Remove(rp);
         }
 
@@ -75,11 +75,11 @@ namespace SOLROTIA.P2P
 
             if (isBackupTransfer)
             {
-                return (cnt >= 5);
+                return (cnt >= P2PConstants.MaxIncomingTransferConnection);
             }
             else
             {
-                return (cnt >= 60);
+                return (cnt >= P2PConstants.MaxIncomingOtherConnections);
             }
         }
 
@@ -104,7 +104,7 @@ namespace SOLROTIA.P2P
                 outgoingPeerList.Add(remotePeer);
             }
 
-            P2PLogger.StaticDebugLog(4096, "SRConnection::SendOffer " + offerRecved + " " + answerSent + " " + packet.ToString());
+            P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "SRConnection::SendOffer " + offerRecved + " " + answerSent + " " + packet.ToString());
 
             return true;
         }
@@ -131,7 +131,7 @@ namespace SOLROTIA.P2P
 
             Interlocked.Increment(ref answerSent);
 
-            P2PLogger.StaticDebugLog(4096, "SRConnection::SendAnswer "+offerRecved+" "+answerSent+" " + ansPacket.ToString());
+            P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "SRConnection::SendAnswer "+offerRecved+" "+answerSent+" " + ansPacket.ToString());
 
             return protcolHandler.SendPacket(ansPacket);
         }
@@ -139,7 +139,7 @@ namespace SOLROTIA.P2P
         #region ProtocolFromSRS
         public void OnAnswer(AnswerPacket pkt)
         {
-            P2PLogger.StaticDebugLog(4096, "SRConnection::OnAnswer " + offerRecved + " " + answerSent + " " + pkt.ToString());
+            P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "SRConnection::OnAnswer " + offerRecved + " " + answerSent + " " + pkt.ToString());
 
             RemotePeer rp = null;
 
@@ -164,7 +164,7 @@ namespace SOLROTIA.P2P
         {
             Interlocked.Increment(ref offerRecved);
 
-            P2PLogger.StaticDebugLog(4096, "SRConnection::OnOffer " + offerRecved + " " + answerSent + " " + pkt.ToString());
+            P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "SRConnection::OnOffer " + offerRecved + " " + answerSent + " " + pkt.ToString());
 
             bool forceRelay = false;
             P2PConnectionResult result = P2PController.CheckToAcceptPeer(pkt, out forceRelay);
@@ -181,7 +181,7 @@ namespace SOLROTIA.P2P
 
         private void RejectIncomingPeer(Guid peerUserId, P2PConnectionResult reason, int seqNo)
         {
-            P2PLogger.StaticDebugLog(4096, "reject " + peerUserId.ToString() + " reason: " + reason.ToString());
+            P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "reject " + peerUserId.ToString() + " reason: " + reason.ToString());
 
             AnswerPacket ansPacket = new AnswerPacket();
             ansPacket.FromUserId = P2PController.UserName;
@@ -192,7 +192,7 @@ namespace SOLROTIA.P2P
 
             Interlocked.Increment(ref answerSent);
 
-            P2PLogger.StaticDebugLog(4096, "SRConnection::SendAnswer " + offerRecved + " " + answerSent + " " + ansPacket.ToString());
+            P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "SRConnection::SendAnswer " + offerRecved + " " + answerSent + " " + ansPacket.ToString());
 
             protcolHandler.SendPacket(ansPacket);
         }
@@ -201,7 +201,7 @@ namespace SOLROTIA.P2P
 
         public override void OnDisconnect()
         {
-            P2PLogger.StaticDebugLog(4096, "SRConnection::OnDisconnect");
+            P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "SRConnection::OnDisconnect");
 
             lock (keepAliveTimer)
             {
@@ -215,7 +215,7 @@ namespace SOLROTIA.P2P
         protected void DoKeepAlive(object sender, System.Timers.ElapsedEventArgs e)
         {
 
-            P2PLogger.StaticDebugLog(4096, "SRConnection::DoKeepAlive");
+            P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "SRConnection::DoKeepAlive");
 
             if (protcolHandler.SecondsSinceLastSend > 30)
             {
@@ -249,7 +249,7 @@ namespace SOLROTIA.P2P
 
             list = "DebugIncomingList bt Count: " + btcount + list;
 
-            P2PLogger.StaticDebugLog(4096, list);
+            P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, list);
 
             list = " count: " + outgoingPeerList.Count;
             btcount = 0;
@@ -261,7 +261,7 @@ namespace SOLROTIA.P2P
 
             list = "DebugOutgoingList bt Count: " + btcount + list;
 
-            P2PLogger.StaticDebugLog(4096, list);
+            P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, list);
 
         }
     }

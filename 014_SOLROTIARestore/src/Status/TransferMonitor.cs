@@ -266,7 +266,7 @@ namespace SOLROTIA.Restore.Status
 
                 // From the fourth consecutive failure on, or when there's no contact with the
                 // relay, the peer is only tried via relay from then on.
-                if (target.ConsecutiveFails >= 4 || testResult == P2PConnectionResult.FailNoContactWithRelay)
+                if (target.ConsecutiveFails >= Globals.ConsecutiveFailsBeforeRelay || testResult == P2PConnectionResult.FailNoContactWithRelay)
                     target.RelayOnly = true;
                 target.Update();
 

@@ -31,10 +31,10 @@ namespace SOLROTIA.Restore.Threads
         /// </summary>
         private static QueuedThread<FileCheckerAndRebuilder, Guid, FileRebuildResult>
             FileCheckerAndRebuilderQueue =
-            new QueuedThread<FileCheckerAndRebuilder, Guid, FileRebuildResult>(Math.Max((int)(LocalMachine.HardwareRating * 2), 1), 60000);
+            new QueuedThread<FileCheckerAndRebuilder, Guid, FileRebuildResult>(Math.Max((int)(LocalMachine.HardwareRating * 2), 1), RebuilderTimoutMilliseconds);
         private static QueuedThread<ChunkCheckerAndRebuilder, ChunkDescription, ChunkOrFileRebuildResult>
             ChunkCheckerAndRebuilderQueue =
-            new QueuedThread<ChunkCheckerAndRebuilder, ChunkDescription, ChunkOrFileRebuildResult>(Math.Max((int)(LocalMachine.HardwareRating * 2), 1), 60000);
+            new QueuedThread<ChunkCheckerAndRebuilder, ChunkDescription, ChunkOrFileRebuildResult>(Math.Max((int)(LocalMachine.HardwareRating * 2), 1), RebuilderTimoutMilliseconds);
         private static QueuedThread<FragReceiver, string[], FragReceiverResult>
             ReceiveFragQueue =
             new QueuedThread<FragReceiver, string[], FragReceiverResult>(60000);

@@ -30,7 +30,7 @@ namespace SOLROTIA.P2P.SRProtocol
 
         public void Close()
         {
-            P2PLogger.StaticDebugLog(4096, "SRProtocolhandler::Close");
+            P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "SRProtocolhandler::Close");
 
             if (tcpSocket == null)
             {
@@ -46,7 +46,7 @@ namespace SOLROTIA.P2P.SRProtocol
             }
             catch (Exception ex)
             {
-                P2PLogger.StaticDebugLog(4096, "exception in SRProtcolHandler::Close " + ex);
+                P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "exception in SRProtcolHandler::Close " + ex);
             }
         }
 
@@ -61,7 +61,7 @@ namespace SOLROTIA.P2P.SRProtocol
             catch (Exception ex)
             {
                 sph.response.OnConnectionDone(false);
-                P2PLogger.StaticDebugLog(4096, "exception in EndConnect" + ex);
+                P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "exception in EndConnect" + ex);
 
                 return;
             }
@@ -144,7 +144,7 @@ namespace SOLROTIA.P2P.SRProtocol
                 bool increaseBufferSize = false;
                 int newBufferSize = 0;
 
-                P2PLogger.StaticDebugLog(4096, "::Receive receive " + received + " total " + size);
+                P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "::Receive receive " + received + " total " + size);
 
                 while (size >= 4)
                 {
@@ -165,7 +165,7 @@ namespace SOLROTIA.P2P.SRProtocol
 
                 if (increaseBufferSize)
                 {
-                    P2PLogger.StaticDebugLog(4096, "buffer size increase from " + this.BufferSize + " to " + newBufferSize);
+                    P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "buffer size increase from " + this.BufferSize + " to " + newBufferSize);
                     this.BufferSize = newBufferSize;
                     byte[] newbuffer = new byte[newBufferSize];
                     Array.Copy(this.buffer, newbuffer, size);
@@ -181,7 +181,7 @@ namespace SOLROTIA.P2P.SRProtocol
             }
             catch (Exception ex)
             {
-                P2PLogger.StaticDebugLog(4096, "exception in Receive " + ex);
+                P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "exception in Receive " + ex);
                 response.OnDisconnect();
             }
         }
