@@ -278,7 +278,7 @@ namespace SOLROTIA.Backup
 
             // If the file is larger than 10MB we need to split.
 			// Note: the last split can be 10MByte and a padded pad chunk will also be sent.
-            if ( prePaddingLength > (Int64)(10485760) )
+            if ( prePaddingLength > 10485760 )
             {
                 double ds = Convert.ToDouble(prePaddingLength) / Convert.ToDouble( 10485760 );
                 split = Convert.ToInt32(Math.Ceiling(ds));

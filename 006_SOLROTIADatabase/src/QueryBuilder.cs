@@ -40,9 +40,7 @@ namespace SOLROTIA.Database
 
         public string GetVerifyColumns()
         {
-            string verifyColumnsQuery = string.Format("SELECT {0} FROM {1} LIMIT 1", this.Schema.Columns, this.Schema.TableName);
-
-            return verifyColumnsQuery;
+            return string.Format("SELECT {0} FROM {1} LIMIT 1", this.Schema.Columns, this.Schema.TableName);
         }
 
         /// <summary>

@@ -126,8 +126,7 @@ namespace SOLROTIA.IO
 		{
 			_WIN32_FILE_ATTRIBUTE_DATA fad;
 			Win32.GetFileAttributesEx (path, FileInfoLevels.Standard, out fad);
-			long temp = fad.FileSizeHigh * 4294967296L + (fad.FileSizeLow);
-			return temp;
+			return fad.FileSizeHigh * 4294967296L + (fad.FileSizeLow);
 		}
 
 		public static long GetSizeOnDisk (string path, long clusterSize)

@@ -47,7 +47,7 @@ namespace SOLROTIA.Listener.RestoreRequest
                 }
 
                 //Guid* to deal with concurrent restores
-                failedJobs = Directory.GetFiles(ld.RestoreOutgoingDir(Config.CurrentConfig.Instance.MachineStorageName), search.ToString() + "*");
+                failedJobs = Directory.GetFiles(ld.RestoreOutgoingDir(Config.CurrentConfig.Instance.MachineStorageName), search + "*");
 
                 foreach (string failedJob in failedJobs)
                 {

@@ -315,7 +315,7 @@ namespace SOLROTIA.P2P
 
             // The answer is sent even when the address lookup failed, so the offering side learns
             // the outcome instead of waiting until it times out.
-            srConnection.SendAnswer(pkt.SeqNo, pkt.FromUserId, rc, outsideAddress, bForceRelay, (int)pkt.ConnectionID);
+            srConnection.SendAnswer(pkt.SeqNo, pkt.FromUserId, rc, outsideAddress, bForceRelay, pkt.ConnectionID);
 
             bool bPortPrediction =
                 (pkt.MyNatType == NatType.Good_Symmetric_Nat || pkt.MyNatType == NatType.Good_EPIndFilter_EPDepMapping);

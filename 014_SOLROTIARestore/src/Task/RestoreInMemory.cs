@@ -76,7 +76,7 @@ namespace SOLROTIA.Restore.Task
 
 
                 Stopwatch timer = new Stopwatch(); timer.Start();
-                string targetLocation = MoveToRestoreDir(rebuildingRecord, RestoreFile(new InMemoryFrags(copyAction.Frags, (int)chunkRecordPassIn.ParentFile.SourceCount),
+                string targetLocation = MoveToRestoreDir(rebuildingRecord, RestoreFile(new InMemoryFrags(copyAction.Frags, chunkRecordPassIn.ParentFile.SourceCount),
                                                                 chunkRecordPassIn.ParentFile.SourceCount,
                                                                 chunkRecordPassIn.ParentFile.ErasureCount, EncryptionType.AES256));
 

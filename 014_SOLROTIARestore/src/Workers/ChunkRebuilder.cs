@@ -175,7 +175,7 @@ namespace SOLROTIA.Restore.Workers
             {
                 // Combination chooses SourceCount out of fragNames.Count, for example 3 of 5 gives
                 // 10 sets. Successor returns null after the last one, which ends the loop.
-                Combination currComb = new Combination(fragNames.Count, (int)chunkRecord.ParentFile.SourceCount);
+                Combination currComb = new Combination(fragNames.Count, chunkRecord.ParentFile.SourceCount);
                 string[] testFrags = new string[chunkRecord.ParentFile.SourceCount];
 
                 bool foundGood = false;
@@ -241,7 +241,7 @@ namespace SOLROTIA.Restore.Workers
                 }
 
                 FileErasureDecoder decoder = new FileErasureDecoder(
-                       fragNames.GetRange(0, (int)chunkRecord.ParentFile.SourceCount),
+                       fragNames.GetRange(0, chunkRecord.ParentFile.SourceCount),
                        chunkInfo.ProcessingFullName, RestoreEngine.EngineCanceller);
                 decoder.DoWork();
 
