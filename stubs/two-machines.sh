@@ -1,5 +1,5 @@
 #!/bin/sh
-# Two machines on this one host (issue 16): the stand-in control server, P2P servers (which know
+# Two machines on this one host: the stand-in control server, P2P servers (which know
 # the machines Register adds to their passwords file) and daytime server on this host, and two
 # backup services ("a" and "b"), each in its own mount namespace where its own
 # folders stand over /usr/share/DigitalLifeboat, /usr/share/TormeTec, /usr/share/NetFw and
