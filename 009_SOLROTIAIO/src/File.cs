@@ -170,9 +170,7 @@ namespace SOLROTIA.IO
 			SafeFileHandle handle = null;
 			try {
 				handle = File.CreateOrOpenFile (path, FileMode.Open, FileAccess.Read, FileShare.All);
-				if (handle == null || handle.IsInvalid) {
-					FileSystemError.Handle ();
-				}
+				FileSystemError.Handle (handle);
 				return File.GetFileIdentifier (handle);
 			} catch (Exception) {
 				return 0;

@@ -59,9 +59,7 @@ namespace SOLROTIA.IO
 			Microsoft.Win32.SafeHandles.SafeFileHandle handle = null;
 			try {
 				handle = File.CreateOrOpenFile (_fullPath, FileMode.Open, FileAccess.Read, FileShare.All);
-				if (handle == null || handle.IsInvalid) {
-					FileSystemError.Handle ();
-				}
+				FileSystemError.Handle (handle);
 				return File.GetFileIdentifier (handle);
 			} catch (Exception) {
 				return 0;
@@ -82,9 +80,7 @@ namespace SOLROTIA.IO
 
 			try {
 				handle = File.CreateOrOpenFile (_fullPath, FileMode.Open, FileAccess.Read, FileShare.All);
-				if (handle == null || handle.IsInvalid) {
-					FileSystemError.Handle ();
-				}
+				FileSystemError.Handle (handle);
 				FileTime tempCreationTime = new FileTime ();
 				FileTime tempLastAccessedTime = new FileTime ();
 				FileTime tempLastWriteTime = new FileTime ();
