@@ -21,10 +21,6 @@ namespace SOLROTIA.UDT.buffer
 		/// </summary>
 		public virtual void AddDataPacket(DataPacket packet)
 		{
-            // Counted before the duplicate check; a duplicate is subtracted again
-            // because it is not stored.
-            this.TotalPacketSize += packet.Payload.Length;
-
 			LinkedListNode<DataPacket> current = bufferList.Last;
 			while ((current != null) && (current.Value.PacketSeqNo > packet.PacketSeqNo))
 			{
@@ -37,13 +33,14 @@ namespace SOLROTIA.UDT.buffer
 			else if (current.Value.PacketSeqNo == packet.PacketSeqNo)
 			{
 				// A packet whose sequence number is already buffered is discarded.
-				this.TotalPacketSize -= packet.Payload.Length;
 				return;
 			}
 			else
 			{
 				bufferList.AddAfter(current, packet);
 			}
+			// Only a stored packet is counted.
+			this.TotalPacketSize += packet.Payload.Length;
 		}
 
 		public DataPacket PeekFirstPacket()
