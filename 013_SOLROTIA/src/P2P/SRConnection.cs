@@ -28,14 +28,22 @@ namespace SOLROTIA.P2P
         {
             if (keepAliveTimer != null)
             {
-                lock (keepAliveTimer)
-                {
-                    keepAliveStopped = true;
-                    keepAliveTimer.Stop();
-                }
+                StopKeepAlive();
             }
 
             base.CloseConnection();
+        }
+
+        /// <summary>
+        /// Stops the keep-alive timer for good; DoKeepAlive does not start it again.
+        /// </summary>
+        void StopKeepAlive()
+        {
+            lock (keepAliveTimer)
+            {
+                keepAliveStopped = true;
+                keepAliveTimer.Stop();
+            }
         }
 
         /// <summary>
@@ -203,11 +211,7 @@ namespace SOLROTIA.P2P
         {
             P2PLogger.StaticDebugLog(P2PLogFilter.FILTER_SRConnection, "SRConnection::OnDisconnect");
 
-            lock (keepAliveTimer)
-            {
-                keepAliveStopped = true;
-                keepAliveTimer.Stop();
-            }
+            StopKeepAlive();
 
             P2PController.IsRegistered = false;
         }
