@@ -45,7 +45,7 @@ namespace SOLROTIA.Backup
         public static int GetMinFragsNeeded(int sourceCount, int erasureCount)
         {
             // Any sourceCount fragments suffice; for example 3 source and 2 erasure gives 3.
-            return Convert.ToInt32(Math.Ceiling(1.0 * sourceCount));
+            return sourceCount;
         }
     }
 }

@@ -74,9 +74,7 @@ namespace SOLROTIA.Operations.BaseOperations
       var invMatrix = VandMatrix.GenerateInverseMatrix(VandMatrix.GenerateVandermondeMatrixOverGF(fragNums));
 
       int bl = 0;
-      // Multiplying by 8 and dividing by 8 gives inputLength back; the product is computed as a
-      // long.
-      int nTotal = (int)((long)inputLength * 8 / 8);
+      int nTotal = inputLength;
       for (long n = 0; n < nTotal; n++)
       {
         if ((++bl) % 10000 == 0 && checkCancel())
