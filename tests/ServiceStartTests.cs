@@ -87,8 +87,47 @@ namespace SOLROTIA.Tests
             }
         }
 
+        /// <summary>
+        /// The update thread told to shut down within the 15 seconds before its delayed start
+        /// never starts.
+        /// </summary>
+        [Fact]
+        public void AnUpdateThreadShutDownBeforeItsDelayedStartNeverRuns()
+        {
+            AppDomain domain = AppDomain.CreateDomain("update service", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            try
+            {
+                var machine = (UpdateServiceMachine)domain.CreateInstanceAndUnwrap(typeof(UpdateServiceMachine).Assembly.FullName, typeof(UpdateServiceMachine).FullName);
+                Assert.False(machine.RunsAfterAShutdownBeforeItsDelayedStart());
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
         public sealed class UpdateServiceMachine : MarshalByRefObject
         {
+            /// <summary>
+            /// Whether the update thread runs once its delayed start has passed, when it was told
+            /// to shut down before.
+            /// </summary>
+            public bool RunsAfterAShutdownBeforeItsDelayedStart()
+            {
+                var thread = new AutoUpdateThread();
+                try
+                {
+                    thread.Start();
+                    thread.InitiateShutdown();
+                    Thread.Sleep(16000);
+                    return thread.IsAlive;
+                }
+                finally
+                {
+                    thread.Kill();
+                }
+            }
+
             /// <summary>
             /// Registers this machine, then runs the update thread's check once its interval has
             /// passed: whether it found an update, and how many updaters it refused unsigned.

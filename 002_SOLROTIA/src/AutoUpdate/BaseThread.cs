@@ -61,9 +61,10 @@ namespace SOLROTIA.AutoUpdate
         // ------------------------
         public void InitiateShutdown()
         {
-            // Only a running thread is flagged and woken.
-            if (!IsAlive) return;
+            // Flagged even before the delayed start, so DelayedStart then leaves the thread unstarted;
+            // only a running thread is woken.
             Cancel = true;
+            if (!IsAlive) return;
             // Wakes the thread from a sleep so it sees Cancel without waiting out the interval.
             Interrupt();
         }
