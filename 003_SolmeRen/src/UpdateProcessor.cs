@@ -157,6 +157,8 @@ namespace SolmeRen
 
                     return true;
                 }
+                // A file that failed to save or verify is not pending, so the next check downloads again.
+                this.UpdateFile = null;
             }
             else
             {
