@@ -279,16 +279,15 @@ namespace SolmeRen.BackupSelector
 			}
 			else
 			{
-				// If this item is not us, we set the in-processing state here, and then see if the item is in this library
-				this.LibraryInfo.IsAffected = false;
-				this.LibraryInfo.HasExcludedDescendents = false;
-
+				// If this item is not us, we see if the item is in this library, and only then set the in-processing state
 				foreach (string folder in _includedFolders.Keys)
 				{
 					// Paths are compared without regard to case, and a prefix match means the item
 					// lies inside a library folder.
 					if (item.FullPath.ToLower() == folder.ToLower() || item.FullPath.ToLower().StartsWith(folder.ToLower()))
 					{
+						this.LibraryInfo.IsAffected = false;
+						this.LibraryInfo.HasExcludedDescendents = false;
 						var libInfo = BackupSelectorHelper.GetLibraryInfo(this.LibraryInfo.Name);
 						this.LibraryInfo = libInfo;
 
