@@ -82,8 +82,7 @@ namespace SOLROTIA.ControlServer
 
         private StorageTargetManager2()
         {
-            // Starts with an empty list so that the Clear during the first refresh never runs on
-            // null.
+            // Starts with an empty list, so Targets never returns null before the first refresh.
             Targets = new List<SOLROTIA.ControlServer.BackupService.StorageTarget2>();
         }
 
@@ -159,9 +158,7 @@ namespace SOLROTIA.ControlServer
                     // unchanged.
                     if (backupProxy.Success && temp != null)
                     {
-                        // The old list is emptied in place, so anyone still holding it sees no
-                        // targets.
-                        propTargets.Clear();
+                        // The old list is left as it is for anyone still holding it.
                         propTargets = temp;
 
                         // Start again at the beginning of the new list
