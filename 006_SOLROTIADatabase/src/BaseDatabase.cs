@@ -837,14 +837,14 @@ namespace SOLROTIA.Database
             LANVADEXLogger.Debug(_logKey, "Checking access permissions on " + dbFileInfo.FullName);
             try
             {
-                var identifier = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                var identifier = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
                 FileSecurity fSecurity = IONet.File.GetAccessControl(dbFileInfo.FullName);
                 AuthorizationRuleCollection rules = fSecurity.GetAccessRules(true, true, typeof(SecurityIdentifier));
                 foreach (FileSystemAccessRule rule in rules)
                 {
                     if (identifier.CompareTo(rule.IdentityReference as SecurityIdentifier) == 0)
                     {
-                        if (rule.FileSystemRights.ToString().ToLower().Equals("fullcontrol"))
+                        if ((rule.FileSystemRights & FileSystemRights.Modify) == FileSystemRights.Modify)
                         {
                             LANVADEXLogger.Debug(_logKey, "Required access permission already set on " + dbFileInfo.FullName);
                             return;
@@ -853,13 +853,13 @@ namespace SOLROTIA.Database
                 }
 
                 LANVADEXLogger.Debug(_logKey, "Setting access permissions on " + dbFileInfo.FullName);
-                fSecurity.AddAccessRule(new FileSystemAccessRule(identifier, FileSystemRights.FullControl, AccessControlType.Allow));
+                fSecurity.AddAccessRule(new FileSystemAccessRule(identifier, FileSystemRights.Modify, AccessControlType.Allow));
                 IONet.File.SetAccessControl(dbFileInfo.FullName, fSecurity);
                 string journalFile = dbFileInfo.FullName + "-journal";
                 if (File.Exists(journalFile))
                 {
                     fSecurity = IONet.File.GetAccessControl(journalFile);
-                    fSecurity.AddAccessRule(new FileSystemAccessRule(identifier, FileSystemRights.FullControl, AccessControlType.Allow));
+                    fSecurity.AddAccessRule(new FileSystemAccessRule(identifier, FileSystemRights.Modify, AccessControlType.Allow));
                     IONet.File.SetAccessControl(journalFile, fSecurity);
                 }
             }
