@@ -158,6 +158,11 @@ namespace SOLROTIA.Tests
                 var unknown = new HashSet<ChunkDescription> { new ChunkDescription(Guid.NewGuid(), 0) };
                 Assert.Empty(new StoredFragRetriever(source, local, oc).GetValidatedFrags(unknown));
                 Assert.Equal(0, StoredFragCounter.GetCount(source, local, unknown, oc));
+
+                // A dictionary that cannot be opened, here a folder in its place, fails the store.
+                var blocked = new DictionaryID(drive, Guid.NewGuid(), local);
+                System.IO.Directory.CreateDirectory(IO.Path.GetNativePath(DictionaryDatabase.GetDBFilePath(blocked)));
+                Assert.Throws<System.Data.SQLite.SQLiteException>(() => handler.Store(drive, blocked.SourceMachine, local, first));
             }
             finally
             {

@@ -38,6 +38,8 @@ namespace SOLROTIA.Database.FragWarehouse
             {
                 if (SQLiteErrorCodeInterpreter.IsBadDatabase(e.ResultCode))
                     this.IsDBCorrupt = true;
+                else
+                    throw;
             }
         }
 
@@ -303,6 +305,8 @@ namespace SOLROTIA.Database.FragWarehouse
             {
                 result.IsStorageDatabaseCorrupt =
                   SQLiteErrorCodeInterpreter.IsBadDatabase(sqlE.ResultCode);
+                if (!result.IsStorageDatabaseCorrupt)
+                    throw;
             }
             finally
             {
