@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using SOLROTIA.Common.ChunkData;
 using SOLROTIA.Common.Threading;
@@ -8,6 +10,8 @@ using SOLROTIA.Listener;
 using SOLROTIA.P2P;
 using SOLROTIA.P2P.Message.Contents;
 using SOLROTIA.Shared;
+using SOLROTIA.UDT;
+using SOLROTIA.UDT.packets;
 using Xunit;
 
 namespace SOLROTIA.Tests
@@ -90,6 +94,48 @@ namespace SOLROTIA.Tests
                 Assert.Equal(a + "/4712", receiver.Received(30));
 
                 Assert.False(Start(unknown, dir, servers.Host).Register());
+            }
+        }
+
+        class NoResponse : IP2PTransportResponse
+        {
+            public void OnTransportPacket(byte[] message) { }
+            public void OnShutdown() { }
+            public void OnKeepaliveTimeout() { }
+            public void OnError() { }
+            public void OnConnectionDone(bool bConnected) { }
+        }
+
+        /// <summary>A peer whose handshake gives a smaller packet size gets data packets of that size.</summary>
+        [Fact]
+        public void DataPacketsKeepToTheSmallerPacketSizeOfThePeersHandshake()
+        {
+            TestLog.Ensure();
+            using (Socket local = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp), peer = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                local.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                peer.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                peer.ReceiveTimeout = 5000;
+                var session = new UDTSession(new P2PLogger());
+                session.SetMessageHandler(new NoResponse());
+                session.SetP2PPeerInfo((IPEndPoint)peer.LocalEndPoint, local, false, false);
+                try
+                {
+                    session.Connect();
+                    byte[] buffer = new byte[2000];
+                    EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                    peer.ReceiveFrom(buffer, ref from);
+                    peer.SendTo(new HandshakePacket { maxPktSize = 400, MaxFlowWindowSize = 1 << 20, ConnType = HandShakeConnType.RespToInitalHS }.Encode(), from);
+                    Assert.True(SpinWait.SpinUntil(() => session.Connected, 5000));
+                    Assert.True(session.SendMsg(new byte[1000], 1000));
+                    int size;
+                    do size = peer.ReceiveFrom(buffer, ref from); while (buffer[0] != (byte)UDTPacketType.Data);
+                    Assert.Equal(UDTPacket.UDTPacketHeaderSize + 8 + 400, size);
+                }
+                finally
+                {
+                    session.Close();
+                }
             }
         }
     }

@@ -21,6 +21,7 @@ namespace SOLROTIA.UDT
 
         public bool AddMsgToSendBuffer(byte[] message, int length) 
         {
+            sendBuffer.MSS = session.parameters.MSS;
             return sendBuffer.AddBuffer(message, length);
         }
 
