@@ -84,8 +84,8 @@ namespace SOLROTIA.Engine
         {
             LANVADEXLogger.Debug(LogKey.MasterEngine, String.Format("Stopping the master engine."));
 
-            // In rebuild mode the workers are already stopped by Pause, so only the rebuilders
-            // need stopping.
+            // In rebuild mode the rebuilders are stopped first; the workers are already stopped by
+            // Pause, and StopEngineWork still stops erase-ahead, the heartbeat and the USB watcher.
             if (IsRebuildMode)
             {
                 // Setting the cancel flag first makes a rebuild that finishes during the stop skip
@@ -104,10 +104,8 @@ namespace SOLROTIA.Engine
                     SourcedFragsDBRebuilder.Stop();
                 }
             }
-            else
-            {
-                StopEngineWork();
-            }
+
+            StopEngineWork();
         }
 
         private void StopEngineWork()
