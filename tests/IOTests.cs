@@ -85,6 +85,10 @@ namespace SOLROTIA.Tests
             Assert.Throws<Exception>(() => IO.File.Move(root + @"\x", root));
             Assert.Empty(IO.Directory.GetFiles(root + @"\none", "*"));
             Assert.Equal(0UL, new IO.FileInfo(root + @"\missing.txt").FRN);
+            // A pooled instance taken again for a missing file keeps nothing of the file before.
+            System.IO.File.WriteAllText(unixRoot + "/x/data.txt", "data");
+            IO.FileInfoPool.Free(IO.FileInfoPool.Get(root + @"\x\data.txt"));
+            Assert.Equal(-1, IO.FileInfoPool.Get(root + @"\missing.txt").Length);
 
             IO.Directory.Delete(root, true);
         }

@@ -161,6 +161,10 @@ namespace SOLROTIA.IO
 		public void Initialize (string fullPath)
 		{
 			_fullPath = fullPath;
+			_attributes = 0;
+			_creationTime = _lastAccessTime = _lastWriteTime = default (DateTime);
+			_isReadOnly = false;
+			_length = -1;
 			Initialize ();
 		}
 
