@@ -119,10 +119,18 @@ namespace SOLROTIA.Tests
         {
             bool error;
 
-            public void Start(string controlServerName)
+            public void Start(string controlServerName, bool withAFileNotYetCounted)
             {
                 TestLog.Ensure();
                 SOLROTIA.Stubs.Register.Program.RegisterMachine(controlServerName, "alice", "secret", "this");
+                if (withAFileNotYetCounted)
+                {
+                    using (var proxy = new BackupProxyWrapper(new Credentials(CurrentConfig.Instance.MachineStorageName.ToString(), CurrentConfig.Instance.MachinePassword)))
+                    {
+                        proxy.UpdateSourceFiles(new List<ServerSourceFile2> { new ServerSourceFile2 { StorageName = Guid.NewGuid(), SourceName = @"C:\not-yet-counted.txt",
+                            SizeBytes = 1, FileStateID = 1, ProcessStateID = 1, FileStateModifiedDate = DateTime.Now, ErasureCount = -1, SourceCount = -1, SplitCount = -1 } });
+                    }
+                }
                 RestoreEngine.Instance.OnError += (s, e) => error = true;
                 RestoreEngine.Instance.GetFilesForPartialRestore(CurrentConfig.Instance.MachineStorageName);
             }
@@ -152,7 +160,7 @@ namespace SOLROTIA.Tests
             PartialRestore restore = InDomain<PartialRestore>("partial");
             try
             {
-                restore.Start(settings.ControlServerName);
+                restore.Start(settings.ControlServerName, false);
             }
             finally
             {
@@ -160,6 +168,28 @@ namespace SOLROTIA.Tests
                 server.Dispose();
             }
             Assert.Equal("False/True", restore.Wait(120));
+        }
+
+        /// <summary>
+        /// A file whose counts were not yet recorded (-1) when it was backed up fails its batch of
+        /// the file list: the restore ends with an error, not with the file left out.
+        /// </summary>
+        [Fact]
+        public void APartialRestoreWhoseFileListCannotAllBeStoredEndsWithAnError()
+        {
+            TestLog.Ensure();
+            var settings = ControlServerTests.AliceSettings(Path.Combine(TestLog.LogPath, "uncounted-state.xml"));
+            StandInControlServer server = StandInControlServer.Start(settings);
+            try
+            {
+                PartialRestore restore = InDomain<PartialRestore>("uncounted");
+                restore.Start(settings.ControlServerName, true);
+                Assert.Equal("False/True", restore.Wait(120));
+            }
+            finally
+            {
+                server.Dispose();
+            }
         }
 
         /// <summary>

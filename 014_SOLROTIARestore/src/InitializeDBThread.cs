@@ -23,9 +23,11 @@ namespace SOLROTIA.Restore
     {
         /// <summary>
         /// Count of queued SaveToDatabase batches not yet finished; GetStoredFiles waits for it to
-        /// reach zero before reporting success.
+        /// reach zero before returning.
         /// </summary>
         private int _sourceFileInsertThreads;
+        // Set by a SaveToDatabase batch that failed; GetStoredFiles rethrows it once all batches end.
+        private Exception _sourceFileInsertError;
         // Event
         public event EventHandler<DatabaseInitEventArgs> WorkComplete;
         /// <summary>
@@ -60,8 +62,7 @@ namespace SOLROTIA.Restore
             catch (SQLiteException e)
             {
                 // Only corruption, not-a-database and I/O errors lead to deleting the file and
-                // starting again; other SQLite errors are swallowed here without raising
-                // WorkComplete.
+                // starting again; other SQLite errors are reported as Failed.
                 if (e.ResultCode == SQLiteErrorCode.Corrupt || e.ResultCode == SQLiteErrorCode.NotADb || e.ResultCode == SQLiteErrorCode.IoErr)
                 {
                     LANVADEXLogger.Error(LogKey.RestoreEngineError, "Malformed database.  Attempting to delete and start again.", e);
@@ -79,7 +80,11 @@ namespace SOLROTIA.Restore
                         WorkComplete(this, new DatabaseInitEventArgs(DatabaseInitEventArgs.State.Failed));
                     }
                 }
-
+                else
+                {
+                    LANVADEXLogger.Error(LogKey.RestoreEngineError, "Error Initalizing DB for restore", e);
+                    WorkComplete(this, new DatabaseInitEventArgs(DatabaseInitEventArgs.State.Failed));
+                }
             }
             catch (Exception ex)
             {
@@ -195,16 +200,21 @@ namespace SOLROTIA.Restore
 
             // Guid.Empty asks for the first page.
             Guid startGUID = new Guid();
+            bool gotAllPages = true;
+            _sourceFileInsertError = null;
             using (var client = new RestoreProxyWrapper(new Common.Credentials(Config.CurrentConfig.Instance.MachineStorageName.ToString(), Config.CurrentConfig.Instance.MachinePassword)))
             {
                 while (true) 
                 {
                     LANVADEXLogger.Debug(LogKey.RestoreEngineError, "Getting source files.  Start GUID: " + startGUID);
                     storedFiles = client.GetStoredFiles(storageName, RestoreNotes.Instance.RestoreRequestID, startGUID);
-                    // Returning here skips the wait below, so batches already queued may still be
-                    // writing.
+                    // Leaving through the wait below lets batches already queued finish before
+                    // false is returned and a retry deletes the rows.
                     if (!client.Success)
-                        return false;
+                    {
+                        gotAllPages = false;
+                        break;
+                    }
 
                     if (storedFiles == null || storedFiles.Count == 0)
                         break;
@@ -224,7 +234,11 @@ namespace SOLROTIA.Restore
             while (_sourceFileInsertThreads != 0)
                 System.Threading.Thread.Sleep(200);
 
-            return true;
+            // A failed batch is rethrown here, so Run reports it as it would an insert made on this thread.
+            if (_sourceFileInsertError != null)
+                throw _sourceFileInsertError;
+
+            return gotAllPages;
 
         }
 
@@ -299,6 +313,7 @@ namespace SOLROTIA.Restore
             catch (Exception ex)
             {
                 LANVADEXLogger.Error(LogKey.RestoreEngineError, "Error initalizing source files for restore", ex);
+                _sourceFileInsertError = ex;
                 throw ex;
             }
             finally
